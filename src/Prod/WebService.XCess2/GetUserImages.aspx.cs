@@ -1,0 +1,61 @@
+using System;
+using System.Data;
+
+using LandaLin.Core;
+using LandaLin.Core.Logger;
+using LandaLin.Core.DataAccessServices;
+using LandaLin.Core.Objects;
+using LandaLin.Core.Schemas;
+using System.Xml;
+using System.Xml.Serialization;
+using System.IO;
+using System.Text;
+using System.Collections.Generic;
+
+public partial class GetUserImages : System.Web.UI.Page
+{
+    protected System.Web.UI.HtmlControls.HtmlForm form1;
+
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        string projectID = Request["projectID"];
+        string userID = Request["userID"];
+        string serviceResult = @"<ServiceResult><Result>" + ReturnCodes.E_GENERIC_FAILURE.ToString() + "</Result></ServiceResult>";
+
+        if(projectID != null && userID != null)
+        {
+            DALUserProject userProjectDAO = new DALUserProject();
+            List<TotalImage> totalImages = userProjectDAO.GetUserProjectImages(new Guid(projectID), new Guid(userID));
+
+            if(totalImages == null)
+            {
+                serviceResult = @"<ServiceResult><Result>" + ReturnCodes.E_GENERIC_FAILURE.ToString() + @"</Result><Message>Bad or missing inputs</Message></ServiceResult>";
+            }
+            else
+            {
+                XmlSerializer writer = new XmlSerializer(typeof(List<TotalImage>));
+
+                MemoryStream memStream = new MemoryStream();
+                XmlTextWriter xWriter = new XmlTextWriter(memStream, Encoding.UTF8);
+                xWriter.Namespaces = true;
+                writer.Serialize(xWriter, totalImages);
+                xWriter.Close();
+                memStream.Close();
+
+                string strOutputXML = System.Text.Encoding.UTF8.GetString(memStream.GetBuffer());
+                strOutputXML = strOutputXML.Substring(strOutputXML.IndexOf(System.Convert.ToChar(60)));
+                serviceResult = strOutputXML.Substring(0, (strOutputXML.LastIndexOf(System.Convert.ToChar(62)) + 1));
+            }
+        }
+        else
+        {
+            serviceResult = @"<ServiceResult><Result>" + ReturnCodes.E_GENERIC_FAILURE.ToString() + @"</Result><Message>Bad or missing inputs</Message></ServiceResult>";
+        }
+
+
+        Response.Clear();
+        Response.ContentType = "text/xml";
+        Response.Write(serviceResult);
+        Response.End();
+    }
+}

@@ -1,0 +1,10 @@
+namespace Server
+{
+    public partial class Blarg
+    {
+        /// <summary>
+        /// form1 control.
+        /// </summary>
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

@@ -1,0 +1,7 @@
+public partial class Product
+{
+    /// <summary>
+    /// form1 control.
+    /// </summary>
+    protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+}

@@ -1,0 +1,7 @@
+namespace Server.Services.Layouts
+{
+    public partial class GetLayoutsByStatus
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

@@ -1,0 +1,135 @@
+using System;
+using System.Diagnostics;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+
+using LandaLin.Core.DataAccessServices;
+using LandaLin.Core;
+using LandaLin.Core.Logger;
+
+
+namespace Server
+{
+	/// <summary>
+	/// Summary description for UserProjectShareList.
+	/// </summary>
+	public partial class UserProjectShareList : System.Web.UI.Page
+	{
+
+		private Guid		_installationID			= System.Guid.Empty;
+		private AccountToken accountTokenUnEncrypted = null;
+	
+		private string		resultXML			= string.Empty;
+
+		#region Overrides
+
+		[System.Runtime.InteropServices.DllImport("Kernel32.dll")]
+		public static extern void QueryPerformanceCounter(ref long ticks);
+
+		protected void Page_Load(object sender, EventArgs e)
+		{
+			long HighPerfTime_Start = 0;
+			long HighPerfTime_Stop  = 0;
+		    
+
+			// Put user code to initialize the page here
+			Response.ContentType = "text/xml";
+			
+			try
+			{
+				QueryPerformanceCounter(ref HighPerfTime_Start);
+
+				
+				MonitoringClass monitoringObject = new MonitoringClass();
+				monitoringObject.ProjectShareListCall();
+
+				if(!IsValidPostFormat())
+				{
+					try
+					{
+						Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, 0x1001, 0);
+						resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.GENERAL_UNKNOWN_FAIL);
+					}
+					catch (System.Exception ex)
+					{
+						
+					}
+					return;
+				}
+				
+				ReturnCodes returnCode = ReturnCodes.GENERAL_UNKNOWN_FAIL;
+                DALUserProject project = new DALUserProject();
+				string xmlResult = project.UserProjectShareList( accountTokenUnEncrypted.token.accountID, ref returnCode);
+				if(returnCode != ReturnCodes.SUCCESS)
+				{
+					resultXML = LandaLin.Core.ReturnCodesHelper.BuildResultXML(returnCode);
+					return;
+				}
+
+				monitoringObject.ProjectShareListSuccessCall();
+				QueryPerformanceCounter(ref HighPerfTime_Stop);
+				monitoringObject.ProjectShareListResponseTime((HighPerfTime_Stop-HighPerfTime_Start));
+			
+				resultXML = ReturnCodesHelper.BuildResultXML(returnCode, xmlResult);
+			}
+			catch(Exception ex)
+			{
+				try
+				{
+					Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 0x1001, 0);
+					resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.GENERAL_UNKNOWN_FAIL);
+				}
+				catch
+				{
+				}
+			}
+			finally
+			{
+				Response.Clear();
+				Response.ContentType = "text/xml";
+				Response.Write(resultXML);
+				Response.End();
+			}
+		}
+		#endregion
+
+		private bool IsValidPostFormat()
+		{
+			try
+			{
+				// Pickup the values from the HTTP request
+				string temp = string.Empty;
+
+				temp = Request.Params["installationID"];
+				if(temp==null || temp==string.Empty)
+					return false;
+				
+				_installationID = new Guid(Request.Params["installationID"]);
+
+				// validate the tokenID in the Personalizaion DB
+				if(_installationID != System.Guid.Empty && LandaLin.Core.TokenHelper.CheckToken(Request.Params["token"], _installationID, ref accountTokenUnEncrypted, ref resultXML, false)	!= ReturnCodes.SUCCESS)
+				{
+					return false;
+				}
+
+				return true;
+			}
+			catch(Exception ex)
+			{
+				try
+				{
+					Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 0x1001, 0);
+				}
+				catch
+				{
+				}
+
+				return false;
+			}
+		}
+	}
+}

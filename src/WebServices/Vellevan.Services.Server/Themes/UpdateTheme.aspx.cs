@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Xml;
+using System.Xml.Linq;
+using System.Xml.Serialization;
+using LandaLin.Core.DBContext;
+using LandaLin.Core.DataAccessServices;
+using LandaLin.Core.Extensions;
+using LandaLin.Core.Objects;
+using LandaLin.Core.Utility;
+
+namespace Server.Services.Themes {
+    public partial class UpdateTheme : System.Web.UI.Page {
+        protected void Page_Load(object sender, EventArgs e) {
+            string[] sValidRequestMethods = { "POST" };
+
+            if (sValidRequestMethods.Contains(Request.HttpMethod)) {
+                XElement result = new XElement("ServiceResult");
+
+                AccountToken token = null;
+
+                string accountToken = Request["token"];
+                string productTypeId = Request["productTypeId"];
+
+                string productSubTypeId = Request["productSubTypeId"];
+                string categories = Request["categories"];
+                string designerName = Request["designerName"];
+                string editorName = Request["editorName"];
+                string tags = Request["tags"];
+                string lowResThumbnail = Request["lowresThumbnail"];
+                string highResThumbnail = Request["highresThumbnail"];
+                string xmlString = "";
+
+                HttpPostedFile layoutPostedFile = Request.Files["xml"];
+
+                if (layoutPostedFile != null) {
+                    byte[] bytes = new byte[layoutPostedFile.ContentLength];
+                    layoutPostedFile.InputStream.Read(bytes, 0, bytes.Length);
+                    System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
+
+                    string headerValue = Request.Headers["Content-Encoding"];
+
+                    xmlString = (Request.Headers["Content-Encoding"] == "gzip") ? encoding.GetString(Core.Helpers.CompressHelper.GZipDecompress(bytes)) : encoding.GetString(bytes);
+                }
+
+                try {
+                    #region Parameter Validation
+
+                    if (string.IsNullOrEmpty(accountToken))
+                        throw new ArgumentException("A required argument is missing.", "token");
+                    if (string.IsNullOrEmpty(xmlString))
+                        throw new ArgumentException("A required argument is missing.", "xml");
+                    if (string.IsNullOrEmpty(productTypeId))
+                        throw new ArgumentException("A required argument is missing.", "productTypeId");
+                    if (string.IsNullOrEmpty(productSubTypeId))
+                        productSubTypeId = "-1";
+
+                    token = Account.GetDecryptedToken(accountToken);
+                    if ((token == null) || (token.token.accountID == null))
+                        throw new InvalidDataException("The submitted account token is invalid.");
+
+                    SpecialOpsFlags specialOps = (SpecialOpsFlags)token.token.specialOps;
+
+                    if (!specialOps.HasFlag(SpecialOpsFlags.ThemeManagement))
+                        throw new UnauthorizedAccessException("The client account does not have access to this service.");
+
+                    #endregion
+
+                    DALThemes themeService = new DALThemes();
+                    KeyValuePair<string, string> themeIdAndPath = themeService.UpdateTheme(xmlString, int.Parse(productTypeId), int.Parse(productSubTypeId), designerName,
+                        editorName, tags, lowResThumbnail, highResThumbnail);
+
+
+                    if (!string.IsNullOrEmpty(categories)) {
+                        string[] categoryIds = categories.Split(',');
+                        foreach (string categoryId in categoryIds) {
+                            try {
+                                themeService.InsertThemeThemeCategory(themeIdAndPath.Key, int.Parse(categoryId));
+                            }
+                            catch (Exception inEx) {
+                                if ((inEx.GetType() != typeof(ConstraintException))) {
+                                    throw inEx;
+                                }
+                            }
+                        }
+
+
+                    }
+
+                    result.Add(new XElement("Result", "0"));
+                    result.Add(new XElement("Message", new XElement("id", themeIdAndPath.Key), new XElement("path", themeIdAndPath.Value)));
+                }
+                catch (Exception eEx) {
+                    if (eEx.GetType() == typeof(InvalidDataException))
+                        result.Add(new XElement("Result", "-1005"));
+                    else if (eEx.GetType() == typeof(UnauthorizedAccessException))
+                        result.Add(new XElement("Result", "-1401"));
+                    else if (eEx.GetType() == typeof(XmlException))
+                        result.Add(new XElement("Result", "-1104"));
+                    else
+                        result.Add(new XElement("Result", "-1"));
+
+                    result.Add(new XElement("Message", eEx.Message));
+                }
+
+                Response.Clear();
+                Response.ContentType = "text/xml";
+                Response.Write(result.ToString());
+                Response.End();
+            }
+        }
+    }
+}
