@@ -14,11 +14,9 @@ using System.Web.UI.WebControls.WebParts;
 
 using LandaLin.Core.Logger;
 using LandaLin.Core.DataAccessServices;
-using LandaLin.Core.Serializer;
 using System.Diagnostics;
 using System.Xml.Serialization;
 using LandaLin.Core.Utility;
-using LandaLin.AppServer;
 using System.Web.Configuration;
 using LandaLin.Core;
 
@@ -150,7 +148,7 @@ public partial class Holiday :
         }
         catch (Exception ex)
         {
-            returnXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.kGenericError);
+            returnXML = returnXML ?? ReturnCodesHelper.BuildResultXML(ReturnCodes.kGenericError);
             Logger.SystemEventLog.WriteException(Settings.ServerProductVersion, "Error getting holidays for groups " + groups + ".", ex);
         }
         finally

@@ -8,7 +8,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Data.Linq;
 using LandaLin.Core;
-using LandaLin.Core.DBContext;
 using System.Text;
 namespace Server.Tools
 {

@@ -17,7 +17,7 @@ namespace Server.Tools
         {
             Response.ContentType = "text/xml";
 
-            string result = "<ServiceResult><Result>" + ReturnCodes.UNSUCCESSFUL.ToString() + "</Result></ServiceResult>";
+            string result = "<ServiceResult><Result>" + ((int)ReturnCodes.UNSUCCESSFUL).ToString() + "</Result></ServiceResult>";
 
             string from = Request["from"];
             string irl = Request["irl"];
@@ -38,11 +38,11 @@ namespace Server.Tools
                     from = from.Substring(14);
                     subject = "[LandaLin] Order failed report from " + from;
                 }
-                result = "<ServiceResult><Result>" + ReturnCodes.SUCCESS.ToString() + "</Result></ServiceResult>";
+                result = "<ServiceResult><Result>" + ((int)ReturnCodes.SUCCESS).ToString() + "</Result></ServiceResult>";
             }
             else
             {
-                result = "<ServiceResult><Result>" + ReturnCodes.UNSUCCESSFUL.ToString() + "</Result><Message>Missing required inputs</Message></ServiceResult>";
+                result = "<ServiceResult><Result>" + ((int)ReturnCodes.UNSUCCESSFUL).ToString() + "</Result><Message>Missing required inputs</Message></ServiceResult>";
             }
             Response.Clear();
             Response.ContentType = "text/xml";

@@ -4,7 +4,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Xml.XPath;
 using LandaLin.Core;
-using LandaLin.Core.Objects;
 using LandaLin.Core.DataAccessServices;
 using LandaLin.Core.Logger;
 

@@ -7,9 +7,6 @@ using System.Data.SqlClient;
 
 using LandaLin.Core;
 using LandaLin.Core.Utility;
-using LandaLin.Core.Caching;
-using LandaLin.Core.Objects;
-using LandaLin.Core.Helpers;
 using LandaLin.Core.Logger;
 
 namespace Server

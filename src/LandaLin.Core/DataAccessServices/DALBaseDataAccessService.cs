@@ -1,0 +1,38 @@
+using System.Data;
+using System.Data.SqlClient;
+using LandaLin.Core.Utility;
+
+namespace LandaLin.Core.DataAccessServices
+{
+    /// <summary>
+    /// The base of the data access classes: a connection to the LandaLin database and a command
+    /// on it, ready for a stored procedure.
+    /// </summary>
+    public class DALBaseDataAccessService
+    {
+        protected SqlConnection conn = null;
+        protected SqlCommand comm = null;
+
+        public void DBConn()
+        {
+            conn = new SqlConnection(Pilot.Lookup("", "LandaLin"));
+            conn.Open();
+
+            comm = new SqlCommand();
+            comm.CommandTimeout = 60;
+            comm.Connection = conn;
+            comm.CommandType = CommandType.StoredProcedure;
+        }
+
+        public void DBDConn()
+        {
+            if (conn != null)
+            {
+                conn.Close();
+
+                comm = null;
+                conn = null;
+            }
+        }
+    }
+}

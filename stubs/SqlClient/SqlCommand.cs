@@ -1,0 +1,162 @@
+// Stand-in for System.Data.SqlClient.SqlCommand: runs the command through MySqlConnector.
+// SQL Server procedures have optional parameters and MariaDB's don't, so a procedure parameter that the
+// caller didn't add is passed as NULL and the procedure applies its own default.
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Linq;
+using MySqlConnector;
+
+namespace System.Data.SqlClient
+{
+    public sealed class SqlCommand : DbCommand
+    {
+        private static readonly ConcurrentDictionary<string, string[]> procedureParameters = new ConcurrentDictionary<string, string[]>();
+
+        private readonly SqlParameterCollection parameters = new SqlParameterCollection();
+
+        public SqlCommand() : this(null, null) { }
+
+        public SqlCommand(string commandText) : this(commandText, null) { }
+
+        public SqlCommand(string commandText, SqlConnection connection) : this(commandText, connection, null) { }
+
+        public SqlCommand(string commandText, SqlConnection connection, SqlTransaction transaction)
+        {
+            CommandText = commandText;
+            Connection = connection;
+            Transaction = transaction;
+        }
+
+        public override string CommandText { get; set; }
+        public override int CommandTimeout { get; set; } = 30;
+        public override CommandType CommandType { get; set; } = CommandType.Text;
+        public override bool DesignTimeVisible { get; set; }
+        public override UpdateRowSource UpdatedRowSource { get; set; }
+
+        public new SqlConnection Connection { get; set; }
+        public new SqlTransaction Transaction { get; set; }
+        public new SqlParameterCollection Parameters { get { return parameters; } }
+
+        protected override DbConnection DbConnection
+        {
+            get { return Connection; }
+            set { Connection = (SqlConnection)value; }
+        }
+
+        protected override DbTransaction DbTransaction
+        {
+            get { return Transaction; }
+            set { Transaction = (SqlTransaction)value; }
+        }
+
+        protected override DbParameterCollection DbParameterCollection { get { return parameters; } }
+
+        public override void Cancel() { }
+        public override void Prepare() { }
+
+        public new SqlParameter CreateParameter() { return new SqlParameter(); }
+        protected override DbParameter CreateDbParameter() { return CreateParameter(); }
+
+        public override int ExecuteNonQuery()
+        {
+            using (var command = ToMySqlCommand())
+            {
+                int rows = command.ExecuteNonQuery();
+                CopyOutputValues(command);
+                return rows;
+            }
+        }
+
+        public override object ExecuteScalar()
+        {
+            using (var command = ToMySqlCommand())
+            {
+                object value = command.ExecuteScalar();
+                CopyOutputValues(command);
+                return value;
+            }
+        }
+
+        public new DbDataReader ExecuteReader() { return ExecuteDbDataReader(CommandBehavior.Default); }
+
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
+        {
+            return ToMySqlCommand().ExecuteReader(behavior);
+        }
+
+        private static string Normalize(string name)
+        {
+            return name.TrimStart('@', '?').ToLowerInvariant();
+        }
+
+        private MySqlCommand ToMySqlCommand()
+        {
+            var command = new MySqlCommand(CommandText, Connection.Inner, Transaction == null ? null : Transaction.Inner);
+            command.CommandType = CommandType;
+            command.CommandTimeout = CommandTimeout;
+            foreach (SqlParameter parameter in parameters)
+            {
+                var inner = new MySqlParameter(parameter.ParameterName, parameter.Value ?? DBNull.Value);
+                inner.Direction = parameter.Direction;
+                if (parameter.HasDbType)
+                {
+                    inner.DbType = parameter.DbType;
+                }
+                command.Parameters.Add(inner);
+            }
+            if (CommandType == CommandType.StoredProcedure)
+            {
+                var given = new HashSet<string>(parameters.Cast<SqlParameter>().Select(p => Normalize(p.ParameterName)));
+                foreach (string name in ProcedureParameters(command))
+                {
+                    if (!given.Contains(Normalize(name)))
+                    {
+                        command.Parameters.AddWithValue("@" + name, DBNull.Value);
+                    }
+                }
+            }
+            return command;
+        }
+
+        /// <summary>
+        /// The names of a procedure's parameters, read once from information_schema.
+        /// </summary>
+        private string[] ProcedureParameters(MySqlCommand procedure)
+        {
+            string[] parts = procedure.CommandText.Split('.');
+            string schema = parts.Length > 1 ? parts[0] : Connection.Database;
+            string name = parts[parts.Length - 1];
+            return procedureParameters.GetOrAdd(schema + "." + name, key =>
+            {
+                var names = new List<string>();
+                using (var query = new MySqlCommand(
+                    "SELECT PARAMETER_NAME FROM information_schema.PARAMETERS WHERE SPECIFIC_SCHEMA = @schema AND SPECIFIC_NAME = @name AND PARAMETER_MODE IS NOT NULL ORDER BY ORDINAL_POSITION",
+                    procedure.Connection, procedure.Transaction))
+                {
+                    query.Parameters.AddWithValue("@schema", schema);
+                    query.Parameters.AddWithValue("@name", name);
+                    using (var reader = query.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            names.Add(reader.GetString(0));
+                        }
+                    }
+                }
+                return names.ToArray();
+            });
+        }
+
+        private void CopyOutputValues(MySqlCommand command)
+        {
+            for (int i = 0; i < parameters.Count; i++)
+            {
+                if (parameters[i].Direction != ParameterDirection.Input)
+                {
+                    parameters[i].Value = command.Parameters[i].Value;
+                }
+            }
+        }
+    }
+}
