@@ -31,6 +31,55 @@ CREATE TABLE Resources (
     PRIMARY KEY (resourceKey, language)
 );
 
+-- Accounts -------------------------------------------------------------------------------------------
+
+-- An account is "N" GUID. An unverified (anonymous) account has its installation's id ("N") as its e-mail
+-- and no password until it is registered.
+CREATE TABLE Accounts (
+    id CHAR(32) NOT NULL PRIMARY KEY,
+    email VARCHAR(255) NOT NULL UNIQUE,
+    passwordHash VARCHAR(100) NULL,
+    isVerified BOOL NOT NULL DEFAULT 0,
+    isTest BOOL NOT NULL DEFAULT 0,
+    installationID CHAR(32) NOT NULL,
+    siteID VARCHAR(50) NULL,
+    brandID INT NULL,
+    roleID INT NULL,
+    createSource VARCHAR(50) NULL,
+    initialProductID TINYINT UNSIGNED NOT NULL DEFAULT 0,
+    firstName VARCHAR(100) NULL,
+    lastName VARCHAR(100) NULL,
+    zipCode VARCHAR(20) NULL,
+    genderID INT NULL,
+    birthday DATE NULL,
+    doesLikeBook BOOL NOT NULL DEFAULT 0,
+    doesLikeCard BOOL NOT NULL DEFAULT 0,
+    doesLikeCalendar BOOL NOT NULL DEFAULT 0,
+    doesLikePoster BOOL NOT NULL DEFAULT 0,
+    doesLikePrint BOOL NOT NULL DEFAULT 0,
+    doesLikeCanvas BOOL NOT NULL DEFAULT 0,
+    doesLikePanel BOOL NOT NULL DEFAULT 0,
+    specialOps INT NOT NULL DEFAULT 0,
+    created DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+-- The mailing list.
+CREATE TABLE EmailSignups (
+    email VARCHAR(255) NOT NULL PRIMARY KEY,
+    accountID CHAR(32) NULL,
+    installationID CHAR(32) NOT NULL,
+    ipAddress VARCHAR(45) NULL,
+    created DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+-- Per-account settings documents (CalendarDays, VellevanPreferences).
+CREATE TABLE AccountXmlSettings (
+    accountID CHAR(32) NOT NULL,
+    settingsName VARCHAR(50) NOT NULL,
+    xml MEDIUMTEXT NOT NULL,
+    PRIMARY KEY (accountID, settingsName)
+);
+
 DELIMITER //
 
 -- The holidays of the groups in a comma-terminated list ("US,CA,"), or of every group when none is given,
@@ -46,6 +95,77 @@ BEGIN
     LEFT JOIN Resources loc ON loc.resourceKey = h.resourceKey AND loc.language = COALESCE(`language`, 'en')
     WHERE `groups` IS NULL OR FIND_IN_SET(h.holidayGroupPK, `groups`) > 0
     ORDER BY h.holidayGroupPK, h.holidayPK;
+END //
+
+CREATE PROCEDURE GetAccountByID(IN accountID CHAR(32))
+BEGIN
+    SELECT * FROM Accounts WHERE id = accountID;
+END //
+
+CREATE PROCEDURE GetAccountByEmail(IN emailAddress VARCHAR(255))
+BEGIN
+    SELECT * FROM Accounts WHERE email = emailAddress;
+END //
+
+-- The installation's unverified account, made when it has none.
+CREATE PROCEDURE RegisterUnverifiedAccount(IN installationID CHAR(32), IN siteID VARCHAR(50), IN isTest BOOL)
+BEGIN
+    INSERT IGNORE INTO Accounts (id, email, installationID, siteID, isTest)
+        VALUES (REPLACE(UUID(), '-', ''), installationID, installationID, siteID, isTest);
+    SELECT * FROM Accounts WHERE email = installationID;
+END //
+
+-- A new verified account, or the given unverified one made verified.
+CREATE PROCEDURE RegisterAccount(IN accountID CHAR(32), IN email VARCHAR(255), IN passwordHash VARCHAR(100),
+    IN installationID CHAR(32), IN siteID VARCHAR(50), IN firstName VARCHAR(100), IN lastName VARCHAR(100),
+    IN zipCode VARCHAR(20), IN initialProductID TINYINT UNSIGNED, IN roleID INT, IN createSource VARCHAR(50), IN brandID INT)
+BEGIN
+    IF accountID IS NOT NULL AND EXISTS (SELECT 1 FROM Accounts a WHERE a.id = accountID AND a.isVerified = 0) THEN
+        UPDATE Accounts a SET a.email = email, a.passwordHash = passwordHash, a.isVerified = 1, a.siteID = COALESCE(siteID, a.siteID),
+            a.firstName = firstName, a.lastName = lastName, a.zipCode = zipCode, a.initialProductID = initialProductID,
+            a.roleID = roleID, a.createSource = createSource, a.brandID = brandID
+        WHERE a.id = accountID;
+    ELSE
+        SET accountID = REPLACE(UUID(), '-', '');
+        INSERT INTO Accounts (id, email, passwordHash, isVerified, installationID, siteID, firstName, lastName, zipCode,
+            initialProductID, roleID, createSource, brandID)
+        VALUES (accountID, email, passwordHash, 1, installationID, siteID, firstName, lastName, zipCode,
+            initialProductID, roleID, createSource, brandID);
+    END IF;
+    SELECT * FROM Accounts a WHERE a.id = accountID;
+END //
+
+CREATE PROCEDURE UpdateAccountEmail(IN accountID CHAR(32), IN email VARCHAR(255))
+BEGIN
+    UPDATE Accounts a SET a.email = email WHERE a.id = accountID;
+END //
+
+CREATE PROCEDURE UpdateAccountName(IN accountID CHAR(32), IN firstName VARCHAR(100), IN lastName VARCHAR(100))
+BEGIN
+    UPDATE Accounts a SET a.firstName = firstName, a.lastName = lastName WHERE a.id = accountID;
+END //
+
+CREATE PROCEDURE UpdateAccountPassword(IN accountID CHAR(32), IN passwordHash VARCHAR(100))
+BEGIN
+    UPDATE Accounts a SET a.passwordHash = passwordHash WHERE a.id = accountID;
+END //
+
+CREATE PROCEDURE AddEmailSignup(IN email VARCHAR(255), IN accountID CHAR(32), IN installationID CHAR(32), IN ipAddress VARCHAR(45))
+BEGIN
+    INSERT INTO EmailSignups (email, accountID, installationID, ipAddress)
+        VALUES (email, accountID, installationID, ipAddress)
+        ON DUPLICATE KEY UPDATE EmailSignups.accountID = COALESCE(accountID, EmailSignups.accountID);
+END //
+
+CREATE PROCEDURE GetAccountXmlSettings(IN accountID CHAR(32), IN settingsName VARCHAR(50))
+BEGIN
+    SELECT s.xml FROM AccountXmlSettings s WHERE s.accountID = accountID AND s.settingsName = settingsName;
+END //
+
+CREATE PROCEDURE SaveAccountXmlSettings(IN accountID CHAR(32), IN settingsName VARCHAR(50), IN xml MEDIUMTEXT)
+BEGIN
+    INSERT INTO AccountXmlSettings (accountID, settingsName, xml) VALUES (accountID, settingsName, xml)
+        ON DUPLICATE KEY UPDATE AccountXmlSettings.xml = xml;
 END //
 
 DELIMITER ;

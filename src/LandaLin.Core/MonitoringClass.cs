@@ -15,5 +15,9 @@ namespace LandaLin.Core
         }
 
         public void ErrorPageCall() { Add("ErrorPage"); }
+
+        public void AccountProfileCall() { Add("AccountProfile"); }
+        public void AccountProfileSuccessCall() { Add("AccountProfileSuccess"); }
+        public void AccountProfileResponseTime(long ticks) { Add("AccountProfileTicks", ticks); }
     }
 }

@@ -6,7 +6,6 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 
-using LandaLin.AppServer.Utility;
 using LandaLin.Core;
 
 /// <summary>
@@ -58,6 +57,6 @@ public partial class KeyGeneration : System.Web.UI.Page
     
     protected void Submit_ServerClick(object sender, EventArgs e)
     {
-
+        generateKeys();
     }
 }

@@ -7,7 +7,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 
 using LandaLin.Core;
-using LandaLin.WS;
 using LandaLin.Core.Logger;
 
 /// <summary>
@@ -54,7 +53,7 @@ public partial class TestEncryption : System.Web.UI.Page
 
     protected void Submit_ServerClick(object sender, EventArgs e)
     {
-
+        processForm();
     }
     protected void scrambledText_TextChanged(object sender, EventArgs e)
     {

@@ -48,6 +48,6 @@ public partial class ViewToken : System.Web.UI.Page
     
     protected void Submit_ServerClick(object sender, EventArgs e)
     {
-
+        unencryptToken();
     }
 }

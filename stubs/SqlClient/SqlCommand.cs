@@ -1,10 +1,12 @@
 // Stand-in for System.Data.SqlClient.SqlCommand: runs the command through MySqlConnector.
 // SQL Server procedures have optional parameters and MariaDB's don't, so a procedure parameter that the
 // caller didn't add is passed as NULL and the procedure applies its own default.
+// Text from LINQ to SQL (SQL Server's dialect) gets a small rewrite to MariaDB's.
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MySqlConnector;
 
 namespace System.Data.SqlClient
@@ -90,9 +92,22 @@ namespace System.Data.SqlClient
             return name.TrimStart('@', '?').ToLowerInvariant();
         }
 
+        /// <summary>
+        /// [name] to `name`, SELECT TOP (n) ... to ... LIMIT n, SCOPE_IDENTITY() to LAST_INSERT_ID(), and
+        /// statements separated by blank lines joined with ';'.
+        /// </summary>
+        private static string ToMariaDb(string sql)
+        {
+            sql = Regex.Replace(sql, @"\[([^\]]+)\]", "`$1`");
+            sql = Regex.Replace(sql, @"CONVERT\(Int,\s*SCOPE_IDENTITY\(\)\)", "LAST_INSERT_ID()", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"^SELECT TOP \(([^)]+)\) (.*)$", "SELECT $2 LIMIT $1", RegexOptions.Singleline);
+            return Regex.Replace(sql, @"\r?\n\s*\r?\n", ";\n");
+        }
+
         private MySqlCommand ToMySqlCommand()
         {
-            var command = new MySqlCommand(CommandText, Connection.Inner, Transaction == null ? null : Transaction.Inner);
+            string text = CommandType == CommandType.Text ? ToMariaDb(CommandText) : CommandText;
+            var command = new MySqlCommand(text, Connection.Inner, Transaction == null ? null : Transaction.Inner);
             command.CommandType = CommandType;
             command.CommandTimeout = CommandTimeout;
             foreach (SqlParameter parameter in parameters)

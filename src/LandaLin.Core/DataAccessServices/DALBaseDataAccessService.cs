@@ -24,6 +24,29 @@ namespace LandaLin.Core.DataAccessServices
             comm.CommandType = CommandType.StoredProcedure;
         }
 
+        /// <summary>
+        /// Runs a stored procedure on its own connection and gives the rows of its first result, if any.
+        /// </summary>
+        protected DataTable Execute(string procedure, params SqlParameter[] parameters)
+        {
+            var ds = new DataSet();
+            try
+            {
+                DBConn();
+                comm.CommandText = procedure;
+                foreach (SqlParameter parameter in parameters)
+                {
+                    comm.Parameters.Add(parameter);
+                }
+                new SqlDataAdapter(comm).Fill(ds);
+            }
+            finally
+            {
+                DBDConn();
+            }
+            return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
+        }
+
         public void DBDConn()
         {
             if (conn != null)

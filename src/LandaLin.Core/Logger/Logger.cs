@@ -31,6 +31,11 @@ namespace LandaLin.Core.Logger
             }
         }
 
+        public void WriteException(string source, Exception ex, int eventId = 0, short category = 0)
+        {
+            WriteMessage(source, ex.ToString(), EventLogEntryType.Error, eventId, category);
+        }
+
         public void WriteException(string source, string context, Exception ex, int eventId = 0, short category = 0)
         {
             WriteMessage(source, context + " " + ex, EventLogEntryType.Error, eventId, category);

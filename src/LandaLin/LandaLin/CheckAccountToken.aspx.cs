@@ -1,5 +1,4 @@
 namespace LandaLin.Core {
-    using dbStructures;
     using Logger;
     using System;
     using System.Drawing.Drawing2D;

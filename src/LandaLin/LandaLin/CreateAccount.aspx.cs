@@ -1,6 +1,5 @@
 namespace LandaLin.Core
 {
-    using dbStructures;
 	using Logger;
 using System;
 using System.Drawing.Drawing2D;
@@ -98,7 +97,7 @@ using System.Web.UI.WebControls.WebParts;
 
                 if (serverResult)
                 {
-                    AppCookieManager.SetAppCookies(tempToken, firstName, lastName, email, true);
+                    AppCookieManager.SetAppCookies(System.Xml.Linq.XElement.Parse(resultXML).Element("accountID").Value, firstName, lastName, email, true);
                 }
 
                 Response.End();

@@ -1,6 +1,5 @@
 namespace LandaLin.Core
 {
-    using dbStructures;
 	using Logger;
 using System;
 using System.Drawing.Drawing2D;

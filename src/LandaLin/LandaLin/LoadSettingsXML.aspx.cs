@@ -1,6 +1,5 @@
 namespace LandaLin.Core 
 {
-    using dbStructures;
     using Logger;
     using System;
     using System.Web;
@@ -10,7 +9,7 @@ namespace LandaLin.Core
     using System.Web.UI.WebControls;
     using System.Web.UI.WebControls.WebParts;
     using System.Data.SqlClient;
-    using Core.Helpers;
+    using global::Core.Helpers;
     using LandaLin.Core.Objects;
 #if USE_SQLMETAL
     using LandaLin.Core.DBContext;

@@ -11,7 +11,6 @@ namespace LandaLin.Core {
     using System.Web.UI.WebControls;
     using System.Web.UI.WebControls.WebParts;
     using DataAccessServices;
-    using dbStructures;
     using Logger;
     using Objects;
     using Enum = System.Enum;

@@ -49,7 +49,7 @@ public class LoginAccount : System.Web.UI.Page
 
             if (isJsonRequest)
             {
-                Core.Helpers.AppCookieManager.SetAppCookies(accountID, account.FirstName, account.LastName, account.EmailAddress, persist);
+                LandaLin.Core.Helpers.AppCookieManager.SetAppCookies(accountID, account.FirstName, account.LastName, account.EmailAddress, persist);
 
                 Response.Write(Request["callback"]);
                 Response.Write("(");

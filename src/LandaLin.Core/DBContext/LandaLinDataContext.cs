@@ -1,0 +1,43 @@
+using System;
+using System.Data.Linq;
+using System.Data.Linq.Mapping;
+using System.Data.SqlClient;
+using LandaLin.Core.Utility;
+
+namespace LandaLin.Core.DBContext
+{
+    /// <summary>
+    /// LINQ to SQL over the LandaLin database.
+    /// </summary>
+    public class LandaLinDataContext : DataContext
+    {
+        public LandaLinDataContext() : base(new SqlConnection(Pilot.Lookup("", "LandaLin"))) { }
+
+        public static LandaLinDataContext GetInstance()
+        {
+            return new LandaLinDataContext();
+        }
+
+        public Table<AccountRow> Accounts
+        {
+            get { return GetTable<AccountRow>(); }
+        }
+    }
+
+    [Table(Name = "Accounts")]
+    public class AccountRow
+    {
+        [Column(IsPrimaryKey = true)] public string id;
+        [Column] public string firstName;
+        [Column] public string lastName;
+        [Column] public int? genderID;
+        [Column] public DateTime? birthday;
+        [Column] public bool doesLikeBook;
+        [Column] public bool doesLikeCard;
+        [Column] public bool doesLikeCalendar;
+        [Column] public bool doesLikePoster;
+        [Column] public bool doesLikePrint;
+        [Column] public bool doesLikeCanvas;
+        [Column] public bool doesLikePanel;
+    }
+}
