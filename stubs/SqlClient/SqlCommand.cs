@@ -64,9 +64,7 @@ namespace System.Data.SqlClient
         {
             using (var command = ToMySqlCommand())
             {
-                int rows = command.ExecuteNonQuery();
-                CopyOutputValues(command);
-                return rows;
+                return command.ExecuteNonQuery();
             }
         }
 
@@ -74,13 +72,9 @@ namespace System.Data.SqlClient
         {
             using (var command = ToMySqlCommand())
             {
-                object value = command.ExecuteScalar();
-                CopyOutputValues(command);
-                return value;
+                return command.ExecuteScalar();
             }
         }
-
-        public new DbDataReader ExecuteReader() { return ExecuteDbDataReader(CommandBehavior.Default); }
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
@@ -161,17 +155,6 @@ namespace System.Data.SqlClient
                 }
                 return names.ToArray();
             });
-        }
-
-        private void CopyOutputValues(MySqlCommand command)
-        {
-            for (int i = 0; i < parameters.Count; i++)
-            {
-                if (parameters[i].Direction != ParameterDirection.Input)
-                {
-                    parameters[i].Value = command.Parameters[i].Value;
-                }
-            }
         }
     }
 }

@@ -32,16 +32,12 @@ namespace System.Data.SqlClient
         public override void Open() { Inner.Open(); }
         public override void Close() { Inner.Close(); }
 
-        public new SqlTransaction BeginTransaction() { return (SqlTransaction)BeginDbTransaction(IsolationLevel.Unspecified); }
-
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
         {
             return new SqlTransaction(this, Inner.BeginTransaction(isolationLevel));
         }
 
-        public new SqlCommand CreateCommand() { return new SqlCommand(null, this); }
-
-        protected override DbCommand CreateDbCommand() { return CreateCommand(); }
+        protected override DbCommand CreateDbCommand() { return new SqlCommand(null, this); }
 
         protected override void Dispose(bool disposing)
         {

@@ -52,9 +52,6 @@ namespace System.Data.SqlClient
             return Add(new SqlParameter(parameterName, value));
         }
 
-        public new SqlParameter this[int index] { get { return items[index]; } }
-        public new SqlParameter this[string parameterName] { get { return items[IndexOf(parameterName)]; } }
-
         public override int Count { get { return items.Count; } }
         public override object SyncRoot { get { return ((ICollection)items).SyncRoot; } }
 
@@ -85,7 +82,7 @@ namespace System.Data.SqlClient
         public override void RemoveAt(string parameterName) { items.RemoveAt(IndexOf(parameterName)); }
 
         protected override DbParameter GetParameter(int index) { return items[index]; }
-        protected override DbParameter GetParameter(string parameterName) { return this[parameterName]; }
+        protected override DbParameter GetParameter(string parameterName) { return items[IndexOf(parameterName)]; }
         protected override void SetParameter(int index, DbParameter value) { items[index] = (SqlParameter)value; }
         protected override void SetParameter(string parameterName, DbParameter value) { items[IndexOf(parameterName)] = (SqlParameter)value; }
     }

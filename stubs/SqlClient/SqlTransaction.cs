@@ -15,7 +15,6 @@ namespace System.Data.SqlClient
             Inner = inner;
         }
 
-        public new SqlConnection Connection { get { return connection; } }
         protected override DbConnection DbConnection { get { return connection; } }
         public override IsolationLevel IsolationLevel { get { return Inner.IsolationLevel; } }
 

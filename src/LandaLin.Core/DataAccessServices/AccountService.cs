@@ -1,5 +1,4 @@
 using System;
-using System.Data;
 using System.Data.SqlClient;
 using LandaLin.Core.Objects;
 
@@ -18,13 +17,14 @@ namespace LandaLin.Core.DataAccessServices
         /// </summary>
         public TransferAccountResponse TransferAccountRequest(TransferAccountRequest request)
         {
-            DataTable account = Execute("GetAccountByID", new SqlParameter("@accountID", request.AccountID));
-            if (account.Rows.Count == 0 || !string.Equals((string)account.Rows[0]["email"], request.OldEmailAddress, StringComparison.OrdinalIgnoreCase))
+            var accounts = new DALAccount();
+            var account = new Account();
+            if (!account.GetAccountByID(request.AccountID) || !string.Equals(account.EmailAddress, request.OldEmailAddress, StringComparison.OrdinalIgnoreCase))
             {
                 return new TransferAccountResponse { ResponseCode = ReturnCodes.AccountNotAuthenticated };
             }
-            DataTable owner = Execute("GetAccountByEmail", new SqlParameter("@emailAddress", request.NewEmailAddress));
-            if (owner.Rows.Count > 0 && (string)owner.Rows[0]["id"] != request.AccountID)
+            Account owner = accounts.GetAccountByEmail(request.NewEmailAddress);
+            if (owner != null && owner.ID != request.AccountID)
             {
                 return new TransferAccountResponse { ResponseCode = ReturnCodes.UNSUCCESSFUL };
             }

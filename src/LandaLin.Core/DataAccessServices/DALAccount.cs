@@ -24,7 +24,7 @@ namespace LandaLin.Core.DataAccessServices
             return rows.Rows.Count > 0 ? rows.Rows[0] : null;
         }
 
-        private Account GetAccountByEmail(string email)
+        internal Account GetAccountByEmail(string email)
         {
             DataTable rows = Execute("GetAccountByEmail", new SqlParameter("@emailAddress", email));
             return rows.Rows.Count > 0 ? new Account(rows.Rows[0]) : null;
