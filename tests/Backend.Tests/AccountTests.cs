@@ -106,6 +106,7 @@ namespace Backend.Tests
             Assert.Equal(account.InstallationID.ToString("N"), (string)token.Element("installationID"));
             Assert.Equal("Kim", (string)token.Element("firstName"));
             Assert.Equal(account.Email, (string)token.Element("email"));
+            Assert.Equal(-1, Site.Result(Site.GetXml(LandaLin + "GetTokenProps.aspx", ("token", "not a token"))));
         }
 
         [Fact]

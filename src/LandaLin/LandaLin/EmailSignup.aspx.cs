@@ -27,7 +27,7 @@ using System.Web.UI.WebControls.WebParts;
                 String remoteIp = Request.UserHostAddress;
                 String emailAddress = Request["emailAddress"];
                 String token = Request["token"];
-                String resultXML = "<ServiceResult><Result>" + ReturnCodes.GENERIC_ERROR.ToString() + "</Result></ServiceResult>";
+                String resultXML = "<ServiceResult><Result>" + ((int)ReturnCodes.GENERIC_ERROR).ToString() + "</Result></ServiceResult>";
                 try
                 {
                     Guid installationGuid = new Guid(installationID);

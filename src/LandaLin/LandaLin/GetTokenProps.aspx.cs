@@ -20,7 +20,7 @@ namespace LandaLin.Core {
         protected System.Web.UI.HtmlControls.HtmlForm form1;
 
         protected void Page_Load(object sender, EventArgs e) {
-            string result = "<ServiceResult><Result>" + ReturnCodes.GENERIC_ERROR.ToString() + "</Result></ServiceResult>";
+            string result = "<ServiceResult><Result>" + ((int)ReturnCodes.GENERIC_ERROR).ToString() + "</Result></ServiceResult>";
             if (Request["token"] != null) {
                 try {
                     string token = Request["token"];
@@ -47,7 +47,7 @@ namespace LandaLin.Core {
                     }
                 }
                 catch (Exception ex) {
-                    result = "<ServiceResult><Result>" + ReturnCodes.GENERIC_ERROR.ToString() + "</Result><error>Bad Token (" + ex.Message + ") </error></ServiceResult>";
+                    result = "<ServiceResult><Result>" + ((int)ReturnCodes.GENERIC_ERROR).ToString() + "</Result><error>Bad Token (" + ex.Message + ") </error></ServiceResult>";
                 }
                 finally {
                     Response.Clear();
