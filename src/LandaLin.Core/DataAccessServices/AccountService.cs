@@ -1,5 +1,4 @@
 using System;
-using System.Data.SqlClient;
 using LandaLin.Core.Objects;
 
 namespace LandaLin.Core.DataAccessServices
@@ -9,7 +8,7 @@ namespace LandaLin.Core.DataAccessServices
         TransferAccountResponse TransferAccountRequest(TransferAccountRequest request);
     }
 
-    public class AccountService : DALBaseDataAccessService, IAccountService
+    public class AccountService : IAccountService
     {
         /// <summary>
         /// Gives the account its new e-mail address and name, when its e-mail address is the old one
@@ -23,14 +22,12 @@ namespace LandaLin.Core.DataAccessServices
             {
                 return new TransferAccountResponse { ResponseCode = ReturnCodes.AccountNotAuthenticated };
             }
-            Account owner = accounts.GetAccountByEmail(request.NewEmailAddress);
-            if (owner != null && owner.ID != request.AccountID)
+            if (accounts.EmailInUse(request.NewEmailAddress, request.AccountID))
             {
                 return new TransferAccountResponse { ResponseCode = ReturnCodes.UNSUCCESSFUL };
             }
-            Execute("UpdateAccountEmail", new SqlParameter("@accountID", request.AccountID), new SqlParameter("@email", request.NewEmailAddress));
-            Execute("UpdateAccountName", new SqlParameter("@accountID", request.AccountID),
-                new SqlParameter("@firstName", request.NewFirstName), new SqlParameter("@lastName", request.NewLastName));
+            accounts.UpdateEmail(request.AccountID, request.NewEmailAddress);
+            accounts.UpdateName(request.AccountID, request.NewFirstName, request.NewLastName);
             return new TransferAccountResponse { Success = true, ResponseCode = ReturnCodes.Success };
         }
     }

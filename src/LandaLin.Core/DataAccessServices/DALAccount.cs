@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Security;
 using System.Security.Cryptography;
-using System.Xml.Serialization;
 using LandaLin.Core.Objects;
 
 namespace LandaLin.Core.DataAccessServices
@@ -16,8 +15,6 @@ namespace LandaLin.Core.DataAccessServices
     /// </summary>
     public class DALAccount : DALBaseDataAccessService
     {
-        private static readonly XmlSerializer tokenSerializer = new XmlSerializer(typeof(AccountToken));
-
         internal DataRow GetAccountRow(string accountID)
         {
             DataTable rows = Execute("GetAccountByID", new SqlParameter("@accountID", accountID));
@@ -30,10 +27,30 @@ namespace LandaLin.Core.DataAccessServices
             return rows.Rows.Count > 0 ? new Account(rows.Rows[0]) : null;
         }
 
+        /// <summary>
+        /// Whether another account than the given one has the e-mail address.
+        /// </summary>
+        internal bool EmailInUse(string email, string accountID)
+        {
+            Account owner = GetAccountByEmail(email);
+            return owner != null && owner.ID != accountID;
+        }
+
+        internal void UpdateEmail(string accountID, string email)
+        {
+            Execute("UpdateAccountEmail", new SqlParameter("@accountID", accountID), new SqlParameter("@email", email));
+        }
+
+        internal void UpdateName(string accountID, string firstName, string lastName)
+        {
+            Execute("UpdateAccountName", new SqlParameter("@accountID", accountID),
+                new SqlParameter("@firstName", firstName), new SqlParameter("@lastName", lastName));
+        }
+
         public string GetEncryptedToken(AccountToken token)
         {
             var xml = new StringWriter();
-            tokenSerializer.Serialize(xml, token);
+            Account.tokenSerializer.Serialize(xml, token);
             return VellevanEncryptionModule.processField("LandaLin.Account", "Login", xml.ToString(), VellevanEncryptionModule.Operations.encrypt);
         }
 
@@ -224,13 +241,12 @@ namespace LandaLin.Core.DataAccessServices
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.AccountNotAuthenticated);
                 return false;
             }
-            Account owner = GetAccountByEmail(newEmail);
-            if (owner != null && owner.ID != account.ID)
+            if (EmailInUse(newEmail, account.ID))
             {
                 resultXML = EmailInUseXML();
                 return false;
             }
-            Execute("UpdateAccountEmail", new SqlParameter("@accountID", account.ID), new SqlParameter("@email", newEmail));
+            UpdateEmail(account.ID, newEmail);
             account.GetAccountByID(account.ID);
             resultXML = TokenResultXML(account, installationID, ipAddress);
             return true;
@@ -243,8 +259,7 @@ namespace LandaLin.Core.DataAccessServices
             {
                 return false;
             }
-            Execute("UpdateAccountName", new SqlParameter("@accountID", account.ID),
-                new SqlParameter("@firstName", firstName), new SqlParameter("@lastName", lastName));
+            UpdateName(account.ID, firstName, lastName);
             account.GetAccountByID(account.ID);
             resultXML = TokenResultXML(account, installationID, ipAddress);
             return true;

@@ -11,7 +11,7 @@ namespace LandaLin.Core.Objects
     /// </summary>
     public class Account
     {
-        private static readonly XmlSerializer tokenSerializer = new XmlSerializer(typeof(AccountToken));
+        internal static readonly XmlSerializer tokenSerializer = new XmlSerializer(typeof(AccountToken));
 
         internal string ID { get; private set; }
         internal string PasswordHash { get; private set; }
