@@ -80,6 +80,50 @@ CREATE TABLE AccountXmlSettings (
     PRIMARY KEY (accountID, settingsName)
 );
 
+-- User projects ---------------------------------------------------------------------------------------
+
+-- A project is its owner's: one row per owner and client id ("N" GUID), holding the latest committed document.
+-- An ad names the project it is made for (parentProjectID).
+CREATE TABLE UserProjects (
+    id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    clientID CHAR(32) NOT NULL,
+    accountID CHAR(32) NOT NULL,
+    installationID CHAR(32) NOT NULL,
+    parentProjectID BIGINT NULL,
+    name VARCHAR(255) NULL,
+    productTypeID INT NOT NULL DEFAULT 0,
+    productSubTypeID INT NOT NULL DEFAULT 0,
+    projectXMLVersion INT NOT NULL DEFAULT 3,
+    pageCount INT NOT NULL DEFAULT 0,
+    accessAnywhere BOOL NOT NULL DEFAULT 0,
+    advisorRole BOOL NOT NULL DEFAULT 0,
+    finalized DATETIME NULL,
+    xml MEDIUMTEXT NOT NULL,
+    created DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    modified DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    UNIQUE (accountID, clientID),
+    FOREIGN KEY (accountID) REFERENCES Accounts (id)
+);
+
+-- The published versions of a project: a copy of its document as it was when the version was published.
+CREATE TABLE PublishedUserProjects (
+    projectID BIGINT NOT NULL,
+    versionID CHAR(32) NOT NULL,
+    installationID CHAR(32) NOT NULL,
+    xml MEDIUMTEXT NOT NULL,
+    published DATETIME(3) NOT NULL DEFAULT CURRENT_TIMESTAMP(3),
+    PRIMARY KEY (projectID, versionID),
+    FOREIGN KEY (projectID) REFERENCES UserProjects (id)
+);
+
+-- The images an account has uploaded, by their client id ("N" GUID).
+CREATE TABLE UserImages (
+    id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    accountID CHAR(32) NOT NULL,
+    clientID CHAR(32) NOT NULL,
+    UNIQUE (accountID, clientID)
+);
+
 DELIMITER //
 
 -- The holidays of the groups in a comma-terminated list ("US,CA,"), or of every group when none is given,
@@ -166,6 +210,103 @@ CREATE PROCEDURE SaveAccountXmlSettings(IN accountID CHAR(32), IN settingsName V
 BEGIN
     INSERT INTO AccountXmlSettings (accountID, settingsName, xml) VALUES (accountID, settingsName, xml)
         ON DUPLICATE KEY UPDATE AccountXmlSettings.xml = xml;
+END //
+
+-- User projects: the latest document of a project is committed over the previous one.
+CREATE PROCEDURE CommitUserProject(IN accountID CHAR(32), IN clientID CHAR(32), IN installationID CHAR(32),
+    IN parentProjectID BIGINT, IN name VARCHAR(255), IN productTypeID INT, IN productSubTypeID INT, IN projectXMLVersion INT,
+    IN pageCount INT, IN accessAnywhere BOOL, IN advisorRole BOOL, IN xml MEDIUMTEXT)
+BEGIN
+    INSERT INTO UserProjects (accountID, clientID, installationID, parentProjectID, name, productTypeID, productSubTypeID,
+        projectXMLVersion, pageCount, accessAnywhere, advisorRole, xml)
+    VALUES (accountID, clientID, installationID, parentProjectID, name, productTypeID, productSubTypeID,
+        projectXMLVersion, pageCount, accessAnywhere, advisorRole, xml)
+    ON DUPLICATE KEY UPDATE UserProjects.installationID = installationID, UserProjects.parentProjectID = parentProjectID,
+        UserProjects.name = name, UserProjects.productTypeID = productTypeID, UserProjects.productSubTypeID = productSubTypeID,
+        UserProjects.projectXMLVersion = projectXMLVersion, UserProjects.pageCount = pageCount,
+        UserProjects.accessAnywhere = accessAnywhere, UserProjects.advisorRole = advisorRole, UserProjects.xml = xml,
+        UserProjects.modified = CURRENT_TIMESTAMP;
+    SELECT p.id FROM UserProjects p WHERE p.accountID = accountID AND p.clientID = clientID;
+END //
+
+-- The owner of a project, when the account may act on it.
+CREATE PROCEDURE GetUserProjectOwner(IN projectID BIGINT, IN accountID CHAR(32))
+BEGIN
+    SELECT p.accountID FROM UserProjects p WHERE p.id = projectID AND p.accountID = accountID;
+END //
+
+CREATE PROCEDURE GetUserProject(IN accountID CHAR(32), IN clientID CHAR(32))
+BEGIN
+    SELECT * FROM UserProjects p WHERE p.accountID = accountID AND p.clientID = clientID;
+END //
+
+CREATE PROCEDURE GetUserProjects(IN accountID CHAR(32))
+BEGIN
+    SELECT p.id AS projectID, p.clientID, p.name, p.pageCount, p.modified
+    FROM UserProjects p WHERE p.accountID = accountID ORDER BY p.modified DESC, p.id DESC;
+END //
+
+-- Which of the images (a comma list of client ids) the account has uploaded.
+CREATE PROCEDURE GetUploadedUserImages(IN accountID CHAR(32), IN clientIDs MEDIUMTEXT)
+BEGIN
+    SELECT i.clientID FROM UserImages i WHERE i.accountID = accountID AND FIND_IN_SET(i.clientID, clientIDs) > 0;
+END //
+
+-- Publishes the project's current document as the version; gives the number of projects published (0 or 1).
+CREATE PROCEDURE PublishUserProject(IN accountID CHAR(32), IN clientID CHAR(32), IN installationID CHAR(32), IN versionID CHAR(32))
+BEGIN
+    INSERT INTO PublishedUserProjects (projectID, versionID, installationID, xml)
+        SELECT p.id, versionID, installationID, p.xml FROM UserProjects p WHERE p.accountID = accountID AND p.clientID = clientID
+        ON DUPLICATE KEY UPDATE PublishedUserProjects.xml = VALUES(xml), PublishedUserProjects.published = CURRENT_TIMESTAMP(3);
+    SELECT COUNT(*) AS published FROM UserProjects p WHERE p.accountID = accountID AND p.clientID = clientID;
+END //
+
+-- Removes the project's published versions; gives the number of projects found (0 or 1).
+CREATE PROCEDURE UnPublishUserProject(IN accountID CHAR(32), IN clientID CHAR(32))
+BEGIN
+    DELETE v FROM PublishedUserProjects v JOIN UserProjects p ON p.id = v.projectID
+        WHERE p.accountID = accountID AND p.clientID = clientID;
+    SELECT COUNT(*) AS found FROM UserProjects p WHERE p.accountID = accountID AND p.clientID = clientID;
+END //
+
+-- A published version of the project (the latest when versionID is null).
+CREATE PROCEDURE GetPublishedUserProject(IN accountID CHAR(32), IN clientID CHAR(32), IN projectID BIGINT, IN versionID CHAR(32))
+BEGIN
+    SELECT p.id, p.clientID, v.versionID, v.xml
+    FROM UserProjects p JOIN PublishedUserProjects v ON v.projectID = p.id
+    WHERE p.accountID = accountID AND p.clientID = clientID AND (projectID IS NULL OR projectID <= 0 OR p.id = projectID)
+        AND (versionID IS NULL OR v.versionID = versionID)
+    ORDER BY v.published DESC LIMIT 1;
+END //
+
+-- The account's published versions of the projects in a document format version.
+CREATE PROCEDURE UserProjectPublishList(IN accountID CHAR(32), IN projectXMLVersion INT)
+BEGIN
+    SELECT p.id, p.clientID, p.name, v.versionID, v.published
+    FROM UserProjects p JOIN PublishedUserProjects v ON v.projectID = p.id
+    WHERE p.accountID = accountID AND p.projectXMLVersion = projectXMLVersion
+    ORDER BY p.id, v.published;
+END //
+
+-- The ads made for a project, with their owners.
+CREATE PROCEDURE GetProjectAds(IN projectID BIGINT)
+BEGIN
+    SELECT p.id, p.clientID, p.name, a.email, p.xml
+    FROM UserProjects p JOIN Accounts a ON a.id = p.accountID
+    WHERE p.parentProjectID = projectID ORDER BY p.id;
+END //
+
+-- A project with its owner's e-mail address and name.
+CREATE PROCEDURE GetUserProjectWithOwner(IN projectID BIGINT)
+BEGIN
+    SELECT p.id, p.name, a.email, a.firstName FROM UserProjects p JOIN Accounts a ON a.id = p.accountID WHERE p.id = projectID;
+END //
+
+-- Marks the account's project finalized; gives the number of projects found (0 or 1).
+CREATE PROCEDURE FinalizeUserProject(IN projectID BIGINT, IN accountID CHAR(32))
+BEGIN
+    UPDATE UserProjects p SET p.finalized = COALESCE(p.finalized, CURRENT_TIMESTAMP) WHERE p.id = projectID AND p.accountID = accountID;
+    SELECT COUNT(*) AS found FROM UserProjects p WHERE p.id = projectID AND p.accountID = accountID;
 END //
 
 DELIMITER ;

@@ -7,9 +7,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 
-using Aurigma.GraphicsMill;
-using Aurigma.GraphicsMill.Codecs;
-using Aurigma.GraphicsMill.Transforms;
 using System.IO;
 using System.Text;
 using System.Security.Cryptography;
@@ -23,8 +20,6 @@ using System.Xml.Schema;
 
 using System.Linq;
 using System.IO.Compression;
-using ExifReader;
-using ExifReader.Formats.JPEG;
 using LandaLin.Core.Helpers;
 using LandaLin.Core.Utility;
 using Core.Helpers;

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 
 namespace LandaLin.Core
 {
@@ -14,10 +15,52 @@ namespace LandaLin.Core
             counters.AddOrUpdate(counter, amount, (key, value) => value + amount);
         }
 
+        private readonly Stopwatch clock = Stopwatch.StartNew();
+
+        /// <summary>
+        /// The ticks since this object was made (the page's start).
+        /// </summary>
+        public long ElapsedTicks()
+        {
+            return clock.ElapsedTicks;
+        }
+
         public void ErrorPageCall() { Add("ErrorPage"); }
 
         public void AccountProfileCall() { Add("AccountProfile"); }
         public void AccountProfileSuccessCall() { Add("AccountProfileSuccess"); }
         public void AccountProfileResponseTime(long ticks) { Add("AccountProfileTicks", ticks); }
+
+        public void ProjectUploadCall() { Add("ProjectUpload"); }
+        public void ProjectUploadSuccessCall() { Add("ProjectUploadSuccess"); }
+        public void ProjectUploadResponseTime(long ticks) { Add("ProjectUploadTicks", ticks); }
+
+        public void ProjectCheckCall() { Add("ProjectCheck"); }
+        public void ProjectCheckSuccessCall() { Add("ProjectCheckSuccess"); }
+        public void ProjectCheckResponseTime(long ticks) { Add("ProjectCheckTicks", ticks); }
+
+        public void ProjectRecoverCall() { Add("ProjectRecover"); }
+        public void ProjectRecoverSuccessCall() { Add("ProjectRecoverSuccess"); }
+        public void ProjectRecoverResponseTime(long ticks) { Add("ProjectRecoverTicks", ticks); }
+
+        public void ProjectGetPublishedUserProjectCall() { Add("ProjectGetPublishedUserProject"); }
+        public void ProjectGetPublishedUserProjectSuccessCall() { Add("ProjectGetPublishedUserProjectSuccess"); }
+        public void ProjectGetPublishedUserProjectResponseTime(long ticks) { Add("ProjectGetPublishedUserProjectTicks", ticks); }
+
+        public void ProjectUnPublishCall() { Add("ProjectUnPublish"); }
+        public void ProjectUnPublishSuccessCall() { Add("ProjectUnPublishSuccess"); }
+        public void ProjectUnPublishResponseTime(long ticks) { Add("ProjectUnPublishTicks", ticks); }
+
+        public void ProjectShareCall() { Add("ProjectShare"); }
+        public void ProjectShareSuccessCall() { Add("ProjectShareSuccess"); }
+        public void ProjectShareResponseTime(long ticks) { Add("ProjectShareTicks", ticks); }
+
+        public void ProjectPublishCall() { Add("ProjectPublish"); }
+        public void ProjectPublishSuccessCall() { Add("ProjectPublishSuccess"); }
+        public void ProjectPublishResponseTime(long ticks) { Add("ProjectPublishTicks", ticks); }
+
+        public void ProjectPublishListCall() { Add("ProjectPublishList"); }
+        public void ProjectPublishListSuccessCall() { Add("ProjectPublishListSuccess"); }
+        public void ProjectPublishListResponseTime(long ticks) { Add("ProjectPublishListTicks", ticks); }
     }
 }

@@ -11,11 +11,24 @@ namespace LandaLin.Core
         }
 
         /// <summary>
-        /// The content is an XML fragment (or text) placed as is after the &lt;Result&gt; element.
+        /// The content is an XML fragment (or text) placed as is after the &lt;Result&gt; element; an XML declaration
+        /// at its start (a serialised document) is left out.
         /// </summary>
         public static string BuildResultXML(ReturnCodes code, string content)
         {
+            if (content.StartsWith("<?xml"))
+            {
+                content = content.Substring(content.IndexOf("?>") + 2);
+            }
             return "<ServiceResult><Result>" + (int)code + "</Result>" + content + "</ServiceResult>";
+        }
+
+        /// <summary>
+        /// The JSON form of the envelope: {"Result":"{code}"}.
+        /// </summary>
+        public static string BuildResultJSON(ReturnCodes code)
+        {
+            return "{\"Result\":\"" + (int)code + "\"}";
         }
     }
 }

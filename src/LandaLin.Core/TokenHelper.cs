@@ -22,5 +22,14 @@ namespace LandaLin.Core
             resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Success);
             return ReturnCodes.Success;
         }
+
+        /// <summary>
+        /// The same check, with its code as a number and its reply envelope in sKey.
+        /// </summary>
+        public static int CheckToken(string token, Guid installationID, ref AccountToken account, out string sKey)
+        {
+            sKey = null;
+            return (int)CheckToken(token, installationID, ref account, ref sKey);
+        }
     }
 }

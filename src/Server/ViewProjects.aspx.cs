@@ -7,14 +7,10 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 
 using LandaLin.Core;
-using LandaLin.DSP;
-using LandaLin.WS;
 using LandaLin.Core.Logger;
 using LandaLin.Core.DataAccessServices;
 using LandaLin.Core.Schemas.UserProject;
 using LandaLin.Core.Objects;
-using LandaLin.Printer;
-using LandaLin.Core.Schemas.System;
 using System.Xml.Serialization;
 using LandaLin.Core.Utility;
 

@@ -2,12 +2,10 @@ using System;
 using System.Diagnostics;
 using LandaLin.Core;
 using LandaLin.Core.Logger;
-using LandaLin.Core.Securities;
 using LandaLin.Core.Helpers;
 using LandaLin.Core.Schemas;
 using LandaLin.Core.Objects;
 using LandaLin.Core.DataAccessServices;
-using LandaLin.Core.Framework.DALC;
 using LandaLin.Core.Utility;
 
 public partial class ExportPSPA : System.Web.UI.Page
@@ -91,9 +89,9 @@ public partial class ExportPSPA : System.Web.UI.Page
         try
         {      
             // check account token
-            CheckResult ret = TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(Pilot.Access["vellevanInstallationID"]), 
-                out accountTokenUnEncrypted, out this.resultXML, true);
-            if (ret != CheckResult.Valid)
+            ReturnCodes ret = TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(Pilot.Access["vellevanInstallationID"]), 
+                ref accountTokenUnEncrypted, ref this.resultXML, true);
+            if (ret != ReturnCodes.Success)
                 return false;
 
             long.TryParse(Request.Params["projectPK"], out projectPK);

@@ -19,7 +19,7 @@ public partial class GetUserProject : System.Web.UI.Page
     {
         string projectID = Request["projectID"];
         string userID = Request["userID"];
-        string serviceResult = @"<ServiceResult><Result>" + ReturnCodes.E_GENERIC_FAILURE.ToString() + "</Result></ServiceResult>";
+        string serviceResult = @"<ServiceResult><Result>" + ((int)ReturnCodes.E_GENERIC_FAILURE).ToString() + "</Result></ServiceResult>";
 
         if (projectID != null && userID != null)
         {
@@ -28,7 +28,7 @@ public partial class GetUserProject : System.Web.UI.Page
 
             if (outUserProject == null)
             {
-                serviceResult = @"<ServiceResult><Result>" + ReturnCodes.E_GENERIC_FAILURE.ToString() + @"</Result><Message>Bad or missing inputs</Message></ServiceResult>";
+                serviceResult = @"<ServiceResult><Result>" + ((int)ReturnCodes.E_GENERIC_FAILURE).ToString() + @"</Result><Message>Bad or missing inputs</Message></ServiceResult>";
             }
             else
             {
@@ -48,7 +48,7 @@ public partial class GetUserProject : System.Web.UI.Page
         }
         else
         {
-            serviceResult = @"<ServiceResult><Result>" + ReturnCodes.E_GENERIC_FAILURE.ToString() + @"</Result><Message>Bad or missing inputs</Message></ServiceResult>";
+            serviceResult = @"<ServiceResult><Result>" + ((int)ReturnCodes.E_GENERIC_FAILURE).ToString() + @"</Result><Message>Bad or missing inputs</Message></ServiceResult>";
         }
 
         Response.Clear();

@@ -74,7 +74,7 @@ namespace Server
 				if(projectID > 0) {
 					accountID = project.GetUserProjectOwner(projectID, accountTokenUnEncrypted.token.accountID);
 				}
-				if(accountID == null) return;
+				if(accountID == null) { resultXML = ReturnCodesHelper.BuildResultXML(returnCode); return; }
 				project.PublishUserProject(accountID, clientID, _installationID, versionID, ref returnCode, true, true, false);
 				if(returnCode != ReturnCodes.SUCCESS)
 				{

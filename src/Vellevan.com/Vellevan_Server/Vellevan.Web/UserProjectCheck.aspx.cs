@@ -60,7 +60,7 @@ public class UserProjectCheck : System.Web.UI.Page
                 ownerId = d.GetUserProjectOwner(projectID, accountTokenUnEncrypted.token.accountID);
             }
             if (ownerId == null)
-                return;
+                { resultXML = ReturnCodesHelper.BuildResultXML(rc); return; }
 
             //Get user project proxy for file checking
             int pageCount = 0;

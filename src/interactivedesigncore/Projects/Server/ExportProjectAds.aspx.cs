@@ -12,16 +12,11 @@ namespace LandaLin.Core.Web
 
     using LandaLin.Core.Objects;
     using LandaLin.Core.DataAccessServices;
-    using LandaLin.Core.XmlServices;
     using LandaLin.Core.Schemas;
     using LandaLin.Core;
     using LandaLin.Core.Utility;
 
-    using LandaLin.Core.ThreeSharpWrapper.TransferMonitor;
-    using LandaLin.Core.ThreeSharpWrapper.Request;
 
-    using Microsoft.Practices.EnterpriseLibrary.Caching;
-    using LandaLin.Core.Cache;
     using System.Web.SessionState;
 
     using LandaLin.Core.Logger;

@@ -12,14 +12,11 @@ namespace LandaLin.Core.Web
 
     using LandaLin.Core.Objects;
     using LandaLin.Core.DataAccessServices;
-    using LandaLin.Core.XmlServices;
     using LandaLin.Core.Schemas;
     using LandaLin.Core.Schemas.PublishedUserProject;
     using LandaLin.Core;
 
     using System.IO;
-    using LandaLin.Core.ThreeSharpWrapper.TransferMonitor;
-    using LandaLin.Core.ThreeSharpWrapper.Request;
     using System.Xml;
     using System.Xml.Serialization;
 
@@ -50,7 +47,7 @@ namespace LandaLin.Core.Web
             long end = 0;
             Response.ContentType = "text/xml";
 
-            if (Core.Helpers.CompressHelper.IsGZipSupported(HttpContext.Current.Request.Headers["Accept-Encoding"]))
+            if (global::Core.Helpers.CompressHelper.IsGZipSupported(HttpContext.Current.Request.Headers["Accept-Encoding"]))
             {
                 Response.Filter = new System.IO.Compression.GZipStream(Response.Filter, System.IO.Compression.CompressionMode.Compress);
                 Response.AppendHeader("Content-Encoding", "gzip");
@@ -89,7 +86,7 @@ namespace LandaLin.Core.Web
                 {
                     projectOwner = dal.GetUserProjectOwner(_projectID, accountTokenUnEncrypted.token.accountID);
                 }
-                if (projectOwner == null) return;
+                if (projectOwner == null) { resultXML = ReturnCodesHelper.BuildResultXML(retVal); return; }
 
                 PublishedUserProject uProject = dal.GetPublishedProject(projectOwner, _clientID, _projectID, _versionID != string.Empty ? _versionID : null, _clientVersionID);
                 if (uProject != null)

@@ -13,14 +13,11 @@ namespace LandaLin.Core.Web
 
     using LandaLin.Core.Objects;
     using LandaLin.Core.DataAccessServices;
-    using LandaLin.Core.XmlServices;
     using LandaLin.Core.Schemas;
     using LandaLin.Core.Schemas.PublishedUserProject;
     using LandaLin.Core;
 
     using System.IO;
-    using LandaLin.Core.ThreeSharpWrapper.TransferMonitor;
-    using LandaLin.Core.ThreeSharpWrapper.Request;
     using System.Xml;
     using System.Xml.Serialization;
 
@@ -75,7 +72,7 @@ namespace LandaLin.Core.Web
                 string contentEncoding = Request.Headers["Content-Encoding"];
 
                 string projectXML = Request.Headers["Content-Encoding"] == "gzip"
-                                        ? Core.Helpers.CompressHelper.GZipDecompressToString(data)
+                                        ? global::Core.Helpers.CompressHelper.GZipDecompressToString(data)
                                         : utf8Encoding.GetString(data);
 
                 resultXML = RecoverUserProject(projectXML);
