@@ -212,19 +212,30 @@ namespace LandaLin.Core.DataAccessServices
         /// </summary>
         public PublishedUserProject GetPublishedProject(string ownerAccountID, string clientIdN, long projectID, string versionIdN, string clientVersionIdN)
         {
+            string xml;
+            PublishedUserProject published = FindPublishedVersion(ownerAccountID, clientIdN, projectID, versionIdN, out xml);
+            if (published != null && published.versionID != clientVersionIdN)
+            {
+                published.Project = XMLValidator.FromXML<Project>(xml, false);
+            }
+            return published;
+        }
+
+        /// <summary>
+        /// The published version without its document, which comes apart in xml; null when there is none.
+        /// </summary>
+        private PublishedUserProject FindPublishedVersion(string ownerAccountID, string clientIdN, long projectID, string versionIdN, out string xml)
+        {
             DataTable rows = Execute("GetPublishedUserProject", new SqlParameter("@accountID", ownerAccountID), new SqlParameter("@clientID", N(clientIdN)),
                 new SqlParameter("@projectID", projectID), new SqlParameter("@versionID", (object)versionIdN ?? DBNull.Value));
+            xml = null;
             if (rows.Rows.Count == 0)
             {
                 return null;
             }
             DataRow row = rows.Rows[0];
-            var published = new PublishedUserProject { projectID = (long)row["id"], clientID = (string)row["clientID"], versionID = (string)row["versionID"] };
-            if (published.versionID != clientVersionIdN)
-            {
-                published.Project = XMLValidator.FromXML<Project>((string)row["xml"], false);
-            }
-            return published;
+            xml = (string)row["xml"];
+            return new PublishedUserProject { projectID = (long)row["id"], clientID = (string)row["clientID"], versionID = (string)row["versionID"] };
         }
 
         /// <summary>
@@ -239,7 +250,8 @@ namespace LandaLin.Core.DataAccessServices
             {
                 return null;
             }
-            PublishedUserProject published = GetPublishedProject(accountID, clientID, -1, null, null)
+            string publishedXml;
+            PublishedUserProject published = FindPublishedVersion(accountID, clientID, -1, null, out publishedXml)
                 ?? new PublishedUserProject { projectID = (long)rows.Rows[0]["id"], clientID = clientID };
             published.Project = XMLValidator.FromXML<Project>((string)rows.Rows[0]["xml"], false);
             return published;
