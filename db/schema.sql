@@ -252,13 +252,13 @@ BEGIN
     SELECT i.clientID FROM UserImages i WHERE i.accountID = accountID AND FIND_IN_SET(i.clientID, clientIDs) > 0;
 END //
 
--- Publishes the project's current document as the version; gives the number of projects published (0 or 1).
+-- Publishes the project's current document as the version; gives the number of projects found (0 or 1).
 CREATE PROCEDURE PublishUserProject(IN accountID CHAR(32), IN clientID CHAR(32), IN installationID CHAR(32), IN versionID CHAR(32))
 BEGIN
     INSERT INTO PublishedUserProjects (projectID, versionID, installationID, xml)
         SELECT p.id, versionID, installationID, p.xml FROM UserProjects p WHERE p.accountID = accountID AND p.clientID = clientID
         ON DUPLICATE KEY UPDATE PublishedUserProjects.xml = VALUES(xml), PublishedUserProjects.published = CURRENT_TIMESTAMP(3);
-    SELECT COUNT(*) AS published FROM UserProjects p WHERE p.accountID = accountID AND p.clientID = clientID;
+    SELECT COUNT(*) AS found FROM UserProjects p WHERE p.accountID = accountID AND p.clientID = clientID;
 END //
 
 -- Removes the project's published versions; gives the number of projects found (0 or 1).

@@ -47,6 +47,14 @@ namespace LandaLin.Core.DataAccessServices
             return xml.ToString();
         }
 
+        /// <summary>
+        /// Success when the procedure found the project (its "found" count is not 0), PROJECT_INVALID_ID otherwise.
+        /// </summary>
+        private static ReturnCodes FoundOrInvalid(DataTable rows)
+        {
+            return Convert.ToInt32(rows.Rows[0]["found"]) > 0 ? ReturnCodes.Success : ReturnCodes.PROJECT_INVALID_ID;
+        }
+
         private static int PageCount(Project project)
         {
             return project.pages == null || project.pages.page == null ? 0 : project.pages.page.Length;
@@ -186,7 +194,7 @@ namespace LandaLin.Core.DataAccessServices
         {
             DataTable rows = Execute("PublishUserProject", new SqlParameter("@accountID", accountID), new SqlParameter("@clientID", N(clientIdN)),
                 new SqlParameter("@installationID", installationIdN), new SqlParameter("@versionID", versionIdN));
-            rc = Convert.ToInt32(rows.Rows[0]["published"]) > 0 ? ReturnCodes.Success : ReturnCodes.PROJECT_INVALID_ID;
+            rc = FoundOrInvalid(rows);
         }
 
         /// <summary>
@@ -263,7 +271,7 @@ namespace LandaLin.Core.DataAccessServices
         public void UnPublishUserProject(string accountID, string clientIdN, string installationIdN, ref ReturnCodes rc)
         {
             DataTable rows = Execute("UnPublishUserProject", new SqlParameter("@accountID", accountID), new SqlParameter("@clientID", N(clientIdN)));
-            rc = Convert.ToInt32(rows.Rows[0]["found"]) > 0 ? ReturnCodes.Success : ReturnCodes.PROJECT_INVALID_ID;
+            rc = FoundOrInvalid(rows);
         }
 
         /// <summary>
@@ -324,7 +332,7 @@ namespace LandaLin.Core.DataAccessServices
         public void WhiteLabelFinalization(long projectID, string accountID, ref ReturnCodes rc)
         {
             DataTable rows = Execute("FinalizeUserProject", new SqlParameter("@projectID", projectID), new SqlParameter("@accountID", accountID));
-            rc = Convert.ToInt32(rows.Rows[0]["found"]) > 0 ? ReturnCodes.Success : ReturnCodes.PROJECT_INVALID_ID;
+            rc = FoundOrInvalid(rows);
         }
 
         /// <summary>
