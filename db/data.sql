@@ -33,3 +33,8 @@ INSERT INTO Resources (resourceKey, language, resourceValue) VALUES
     ('CanadaDay', 'fr', 'Fête du Canada'),
     ('GoodFriday', 'fr', 'Vendredi saint'),
     ('ChristmasDay', 'fr', 'Noël');
+
+-- The object store's buckets (kept under var/s3 by the S3 stand-in, whatever the keys).
+INSERT INTO S3Buckets (id, name, prefix, organization, flags, imageTypes, accessKeyID, accessSecretKey) VALUES
+    (1, 'vellevan-user-images', 'images', 'YB', 0, '0,1,2,3,4,5,6', 'local-access-key', 'local-secret-key'),
+    (2, 'vellevan-page-thumbnails', 'thumbnails', 'YB', 1, '', 'local-access-key', 'local-secret-key');

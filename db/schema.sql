@@ -98,6 +98,8 @@ CREATE TABLE UserProjects (
     accessAnywhere BOOL NOT NULL DEFAULT 0,
     advisorRole BOOL NOT NULL DEFAULT 0,
     finalized DATETIME NULL,
+    thumbnailURL VARCHAR(500) NULL,
+    scThumbnailURL VARCHAR(500) NULL,
     xml MEDIUMTEXT NOT NULL,
     created DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
     modified DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
@@ -121,7 +123,60 @@ CREATE TABLE UserImages (
     id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
     accountID CHAR(32) NOT NULL,
     clientID CHAR(32) NOT NULL,
+    installationID CHAR(32) NULL,
+    quality INT NOT NULL DEFAULT 0,
+    thirdPartyUploadEmail VARCHAR(255) NULL,
+    thirdPartyUploadProjectID BIGINT NULL,
+    exif TEXT NULL,
+    modified DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
     UNIQUE (accountID, clientID)
+);
+
+-- The object store's buckets; imageTypes lists the image renditions (UserImage.UserImageTypes) kept in a bucket.
+-- flags: 1 = project page thumbnails (Core.Helpers.VellevanS3BucketFlags).
+CREATE TABLE S3Buckets (
+    id TINYINT UNSIGNED NOT NULL PRIMARY KEY,
+    name VARCHAR(63) NOT NULL,
+    prefix VARCHAR(100) NOT NULL DEFAULT '',
+    organization VARCHAR(10) NOT NULL,
+    flags INT NOT NULL DEFAULT 0,
+    imageTypes VARCHAR(50) NOT NULL DEFAULT '',
+    accessKeyID VARCHAR(100) NOT NULL,
+    accessSecretKey VARCHAR(100) NOT NULL
+);
+
+-- The stored files of an image, one a rendition (0 the original, then download, thumbnail, large, print, ...).
+CREATE TABLE UserImageFiles (
+    userImageID BIGINT NOT NULL,
+    imageType INT NOT NULL,
+    filePath VARCHAR(500) NOT NULL,
+    bucketID TINYINT UNSIGNED NOT NULL,
+    fileHash CHAR(32) NOT NULL,
+    fileSize INT NOT NULL,
+    PRIMARY KEY (userImageID, imageType),
+    FOREIGN KEY (userImageID) REFERENCES UserImages (id)
+);
+
+-- Other accounts that use an image (an upload of an image someone has already uploaded).
+CREATE TABLE AccountImages (
+    accountID CHAR(32) NOT NULL,
+    imagePK BIGINT NOT NULL,
+    PRIMARY KEY (accountID, imagePK),
+    FOREIGN KEY (imagePK) REFERENCES UserImages (id)
+);
+
+-- Files uploaded for processing elsewhere (raw PDFs), with their progress.
+CREATE TABLE UserUploads (
+    pk INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    accountID CHAR(32) NOT NULL,
+    url VARCHAR(500) NOT NULL,
+    filename VARCHAR(255) NULL,
+    extension VARCHAR(10) NOT NULL,
+    status VARCHAR(20) NOT NULL,
+    progress INT NOT NULL DEFAULT 0,
+    message VARCHAR(255) NULL,
+    projectID BIGINT NOT NULL,
+    created DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
 
 DELIMITER //
@@ -232,7 +287,7 @@ END //
 -- The owner of a project, when the account may act on it.
 CREATE PROCEDURE GetUserProjectOwner(IN projectID BIGINT, IN accountID CHAR(32))
 BEGIN
-    SELECT p.accountID FROM UserProjects p WHERE p.id = projectID AND p.accountID = accountID;
+    SELECT p.accountID, p.clientID FROM UserProjects p WHERE p.id = projectID AND p.accountID = accountID;
 END //
 
 CREATE PROCEDURE GetUserProject(IN accountID CHAR(32), IN clientID CHAR(32))
@@ -246,10 +301,13 @@ BEGIN
     FROM UserProjects p WHERE p.accountID = accountID ORDER BY p.modified DESC, p.id DESC;
 END //
 
--- Which of the images (a comma list of client ids) the account has uploaded.
+-- Which of the images (a comma list of client ids) the account has uploaded or uses, with their original files.
 CREATE PROCEDURE GetUploadedUserImages(IN accountID CHAR(32), IN clientIDs MEDIUMTEXT)
 BEGIN
-    SELECT i.clientID FROM UserImages i WHERE i.accountID = accountID AND FIND_IN_SET(i.clientID, clientIDs) > 0;
+    SELECT i.clientID, i.quality, f.filePath, f.fileHash
+    FROM UserImages i LEFT JOIN UserImageFiles f ON f.userImageID = i.id AND f.imageType = 0
+    WHERE (i.accountID = accountID OR EXISTS (SELECT 1 FROM AccountImages ai WHERE ai.imagePK = i.id AND ai.accountID = accountID))
+        AND FIND_IN_SET(i.clientID, clientIDs) > 0;
 END //
 
 -- Publishes the project's current document as the version; gives the number of projects found (0 or 1).
@@ -307,6 +365,89 @@ CREATE PROCEDURE FinalizeUserProject(IN projectID BIGINT, IN accountID CHAR(32))
 BEGIN
     UPDATE UserProjects p SET p.finalized = COALESCE(p.finalized, CURRENT_TIMESTAMP) WHERE p.id = projectID AND p.accountID = accountID;
     SELECT COUNT(*) AS found FROM UserProjects p WHERE p.id = projectID AND p.accountID = accountID;
+END //
+
+-- User images ------------------------------------------------------------------------------------------
+
+CREATE PROCEDURE GetS3Buckets()
+BEGIN
+    SELECT * FROM S3Buckets ORDER BY id;
+END //
+
+-- Registers a stored file of the account's image (the image is made on its first file) and gives the image's id.
+-- The original (imageType 0) also sets the image's details.
+CREATE PROCEDURE RegisterUserImage(IN accountID CHAR(32), IN clientID CHAR(32), IN imageType INT, IN userImageID BIGINT,
+    IN filePath VARCHAR(500), IN bucketID TINYINT UNSIGNED, IN fileHash CHAR(32), IN quality INT, IN fileSize INT,
+    IN installationID CHAR(32), IN thirdPartyUploadEmail VARCHAR(255), IN thirdPartyUploadProjectID BIGINT, IN exif TEXT)
+BEGIN
+    IF userImageID IS NULL THEN
+        INSERT INTO UserImages (accountID, clientID, installationID, quality, thirdPartyUploadEmail, thirdPartyUploadProjectID, exif)
+            VALUES (accountID, clientID, installationID, quality, thirdPartyUploadEmail, thirdPartyUploadProjectID, exif)
+            ON DUPLICATE KEY UPDATE UserImages.modified = CURRENT_TIMESTAMP;
+        SELECT i.id INTO userImageID FROM UserImages i WHERE i.accountID = accountID AND i.clientID = clientID;
+    END IF;
+    IF imageType = 0 THEN
+        UPDATE UserImages i SET i.installationID = installationID, i.quality = quality, i.thirdPartyUploadEmail = thirdPartyUploadEmail,
+            i.thirdPartyUploadProjectID = thirdPartyUploadProjectID, i.exif = exif, i.modified = CURRENT_TIMESTAMP
+        WHERE i.id = userImageID;
+    END IF;
+    INSERT INTO UserImageFiles (userImageID, imageType, filePath, bucketID, fileHash, fileSize)
+        VALUES (userImageID, imageType, filePath, bucketID, fileHash, fileSize)
+        ON DUPLICATE KEY UPDATE UserImageFiles.filePath = filePath, UserImageFiles.bucketID = bucketID,
+            UserImageFiles.fileHash = fileHash, UserImageFiles.fileSize = fileSize;
+    SELECT userImageID AS id;
+END //
+
+-- Marks the account's image changed; gives the number of images found (0 or 1).
+CREATE PROCEDURE TouchUserImage(IN accountID CHAR(32), IN clientID CHAR(32))
+BEGIN
+    UPDATE UserImages i SET i.modified = CURRENT_TIMESTAMP WHERE i.accountID = accountID AND i.clientID = clientID;
+    SELECT COUNT(*) AS found FROM UserImages i WHERE i.accountID = accountID AND i.clientID = clientID;
+END //
+
+-- An image the account has uploaded or uses, with its original file.
+CREATE PROCEDURE GetUserImage(IN accountID CHAR(32), IN clientID CHAR(32))
+BEGIN
+    SELECT i.id, i.clientID, i.quality, f.filePath, f.fileHash
+    FROM UserImages i LEFT JOIN UserImageFiles f ON f.userImageID = i.id AND f.imageType = 0
+    WHERE i.clientID = clientID
+        AND (i.accountID = accountID OR EXISTS (SELECT 1 FROM AccountImages ai WHERE ai.imagePK = i.id AND ai.accountID = accountID))
+    ORDER BY i.accountID = accountID DESC LIMIT 1;
+END //
+
+CREATE PROCEDURE GetUserImageByEmail(IN emailAddress VARCHAR(255), IN clientID CHAR(32))
+BEGIN
+    SELECT i.id, i.clientID, i.quality, f.filePath, f.fileHash
+    FROM UserImages i JOIN Accounts a ON a.id = i.accountID
+    LEFT JOIN UserImageFiles f ON f.userImageID = i.id AND f.imageType = 0
+    WHERE a.email = emailAddress AND i.clientID = clientID;
+END //
+
+CREATE PROCEDURE GetUserUpload(IN accountID CHAR(32), IN filename VARCHAR(255), IN extension VARCHAR(10), IN projectID BIGINT)
+BEGIN
+    SELECT u.pk FROM UserUploads u
+    WHERE u.accountID = accountID AND u.filename <=> filename AND u.extension = extension AND u.projectID = projectID
+    ORDER BY u.pk DESC LIMIT 1;
+END //
+
+CREATE PROCEDURE InsertUserUpload(IN accountID CHAR(32), IN url VARCHAR(500), IN filename VARCHAR(255), IN extension VARCHAR(10),
+    IN status VARCHAR(20), IN progress INT, IN message VARCHAR(255), IN projectID BIGINT)
+BEGIN
+    INSERT INTO UserUploads (accountID, url, filename, extension, status, progress, message, projectID)
+        VALUES (accountID, url, filename, extension, status, progress, message, projectID);
+    SELECT LAST_INSERT_ID() AS pk;
+END //
+
+CREATE PROCEDURE GetUserProjectByID(IN projectID BIGINT)
+BEGIN
+    SELECT * FROM UserProjects p WHERE p.id = projectID;
+END //
+
+-- Stores the URL of a project's thumbnail (scThumbnailURL for the store client's).
+CREATE PROCEDURE UpdateUserProjectThumbnail(IN projectID BIGINT, IN url VARCHAR(500), IN isSC BOOL)
+BEGIN
+    UPDATE UserProjects p SET p.thumbnailURL = IF(isSC, p.thumbnailURL, url), p.scThumbnailURL = IF(isSC, url, p.scThumbnailURL)
+    WHERE p.id = projectID;
 END //
 
 DELIMITER ;

@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Builds the back end and starts it: a private MariaDB on 127.0.0.1:3306 (data in var/mysql, loaded from
-# db/schema.sql and db/data.sql when new), Mono's FastCGI server on 127.0.0.1:9000 and nginx on 127.0.0.1:8080.
+# db/schema.sql and db/data.sql when new), Mono's FastCGI server on 127.0.0.1:9000, nginx on 127.0.0.1:8080 and
+# the stand-ins of the outside services (stubs/Services) on 127.0.0.1:8090.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"
@@ -9,6 +10,7 @@ var="$root/var"
 mkdir -p "$var/run" "$var/log" "$var/cache" "$var/nginx"
 
 dotnet build Backend.csproj -nologo -v q
+dotnet build stubs/Services/Services.csproj -nologo -v q -o "$var/services/bin"
 
 # MariaDB
 if [ ! -f "$var/run/mariadb.pid" ] || ! kill -0 "$(cat "$var/run/mariadb.pid")" 2>/dev/null; then
@@ -39,7 +41,14 @@ if [ ! -f "$var/run/fastcgi.pid" ] || ! kill -0 "$(cat "$var/run/fastcgi.pid")" 
     echo $! > "$var/run/fastcgi.pid"
 fi
 
-# nginx in front of it
+# The stand-ins of the services on other servers (project cache, ...), stubs/Services
+if [ ! -f "$var/run/services.pid" ] || ! kill -0 "$(cat "$var/run/services.pid")" 2>/dev/null; then
+    dotnet "$var/services/bin/Services.dll" "$var/services" >"$var/log/services.log" 2>&1 &
+    echo $! > "$var/run/services.pid"
+fi
+
+# nginx in front of it, serving the object store stand-in's buckets (var/s3) under /s3/, and the user images'
+# bucket under /Server/Images/, where ViewImages shows them
 cat > "$var/nginx/nginx.conf" <<CONF
 user $(id -un);
 worker_processes 1;
@@ -57,6 +66,12 @@ http {
     server {
         listen 127.0.0.1:8080;
         root $root/src;
+        location /s3/ {
+            alias $var/s3/;
+        }
+        location /Server/Images/ {
+            alias $var/s3/vellevan-user-images/;
+        }
         location / {
             include /etc/nginx/fastcgi_params;
             fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;

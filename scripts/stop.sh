@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Stops what scripts/start.sh started, by its pid files.
 root=$(cd "$(dirname "$0")/.." && pwd)
-for name in nginx fastcgi mariadb; do
+for name in nginx fastcgi services mariadb; do
     pidfile="$root/var/run/$name.pid"
     [ -f "$pidfile" ] || continue
     pid=$(cat "$pidfile")

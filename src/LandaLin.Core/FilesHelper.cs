@@ -4,15 +4,23 @@ using System.IO;
 namespace LandaLin.Core
 {
     /// <summary>
-    /// The kinds of file the server keeps for a client.
+    /// The kinds of file the server keeps for a client. The clients send the number (fileType).
     /// </summary>
     public enum FileTypes
     {
-        UploadFile,
+        Jpg = 0,
+        JPEG = Jpg,
+        IMAGE_TYPE = Jpg,
+        Png = 1,
+        Pdf = 2,
+        RawPdf = 3,
+        Raw = 4,
+        LogFile = 5,
+        UploadFile = 6,
     }
 
     /// <summary>
-    /// Where the server keeps a client's files in its local cache.
+    /// Where the server keeps a client's files, in its local cache and in the object store.
     /// </summary>
     public static class FilesHelper
     {
@@ -28,12 +36,27 @@ namespace LandaLin.Core
         }
 
         /// <summary>
+        /// The object store key of the same file: {prefix}/{owner}/{installation}/{baseName}.{extension}.
+        /// </summary>
+        public static string GetS3Path(string prefix, string baseName, FileTypes type, Guid installationID, string ownerID)
+        {
+            string key = ownerID + "/" + installationID.ToString("N") + "/" + baseName + "." + GetFileExtension(type);
+            return string.IsNullOrEmpty(prefix) ? key : prefix.TrimEnd('/') + "/" + key;
+        }
+
+        /// <summary>
         /// The extension of a file type, without the dot; empty for a type the server does not keep.
         /// </summary>
         public static string GetFileExtension(FileTypes type)
         {
             switch (type)
             {
+                case FileTypes.Jpg: return "jpg";
+                case FileTypes.Png: return "png";
+                case FileTypes.Pdf: return "pdf";
+                case FileTypes.RawPdf: return "pdf";
+                case FileTypes.Raw: return "raw";
+                case FileTypes.LogFile: return "log";
                 case FileTypes.UploadFile: return "upload";
                 default: return string.Empty;
             }

@@ -62,5 +62,17 @@ namespace LandaLin.Core
         public void ProjectPublishListCall() { Add("ProjectPublishList"); }
         public void ProjectPublishListSuccessCall() { Add("ProjectPublishListSuccess"); }
         public void ProjectPublishListResponseTime(long ticks) { Add("ProjectPublishListTicks", ticks); }
+
+        public void ImageUploadCall() { Add("ImageUpload"); }
+        public void ImageUploadSuccessCall() { Add("ImageUploadSuccess"); }
+        public void ImageUploadResponseTime(long ticks) { Add("ImageUploadTicks", ticks); }
+
+        public void ImageUploadCheckCall() { Add("ImageUploadCheck"); }
+        public void ImageUploadCheckSuccessCall() { Add("ImageUploadCheckSuccess"); }
+        public void ImageUploadCheckResponseTime(long ticks) { Add("ImageUploadCheckTicks", ticks); }
+
+        public void ProjectThumbnailUploadCall() { Add("ProjectThumbnailUpload"); }
+        public void ProjectThumbnailUploadSuccessCall() { Add("ProjectThumbnailUploadSuccess"); }
+        public void ProjectThumbnailUploadResponseTime(long ticks) { Add("ProjectThumbnailUploadTicks", ticks); }
     }
 }

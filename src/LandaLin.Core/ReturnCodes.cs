@@ -97,4 +97,12 @@ namespace LandaLin.Core
         VerisignError = -2031,
         XML_SETTINGS_DB_ERROR = -2032,
     }
+
+    /// <summary>
+    /// Codes of the stored procedures' return values.
+    /// </summary>
+    public enum ErrorCodes
+    {
+        SP_RETURNVALUE_NOT_INITIALIZED = (int)ReturnCodes.GenericSystemError,
+    }
 }

@@ -30,5 +30,13 @@ namespace LandaLin.Core
         {
             return "{\"Result\":\"" + (int)code + "\"}";
         }
+
+        /// <summary>
+        /// The JSON form of the envelope with content (an XML fragment or text) as a string: {"Result":"{code}","Content":"..."}.
+        /// </summary>
+        public static string BuildResultJSON(ReturnCodes code, string content)
+        {
+            return "{\"Result\":\"" + (int)code + "\",\"Content\":" + Newtonsoft.Json.JsonConvert.ToString(content) + "}";
+        }
     }
 }

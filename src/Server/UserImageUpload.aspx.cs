@@ -22,7 +22,6 @@ using LandaLin.Core.Logger;
 using System.Collections.ObjectModel;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
-using Affirma.ThreeSharp.Model; 
 using Core.Helpers;
 using Image = System.Drawing.Image;
 
@@ -484,8 +483,8 @@ public class UserImageUpload : System.Web.UI.Page
                                         using (var img = ImageUtil.ResizeImage(data, largeSize, true, true))
                                         {
                                             uploadPath = uploadPath.Replace(
-                                                string.Format(".{0}", _fileType),
-                                                string.Format("_final.{0}", _fileType));
+                                                string.Format(".{0}", FilesHelper.GetFileExtension(_fileType)),
+                                                string.Format("_final.{0}", FilesHelper.GetFileExtension(_fileType)));
                                             ImageUtil.SaveImage(img, uploadPath, format, 92, true);
                                             filesToDelete.Add(uploadPath);
                                             originalHeight = img.Height;

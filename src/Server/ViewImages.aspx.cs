@@ -7,24 +7,16 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 
 using LandaLin.Core;
-using LandaLin.DSP;
-using LandaLin.WS;
 using LandaLin.Core.Logger;
 using LandaLin.Core.DataAccessServices;
 using LandaLin.Core.Schemas.UserProject;
 using LandaLin.Core.Objects;
 using System.Drawing;
-using LandaLin.Printer;
-using LandaLin.Core.Schemas.System;
 using System.Xml.Serialization;
 using LandaLin.Core.Utility;
 
 using System.IO;
-using LandaLin.Core.ThreeSharp;
-using LandaLin.AppServer.Schemas;
-using LandaLin.AppServer;
 using System.Data.SqlClient;
-using LandaLin.Core.Errors;
 
 /// <summary>
 /// .aspx Page Viewer that displays all the images associated with a project
@@ -43,7 +35,7 @@ public partial class ViewImages : System.Web.UI.Page
         }
         else 
         {
-            string cacheDir = (string)Pilot.Access["/globalCacheDirectory"];
+            string cacheDir = (string)Pilot.Access["globalCacheDirectory"];
 
             DALUserProject dalProject = new DALUserProject();
             ReturnCodes returnCodes = ReturnCodes.kGenericError;
@@ -60,7 +52,7 @@ public partial class ViewImages : System.Web.UI.Page
                 ReturnCodes retCodes = ReturnCodes.kGenericError;
                 UserImage theImage = dalImage.GetImage(accountTokenUnEncrypted, new Guid(theProject.pages.page[i].id), ref retCodes);
 
-                if (returnCodes == ReturnCodes.kSuccess)
+                if (retCodes == ReturnCodes.kSuccess)
                 {
                     if (theImage.FilePath != null)
                         thumbs[j].ImageUrl = "Images/" + theImage.FilePath.Replace(cacheDir, "");
@@ -108,7 +100,7 @@ public partial class ViewImages : System.Web.UI.Page
                 ReturnCodes retCodes = ReturnCodes.kGenericError;
                 UserImage theImage = dalImage.GetImage(accountTokenUnEncrypted, new Guid(theProject.images.image[i].id), ref retCodes);
 
-                if (returnCodes == ReturnCodes.kSuccess)
+                if (retCodes == ReturnCodes.kSuccess)
                 {
                     if (theImage.FilePath != null)
                         thumbs[j].ImageUrl = "Images/" + theImage.FilePath.Replace(cacheDir, "");

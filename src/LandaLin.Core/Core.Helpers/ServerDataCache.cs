@@ -1,4 +1,6 @@
 using System.Collections;
+using System.Collections.Generic;
+using LandaLin.Core.DataAccessServices;
 
 namespace Core.Helpers
 {
@@ -12,6 +14,8 @@ namespace Core.Helpers
 
         private readonly Hashtable appValues = Hashtable.Synchronized(new Hashtable());
 
+        private Dictionary<byte, S3BucketInfo> s3Buckets;
+
         public static ServerDataCache Instance
         {
             get { return instance; }
@@ -21,5 +25,45 @@ namespace Core.Helpers
         {
             get { return appValues; }
         }
+
+        /// <summary>
+        /// The object store's buckets by id, read from the database once.
+        /// </summary>
+        public Dictionary<byte, S3BucketInfo> VellevanS3Bucket
+        {
+            get
+            {
+                if (s3Buckets == null)
+                {
+                    s3Buckets = DALUserImage.ReadS3Buckets();
+                }
+                return s3Buckets;
+            }
+        }
+    }
+
+    /// <summary>
+    /// What a bucket is for.
+    /// </summary>
+    public enum VellevanS3BucketFlags
+    {
+        None = 0,
+        PROJECT_PAGE_THUMBNAIL = 1,
+    }
+
+    /// <summary>
+    /// A bucket of the object store: its name, key prefix, owner organization, purpose, the image renditions
+    /// (UserImage.UserImageTypes) it keeps, and its access keys.
+    /// </summary>
+    public class S3BucketInfo
+    {
+        public byte id;
+        public string name;
+        public string prefix;
+        public string organization;
+        public VellevanS3BucketFlags flags;
+        public int[] imageTypes;
+        public string accessKeyID;
+        public string accessSecretKey;
     }
 }

@@ -22,6 +22,36 @@ namespace LandaLin.Core.DBContext
         {
             get { return GetTable<AccountRow>(); }
         }
+
+        public Table<ImageRow> Images
+        {
+            get { return GetTable<ImageRow>(); }
+        }
+
+        public Table<AccountImage> AccountImages
+        {
+            get { return GetTable<AccountImage>(); }
+        }
+    }
+
+    /// <summary>
+    /// An uploaded image, by its client id ("N" GUID).
+    /// </summary>
+    [Table(Name = "UserImages")]
+    public class ImageRow
+    {
+        [Column(Name = "id", IsPrimaryKey = true)] public long pk;
+        [Column] public string clientID;
+    }
+
+    /// <summary>
+    /// Another account that uses an image.
+    /// </summary>
+    [Table(Name = "AccountImages")]
+    public class AccountImage
+    {
+        [Column(IsPrimaryKey = true)] public string accountID;
+        [Column(IsPrimaryKey = true)] public long imagePK;
     }
 
     [Table(Name = "Accounts")]

@@ -5,6 +5,7 @@ using System.IO;
 using System.Security;
 using System.Security.Cryptography;
 using LandaLin.Core.Objects;
+using LandaLin.Core.Utility;
 
 namespace LandaLin.Core.DataAccessServices
 {
@@ -55,11 +56,16 @@ namespace LandaLin.Core.DataAccessServices
         }
 
         /// <summary>
-        /// The success envelope with a new token of the account for the installation.
+        /// A new token of the account for the server's own installation.
         /// </summary>
-        private string TokenResultXML(Account account, Guid installationID, string ipAddress)
+        public string GetEncryptedToken(Account account)
         {
-            var token = new AccountToken
+            return GetEncryptedToken(NewToken(account, new Guid(Pilot.Access["vellevanInstallationID"]), null));
+        }
+
+        private static AccountToken NewToken(Account account, Guid installationID, string ipAddress)
+        {
+            return new AccountToken
             {
                 token = new AccountTokenToken
                 {
@@ -71,6 +77,14 @@ namespace LandaLin.Core.DataAccessServices
                     ipAddress = ipAddress,
                 }
             };
+        }
+
+        /// <summary>
+        /// The success envelope with a new token of the account for the installation.
+        /// </summary>
+        private string TokenResultXML(Account account, Guid installationID, string ipAddress)
+        {
+            AccountToken token = NewToken(account, installationID, ipAddress);
             return ReturnCodesHelper.BuildResultXML(ReturnCodes.Success,
                 "<token>" + SecurityElement.Escape(GetEncryptedToken(token)) + "</token>"
                 + "<accountID>" + account.ID + "</accountID>"

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
@@ -80,6 +81,88 @@ namespace LandaLin.Core.DataAccessServices
         {
             DataTable rows = Execute("GetUserProjectOwner", new SqlParameter("@projectID", projectID), new SqlParameter("@accountID", accountID));
             return rows.Rows.Count > 0 ? (string)rows.Rows[0]["accountID"] : null;
+        }
+
+        /// <summary>
+        /// The same check, giving the owner and the project's client id ("N"); false when the account may not act on it.
+        /// </summary>
+        public bool GetUserProjectOwner(long projectID, string accountID, ref string ownerID, ref string projectClientID)
+        {
+            DataTable rows = Execute("GetUserProjectOwner", new SqlParameter("@projectID", projectID), new SqlParameter("@accountID", accountID));
+            if (rows.Rows.Count == 0)
+            {
+                return false;
+            }
+            ownerID = (string)rows.Rows[0]["accountID"];
+            projectClientID = (string)rows.Rows[0]["clientID"];
+            return true;
+        }
+
+        /// <summary>
+        /// The object store key of a project page's thumbnail, in the page thumbnails' bucket:
+        /// {prefix}/{owner}/{project}/{page}[_sc].jpg (_sc for the store client's).
+        /// </summary>
+        public static string GetProjectPageThumbnailPath(string pageClientIdN, Guid projectGUID, string ownerID, bool isSC)
+        {
+            string prefix = global::Core.Helpers.ServerDataCache.Instance.VellevanS3Bucket.Values
+                .First(bucket => bucket.flags == global::Core.Helpers.VellevanS3BucketFlags.PROJECT_PAGE_THUMBNAIL).prefix;
+            return FilesHelper.GetS3Path(prefix, pageClientIdN + (isSC ? "_sc" : ""), FileTypes.Jpg, projectGUID, ownerID);
+        }
+
+        /// <summary>
+        /// Stores the URL of the project's thumbnail (the store client's with isSC).
+        /// </summary>
+        public void UpdateUserProjectThumbnail(long projectID, string url, bool isSC)
+        {
+            Execute("UpdateUserProjectThumbnail", new SqlParameter("@projectID", projectID), new SqlParameter("@url", url), new SqlParameter("@isSC", isSC));
+        }
+
+        /// <summary>
+        /// The number of images in a project's image list (none when it has no list); with serverResourcesOnly, only the
+        /// server's resources.
+        /// </summary>
+        public static int GetProjectImagesCount(ProjectImages images, bool serverResourcesOnly)
+        {
+            return images == null || images.image == null ? 0 : images.image.Count(image => !serverResourcesOnly || image.isServerResource);
+        }
+
+        /// <summary>
+        /// The token's account's own project document; rc PROJECT_INVALID_ID when it has no such project.
+        /// </summary>
+        public Project GetUserProjectXML(AccountToken token, string projectClientIdN, ref ReturnCodes rc)
+        {
+            int pageCount = 0;
+            return GetUserProjectXML(token.token.accountID, projectClientIdN, ref pageCount, ref rc);
+        }
+
+        /// <summary>
+        /// The user's images in the user's project (server resources aside), with the stored file of each one uploaded;
+        /// null when the user has no such project.
+        /// </summary>
+        public List<TotalImage> GetUserProjectImages(Guid projectClientID, Guid userID)
+        {
+            string accountID = userID.ToString("N");
+            DataTable project = Execute("GetUserProject", new SqlParameter("@accountID", accountID), new SqlParameter("@clientID", projectClientID.ToString("N")));
+            if (project.Rows.Count == 0)
+            {
+                return null;
+            }
+            Project document = XMLValidator.FromXML<Project>((string)project.Rows[0]["xml"], false);
+            var images = (document.images == null || document.images.image == null ? new ProjectImagesImage[0] : document.images.image)
+                .Where(image => !image.isServerResource).Select(image => new TotalImage { clientID = N(image.id) }).ToList();
+            DataTable uploaded = Execute("GetUploadedUserImages", new SqlParameter("@accountID", accountID),
+                new SqlParameter("@clientIDs", string.Join(",", images.Select(image => image.clientID))));
+            foreach (DataRow row in uploaded.Rows)
+            {
+                foreach (TotalImage image in images.Where(image => image.clientID == (string)row["clientID"]))
+                {
+                    image.uploaded = true;
+                    image.filePath = row["filePath"] as string;
+                    image.fileHash = row["fileHash"] as string;
+                    image.quality = (int)row["quality"];
+                }
+            }
+            return images;
         }
 
         /// <summary>
@@ -351,6 +434,12 @@ namespace LandaLin.Core.DataAccessServices
         {
             rc = ReturnCodes.Success;
             return Execute("GetUserProjects", new SqlParameter("@accountID", token.token.accountID));
+        }
+
+        internal DataRow GetUserProjectRow(long projectID)
+        {
+            DataTable rows = Execute("GetUserProjectByID", new SqlParameter("@projectID", projectID));
+            return rows.Rows.Count > 0 ? rows.Rows[0] : null;
         }
 
         internal DataRow GetUserProjectWithOwner(long projectID)

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using LandaLin.Core.DataAccessServices;
 
 namespace LandaLin.Core.Objects
 {
@@ -19,6 +20,23 @@ namespace LandaLin.Core.Objects
         public UserProject() { }
 
         internal UserProject(DataRow row)
+        {
+            Load(row);
+        }
+
+        /// <summary>
+        /// Loads the project of the server's id; the project stays empty when there is none.
+        /// </summary>
+        public void GetUserProjectByID(long projectID)
+        {
+            DataRow row = new DALUserProject().GetUserProjectRow(projectID);
+            if (row != null)
+            {
+                Load(row);
+            }
+        }
+
+        private void Load(DataRow row)
         {
             ID = (long)row["id"];
             ClientID = new Guid((string)row["clientID"]);

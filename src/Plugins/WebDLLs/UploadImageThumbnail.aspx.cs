@@ -12,7 +12,6 @@ using LandaLin.Core.DataAccessServices;
 using LandaLin.Core.Utility;
 using LandaLin.Core.Logger;
 using LandaLin.Core.Objects;
-using LandaLin.Core.Objects.Testing;
 using System.Collections.Generic;
 using System.Xml.Linq;
 

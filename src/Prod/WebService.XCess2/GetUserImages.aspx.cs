@@ -20,7 +20,7 @@ public partial class GetUserImages : System.Web.UI.Page
     {
         string projectID = Request["projectID"];
         string userID = Request["userID"];
-        string serviceResult = @"<ServiceResult><Result>" + ReturnCodes.E_GENERIC_FAILURE.ToString() + "</Result></ServiceResult>";
+        string serviceResult = @"<ServiceResult><Result>" + ((int)ReturnCodes.E_GENERIC_FAILURE).ToString() + "</Result></ServiceResult>";
 
         if(projectID != null && userID != null)
         {
@@ -29,7 +29,7 @@ public partial class GetUserImages : System.Web.UI.Page
 
             if(totalImages == null)
             {
-                serviceResult = @"<ServiceResult><Result>" + ReturnCodes.E_GENERIC_FAILURE.ToString() + @"</Result><Message>Bad or missing inputs</Message></ServiceResult>";
+                serviceResult = @"<ServiceResult><Result>" + ((int)ReturnCodes.E_GENERIC_FAILURE).ToString() + @"</Result><Message>Bad or missing inputs</Message></ServiceResult>";
             }
             else
             {
@@ -49,7 +49,7 @@ public partial class GetUserImages : System.Web.UI.Page
         }
         else
         {
-            serviceResult = @"<ServiceResult><Result>" + ReturnCodes.E_GENERIC_FAILURE.ToString() + @"</Result><Message>Bad or missing inputs</Message></ServiceResult>";
+            serviceResult = @"<ServiceResult><Result>" + ((int)ReturnCodes.E_GENERIC_FAILURE).ToString() + @"</Result><Message>Bad or missing inputs</Message></ServiceResult>";
         }
 
 

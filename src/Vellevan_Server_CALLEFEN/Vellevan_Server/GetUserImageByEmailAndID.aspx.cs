@@ -19,7 +19,7 @@ namespace Server
 		{
 			// Put user code to initialize the page here
 			Response.ContentType = "text/xml";
-			string result = "<ServiceResult><Result>" + LandaLin.Core.ReturnCodes.GENERAL_UNKNOWN_FAIL.ToString() + "</Result></ServiceResult>";
+			string result = "<ServiceResult><Result>" + ((int)LandaLin.Core.ReturnCodes.GENERAL_UNKNOWN_FAIL).ToString() + "</Result></ServiceResult>";
 
 			string emailAddress = Request["email"];
 			string clientID = Request["imageID"];
@@ -38,7 +38,7 @@ namespace Server
 			}
 			else
 			{
-				result = "<ServiceResult><Result>" + LandaLin.Core.ReturnCodes.GENERAL_UNKNOWN_FAIL.ToString() + "</Result><Message>Missing required inputs</Message></ServiceResult>";
+				result = "<ServiceResult><Result>" + ((int)LandaLin.Core.ReturnCodes.GENERAL_UNKNOWN_FAIL).ToString() + "</Result><Message>Missing required inputs</Message></ServiceResult>";
 			}
 
 

@@ -299,7 +299,7 @@ namespace Server
 
 			String filename = string.Empty;
 			String path = string.Empty;
-			FilesHelper.GetFilePath(globalCacheDirectory, _clientID.ToString("N"), _fileType, _installationID, _ownerID, ref path, ref filename);
+			FilesHelper.GetFilePath(globalCacheDirectory, _clientID.ToString("N"), _fileType, _installationID, _ownerID, out path, out filename);
 			
 			if(! Directory.Exists(path))
 				Directory.CreateDirectory(path);

@@ -171,7 +171,7 @@ public class AccountLogging : System.Web.UI.Page
             
             _emailAddress                   = Request.Params["email"];
 
-            if (LandaLin.Core.TokenHelper.CheckToken(Request.Params["token"], _installationID, out accountTokenUnEncrypted, out resultXML, false) != LandaLin.Core.ReturnCodes.success)
+            if (LandaLin.Core.TokenHelper.CheckToken(Request.Params["token"], _installationID, ref accountTokenUnEncrypted, ref resultXML, false) != LandaLin.Core.ReturnCodes.success)
                 return false;
             return true;
         }

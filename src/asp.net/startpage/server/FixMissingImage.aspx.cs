@@ -29,7 +29,7 @@ public class FixMissingImage : System.Web.UI.Page
 
     protected void Page_Load(object sender, EventArgs e)
     {
-        RegisterAsyncTask(new System.Web.UI.PageAsyncTask(PageTask));
+        RegisterAsyncTask(new PageAsyncTask(PageTask));
     }
 
     private async System.Threading.Tasks.Task PageTask()

@@ -25,6 +25,9 @@ namespace Server
 
 			// The .pilot file path is stored in web.config "pilotFilePath" app setting.
 			Pilot.Initialize(System.Configuration.ConfigurationManager.AppSettings["pilotFilePath"], "LandaLin.Server.Web", false);
+
+			// Magick.NET's native library carries its own GLib: under Mono it must load before GDI+ (libgdiplus) does.
+			ImageMagick.MagickNET.Initialize();
 		}
 
 		protected void Application_BeginRequest(Object sender, EventArgs e)

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" Async="true" Inherits="LandaLin.Core.UploadImageThumbnail" %>
