@@ -179,6 +179,66 @@ CREATE TABLE UserUploads (
     created DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
 
+-- Sharing, proofs and collaboration -----------------------------------------------------------------
+
+-- A shared copy of a project (the document as it was shared); its id is the share's version. ratio is the
+-- pages' aspect ratio when the document gives it.
+CREATE TABLE UserProjectShared (
+    id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    accountID CHAR(32) NOT NULL,
+    clientID CHAR(32) NOT NULL,
+    projectID BIGINT NOT NULL,
+    ratio DOUBLE NULL,
+    xml MEDIUMTEXT NOT NULL,
+    shared DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    FOREIGN KEY (projectID) REFERENCES UserProjects (id)
+);
+
+-- Proofs asked for, for the renderer.
+CREATE TABLE ProofRequests (
+    id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    projectID BIGINT NOT NULL,
+    accountID CHAR(32) NOT NULL,
+    clientID CHAR(32) NOT NULL,
+    proofType INT NOT NULL,
+    pagesToRender VARCHAR(1000) NOT NULL,
+    xml MEDIUMTEXT NOT NULL,
+    requested DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+-- An invitation to work on a project, sent to an e-mail address; its id is the invitation's.
+CREATE TABLE CollaborationRequests (
+    id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    projectID BIGINT NOT NULL,
+    fromAccountID CHAR(32) NOT NULL,
+    email VARCHAR(255) NOT NULL,
+    role VARCHAR(50) NULL,
+    xml MEDIUMTEXT NOT NULL,
+    acceptedBy CHAR(32) NULL,
+    created DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    FOREIGN KEY (projectID) REFERENCES UserProjects (id)
+);
+
+-- The accounts that work on a project beside its owner.
+CREATE TABLE ProjectTeam (
+    projectID BIGINT NOT NULL,
+    accountID CHAR(32) NOT NULL,
+    role VARCHAR(50) NULL,
+    joined DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    PRIMARY KEY (projectID, accountID),
+    FOREIGN KEY (projectID) REFERENCES UserProjects (id)
+);
+
+-- The sections of a project checked out (locked) by an account.
+CREATE TABLE SectionCheckouts (
+    projectID BIGINT NOT NULL,
+    sectionID CHAR(32) NOT NULL,
+    accountID CHAR(32) NOT NULL,
+    installationID CHAR(32) NOT NULL,
+    since DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    PRIMARY KEY (projectID, sectionID)
+);
+
 DELIMITER //
 
 -- The holidays of the groups in a comma-terminated list ("US,CA,"), or of every group when none is given,
@@ -284,10 +344,11 @@ BEGIN
     SELECT p.id FROM UserProjects p WHERE p.accountID = accountID AND p.clientID = clientID;
 END //
 
--- The owner of a project, when the account may act on it.
+-- The owner of a project, when the account may act on it (the owner, or one of the project's team).
 CREATE PROCEDURE GetUserProjectOwner(IN projectID BIGINT, IN accountID CHAR(32))
 BEGIN
-    SELECT p.accountID, p.clientID FROM UserProjects p WHERE p.id = projectID AND p.accountID = accountID;
+    SELECT p.accountID, p.clientID FROM UserProjects p
+    WHERE p.id = projectID AND (p.accountID = accountID OR EXISTS (SELECT 1 FROM ProjectTeam t WHERE t.projectID = p.id AND t.accountID = accountID));
 END //
 
 CREATE PROCEDURE GetUserProject(IN accountID CHAR(32), IN clientID CHAR(32))
@@ -448,6 +509,140 @@ CREATE PROCEDURE UpdateUserProjectThumbnail(IN projectID BIGINT, IN url VARCHAR(
 BEGIN
     UPDATE UserProjects p SET p.thumbnailURL = IF(isSC, p.thumbnailURL, url), p.scThumbnailURL = IF(isSC, url, p.scThumbnailURL)
     WHERE p.id = projectID;
+END //
+
+-- Sharing, proofs and collaboration ------------------------------------------------------------------
+
+-- Shares the account's project as the posted document; gives the share's id, none when the account has no such project.
+CREATE PROCEDURE ShareUserProject(IN accountID CHAR(32), IN clientID CHAR(32), IN ratio DOUBLE, IN xml MEDIUMTEXT)
+BEGIN
+    INSERT INTO UserProjectShared (accountID, clientID, projectID, ratio, xml)
+        SELECT accountID, clientID, p.id, ratio, xml FROM UserProjects p WHERE p.accountID = accountID AND p.clientID = clientID;
+    IF ROW_COUNT() > 0 THEN
+        SELECT LAST_INSERT_ID() AS id;
+    END IF;
+END //
+
+CREATE PROCEDURE GetUserProjectShared(IN sharePK BIGINT)
+BEGIN
+    SELECT s.id, s.accountID, s.clientID, s.ratio FROM UserProjectShared s WHERE s.id = sharePK;
+END //
+
+-- The account's shares between the dates (either may be null), the latest first.
+CREATE PROCEDURE GetUserProjectShares(IN accountID CHAR(32), IN fromDate DATETIME, IN toDate DATETIME)
+BEGIN
+    SELECT s.id, s.clientID, s.projectID, p.name, s.shared
+    FROM UserProjectShared s JOIN UserProjects p ON p.id = s.projectID
+    WHERE s.accountID = accountID AND (fromDate IS NULL OR s.shared >= fromDate) AND (toDate IS NULL OR s.shared <= toDate)
+    ORDER BY s.shared DESC, s.id DESC;
+END //
+
+-- Records a proof asked for the account's project; gives the number of projects found (0 or 1).
+CREATE PROCEDURE RequestUserProjectProof(IN projectID BIGINT, IN accountID CHAR(32), IN clientID CHAR(32), IN proofType INT,
+    IN pagesToRender VARCHAR(1000), IN xml MEDIUMTEXT)
+BEGIN
+    INSERT INTO ProofRequests (projectID, accountID, clientID, proofType, pagesToRender, xml)
+        SELECT p.id, accountID, clientID, proofType, pagesToRender, xml FROM UserProjects p
+        WHERE p.id = projectID AND p.accountID = accountID AND p.clientID = clientID;
+    SELECT ROW_COUNT() AS found;
+END //
+
+-- Invites the e-mail address to the project, when the account may act on it; gives the invitation's id and the
+-- project's name, nothing otherwise.
+CREATE PROCEDURE AddCollaborationRequest(IN accountID CHAR(32), IN projectID BIGINT, IN email VARCHAR(255), IN role VARCHAR(50), IN xml MEDIUMTEXT)
+BEGIN
+    INSERT INTO CollaborationRequests (projectID, fromAccountID, email, role, xml)
+        SELECT p.id, accountID, email, role, xml FROM UserProjects p
+        WHERE p.id = projectID AND (p.accountID = accountID OR EXISTS (SELECT 1 FROM ProjectTeam t WHERE t.projectID = p.id AND t.accountID = accountID));
+    IF ROW_COUNT() > 0 THEN
+        SELECT LAST_INSERT_ID() AS id, p.name FROM UserProjects p WHERE p.id = projectID;
+    END IF;
+END //
+
+-- The account whose e-mail address was invited joins the project's team; gives the project's id, nothing when the
+-- invitation is not the account's.
+CREATE PROCEDURE AcceptCollaborationRequest(IN accountID CHAR(32), IN requestID BIGINT)
+BEGIN
+    DECLARE invitedProject BIGINT DEFAULT NULL;
+    DECLARE invitedRole VARCHAR(50);
+    SELECT r.projectID, r.role INTO invitedProject, invitedRole FROM CollaborationRequests r JOIN Accounts a ON a.email = r.email
+        WHERE r.id = requestID AND a.id = accountID AND (r.acceptedBy IS NULL OR r.acceptedBy = accountID);
+    IF invitedProject IS NOT NULL THEN
+        UPDATE CollaborationRequests r SET r.acceptedBy = accountID WHERE r.id = requestID;
+        INSERT IGNORE INTO ProjectTeam (projectID, accountID, role) VALUES (invitedProject, accountID, invitedRole);
+        SELECT invitedProject AS projectID;
+    END IF;
+END //
+
+-- The project's owner and team.
+CREATE PROCEDURE GetProjectTeam(IN projectID BIGINT)
+BEGIN
+    SELECT a.id, a.email, a.firstName, a.lastName, 'owner' AS role, 1 AS isOwner
+        FROM UserProjects p JOIN Accounts a ON a.id = p.accountID WHERE p.id = projectID
+    UNION ALL
+    SELECT a.id, a.email, a.firstName, a.lastName, t.role, 0 FROM ProjectTeam t JOIN Accounts a ON a.id = t.accountID WHERE t.projectID = projectID
+    ORDER BY isOwner DESC, email;
+END //
+
+-- Changes (remove 0) or removes (remove 1) a member of the project's team, when the account owns the project;
+-- gives the number of projects found (0 or 1).
+CREATE PROCEDURE UpdateProjectTeamMember(IN accountID CHAR(32), IN projectID BIGINT, IN memberID CHAR(32), IN role VARCHAR(50), IN remove BOOL)
+BEGIN
+    IF EXISTS (SELECT 1 FROM UserProjects p WHERE p.id = projectID AND p.accountID = accountID) THEN
+        IF remove THEN
+            DELETE FROM ProjectTeam WHERE ProjectTeam.projectID = projectID AND ProjectTeam.accountID = memberID;
+            DELETE FROM SectionCheckouts WHERE SectionCheckouts.projectID = projectID AND SectionCheckouts.accountID = memberID;
+        ELSE
+            UPDATE ProjectTeam t SET t.role = role WHERE t.projectID = projectID AND t.accountID = memberID;
+        END IF;
+        SELECT 1 AS found;
+    ELSE
+        SELECT 0 AS found;
+    END IF;
+END //
+
+-- Checks the section out to the account, or takes it from another holder when the project's owner overrides;
+-- gives the holder afterwards (found 0 when the account may not act on the project).
+CREATE PROCEDURE CheckoutProjectSection(IN accountID CHAR(32), IN projectID BIGINT, IN installationID CHAR(32), IN sectionID CHAR(32), IN overrideOwner BOOL)
+BEGIN
+    DECLARE isOwner BOOL DEFAULT NULL;
+    SELECT p.accountID = accountID INTO isOwner FROM UserProjects p
+        WHERE p.id = projectID AND (p.accountID = accountID OR EXISTS (SELECT 1 FROM ProjectTeam t WHERE t.projectID = p.id AND t.accountID = accountID));
+    IF isOwner IS NULL THEN
+        SELECT 0 AS found;
+    ELSE
+        INSERT INTO SectionCheckouts (projectID, sectionID, accountID, installationID) VALUES (projectID, sectionID, accountID, installationID)
+            ON DUPLICATE KEY UPDATE
+                SectionCheckouts.installationID = IF(SectionCheckouts.accountID = accountID OR (overrideOwner AND isOwner), installationID, SectionCheckouts.installationID),
+                SectionCheckouts.since = IF(SectionCheckouts.accountID = accountID OR (overrideOwner AND isOwner), CURRENT_TIMESTAMP, SectionCheckouts.since),
+                SectionCheckouts.accountID = IF(SectionCheckouts.accountID = accountID OR (overrideOwner AND isOwner), accountID, SectionCheckouts.accountID);
+        SELECT 1 AS found, c.accountID, a.email, c.since FROM SectionCheckouts c JOIN Accounts a ON a.id = c.accountID
+            WHERE c.projectID = projectID AND c.sectionID = sectionID;
+    END IF;
+END //
+
+-- Checks the section in, when the account holds it or the project's owner overrides; gives found 0 when the account
+-- may not act on the project, and the holder when another account keeps it.
+CREATE PROCEDURE CheckinProjectSection(IN accountID CHAR(32), IN projectID BIGINT, IN sectionID CHAR(32), IN overrideOwner BOOL)
+BEGIN
+    DECLARE isOwner BOOL DEFAULT NULL;
+    SELECT p.accountID = accountID INTO isOwner FROM UserProjects p
+        WHERE p.id = projectID AND (p.accountID = accountID OR EXISTS (SELECT 1 FROM ProjectTeam t WHERE t.projectID = p.id AND t.accountID = accountID));
+    IF isOwner IS NULL THEN
+        SELECT 0 AS found;
+    ELSE
+        DELETE FROM SectionCheckouts WHERE SectionCheckouts.projectID = projectID AND SectionCheckouts.sectionID = sectionID
+            AND (SectionCheckouts.accountID = accountID OR (overrideOwner AND isOwner));
+        SELECT 1 AS found, (SELECT c.accountID FROM SectionCheckouts c WHERE c.projectID = projectID AND c.sectionID = sectionID) AS accountID;
+    END IF;
+END //
+
+-- The project's checked-out sections, when the account may act on it.
+CREATE PROCEDURE GetProjectSectionCheckouts(IN accountID CHAR(32), IN projectID BIGINT)
+BEGIN
+    SELECT c.sectionID, a.email, c.since FROM SectionCheckouts c JOIN Accounts a ON a.id = c.accountID JOIN UserProjects p ON p.id = c.projectID
+    WHERE c.projectID = projectID AND (p.accountID = accountID OR EXISTS (SELECT 1 FROM ProjectTeam t WHERE t.projectID = p.id AND t.accountID = accountID))
+    ORDER BY c.since, c.sectionID;
 END //
 
 DELIMITER ;

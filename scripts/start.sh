@@ -41,9 +41,9 @@ if [ ! -f "$var/run/fastcgi.pid" ] || ! kill -0 "$(cat "$var/run/fastcgi.pid")" 
     echo $! > "$var/run/fastcgi.pid"
 fi
 
-# The stand-ins of the services on other servers (project cache, ...), stubs/Services
+# The stand-ins of the services on other servers (project cache, reCAPTCHA, ...), stubs/Services
 if [ ! -f "$var/run/services.pid" ] || ! kill -0 "$(cat "$var/run/services.pid")" 2>/dev/null; then
-    dotnet "$var/services/bin/Services.dll" "$var/services" >"$var/log/services.log" 2>&1 &
+    dotnet "$var/services/bin/Services.dll" "$var/services" "$root/config/Pilot.xml" >"$var/log/services.log" 2>&1 &
     echo $! > "$var/run/services.pid"
 fi
 

@@ -17,6 +17,7 @@ namespace LandaLin.Core
         Raw = 4,
         LogFile = 5,
         UploadFile = 6,
+        Thumb150 = 7,
     }
 
     /// <summary>

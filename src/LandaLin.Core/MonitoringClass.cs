@@ -74,5 +74,47 @@ namespace LandaLin.Core
         public void ProjectThumbnailUploadCall() { Add("ProjectThumbnailUpload"); }
         public void ProjectThumbnailUploadSuccessCall() { Add("ProjectThumbnailUploadSuccess"); }
         public void ProjectThumbnailUploadResponseTime(long ticks) { Add("ProjectThumbnailUploadTicks", ticks); }
+
+        public void ProjectViewCall() { Add("ProjectView"); }
+
+        public void ProjectShareHistoryCall() { Add("ProjectShareHistory"); }
+        public void ProjectShareHistorySuccessCall() { Add("ProjectShareHistorySuccess"); }
+        public void ProjectShareHistoryResponseTime(long ticks) { Add("ProjectShareHistoryTicks", ticks); }
+
+        public void ProjectShareListCall() { Add("ProjectShareList"); }
+        public void ProjectShareListSuccessCall() { Add("ProjectShareListSuccess"); }
+        public void ProjectShareListResponseTime(long ticks) { Add("ProjectShareListTicks", ticks); }
+
+        public void ProjectCollaborationRequestCall() { Add("ProjectCollaborationRequest"); }
+        public void ProjectCollaborationRequestSuccessCall() { Add("ProjectCollaborationRequestSuccess"); }
+        public void ProjectCollaborationRequestResponseTime(long ticks) { Add("ProjectCollaborationRequestTicks", ticks); }
+
+        public void ProjectCollaborationAcceptRequestCall() { Add("ProjectCollaborationAcceptRequest"); }
+        public void ProjectCollaborationAcceptRequestSuccessCall() { Add("ProjectCollaborationAcceptRequestSuccess"); }
+        public void ProjectCollaborationAcceptRequestResponseTime(long ticks) { Add("ProjectCollaborationAcceptRequestTicks", ticks); }
+
+        public void ProjectCollaborationTeamListCall() { Add("ProjectCollaborationTeamList"); }
+        public void ProjectCollaborationTeamListSuccessCall() { Add("ProjectCollaborationTeamListSuccess"); }
+        public void ProjectCollaborationTeamListResponseTime(long ticks) { Add("ProjectCollaborationTeamListTicks", ticks); }
+
+        public void ProjectCollaborationTeamEditCall() { Add("ProjectCollaborationTeamEdit"); }
+        public void ProjectCollaborationTeamEditSuccessCall() { Add("ProjectCollaborationTeamEditSuccess"); }
+        public void ProjectCollaborationTeamEditResponseTime(long ticks) { Add("ProjectCollaborationTeamEditTicks", ticks); }
+
+        public void ProjectCollaborationTeamDeleteCall() { Add("ProjectCollaborationTeamDelete"); }
+        public void ProjectCollaborationTeamDeleteSuccessCall() { Add("ProjectCollaborationTeamDeleteSuccess"); }
+        public void ProjectCollaborationTeamDeleteResponseTime(long ticks) { Add("ProjectCollaborationTeamDeleteTicks", ticks); }
+
+        public void ProjectSectionCheckoutCall() { Add("ProjectSectionCheckout"); }
+        public void ProjectSectionCheckoutSuccessCall() { Add("ProjectSectionCheckoutSuccess"); }
+        public void ProjectSectionCheckoutResponseTime(long ticks) { Add("ProjectSectionCheckoutTicks", ticks); }
+
+        public void ProjectSectionCheckinCall() { Add("ProjectSectionCheckin"); }
+        public void ProjectSectionCheckinSuccessCall() { Add("ProjectSectionCheckinSuccess"); }
+        public void ProjectSectionCheckinResponseTime(long ticks) { Add("ProjectSectionCheckinTicks", ticks); }
+
+        public void ProjectSectionCheckoutListCall() { Add("ProjectSectionCheckoutList"); }
+        public void ProjectSectionCheckoutListSuccessCall() { Add("ProjectSectionCheckoutListSuccess"); }
+        public void ProjectSectionCheckoutListResponseTime(long ticks) { Add("ProjectSectionCheckoutListTicks", ticks); }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Net.Http;
 using System.Xml.Linq;
 
 namespace Backend.Tests
@@ -31,6 +33,34 @@ namespace Backend.Tests
             account.AccountID = (string)registered.Element("accountID");
             account.Token = (string)registered.Element("token");
             return account;
+        }
+    }
+
+    /// <summary>
+    /// A project of an account's, uploaded as the clients do.
+    /// </summary>
+    public static class TestProject
+    {
+        /// <summary>
+        /// A document with the images and two pages, 1.5 times as wide as high.
+        /// </summary>
+        public static string Xml(Guid projectClientID, params Guid[] images)
+        {
+            return "<Project><id>" + projectClientID + "</id><name>Pictures</name><ratio>1.5</ratio><images>"
+                + string.Concat(images.Select(i => "<image><id>" + i + "</id><isServerResource>false</isServerResource></image>"))
+                + "</images><pages><page><id>" + Guid.NewGuid() + "</id></page><page><id>" + Guid.NewGuid() + "</id></page></pages></Project>";
+        }
+
+        /// <summary>
+        /// Uploads the project and gives its id.
+        /// </summary>
+        public static long Upload(TestAccount account, Guid projectClientID, params Guid[] images)
+        {
+            var form = new MultipartFormDataContent();
+            form.Add(new StringContent(Xml(projectClientID, images)), "projectXML", "project.xml");
+            form.Add(new StringContent(account.InstallationID.ToString()), "installationID");
+            form.Add(new StringContent(account.Token), "token");
+            return (long)XElement.Parse(Site.Post("UserProjectUpload.aspx", form)).Element("projectID");
         }
     }
 }

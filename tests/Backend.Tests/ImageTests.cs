@@ -53,17 +53,6 @@ namespace Backend.Tests
             return XElement.Parse(Post(Upload, account, file, new[] { ("clientID", clientID.ToString()), ("fileType", "0") }.Concat(fields).ToArray()));
         }
 
-        private static long NewProject(TestAccount account, Guid projectClientID, params Guid[] images)
-        {
-            var form = new MultipartFormDataContent();
-            form.Add(new StringContent("<Project><id>" + projectClientID + "</id><name>Pictures</name><images>"
-                + string.Concat(images.Select(i => "<image><id>" + i + "</id><isServerResource>false</isServerResource></image>"))
-                + "</images><pages><page><id>" + Guid.NewGuid() + "</id></page></pages></Project>"), "projectXML", "project.xml");
-            form.Add(new StringContent(account.InstallationID.ToString()), "installationID");
-            form.Add(new StringContent(account.Token), "token");
-            return (long)XElement.Parse(Site.Post("UserProjectUpload.aspx", form)).Element("projectID");
-        }
-
         private static int Files(Guid clientID)
         {
             return Convert.ToInt32(Site.Scalar("SELECT COUNT(*) FROM UserImageFiles f JOIN UserImages i ON i.id = f.userImageID WHERE i.clientID = @c",
@@ -97,7 +86,7 @@ namespace Backend.Tests
         {
             var account = TestAccount.Register();
             Guid png = Guid.NewGuid(), pdf = Guid.NewGuid(), raw = Guid.NewGuid();
-            long projectID = NewProject(account, Guid.NewGuid());
+            long projectID = TestProject.Upload(account, Guid.NewGuid());
 
             Assert.Equal(0, Site.Result(UploadImage(account, Data("image.png"), png, ("fileHash", Md5(Data("image.png"))))));
             Assert.True(File.Exists(StoredFile(account, png, png.ToString("N") + ".png")));
@@ -132,7 +121,7 @@ namespace Backend.Tests
         public void UserImageUpload_SendsTheChangesetsToTheProjectCache()
         {
             var account = TestAccount.Register();
-            long projectID = NewProject(account, Guid.NewGuid());
+            long projectID = TestProject.Upload(account, Guid.NewGuid());
 
             string reply = Post(Upload, account, Data("image.png"), ("clientID", Guid.NewGuid().ToString()), ("fileType", "1"), ("sendChangesets", "1"),
                 ("projectID", projectID.ToString()), ("csDateTaken", "2026-01-01"), ("csDateLastModified", "2026-01-02"), ("csFilename", "red.png"), ("sectionID", "s1"));
@@ -160,7 +149,7 @@ namespace Backend.Tests
         {
             var account = TestAccount.Register();
             Guid uploaded = Guid.NewGuid(), missing = Guid.NewGuid(), project = Guid.NewGuid();
-            NewProject(account, project, uploaded, missing);
+            TestProject.Upload(account, project, uploaded, missing);
             UploadImage(account, Data("image.png"), uploaded);
             string key = "images/" + account.AccountID + "/" + uploaded.ToString("N") + "/" + uploaded.ToString("N") + ".png";
 
@@ -183,7 +172,7 @@ namespace Backend.Tests
         {
             var account = TestAccount.Register();
             var clientID = Guid.NewGuid();
-            long projectID = NewProject(account, Guid.NewGuid());
+            long projectID = TestProject.Upload(account, Guid.NewGuid());
             UploadImage(account, Data("photo.jpg"), clientID);
             File.WriteAllBytes(StoredFile(account, clientID, "p_" + clientID.ToString("N") + ".jpg"), Data("photo.jpg"));
 
@@ -198,7 +187,7 @@ namespace Backend.Tests
         public void Thumbnails_AreStoredAndTheirUrlsServeThem()
         {
             var account = TestAccount.Register();
-            long projectID = NewProject(account, Guid.NewGuid());
+            long projectID = TestProject.Upload(account, Guid.NewGuid());
             var page = Guid.NewGuid();
 
             Assert.Equal(0, Site.Result(XElement.Parse(Post("Vellevan_Server_CALLEFEN/Vellevan_Server/UserProjectThumbnailUpload.aspx", account,

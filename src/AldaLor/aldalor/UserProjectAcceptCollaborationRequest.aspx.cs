@@ -129,7 +129,7 @@ public class UserProjectAcceptCollaborationRequest : System.Web.UI.Page
             _installationID = new Guid(Request.Params["installationID"]);
 
             //get token
-            if ((TokenHelper.CheckToken(Request.Params["token"], _installationID, out accountTokenUnEncrypted, out resultXML, true)) != ReturnCodes.ReturnOk)
+            if ((TokenHelper.CheckToken(Request.Params["token"], _installationID, ref accountTokenUnEncrypted, ref resultXML, true)) != ReturnCodes.ReturnOk)
                 return false;
 
             //invitationID

@@ -153,7 +153,7 @@ public class UserProjectCollaborationRequest : System.Web.UI.Page
 
             //get token
             String tempTokenString = Request.Params["token"] ?? Request["tokenData"];
-            if ((TokenHelper.CheckToken(tempTokenString, _installationID, out accountTokenUnEncrypted, out resultXML, true)) != ReturnCodes.ReturnOk)
+            if ((TokenHelper.CheckToken(tempTokenString, _installationID, ref accountTokenUnEncrypted, ref resultXML, true)) != ReturnCodes.ReturnOk)
                 return false;
 
             //projectID

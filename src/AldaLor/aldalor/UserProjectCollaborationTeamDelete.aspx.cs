@@ -151,7 +151,7 @@ public class UserProjectCollaborationTeamDelete : System.Web.UI.Page
 
             //get token
             String tempTokenString = Request.Params["token"] ?? Request["tokenData"];
-            if ((TokenHelper.CheckToken(tempTokenString, new Guid(_installationID), out accountTokenUnEncrypted, out resultXML, false)) != ReturnCodes.ReturnOk)
+            if ((TokenHelper.CheckToken(tempTokenString, new Guid(_installationID), ref accountTokenUnEncrypted, ref resultXML, false)) != ReturnCodes.ReturnOk)
                 return false;
 
             //projectID

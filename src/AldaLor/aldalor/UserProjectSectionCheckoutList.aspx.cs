@@ -117,7 +117,7 @@ public class UserProjectSectionCheckoutList : System.Web.UI.Page
             _installationID = new Guid(Request.Params["installationID"]).ToString("N"); ;
 
             //get token
-            if ((TokenHelper.CheckToken(Request.Params["token"], new Guid(_installationID), out accountTokenUnEncrypted, out resultXML, false)) != ReturnCodes.ReturnOk)
+            if ((TokenHelper.CheckToken(Request.Params["token"], new Guid(_installationID), ref accountTokenUnEncrypted, ref resultXML, false)) != ReturnCodes.ReturnOk)
                 return false;
 
             //projectID

@@ -22,7 +22,7 @@ namespace LandaLin.Core.DataAccessServices
     /// or by their owner and client id (a GUID, dashed or "N"). The latest document read is kept in the cache
     /// directory, {globalCacheDirectory}projects/{owner}/{clientID}.xml, until the project is purged.
     /// </summary>
-    public class DALUserProject : DALBaseDataAccessService
+    public partial class DALUserProject : DALBaseDataAccessService
     {
         private static readonly XmlSerializer projectSerializer = new XmlSerializer(typeof(Project));
 

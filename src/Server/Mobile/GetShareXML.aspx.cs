@@ -13,13 +13,10 @@ using System.IO.Compression;
 using LandaLin.Core;
 using LandaLin.Core.Objects;
 using LandaLin.Core.DataAccessServices;
-using LandaLin.Core.Data.AdventureWorksLT2008_T4_POCO_Templates;
 using LandaLin.Core.Schemas;
-using LandaLin.Core.Workflows.ContentDataAdapters;
 using LandaLin.Core.Logger;
 using LandaLin.Core.Schemas.RendererProject;
 using LandaLin.Core.Utility;
-using LandaLin.Core.Objects.ObjectExtensions;
 using LandaLin.Core.Helpers;
 
 using Newtonsoft.Json;
@@ -27,7 +24,6 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Bson;
 
 using System.Xml.Linq;
-using LandaLin.Core.Objects.RendererObjects;
 
 namespace Server.Mobile
 {

@@ -12,12 +12,9 @@ namespace LandaLin.Core.Web
 
     using LandaLin.Core.Objects;
     using LandaLin.Core.DataAccessServices;
-    using LandaLin.Core.XmlServices;
     using LandaLin.Core.Schemas;
     using LandaLin.Core;
 
-    using LandaLin.Core.ThreeSharpWrapper.TransferMonitor;
-    using LandaLin.Core.ThreeSharpWrapper.Request;
 
     using LandaLin.Core.Logger;
     using System.Runtime.InteropServices;
