@@ -38,3 +38,57 @@ INSERT INTO Resources (resourceKey, language, resourceValue) VALUES
 INSERT INTO S3Buckets (id, name, prefix, organization, flags, imageTypes, accessKeyID, accessSecretKey) VALUES
     (1, 'vellevan-user-images', 'images', 'YB', 0, '0,1,2,3,4,5,6', 'local-access-key', 'local-secret-key'),
     (2, 'vellevan-page-thumbnails', 'thumbnails', 'YB', 1, '', 'local-access-key', 'local-secret-key');
+
+-- The product sub types (styles) of books (client type 101) and cards (102), with their pages' aspect ratio.
+INSERT INTO ProductSubTypes (productTypePK, clientTypeID, name, ratio) VALUES
+    (1, 101, 'Square book 8x8', 1.0000),
+    (2, 101, 'Landscape book 11x8.5', 1.2941),
+    (1, 102, 'Folded card 5x7', 0.7143);
+
+-- Layout categories and a page layout with two wells and a caption.
+INSERT INTO LayoutCategories (id, parentID, clientTypeID, resourceKey) VALUES
+    (1, NULL, 101, 'LayoutCategoryOnePhoto'),
+    (2, NULL, 101, 'LayoutCategoryCollage'),
+    (3, NULL, 102, 'LayoutCategoryCards');
+
+INSERT INTO Resources (resourceKey, language, resourceValue) VALUES
+    ('LayoutCategoryOnePhoto', 'en', 'One photo'),
+    ('LayoutCategoryOnePhoto', 'fr', 'Une photo'),
+    ('LayoutCategoryCollage', 'en', 'Collage'),
+    ('LayoutCategoryCards', 'en', 'Cards'),
+    ('SectionPeople', 'en', 'People'),
+    ('SectionPeople', 'fr', 'Personnes'),
+    ('SectionEvents', 'en', 'Events');
+
+INSERT INTO Layouts (id, clientTypeID, applyTo, author) VALUES
+    ('a1000000000000000000000000000001', 101, 'P', '00000000000000000000000000000000');
+
+INSERT INTO LayoutWells (layoutPK, pageIndex, shadow, whiteBorder, layoutX, layoutY, layoutRotation, layoutWidth, layoutHeight, maskShape) VALUES
+    ('a1000000000000000000000000000001', 1, 0, 1, 0.05, 0.05, 0, 0.9, 0.6, NULL),
+    ('a1000000000000000000000000000001', 2, 1, 0, 0.05, 0.7, 0, 0.4, 0.25, 'circle');
+
+INSERT INTO LayoutCaptions (layoutPK, captionIndex, captionLocationX, captionLocationY, captionWidth, captionHeight, captionJustification,
+    fontPK, fontSize, fontStyle, fontColor) VALUES
+    ('a1000000000000000000000000000001', 0, 0.5, 0.7, 0.45, 0.1, 'Center', 'Arial', 14, 'Regular', '0');
+
+INSERT INTO LayoutCategoryLayouts (layoutCategoryPK, layoutPK) VALUES (1, 'a1000000000000000000000000000001');
+
+INSERT INTO Sections (id, resourceKey, sortOrder) VALUES (1, 'SectionPeople', 1), (2, 'SectionEvents', 2);
+
+INSERT INTO Corners (id, name, image) VALUES
+    (1, 'Rounded', 'http://127.0.0.1:8080/s3/vellevan-mds/corners/rounded.png'),
+    (2, 'Ornate', 'http://127.0.0.1:8080/s3/vellevan-mds/corners/ornate.png');
+
+-- Themes, one of them with a background.
+INSERT INTO Themes (id, name, clientTypeID, status, authorID) VALUES
+    (1, 'Classic', 101, 'P', 'designer1'),
+    (2, 'Modern', 101, 'R', 'designer1'),
+    (3, 'Draft', 102, 'W', 'designer2');
+
+INSERT INTO MDSResources (id, productType, assetType, name, thumbnail, lowres, highres) VALUES
+    ('b1000000000000000000000000000001', 1, 1, 'Linen',
+     'http://127.0.0.1:8080/s3/vellevan-mds/resources/b1000000000000000000000000000001/thumbnail.jpg',
+     'http://127.0.0.1:8080/s3/vellevan-mds/resources/b1000000000000000000000000000001/lowres.jpg',
+     'http://127.0.0.1:8080/s3/vellevan-mds/resources/b1000000000000000000000000000001/highres.jpg');
+
+INSERT INTO ThemeBackgrounds (themeID, backgroundID, sortOrder) VALUES (1, 'b1000000000000000000000000000001', 1);

@@ -239,6 +239,142 @@ CREATE TABLE SectionCheckouts (
     PRIMARY KEY (projectID, sectionID)
 );
 
+-- Layouts, sections, backgrounds and MDS resources ------------------------------------------------
+
+-- The products' sub types (styles) of a client type (101 books, 102 cards, ...), with their pages' aspect ratio.
+CREATE TABLE ProductSubTypes (
+    productTypePK INT NOT NULL,
+    clientTypeID INT NOT NULL,
+    name VARCHAR(100) NOT NULL,
+    ratio DECIMAL(8, 4) NOT NULL,
+    PRIMARY KEY (productTypePK, clientTypeID)
+);
+
+-- Layout categories, named by a resource key (Resources); a sub category names its parent.
+CREATE TABLE LayoutCategories (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    parentID INT NULL,
+    clientTypeID INT NOT NULL,
+    resourceKey VARCHAR(50) NULL,
+    name VARCHAR(100) NULL
+);
+
+-- Page layouts: where a page's image wells and captions go (SubmitLayout).
+CREATE TABLE Layouts (
+    id CHAR(32) NOT NULL PRIMARY KEY,
+    clientTypeID INT NOT NULL,
+    applyTo VARCHAR(20) NOT NULL,
+    author CHAR(32) NOT NULL,
+    created DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+CREATE TABLE LayoutWells (
+    layoutPK CHAR(32) NOT NULL,
+    pageIndex INT NOT NULL,
+    shadow TINYINT NOT NULL,
+    whiteBorder TINYINT NOT NULL,
+    layoutX FLOAT NOT NULL,
+    layoutY FLOAT NOT NULL,
+    layoutRotation FLOAT NOT NULL,
+    layoutWidth FLOAT NOT NULL,
+    layoutHeight FLOAT NOT NULL,
+    maskShape VARCHAR(100) NULL,
+    PRIMARY KEY (layoutPK, pageIndex),
+    FOREIGN KEY (layoutPK) REFERENCES Layouts (id)
+);
+
+CREATE TABLE LayoutCaptions (
+    layoutPK CHAR(32) NOT NULL,
+    captionIndex INT NOT NULL,
+    captionLocationX FLOAT NOT NULL,
+    captionLocationY FLOAT NOT NULL,
+    captionWidth FLOAT NOT NULL,
+    captionHeight FLOAT NOT NULL,
+    captionJustification VARCHAR(10) NOT NULL,
+    fontPK VARCHAR(100) NOT NULL,
+    fontSize FLOAT NOT NULL,
+    fontStyle VARCHAR(10) NOT NULL,
+    fontColor VARCHAR(20) NOT NULL,
+    PRIMARY KEY (layoutPK, captionIndex),
+    FOREIGN KEY (layoutPK) REFERENCES Layouts (id)
+);
+
+CREATE TABLE LayoutCategoryLayouts (
+    layoutCategoryPK INT NOT NULL,
+    layoutPK CHAR(32) NOT NULL,
+    PRIMARY KEY (layoutCategoryPK, layoutPK),
+    FOREIGN KEY (layoutCategoryPK) REFERENCES LayoutCategories (id),
+    FOREIGN KEY (layoutPK) REFERENCES Layouts (id)
+);
+
+-- The design system's (MDS) layouts of a product sub type, as the designers' XML, with their status:
+-- W work in progress, R ready for review, P published.
+CREATE TABLE MDSLayouts (
+    id CHAR(32) NOT NULL PRIMARY KEY,
+    type INT NOT NULL,
+    clientTypeId INT NOT NULL,
+    status CHAR(1) NOT NULL DEFAULT 'W',
+    layoutXml MEDIUMTEXT NOT NULL,
+    authorId VARCHAR(100) NULL,
+    category INT NULL,
+    subcategory INT NULL,
+    name VARCHAR(255) NULL,
+    isCategoryDefault BOOL NOT NULL DEFAULT 0,
+    modified DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+-- Themes (designs) of a client type, with their status as for MDS layouts.
+CREATE TABLE Themes (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    name VARCHAR(255) NOT NULL,
+    clientTypeID INT NOT NULL,
+    status CHAR(1) NOT NULL DEFAULT 'W',
+    authorID VARCHAR(100) NULL
+);
+
+-- The book sections, named by a resource key.
+CREATE TABLE Sections (
+    id INT NOT NULL PRIMARY KEY,
+    resourceKey VARCHAR(50) NOT NULL,
+    sortOrder INT NOT NULL DEFAULT 0
+);
+
+-- Decorative page corners.
+CREATE TABLE Corners (
+    id INT NOT NULL PRIMARY KEY,
+    name VARCHAR(100) NOT NULL,
+    image VARCHAR(500) NOT NULL
+);
+
+-- The design system's resources in the MDS bucket (backgrounds, thumbnails, stickers), one row a product type
+-- (-1 for any), with the URLs of their renditions.
+CREATE TABLE MDSResources (
+    id CHAR(32) NOT NULL,
+    productType INT NOT NULL,
+    assetType INT NOT NULL,
+    ownerID CHAR(32) NULL,
+    name VARCHAR(255) NOT NULL,
+    thumbnail VARCHAR(500) NOT NULL,
+    lowres VARCHAR(500) NOT NULL,
+    highres VARCHAR(500) NOT NULL,
+    fileHash CHAR(32) NULL,
+    categories VARCHAR(500) NULL,
+    tags VARCHAR(500) NULL,
+    designerName VARCHAR(100) NULL,
+    editorName VARCHAR(100) NULL,
+    created DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    PRIMARY KEY (id, productType)
+);
+
+-- The backgrounds of a theme.
+CREATE TABLE ThemeBackgrounds (
+    themeID INT NOT NULL,
+    backgroundID CHAR(32) NOT NULL,
+    sortOrder INT NOT NULL DEFAULT 0,
+    PRIMARY KEY (themeID, backgroundID),
+    FOREIGN KEY (themeID) REFERENCES Themes (id)
+);
+
 DELIMITER //
 
 -- The holidays of the groups in a comma-terminated list ("US,CA,"), or of every group when none is given,
@@ -643,6 +779,173 @@ BEGIN
     SELECT c.sectionID, a.email, c.since FROM SectionCheckouts c JOIN Accounts a ON a.id = c.accountID JOIN UserProjects p ON p.id = c.projectID
     WHERE c.projectID = projectID AND (p.accountID = accountID OR EXISTS (SELECT 1 FROM ProjectTeam t WHERE t.projectID = p.id AND t.accountID = accountID))
     ORDER BY c.since, c.sectionID;
+END //
+
+-- Layouts, sections, backgrounds and MDS resources --------------------------------------------------
+
+-- The layout categories of a client type (all with -1), named in the language (English, or their own name, else).
+CREATE PROCEDURE GetLayoutCategories(IN clientTypeID INT, IN `language` VARCHAR(10))
+BEGIN
+    SELECT c.id, c.parentID, c.clientTypeID, COALESCE(loc.resourceValue, en.resourceValue, c.name) AS name,
+        (SELECT COUNT(*) FROM LayoutCategoryLayouts l WHERE l.layoutCategoryPK = c.id) AS layouts
+    FROM LayoutCategories c
+    LEFT JOIN Resources en ON en.resourceKey = c.resourceKey AND en.language = 'en'
+    LEFT JOIN Resources loc ON loc.resourceKey = c.resourceKey AND loc.language = `language`
+    WHERE clientTypeID IS NULL OR clientTypeID < 0 OR c.clientTypeID = clientTypeID
+    ORDER BY c.id;
+END //
+
+-- The layouts of a client type and category (either may be null), with their categories.
+CREATE PROCEDURE GetLayouts(IN clientTypeID INT, IN layoutCategoryPK INT)
+BEGIN
+    SELECT l.id, l.clientTypeID, l.applyTo,
+        (SELECT GROUP_CONCAT(cl.layoutCategoryPK ORDER BY cl.layoutCategoryPK) FROM LayoutCategoryLayouts cl WHERE cl.layoutPK = l.id) AS categories
+    FROM Layouts l
+    WHERE (clientTypeID IS NULL OR l.clientTypeID = clientTypeID)
+        AND (layoutCategoryPK IS NULL OR EXISTS (SELECT 1 FROM LayoutCategoryLayouts cl WHERE cl.layoutPK = l.id AND cl.layoutCategoryPK = layoutCategoryPK))
+    ORDER BY l.created, l.id;
+END //
+
+CREATE PROCEDURE GetLayoutWells(IN layoutPK CHAR(32))
+BEGIN
+    SELECT * FROM LayoutWells w WHERE w.layoutPK = layoutPK ORDER BY w.pageIndex;
+END //
+
+CREATE PROCEDURE GetLayoutCaptions(IN layoutPK CHAR(32))
+BEGIN
+    SELECT * FROM LayoutCaptions c WHERE c.layoutPK = layoutPK ORDER BY c.captionIndex;
+END //
+
+-- A new layout; gives its id.
+CREATE PROCEDURE AddNewLayout(IN clientTypeID INT, IN applyTo VARCHAR(20), IN author CHAR(32))
+BEGIN
+    DECLARE layoutPK CHAR(32) DEFAULT REPLACE(UUID(), '-', '');
+    INSERT INTO Layouts (id, clientTypeID, applyTo, author) VALUES (layoutPK, clientTypeID, applyTo, author);
+    SELECT layoutPK;
+END //
+
+CREATE PROCEDURE AddLayoutWell(IN layoutPK CHAR(32), IN pageIndex INT, IN shadow TINYINT, IN whiteBorder TINYINT, IN layoutX FLOAT,
+    IN layoutY FLOAT, IN layoutRotation FLOAT, IN layoutWidth FLOAT, IN layoutHeight FLOAT, IN maskShape VARCHAR(100))
+BEGIN
+    INSERT INTO LayoutWells (layoutPK, pageIndex, shadow, whiteBorder, layoutX, layoutY, layoutRotation, layoutWidth, layoutHeight, maskShape)
+        VALUES (layoutPK, pageIndex, shadow, whiteBorder, layoutX, layoutY, layoutRotation, layoutWidth, layoutHeight, maskShape);
+END //
+
+CREATE PROCEDURE AddLayoutCaption(IN layoutPK CHAR(32), IN captionLocationX FLOAT, IN captionLocationY FLOAT, IN captionWidth FLOAT,
+    IN captionHeight FLOAT, IN captionJustification VARCHAR(10), IN fontPK VARCHAR(100), IN fontSize FLOAT, IN fontStyle VARCHAR(10),
+    IN fontColor VARCHAR(20), IN captionIndex INT)
+BEGIN
+    INSERT INTO LayoutCaptions (layoutPK, captionIndex, captionLocationX, captionLocationY, captionWidth, captionHeight,
+        captionJustification, fontPK, fontSize, fontStyle, fontColor)
+        VALUES (layoutPK, captionIndex, captionLocationX, captionLocationY, captionWidth, captionHeight,
+        captionJustification, fontPK, fontSize, fontStyle, fontColor);
+END //
+
+CREATE PROCEDURE AddLayoutToCategory(IN layoutCategoryPK INT, IN layoutPK CHAR(32))
+BEGIN
+    INSERT INTO LayoutCategoryLayouts (layoutCategoryPK, layoutPK) VALUES (layoutCategoryPK, layoutPK);
+END //
+
+-- The MDS layouts of a product sub type (any with null) and category (any with null), of a status (any with null).
+CREATE PROCEDURE GetMDSLayouts(IN type INT, IN category INT, IN status CHAR(1))
+BEGIN
+    SELECT * FROM MDSLayouts m
+    WHERE (type IS NULL OR m.type = type) AND (category IS NULL OR m.category = category OR m.subcategory = category)
+        AND (status IS NULL OR m.status = status)
+    ORDER BY m.type, m.isCategoryDefault DESC, m.name, m.id;
+END //
+
+-- Saves an MDS layout (a new one with status W); a new sub category (newSubcategory) goes under the category, and a
+-- category default takes the place of the category's previous one. Gives the layouts found (0 or 1).
+CREATE PROCEDURE SaveMDSLayout(IN id CHAR(32), IN isNew BOOL, IN type INT, IN clientTypeId INT, IN layoutXml MEDIUMTEXT, IN authorId VARCHAR(100),
+    IN category INT, IN subcategory INT, IN newSubcategory VARCHAR(100), IN name VARCHAR(255), IN makeCategoryDefault BOOL)
+BEGIN
+    IF newSubcategory IS NOT NULL THEN
+        INSERT INTO LayoutCategories (parentID, clientTypeID, name) VALUES (category, clientTypeId, newSubcategory);
+        SET subcategory = LAST_INSERT_ID();
+    END IF;
+    IF isNew THEN
+        INSERT INTO MDSLayouts (id, type, clientTypeId, layoutXml, authorId, category, subcategory, name)
+            VALUES (id, type, clientTypeId, layoutXml, authorId, category, subcategory, name);
+    ELSE
+        UPDATE MDSLayouts m SET m.type = type, m.clientTypeId = clientTypeId, m.layoutXml = layoutXml, m.authorId = authorId,
+            m.category = category, m.subcategory = subcategory, m.name = name, m.modified = CURRENT_TIMESTAMP
+        WHERE m.id = id;
+    END IF;
+    IF makeCategoryDefault AND EXISTS (SELECT 1 FROM MDSLayouts m WHERE m.id = id) THEN
+        UPDATE MDSLayouts m SET m.isCategoryDefault = (m.id = id) WHERE m.category = category AND m.type = type;
+    END IF;
+    SELECT COUNT(*) AS found FROM MDSLayouts m WHERE m.id = id;
+END //
+
+CREATE PROCEDURE UpdateMDSLayoutStatus(IN id CHAR(32), IN type INT, IN clientTypeId INT, IN status CHAR(1))
+BEGIN
+    UPDATE MDSLayouts m SET m.status = status, m.modified = CURRENT_TIMESTAMP WHERE m.id = id AND m.type = type AND m.clientTypeId = clientTypeId;
+    SELECT COUNT(*) AS found FROM MDSLayouts m WHERE m.id = id AND m.type = type AND m.clientTypeId = clientTypeId;
+END //
+
+-- The layouts with no MDS layout yet.
+CREATE PROCEDURE GetLayoutsToConvert()
+BEGIN
+    SELECT l.id, l.clientTypeID, l.applyTo, l.author,
+        (SELECT MIN(cl.layoutCategoryPK) FROM LayoutCategoryLayouts cl WHERE cl.layoutPK = l.id) AS category
+    FROM Layouts l WHERE NOT EXISTS (SELECT 1 FROM MDSLayouts m WHERE m.id = l.id);
+END //
+
+-- The number of MDS layouts and themes in a status, by client type.
+CREATE PROCEDURE GetStatusCounts(IN status CHAR(1))
+BEGIN
+    SELECT 'layouts' AS kind, m.clientTypeId, COUNT(*) AS count FROM MDSLayouts m WHERE m.status = status GROUP BY m.clientTypeId
+    UNION ALL
+    SELECT 'themes', t.clientTypeID, COUNT(*) FROM Themes t WHERE t.status = status GROUP BY t.clientTypeID
+    ORDER BY kind, clientTypeId;
+END //
+
+CREATE PROCEDURE GetThemesByStatus(IN status CHAR(1))
+BEGIN
+    SELECT t.id, t.name, t.clientTypeID, t.authorID FROM Themes t WHERE t.status = status ORDER BY t.id;
+END //
+
+CREATE PROCEDURE GetSections(IN sectionID INT, IN `language` VARCHAR(10))
+BEGIN
+    SELECT s.id, COALESCE(loc.resourceValue, en.resourceValue, s.resourceKey) AS name
+    FROM Sections s
+    LEFT JOIN Resources en ON en.resourceKey = s.resourceKey AND en.language = 'en'
+    LEFT JOIN Resources loc ON loc.resourceKey = s.resourceKey AND loc.language = `language`
+    WHERE sectionID < 0 OR s.id = sectionID
+    ORDER BY s.sortOrder, s.id;
+END //
+
+CREATE PROCEDURE GetCorners()
+BEGIN
+    SELECT * FROM Corners ORDER BY id;
+END //
+
+-- Adds (or replaces) a resource for a product type.
+CREATE PROCEDURE AddMDSResource(IN id CHAR(32), IN productType INT, IN assetType INT, IN ownerID CHAR(32), IN name VARCHAR(255),
+    IN thumbnail VARCHAR(500), IN lowres VARCHAR(500), IN highres VARCHAR(500), IN fileHash CHAR(32), IN categories VARCHAR(500),
+    IN tags VARCHAR(500), IN designerName VARCHAR(100), IN editorName VARCHAR(100))
+BEGIN
+    REPLACE INTO MDSResources (id, productType, assetType, ownerID, name, thumbnail, lowres, highres, fileHash, categories, tags, designerName, editorName)
+        VALUES (id, productType, assetType, ownerID, name, thumbnail, lowres, highres, fileHash, categories, tags, designerName, editorName);
+END //
+
+-- The resources of an id and asset type, for a product type (any with -1).
+CREATE PROCEDURE GetMDSResources(IN id CHAR(32), IN assetType INT, IN productType INT)
+BEGIN
+    SELECT * FROM MDSResources r
+    WHERE r.id = id AND r.assetType = assetType AND (productType < 0 OR r.productType = productType)
+    ORDER BY r.productType;
+END //
+
+-- The backgrounds of a theme (all themes' with null).
+CREATE PROCEDURE GetThemeBackgrounds(IN themeID INT)
+BEGIN
+    SELECT tb.themeID, r.id, r.name, r.thumbnail, r.lowres, r.highres
+    FROM ThemeBackgrounds tb JOIN MDSResources r ON r.id = tb.backgroundID AND r.assetType = 1
+    WHERE themeID IS NULL OR tb.themeID = themeID
+    GROUP BY tb.themeID, r.id
+    ORDER BY tb.themeID, tb.sortOrder, r.id;
 END //
 
 DELIMITER ;

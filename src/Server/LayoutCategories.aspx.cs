@@ -8,14 +8,9 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 
 using LandaLin.Core.Logger;
-using LandaLin.DSP;
 using LandaLin.Core;
-using LandaLin.WS;
-using LandaLin.AppServer.Schemas;
-using LandaLin.Core.Serializer;
 using LandaLin.Core.DataAccessServices;
 using LandaLin.Core.Utility;
-using LandaLin.Core.Schemas.Preferences;
 using Core.Helpers;
 
 

@@ -4,6 +4,9 @@
 //   POST /projectcache/changesets  the project cache: takes a project's changesets, {"projectID":..,"token":..,"changesets":[..]},
 //                                  appends them to {data}/projectcache/{projectID}.json (one line a changeset) and answers
 //                                  {"Result":0,"projectID":..,"received":n,"version":m}, m the changesets the project has now.
+//   GET /layouts/convert?path=http://{bucket}/{key}   the layout converter: reads the layout XML (gzipped or not) from the
+//                                  object store (Pilot s3StoreDirectory) and answers it as JSON: an element is an object
+//                                  of its attributes ("@name"), its children (an array where a name repeats) and its text ("#text").
 //   GET|POST /recaptcha/api/siteverify?secret=&response=   reCAPTCHA: {"success":true} for the site's secret (Pilot
 //                                  recaptchaSecretKey) and a response, {"success":false,"error-codes":[...]} otherwise.
 using System.Text.Json;
@@ -30,6 +33,42 @@ app.MapPost("/projectcache/changesets", async (HttpRequest request) =>
     }
     return Results.Json(new { Result = 0, projectID, received = changesets.Count, version }, new JsonSerializerOptions());
 });
+
+app.MapGet("/layouts/convert", (string path) =>
+{
+    var url = new Uri(path);
+    string file = Path.Combine(Environment.ExpandEnvironmentVariables(Setting("s3StoreDirectory")), url.Host, url.AbsolutePath.TrimStart('/'));
+    if (!File.Exists(file))
+    {
+        return Results.NotFound();
+    }
+    byte[] bytes = File.ReadAllBytes(file);
+    Stream content = new MemoryStream(bytes);
+    if (bytes.Length > 1 && bytes[0] == 0x1f && bytes[1] == 0x8b)
+    {
+        content = new System.IO.Compression.GZipStream(content, System.IO.Compression.CompressionMode.Decompress);
+    }
+    var root = System.Xml.Linq.XElement.Load(content);
+    return Results.Text(new JsonObject { [root.Name.LocalName] = ToJson(root) }.ToJsonString(), "application/json");
+});
+
+static JsonNode ToJson(System.Xml.Linq.XElement element)
+{
+    var json = new JsonObject();
+    foreach (var attribute in element.Attributes())
+    {
+        json["@" + attribute.Name.LocalName] = attribute.Value;
+    }
+    foreach (var group in element.Elements().GroupBy(e => e.Name.LocalName))
+    {
+        json[group.Key] = group.Count() == 1 ? ToJson(group.First()) : new JsonArray(group.Select(ToJson).ToArray());
+    }
+    if (!element.HasElements && element.Value.Length > 0)
+    {
+        json["#text"] = element.Value;
+    }
+    return json;
+}
 
 app.MapMethods("/recaptcha/api/siteverify", new[] { "GET", "POST" }, (HttpRequest request) =>
 {

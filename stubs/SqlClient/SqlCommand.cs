@@ -87,13 +87,14 @@ namespace System.Data.SqlClient
         }
 
         /// <summary>
-        /// [name] to `name`, SELECT TOP (n) ... to ... LIMIT n, SCOPE_IDENTITY() to LAST_INSERT_ID(), and
-        /// statements separated by blank lines joined with ';'.
+        /// [name] to `name`, SELECT TOP (n) ... to ... LIMIT n, SCOPE_IDENTITY() to LAST_INSERT_ID(), UNICODE(c) (a char
+        /// column compared with a char) to ORD(c), and statements separated by blank lines joined with ';'.
         /// </summary>
         private static string ToMariaDb(string sql)
         {
             sql = Regex.Replace(sql, @"\[([^\]]+)\]", "`$1`");
             sql = Regex.Replace(sql, @"CONVERT\(Int,\s*SCOPE_IDENTITY\(\)\)", "LAST_INSERT_ID()", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\bUNICODE\(", "ORD(");
             sql = Regex.Replace(sql, @"^SELECT TOP \(([^)]+)\) (.*)$", "SELECT $2 LIMIT $1", RegexOptions.Singleline);
             return Regex.Replace(sql, @"\r?\n\s*\r?\n", ";\n");
         }

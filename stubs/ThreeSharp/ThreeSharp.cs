@@ -61,6 +61,34 @@ namespace Affirma.ThreeSharp.Wrapper
             Put(bucket, key, System.Text.Encoding.UTF8.GetBytes(data));
         }
 
+        public void AddStreamObject(string bucket, string key, Stream content, bool isPublic)
+        {
+            var bytes = new MemoryStream();
+            content.CopyTo(bytes);
+            Put(bucket, key, bytes.ToArray());
+        }
+
+        /// <summary>
+        /// Copies an object to another key; NoSuchKey when there is none.
+        /// </summary>
+        public void CopyObject(string sourceBucket, string sourceKey, string bucket, string key)
+        {
+            string path = ObjectPath(sourceBucket, sourceKey);
+            if (!File.Exists(path))
+            {
+                throw new ThreeSharpException("NoSuchKey: " + sourceBucket + "/" + sourceKey);
+            }
+            Put(bucket, key, File.ReadAllBytes(path));
+        }
+
+        /// <summary>
+        /// Deletes an object; deleting one that is not there succeeds, as in S3.
+        /// </summary>
+        public void DeleteObject(string bucket, string key)
+        {
+            File.Delete(ObjectPath(bucket, key));
+        }
+
         /// <summary>
         /// Copies the object into a local file; NoSuchKey when there is none.
         /// </summary>

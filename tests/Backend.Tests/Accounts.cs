@@ -34,6 +34,18 @@ namespace Backend.Tests
             account.Token = (string)registered.Element("token");
             return account;
         }
+
+        /// <summary>
+        /// A registered account with the staff permissions (specialOps), which a new login puts into its token.
+        /// </summary>
+        public static TestAccount Staff(int specialOps)
+        {
+            var account = Register();
+            Site.Scalar("UPDATE Accounts SET specialOps = @flags WHERE id = @id", ("@flags", specialOps), ("@id", account.AccountID));
+            account.Token = (string)Site.GetXml("asp.net/startpage/server/LoginAccount.aspx", ("installationID", account.InstallationID.ToString()),
+                ("email", account.Email), ("password", account.Password)).Element("token");
+            return account;
+        }
     }
 
     /// <summary>

@@ -21,6 +21,16 @@ namespace Core.Helpers
             return acceptEncoding != null && acceptEncoding.IndexOf("gzip", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
+        public static byte[] GZipDecompress(byte[] data)
+        {
+            using (var gzip = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))
+            using (var plain = new MemoryStream())
+            {
+                gzip.CopyTo(plain);
+                return plain.ToArray();
+            }
+        }
+
         public static string GZipDecompressToString(byte[] data, TextEncoding encoding = TextEncoding.Utf8)
         {
             using (var gzip = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))

@@ -26,6 +26,23 @@ namespace Core.Helpers
             get { return appValues; }
         }
 
+        private string cornersXML;
+
+        /// <summary>
+        /// The decorative page corners (DALLayout), read from the database once.
+        /// </summary>
+        public string CornersXML
+        {
+            get
+            {
+                if (cornersXML == null)
+                {
+                    cornersXML = new DALLayout().GetCornersXML();
+                }
+                return cornersXML;
+            }
+        }
+
         /// <summary>
         /// The object store's buckets by id, read from the database once.
         /// </summary>

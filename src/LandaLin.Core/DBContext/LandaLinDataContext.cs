@@ -1,5 +1,6 @@
 using System;
 using System.Data.Linq;
+using System.Xml.Linq;
 using System.Data.Linq.Mapping;
 using System.Data.SqlClient;
 using LandaLin.Core.Utility;
@@ -32,6 +33,40 @@ namespace LandaLin.Core.DBContext
         {
             get { return GetTable<AccountImage>(); }
         }
+
+        public Table<MDSLayout> MDSLayouts
+        {
+            get { return GetTable<MDSLayout>(); }
+        }
+
+        public Table<ProductSubType> ProductSubTypes
+        {
+            get { return GetTable<ProductSubType>(); }
+        }
+    }
+
+    /// <summary>
+    /// A design system layout of a product sub type (type), with its status and XML.
+    /// </summary>
+    [Table(Name = "MDSLayouts")]
+    public class MDSLayout
+    {
+        [Column(IsPrimaryKey = true)] public string id;
+        [Column] public int type;
+        [Column] public int clientTypeId;
+        [Column] public char status;
+        [Column(UpdateCheck = UpdateCheck.Never)] public XElement layoutXml;
+    }
+
+    /// <summary>
+    /// A product sub type of a client type, with its pages' aspect ratio.
+    /// </summary>
+    [Table(Name = "ProductSubTypes")]
+    public class ProductSubType
+    {
+        [Column(IsPrimaryKey = true)] public int productTypePK;
+        [Column(IsPrimaryKey = true)] public int clientTypeID;
+        [Column] public decimal ratio;
     }
 
     /// <summary>

@@ -1,5 +1,8 @@
 using System.Data;
 using System.Data.SqlClient;
+using System.IO;
+using System.Xml;
+using System.Xml.Serialization;
 using LandaLin.Core.Utility;
 
 namespace LandaLin.Core.DataAccessServices
@@ -45,6 +48,21 @@ namespace LandaLin.Core.DataAccessServices
                 DBDConn();
             }
             return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
+        }
+
+        /// <summary>
+        /// A serialised document with no XML declaration or namespace declarations.
+        /// </summary>
+        protected static string ToXml(XmlSerializer serializer, object value)
+        {
+            var namespaces = new XmlSerializerNamespaces();
+            namespaces.Add("", "");
+            var xml = new StringWriter();
+            using (XmlWriter writer = XmlWriter.Create(xml, new XmlWriterSettings { OmitXmlDeclaration = true }))
+            {
+                serializer.Serialize(writer, value, namespaces);
+            }
+            return xml.ToString();
         }
 
         public void DBDConn()

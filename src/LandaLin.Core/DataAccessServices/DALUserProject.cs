@@ -38,14 +38,7 @@ namespace LandaLin.Core.DataAccessServices
 
         private static string ToXml(Project project)
         {
-            var namespaces = new XmlSerializerNamespaces();
-            namespaces.Add("", "");
-            var xml = new StringWriter();
-            using (XmlWriter writer = XmlWriter.Create(xml, new XmlWriterSettings { OmitXmlDeclaration = true }))
-            {
-                projectSerializer.Serialize(writer, project, namespaces);
-            }
-            return xml.ToString();
+            return ToXml(projectSerializer, project);
         }
 
         /// <summary>

@@ -69,10 +69,8 @@ namespace LandaLin.Core.DataAccessServices
                 subtype = project.type.ToString(),
                 items = new UserProjectCollateralItems { filename = pages },
             };
-            var xml = new StringWriter();
-            collateralSerializer.Serialize(xml, collateral);
             new ThreeSharpWrapper(Pilot.Access["awsAccessKeyId"], Pilot.Access["awsSecretAccessKey"])
-                .AddStringObject(Pilot.Access["webviewBucket"], GetProjectPreviewPath(N(clientIdN), sharePK, true) + "/collateral.xml", xml.ToString(), false);
+                .AddStringObject(Pilot.Access["webviewBucket"], GetProjectPreviewPath(N(clientIdN), sharePK, true) + "/collateral.xml", ToXml(collateralSerializer, collateral), false);
             rc = ReturnCodes.Success;
         }
 

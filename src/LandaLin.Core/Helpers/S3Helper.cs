@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Specialized;
+using System.IO;
 using System.Net;
+using System.Threading;
 using System.Security.Cryptography;
 using System.Text;
 using Affirma.ThreeSharp;
@@ -40,6 +43,59 @@ namespace LandaLin.Core.Helpers
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Runs a store operation up to the given attempts, a second apart; the last failure is thrown, or swallowed
+        /// without throwOnFailure. (The store stand-in keeps no timeout or metadata.)
+        /// </summary>
+        private static void Retry(int attempts, bool throwOnFailure, Action operation)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    operation();
+                    return;
+                }
+                catch (ThreeSharpException)
+                {
+                    if (attempt >= attempts)
+                    {
+                        if (throwOnFailure)
+                        {
+                            throw;
+                        }
+                        return;
+                    }
+                    Thread.Sleep(1000);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Stores the stream's content as the object (public with isPublic), with its metadata (content type, encoding).
+        /// </summary>
+        public void CopyStreamToS3(Stream content, string key, int attempts, int timeoutSeconds, bool isPublic, NameValueCollection metadata)
+        {
+            Retry(attempts, true, () =>
+            {
+                content.Position = 0;
+                wrapper.AddStreamObject(bucketName, key, content, isPublic);
+            });
+        }
+
+        /// <summary>
+        /// Copies an object; a failure (such as no source object) is thrown only with throwOnFailure.
+        /// </summary>
+        public void CopyObject(string sourceBucket, string sourceKey, string bucket, string key, int attempts, int timeoutSeconds, bool throwOnFailure)
+        {
+            Retry(attempts, throwOnFailure, () => wrapper.CopyObject(sourceBucket, sourceKey, bucket, key));
+        }
+
+        public void DeleteObject(string bucket, string key, int attempts, int timeoutSeconds)
+        {
+            Retry(attempts, true, () => wrapper.DeleteObject(bucket, key));
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Data.SqlClient;
-using LandaLin.Core.Objects.Layout;
 using LandaLin.Core.Schemas;
 using LandaLin.Core.Objects;
 using LandaLin.Core.DataAccessServices;

@@ -5,8 +5,6 @@ using System.IO;
 using LandaLin.Core.DataAccessServices;
 using LandaLin.Core.Logger;
 using LandaLin.Core.Objects;
-using LandaLin.Core.Objects.MultiEffects;
-using LandaLin.Core.Objects.Testing;
 using LandaLin.Core.Utility;
 using System.Web;
 using System.Web.SessionState;

@@ -7,7 +7,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Data.SqlClient;
 using System.Configuration;
-using LandaLin.Core.Objects.Layout;
 using LandaLin.Core.Schemas;
 using LandaLin.Core.Objects;
 using LandaLin.Core.DataAccessServices;

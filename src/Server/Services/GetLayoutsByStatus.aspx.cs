@@ -38,7 +38,7 @@ namespace Server.Services.Layouts
 
                 XElement layouts = new XElement("Layouts");
 
-                foreach (MDSLayout layout in dc.MDSLayouts.Where(m => m.clientTypeId == clientTypeId && m.status == status))
+                foreach (var layout in dc.MDSLayouts.Where(m => m.clientTypeId == clientTypeId && m.status == status))
                 {
                     ProductSubType productSubType = dc.ProductSubTypes.FirstOrDefault(m => m.productTypePK == layout.type && m.clientTypeID == layout.clientTypeId);
                     XElement l = layout.layoutXml;

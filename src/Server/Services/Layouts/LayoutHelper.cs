@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Web;
-using Amazon;
 using LandaLin.Core;
 using LandaLin.Core.DBContext;
 using LandaLin.Core.Helpers;
