@@ -92,3 +92,17 @@ INSERT INTO MDSResources (id, productType, assetType, name, thumbnail, lowres, h
      'http://127.0.0.1:8080/s3/vellevan-mds/resources/b1000000000000000000000000000001/highres.jpg');
 
 INSERT INTO ThemeBackgrounds (themeID, backgroundID, sortOrder) VALUES (1, 'b1000000000000000000000000000001', 1);
+
+-- Theme categories (Seasons has Winter under it), with the published theme in two of them.
+INSERT INTO MDSThemeCategories (pk, parentCategory, resourceKey) VALUES
+    (1, NULL, 'ThemeCategorySeasons'),
+    (2, 1, 'ThemeCategoryWinter'),
+    (3, NULL, 'ThemeCategoryWeddings');
+
+INSERT INTO Resources (resourceKey, language, resourceValue) VALUES
+    ('ThemeCategorySeasons', 'en', 'Seasons'),
+    ('ThemeCategorySeasons', 'fr', 'Saisons'),
+    ('ThemeCategoryWinter', 'en', 'Winter'),
+    ('ThemeCategoryWeddings', 'en', 'Weddings');
+
+INSERT INTO ThemeThemeCategories (themeId, categoryId, sortOrder) VALUES (1, 2, 1), (1, 3, 1);

@@ -323,13 +323,102 @@ CREATE TABLE MDSLayouts (
     modified DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
 
--- Themes (designs) of a client type, with their status as for MDS layouts.
+-- Themes (designs) of a client type (product type) and sub type, with their status as for MDS layouts: the theme
+-- XML of the design tools (AddTheme, kept at path in the MDS bucket), or the design made from a project (SubmitDesign).
 CREATE TABLE Themes (
     id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
     name VARCHAR(255) NOT NULL,
     clientTypeID INT NOT NULL,
+    productSubTypeID INT NOT NULL DEFAULT -1,
     status CHAR(1) NOT NULL DEFAULT 'W',
-    authorID VARCHAR(100) NULL
+    authorID VARCHAR(100) NULL,
+    xml MEDIUMTEXT NULL,
+    path VARCHAR(255) NULL,
+    designerName VARCHAR(100) NULL,
+    editorName VARCHAR(100) NULL,
+    tags VARCHAR(500) NULL,
+    lowresThumbnail VARCHAR(500) NULL,
+    highresThumbnail VARCHAR(500) NULL,
+    userProjectClientID CHAR(32) NULL,
+    clientThumbnail VARCHAR(500) NULL,
+    clientImage VARCHAR(500) NULL,
+    themeCategory VARCHAR(50) NULL,
+    fontPK VARCHAR(100) NULL,
+    fontSize FLOAT NULL,
+    fontStyle VARCHAR(20) NULL,
+    fontColor INT NULL,
+    layoutCategoryPK INT NULL,
+    bookGenieEnabled BOOL NOT NULL DEFAULT 0,
+    isBacker BOOL NOT NULL DEFAULT 0
+);
+
+-- The theme categories of the design system, a tree (parentCategory null at the roots), named by a resource key.
+CREATE TABLE MDSThemeCategories (
+    pk BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    parentCategory BIGINT NULL,
+    resourceKey VARCHAR(50) NULL,
+    name VARCHAR(100) NULL
+);
+
+CREATE TABLE ThemeThemeCategories (
+    themeId INT NOT NULL,
+    categoryId BIGINT NOT NULL,
+    sortOrder SMALLINT NOT NULL DEFAULT 0,
+    PRIMARY KEY (themeId, categoryId),
+    FOREIGN KEY (themeId) REFERENCES Themes (id),
+    FOREIGN KEY (categoryId) REFERENCES MDSThemeCategories (pk)
+);
+
+-- A design's pages (P pages, C custom cover pages, B backer), their wells and captions.
+CREATE TABLE ThemePages (
+    themeID INT NOT NULL,
+    pageType CHAR(1) NOT NULL,
+    pageIndex SMALLINT NOT NULL,
+    layoutPK VARCHAR(32) NOT NULL,
+    isRepeatable BOOL NOT NULL,
+    backgroundPK CHAR(32) NULL,
+    PRIMARY KEY (themeID, pageType, pageIndex),
+    FOREIGN KEY (themeID) REFERENCES Themes (id)
+);
+
+CREATE TABLE ThemeWells (
+    themeID INT NOT NULL,
+    pageType CHAR(1) NOT NULL,
+    pageIndex SMALLINT NOT NULL,
+    wellIndex TINYINT UNSIGNED NOT NULL,
+    embellishmentGuid CHAR(32) NULL,
+    borderColor INT NULL,
+    borderThickness INT NULL,
+    PRIMARY KEY (themeID, pageType, pageIndex, wellIndex),
+    FOREIGN KEY (themeID) REFERENCES Themes (id)
+);
+
+CREATE TABLE ThemeCaptions (
+    themeID INT NOT NULL,
+    pageType CHAR(1) NOT NULL,
+    pageIndex SMALLINT NOT NULL,
+    captionIndex TINYINT UNSIGNED NOT NULL,
+    positionX FLOAT NOT NULL,
+    positionY FLOAT NOT NULL,
+    width FLOAT NOT NULL,
+    height FLOAT NOT NULL,
+    fontFamily VARCHAR(100) NULL,
+    fontSize FLOAT NULL,
+    fontColor VARCHAR(20) NULL,
+    fontAlignment VARCHAR(10) NULL,
+    isBold BOOL NOT NULL DEFAULT 0,
+    PRIMARY KEY (themeID, pageType, pageIndex, captionIndex),
+    FOREIGN KEY (themeID) REFERENCES Themes (id)
+);
+
+-- Server images made from user images (design previews, backgrounds), by their kind (VellevanImageType).
+CREATE TABLE VellevanImages (
+    id CHAR(32) NOT NULL PRIMARY KEY,
+    imageType INT NOT NULL,
+    name VARCHAR(255) NOT NULL,
+    thumbnail VARCHAR(500) NOT NULL,
+    lowres VARCHAR(500) NOT NULL,
+    highres VARCHAR(500) NOT NULL
 );
 
 -- The book sections, named by a resource key.
@@ -946,6 +1035,150 @@ BEGIN
     WHERE themeID IS NULL OR tb.themeID = themeID
     GROUP BY tb.themeID, r.id
     ORDER BY tb.themeID, tb.sortOrder, r.id;
+END //
+
+-- Themes, theme navigation and designs ------------------------------------------------------------------
+
+-- Published themes (the one of the id, or all), with their stored XML.
+CREATE PROCEDURE GetThemes(IN themeID INT)
+BEGIN
+    SELECT t.id, t.name, t.clientTypeID, t.productSubTypeID, t.status, t.xml FROM Themes t
+    WHERE t.status = 'P' AND (themeID IS NULL OR t.id = themeID) ORDER BY t.id;
+END //
+
+CREATE PROCEDURE GetThemesBySubTypeAndStatus(IN status CHAR(1), IN clientTypeID INT, IN productSubTypeID INT)
+BEGIN
+    SELECT t.* FROM Themes t
+    WHERE t.status = status AND (clientTypeID <= 0 OR t.clientTypeID = clientTypeID) AND (productSubTypeID <= 0 OR t.productSubTypeID = productSubTypeID)
+    ORDER BY t.id;
+END //
+
+-- Saves a theme of the design tools (a new one, work in progress, when id is null); gives its id (none for an unknown id).
+CREATE PROCEDURE SaveTheme(IN id INT, IN name VARCHAR(255), IN clientTypeID INT, IN productSubTypeID INT, IN designerName VARCHAR(100),
+    IN editorName VARCHAR(100), IN tags VARCHAR(500), IN lowresThumbnail VARCHAR(500), IN highresThumbnail VARCHAR(500))
+BEGIN
+    IF id IS NULL THEN
+        INSERT INTO Themes (name, clientTypeID, productSubTypeID, designerName, editorName, tags, lowresThumbnail, highresThumbnail)
+            VALUES (name, clientTypeID, productSubTypeID, designerName, editorName, tags, lowresThumbnail, highresThumbnail);
+        SELECT LAST_INSERT_ID() AS id;
+    ELSE
+        UPDATE Themes t SET t.name = name, t.clientTypeID = clientTypeID, t.productSubTypeID = productSubTypeID, t.designerName = designerName,
+            t.editorName = editorName, t.tags = tags, t.lowresThumbnail = lowresThumbnail, t.highresThumbnail = highresThumbnail
+        WHERE t.id = id;
+        SELECT t.id FROM Themes t WHERE t.id = id;
+    END IF;
+END //
+
+CREATE PROCEDURE SetThemeXml(IN id INT, IN xml MEDIUMTEXT, IN path VARCHAR(255))
+BEGIN
+    UPDATE Themes t SET t.xml = xml, t.path = path WHERE t.id = id;
+END //
+
+-- Puts the theme into the category; gives 0 when it is there already.
+CREATE PROCEDURE InsertThemeThemeCategory(IN themeId INT, IN categoryId BIGINT)
+BEGIN
+    INSERT IGNORE INTO ThemeThemeCategories (themeId, categoryId, sortOrder)
+        SELECT themeId, categoryId, COALESCE(MAX(c.sortOrder), 0) + 1 FROM ThemeThemeCategories c WHERE c.categoryId = categoryId;
+    SELECT ROW_COUNT() AS inserted;
+END //
+
+CREATE PROCEDURE UpdateThemeThemeCategory(IN themeId INT, IN categoryId BIGINT, IN sortOrder SMALLINT)
+BEGIN
+    INSERT INTO ThemeThemeCategories (themeId, categoryId, sortOrder) VALUES (themeId, categoryId, sortOrder)
+        ON DUPLICATE KEY UPDATE ThemeThemeCategories.sortOrder = sortOrder;
+END //
+
+CREATE PROCEDURE UpdateThemeStatus(IN id INT, IN status CHAR(1))
+BEGIN
+    UPDATE Themes t SET t.status = status WHERE t.id = id;
+    SELECT COUNT(*) AS found FROM Themes t WHERE t.id = id;
+END //
+
+-- The theme categories, named in the language, and the themes in them (published only unless allThemes) in order.
+CREATE PROCEDURE GetThemeNav(IN `language` VARCHAR(10), IN allThemes BOOL)
+BEGIN
+    SELECT c.pk, c.parentCategory, COALESCE(loc.resourceValue, en.resourceValue, c.name, '') AS name
+    FROM MDSThemeCategories c
+    LEFT JOIN Resources en ON en.resourceKey = c.resourceKey AND en.language = 'en'
+    LEFT JOIN Resources loc ON loc.resourceKey = c.resourceKey AND loc.language = `language`
+    ORDER BY c.pk;
+    SELECT tc.categoryId, t.id, t.name, t.clientTypeID, t.productSubTypeID, t.status, t.lowresThumbnail, t.highresThumbnail, t.clientThumbnail
+    FROM ThemeThemeCategories tc JOIN Themes t ON t.id = tc.themeId
+    WHERE allThemes OR t.status = 'P'
+    ORDER BY tc.categoryId, tc.sortOrder, t.id;
+END //
+
+CREATE PROCEDURE GetBackers()
+BEGIN
+    SELECT t.id, t.name, t.clientTypeID, t.clientThumbnail FROM Themes t WHERE t.isBacker AND t.status = 'P' ORDER BY t.id;
+END //
+
+CREATE PROCEDURE AddVellevanImage(IN id CHAR(32), IN imageType INT, IN name VARCHAR(255), IN thumbnail VARCHAR(500), IN lowres VARCHAR(500), IN highres VARCHAR(500))
+BEGIN
+    INSERT INTO VellevanImages (id, imageType, name, thumbnail, lowres, highres) VALUES (id, imageType, name, thumbnail, lowres, highres);
+END //
+
+-- A server image or design-system background (or embellishment) by its id.
+CREATE PROCEDURE GetImageInfo(IN id CHAR(32))
+BEGIN
+    SELECT v.id, v.name, v.thumbnail, v.lowres, v.highres FROM VellevanImages v WHERE v.id = id
+    UNION ALL
+    SELECT r.id, r.name, r.thumbnail, r.lowres, r.highres FROM MDSResources r WHERE r.id = id AND r.assetType IN (1, 3)
+    LIMIT 1;
+END //
+
+-- A design's background and embellishment (the server images it uses), for any product type.
+CREATE PROCEDURE AddNewBackground(IN backgroundPK CHAR(32), IN highresFile VARCHAR(500), IN lowresFile VARCHAR(500), IN thumbnailFile VARCHAR(500), IN description VARCHAR(255))
+BEGIN
+    INSERT IGNORE INTO MDSResources (id, productType, assetType, name, thumbnail, lowres, highres)
+        VALUES (backgroundPK, -1, 1, description, thumbnailFile, lowresFile, highresFile);
+END //
+
+CREATE PROCEDURE AddNewEmbellishment(IN guid CHAR(32), IN highresFile VARCHAR(500), IN lowresFile VARCHAR(500), IN thumbnailFile VARCHAR(500), IN description VARCHAR(255))
+BEGIN
+    INSERT IGNORE INTO MDSResources (id, productType, assetType, name, thumbnail, lowres, highres)
+        VALUES (guid, -1, 3, description, thumbnailFile, lowresFile, highresFile);
+END //
+
+-- A design made from a project (work in progress); gives its id.
+CREATE PROCEDURE AddNewDesign(IN description VARCHAR(255), IN userProjectClientID CHAR(32), IN clientTypeID INT, IN clientThumbnail VARCHAR(500),
+    IN clientImage VARCHAR(500), IN themeCategory VARCHAR(50), IN fontPK VARCHAR(100), IN fontSize FLOAT, IN fontStyle VARCHAR(20), IN fontColor INT,
+    IN layoutCategoryPK INT, IN bookGenieEnabled BOOL, IN isBacker BOOL)
+BEGIN
+    INSERT INTO Themes (name, clientTypeID, userProjectClientID, clientThumbnail, clientImage, themeCategory, fontPK, fontSize, fontStyle,
+        fontColor, layoutCategoryPK, bookGenieEnabled, isBacker)
+    VALUES (description, clientTypeID, userProjectClientID, clientThumbnail, clientImage, themeCategory, fontPK, fontSize, fontStyle,
+        fontColor, layoutCategoryPK, bookGenieEnabled, isBacker);
+    SELECT CAST(LAST_INSERT_ID() AS CHAR) AS id;
+END //
+
+CREATE PROCEDURE AddExistingBGToTheme(IN backgroundPK CHAR(32), IN themePK INT)
+BEGIN
+    INSERT IGNORE INTO ThemeBackgrounds (themeID, backgroundID) VALUES (themePK, backgroundPK);
+END //
+
+CREATE PROCEDURE AddPageToTheme(IN themePK INT, IN pageIndex SMALLINT, IN layoutPK VARCHAR(32), IN pageType CHAR(1), IN isRepeatable BOOL, IN backgroundPK CHAR(32))
+BEGIN
+    INSERT INTO ThemePages (themeID, pageType, pageIndex, layoutPK, isRepeatable, backgroundPK)
+        VALUES (themePK, pageType, pageIndex, layoutPK, isRepeatable, backgroundPK);
+END //
+
+CREATE PROCEDURE AddWellToTheme(IN themePK INT, IN pageType CHAR(1), IN pageIndex SMALLINT, IN wellIndex TINYINT UNSIGNED, IN embellishmentGuid CHAR(32),
+    IN borderColor INT, IN borderThickness INT)
+BEGIN
+    INSERT INTO ThemeWells (themeID, pageType, pageIndex, wellIndex, embellishmentGuid, borderColor, borderThickness)
+        VALUES (themePK, pageType, pageIndex, wellIndex, embellishmentGuid, borderColor, borderThickness);
+END //
+
+-- A caption of a design's page; nothing when the design has no such page.
+CREATE PROCEDURE AddCaptionToTheme(IN themePK INT, IN pageType CHAR(1), IN pageIndex SMALLINT, IN captionIndex TINYINT UNSIGNED, IN positionX FLOAT,
+    IN positionY FLOAT, IN width FLOAT, IN height FLOAT, IN fontFamily VARCHAR(100), IN fontSize FLOAT, IN fontColor VARCHAR(20),
+    IN fontAlignment VARCHAR(10), IN isBold BOOL)
+BEGIN
+    INSERT INTO ThemeCaptions (themeID, pageType, pageIndex, captionIndex, positionX, positionY, width, height, fontFamily, fontSize, fontColor, fontAlignment, isBold)
+        SELECT themePK, pageType, pageIndex, captionIndex, positionX, positionY, width, height, fontFamily, fontSize, fontColor, fontAlignment, isBold
+        FROM ThemePages p WHERE p.themeID = themePK AND p.pageType = pageType AND p.pageIndex = pageIndex;
+    SELECT ROW_COUNT() AS added;
 END //
 
 DELIMITER ;

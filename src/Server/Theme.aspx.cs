@@ -8,14 +8,10 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 
 using LandaLin.Core.Logger;
-using LandaLin.WS;
-using LandaLin.Core.Serializer;
 using LandaLin.Core.Objects;
 using LandaLin.Core.DataAccessServices;
-using LandaLin.Core.Schemas.Theme;
 using LandaLin.Core;
 using LandaLin.Core.Schemas;
-using LandaLin.AppServer;
 using Core.Helpers;
 
 /// <summary>

@@ -8,15 +8,11 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 
 using LandaLin.Core.Logger;
-using LandaLin.WS;
-using LandaLin.Core.Serializer;
 using LandaLin.Core.DataAccessServices;
 using LandaLin.Core;
 using System.Xml.Serialization;
-using LandaLin.Core.Schemas.Preferences;
 using LandaLin.Core.Schemas;
 using LandaLin.Core.Utility;
-using LandaLin.AppServer;
 using Core.Helpers;
 
 

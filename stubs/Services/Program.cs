@@ -7,6 +7,9 @@
 //   GET /layouts/convert?path=http://{bucket}/{key}   the layout converter: reads the layout XML (gzipped or not) from the
 //                                  object store (Pilot s3StoreDirectory) and answers it as JSON: an element is an object
 //                                  of its attributes ("@name"), its children (an array where a name repeats) and its text ("#text").
+//   POST /PrivateServices/AddToTheme.aspx?theme=&backgroundIDs=   the backgrounds server: groups the backgrounds (ids, "N"
+//                                  GUIDs) under the theme, one line each in {data}/backgrounds/{theme}.txt, and answers
+//                                  <ServiceResult><Result>0</Result></ServiceResult>, or -1 for no theme or a bad id.
 //   GET|POST /recaptcha/api/siteverify?secret=&response=   reCAPTCHA: {"success":true} for the site's secret (Pilot
 //                                  recaptchaSecretKey) and a response, {"success":false,"error-codes":[...]} otherwise.
 using System.Text.Json;
@@ -69,6 +72,22 @@ static JsonNode ToJson(System.Xml.Linq.XElement element)
     }
     return json;
 }
+
+app.MapPost("/PrivateServices/AddToTheme.aspx", (string theme, string backgroundIDs) =>
+{
+    string[] ids = (backgroundIDs ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries);
+    bool valid = !string.IsNullOrWhiteSpace(theme) && ids.Length > 0 && ids.All(id => Guid.TryParseExact(id, "N", out _));
+    if (valid)
+    {
+        string file = Path.Combine(data, "backgrounds", string.Concat(theme.Split(Path.GetInvalidFileNameChars())) + ".txt");
+        lock (sync)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.AppendAllLines(file, ids);
+        }
+    }
+    return Results.Text("<ServiceResult><Result>" + (valid ? 0 : -1) + "</Result></ServiceResult>", "text/xml");
+});
 
 app.MapMethods("/recaptcha/api/siteverify", new[] { "GET", "POST" }, (HttpRequest request) =>
 {

@@ -21,7 +21,7 @@ namespace Backend.Tests
         private const string Pdf = "%PDF-1.1\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n"
             + "3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 72 36]>>endobj\ntrailer<</Root 1 0 R>>\n%%EOF\n";
 
-        private static byte[] Data(string name)
+        internal static byte[] Data(string name)
         {
             return File.ReadAllBytes(Path.Combine(Site.Root, "tests", "Backend.Tests", "data", name));
         }
@@ -48,7 +48,7 @@ namespace Backend.Tests
             return Site.Post(page, form);
         }
 
-        private static XElement UploadImage(TestAccount account, byte[] file, Guid clientID, params (string name, string value)[] fields)
+        internal static XElement UploadImage(TestAccount account, byte[] file, Guid clientID, params (string name, string value)[] fields)
         {
             return XElement.Parse(Post(Upload, account, file, new[] { ("clientID", clientID.ToString()), ("fileType", "0") }.Concat(fields).ToArray()));
         }

@@ -27,6 +27,27 @@ namespace Core.Helpers
         }
 
         private string cornersXML;
+        private string allBackersClientXml;
+
+        /// <summary>
+        /// The published backers (DALThemes), read from the database until a forced refresh.
+        /// </summary>
+        public string AllBackersClientXml
+        {
+            get
+            {
+                if (allBackersClientXml == null)
+                {
+                    allBackersClientXml = new DALThemes().GetBackersXML();
+                }
+                return allBackersClientXml;
+            }
+        }
+
+        public void AllBackers_ForceRefresh()
+        {
+            allBackersClientXml = null;
+        }
 
         /// <summary>
         /// The decorative page corners (DALLayout), read from the database once.

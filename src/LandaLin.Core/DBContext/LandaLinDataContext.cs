@@ -43,6 +43,21 @@ namespace LandaLin.Core.DBContext
         {
             get { return GetTable<ProductSubType>(); }
         }
+
+        public Table<MDSThemeCategory> MDSThemeCategories
+        {
+            get { return GetTable<MDSThemeCategory>(); }
+        }
+    }
+
+    /// <summary>
+    /// A theme category of the design system; the roots have no parent.
+    /// </summary>
+    [Table(Name = "MDSThemeCategories")]
+    public class MDSThemeCategory
+    {
+        [Column(IsPrimaryKey = true)] public long pk;
+        [Column] public long? parentCategory;
     }
 
     /// <summary>

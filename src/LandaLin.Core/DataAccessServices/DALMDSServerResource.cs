@@ -21,17 +21,15 @@ namespace LandaLin.Core.DataAccessServices
     public class DALMDSServerResource : DALBaseDataAccessService
     {
         /// <summary>
-        /// Stores a design-system resource in the MDS bucket, resources/{id}/highres.{ext} (the file, checked against its
-        /// MD5), lowres.jpg (within 1200 pixels) and thumbnail.jpg (within 150), and records it for the product type.
-        /// The renditions' local files go into filesToDelete. A file that is not an image fails.
+        /// Stores an image in the MDS bucket's folder as highres.{extension} (the file, checked against its MD5 when given),
+        /// lowres.jpg (within 1200 pixels) and thumbnail.jpg (within 150), and gives the folder's URL. The renditions'
+        /// local files go into filesToDelete. A file that is not an image fails.
         /// </summary>
-        private void AddResource(int productType, int assetType, string ownerID, string clientIdN, string name, string localFile, byte[] md5,
-            FileTypes type, out ReturnCodes rc, ArrayList filesToDelete, string categories = null, string tags = null, string designerName = null,
-            string editorName = null)
+        internal static string StoreRenditions(string folder, string localFile, byte[] md5, string extension, IList filesToDelete)
         {
-            string bucket = Pilot.Access["MDSBucket"], folder = "resources/" + clientIdN + "/";
+            string bucket = Pilot.Access["MDSBucket"];
             var wrapper = new ThreeSharpWrapper(Pilot.Access["awsMDSAccessKeyId"], Pilot.Access["awsMDSSecretAccessKey"]);
-            wrapper.AddFileObject(bucket, folder + "highres." + FilesHelper.GetFileExtension(type), localFile, true, md5, 1);
+            wrapper.AddFileObject(bucket, folder + "highres." + extension, localFile, true, md5, 1);
             using (Image image = Image.FromFile(localFile))
             {
                 foreach (var rendition in new[] { ("lowres", 1200), ("thumbnail", 150) })
@@ -45,7 +43,17 @@ namespace LandaLin.Core.DataAccessServices
                     wrapper.AddFileObject(bucket, folder + rendition.Item1 + ".jpg", file, true, null, 1);
                 }
             }
-            string url = Pilot.Access["s3StoreURL"] + bucket + "/" + folder;
+            return Pilot.Access["s3StoreURL"] + bucket + "/" + folder;
+        }
+
+        /// <summary>
+        /// Stores a design-system resource in the MDS bucket, resources/{id}/, and records it for the product type.
+        /// </summary>
+        private void AddResource(int productType, int assetType, string ownerID, string clientIdN, string name, string localFile, byte[] md5,
+            FileTypes type, out ReturnCodes rc, ArrayList filesToDelete, string categories = null, string tags = null, string designerName = null,
+            string editorName = null)
+        {
+            string url = StoreRenditions("resources/" + clientIdN + "/", localFile, md5, FilesHelper.GetFileExtension(type), filesToDelete);
             Execute("AddMDSResource", new SqlParameter("@id", clientIdN), new SqlParameter("@productType", productType), new SqlParameter("@assetType", assetType),
                 new SqlParameter("@ownerID", ownerID), new SqlParameter("@name", name), new SqlParameter("@thumbnail", url + "thumbnail.jpg"),
                 new SqlParameter("@lowres", url + "lowres.jpg"), new SqlParameter("@highres", url + "highres." + FilesHelper.GetFileExtension(type)),

@@ -15,7 +15,6 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using LandaLin.Core.DBContext;
 using LandaLin.Core.DataAccessServices;
-using LandaLin.Core.Extensions;
 using LandaLin.Core.Logger;
 using LandaLin.Core.Objects;
 using LandaLin.Core.Utility;

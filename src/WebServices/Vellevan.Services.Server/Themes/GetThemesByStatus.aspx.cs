@@ -6,7 +6,6 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml.Linq;
-using LandaLin.Core.Extensions;
 using LandaLin.Core.Objects;
 using LandaLin.Core.Utility;
 

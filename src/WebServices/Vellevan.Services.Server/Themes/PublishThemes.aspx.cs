@@ -9,7 +9,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Xml.Linq;
 using LandaLin.Core.DBContext;
 using LandaLin.Core.DataAccessServices;
-using LandaLin.Core.Extensions;
 using LandaLin.Core.Helpers;
 using LandaLin.Core.Objects;
 using LandaLin.Core.Utility;

@@ -14,7 +14,6 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using LandaLin.Core.DBContext;
 using LandaLin.Core.DataAccessServices;
-using LandaLin.Core.Extensions;
 using LandaLin.Core.Objects;
 using LandaLin.Core.Utility;
 

@@ -7,7 +7,6 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml.Linq;
-using LandaLin.Core.Extensions;
 using LandaLin.Core.Objects;
 
 namespace Server.Services.Themes
