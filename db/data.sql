@@ -40,10 +40,27 @@ INSERT INTO S3Buckets (id, name, prefix, organization, flags, imageTypes, access
     (2, 'vellevan-page-thumbnails', 'thumbnails', 'YB', 1, '', 'local-access-key', 'local-secret-key');
 
 -- The product sub types (styles) of books (client type 101) and cards (102), with their pages' aspect ratio.
-INSERT INTO ProductSubTypes (productTypePK, clientTypeID, name, ratio) VALUES
-    (1, 101, 'Square book 8x8', 1.0000),
-    (2, 101, 'Landscape book 11x8.5', 1.2941),
-    (1, 102, 'Folded card 5x7', 0.7143);
+INSERT INTO Products (productTypePK, resourceKey, sortOrder) VALUES (101, 'ProductBook', 1), (102, 'ProductCard', 2);
+
+INSERT INTO ProductSubTypes (productTypePK, clientTypeID, name, ratio, sku, basePrice, includedPages, maxPages, pricePerExtraPage) VALUES
+    (1, 101, 'Square book 8x8', 1.0000, 'BK88', 29.99, 20, 100, 0.99),
+    (2, 101, 'Landscape book 11x8.5', 1.2941, 'BK118', 39.99, 20, 100, 1.49),
+    (1, 102, 'Folded card 5x7', 0.7143, 'CD57', 2.99, 2, 2, 0);
+
+-- Shipping: everywhere by mail, faster in the United States, and a courier to California.
+INSERT INTO ShippingMethods (id, resourceKey, country, state, basePrice, pricePerItem, minDays, maxDays) VALUES
+    (1, 'ShippingStandard', '*', '*', 4.99, 0.05, 7, 14),
+    (2, 'ShippingExpress', 'US', '*', 12.99, 0.10, 2, 3),
+    (3, 'ShippingCourier', 'US', 'CA', 19.99, 0, 1, 1);
+
+INSERT INTO Resources (resourceKey, language, resourceValue) VALUES
+    ('ProductBook', 'en', 'Photo book'),
+    ('ProductBook', 'fr', 'Livre photo'),
+    ('ProductCard', 'en', 'Greeting card'),
+    ('ShippingStandard', 'en', 'Standard mail'),
+    ('ShippingStandard', 'fr', 'Courrier standard'),
+    ('ShippingExpress', 'en', 'Express'),
+    ('ShippingCourier', 'en', 'Same-day courier');
 
 -- Layout categories and a page layout with two wells and a caption.
 INSERT INTO LayoutCategories (id, parentID, clientTypeID, resourceKey) VALUES

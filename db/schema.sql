@@ -241,13 +241,48 @@ CREATE TABLE SectionCheckouts (
 
 -- Layouts, sections, backgrounds and MDS resources ------------------------------------------------
 
--- The products' sub types (styles) of a client type (101 books, 102 cards, ...), with their pages' aspect ratio.
+-- The products (client types: 101 books, 102 cards, ...), named by a resource key.
+CREATE TABLE Products (
+    productTypePK INT NOT NULL PRIMARY KEY,
+    resourceKey VARCHAR(50) NOT NULL,
+    sortOrder INT NOT NULL DEFAULT 0
+);
+
+-- The products' sub types (styles) of a client type, with their pages' aspect ratio, SKU and price: the base price
+-- covers includedPages pages, each further one (up to maxPages) costs pricePerExtraPage.
 CREATE TABLE ProductSubTypes (
     productTypePK INT NOT NULL,
     clientTypeID INT NOT NULL,
     name VARCHAR(100) NOT NULL,
     ratio DECIMAL(8, 4) NOT NULL,
+    sku VARCHAR(20) NULL,
+    basePrice DECIMAL(10, 2) NULL,
+    includedPages INT NOT NULL DEFAULT 0,
+    maxPages INT NOT NULL DEFAULT 0,
+    pricePerExtraPage DECIMAL(10, 2) NOT NULL DEFAULT 0,
     PRIMARY KEY (productTypePK, clientTypeID)
+);
+
+-- Shipping methods to a country and state ('*' for any): a base price and a price an item.
+CREATE TABLE ShippingMethods (
+    id INT NOT NULL PRIMARY KEY,
+    resourceKey VARCHAR(50) NOT NULL,
+    country CHAR(2) NOT NULL DEFAULT '*',
+    state VARCHAR(10) NOT NULL DEFAULT '*',
+    basePrice DECIMAL(10, 2) NOT NULL,
+    pricePerItem DECIMAL(10, 2) NOT NULL,
+    minDays INT NOT NULL,
+    maxDays INT NOT NULL
+);
+
+-- The projects an account has put into its shopping cart (by type of cart).
+CREATE TABLE ShoppingCartItems (
+    pk BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    accountID CHAR(32) NOT NULL,
+    userProjectClientID CHAR(32) NOT NULL,
+    quantity INT NOT NULL DEFAULT 1,
+    shoppingCartTypeID TINYINT UNSIGNED NOT NULL DEFAULT 0,
+    added DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
 
 -- Layout categories, named by a resource key (Resources); a sub category names its parent.
@@ -1179,6 +1214,60 @@ BEGIN
         SELECT themePK, pageType, pageIndex, captionIndex, positionX, positionY, width, height, fontFamily, fontSize, fontColor, fontAlignment, isBold
         FROM ThemePages p WHERE p.themeID = themePK AND p.pageType = pageType AND p.pageIndex = pageIndex;
     SELECT ROW_COUNT() AS added;
+END //
+
+-- Products, shipping catalogue, shopping cart and store pricing --------------------------------------------
+
+-- The products and their styles, named in the language.
+CREATE PROCEDURE GetProducts(IN `language` VARCHAR(10))
+BEGIN
+    SELECT p.productTypePK, COALESCE(loc.resourceValue, en.resourceValue, p.resourceKey) AS productName,
+        s.productTypePK AS style, s.name, s.ratio, s.sku, s.basePrice, s.includedPages, s.maxPages, s.pricePerExtraPage
+    FROM Products p
+    JOIN ProductSubTypes s ON s.clientTypeID = p.productTypePK
+    LEFT JOIN Resources en ON en.resourceKey = p.resourceKey AND en.language = 'en'
+    LEFT JOIN Resources loc ON loc.resourceKey = p.resourceKey AND loc.language = `language`
+    WHERE s.basePrice IS NOT NULL
+    ORDER BY p.sortOrder, p.productTypePK, s.productTypePK;
+END //
+
+-- The shipping methods to the country and state, named in the language.
+CREATE PROCEDURE GetShippingMethods(IN country CHAR(2), IN state VARCHAR(10), IN `language` VARCHAR(10))
+BEGIN
+    SELECT m.id, COALESCE(loc.resourceValue, en.resourceValue, m.resourceKey) AS name, m.basePrice, m.pricePerItem, m.minDays, m.maxDays
+    FROM ShippingMethods m
+    LEFT JOIN Resources en ON en.resourceKey = m.resourceKey AND en.language = 'en'
+    LEFT JOIN Resources loc ON loc.resourceKey = m.resourceKey AND loc.language = `language`
+    WHERE (m.country = '*' OR m.country = country) AND (m.state = '*' OR m.state = state)
+    ORDER BY m.basePrice, m.id;
+END //
+
+-- The account's cart (of a type, or all), added between the dates (either may be null).
+CREATE PROCEDURE GetShoppingCart(IN accountID CHAR(32), IN fromDate DATETIME, IN toDate DATETIME, IN shoppingCartTypeID TINYINT UNSIGNED)
+BEGIN
+    SELECT c.pk, c.userProjectClientID, c.quantity FROM ShoppingCartItems c
+    WHERE c.accountID = accountID AND (shoppingCartTypeID IS NULL OR c.shoppingCartTypeID = shoppingCartTypeID)
+        AND (fromDate IS NULL OR c.added >= fromDate) AND (toDate IS NULL OR c.added <= toDate)
+    ORDER BY c.pk;
+END //
+
+-- Removes the account's cart item, or with allProjectItems every item of its project (in a cart of the type, or any);
+-- gives the number removed.
+CREATE PROCEDURE RemoveShoppingCartItem(IN accountID CHAR(32), IN pk BIGINT, IN allProjectItems BOOL, IN shoppingCartTypeID TINYINT UNSIGNED)
+BEGIN
+    DELETE c FROM ShoppingCartItems c
+    JOIN ShoppingCartItems item ON item.pk = pk AND item.accountID = accountID
+    WHERE c.accountID = accountID AND (c.pk = pk OR (allProjectItems AND c.userProjectClientID = item.userProjectClientID))
+        AND (shoppingCartTypeID IS NULL OR c.shoppingCartTypeID = shoppingCartTypeID);
+    SELECT ROW_COUNT() AS removed;
+END //
+
+-- The account's project with the price of its product and style.
+CREATE PROCEDURE GetUserProjectStorePricing(IN accountID CHAR(32), IN projectID BIGINT)
+BEGIN
+    SELECT p.id, p.productTypeID, p.productSubTypeID, p.pageCount, s.sku, s.basePrice, s.includedPages, s.maxPages, s.pricePerExtraPage
+    FROM UserProjects p LEFT JOIN ProductSubTypes s ON s.clientTypeID = p.productTypeID AND s.productTypePK = p.productSubTypeID
+    WHERE p.id = projectID AND p.accountID = accountID;
 END //
 
 DELIMITER ;

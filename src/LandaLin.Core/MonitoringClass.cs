@@ -116,5 +116,17 @@ namespace LandaLin.Core
         public void ProjectSectionCheckoutListCall() { Add("ProjectSectionCheckoutList"); }
         public void ProjectSectionCheckoutListSuccessCall() { Add("ProjectSectionCheckoutListSuccess"); }
         public void ProjectSectionCheckoutListResponseTime(long ticks) { Add("ProjectSectionCheckoutListTicks", ticks); }
+
+        public void AccountShoppingCartCall() { Add("AccountShoppingCart"); }
+        public void AccountShoppingCartSuccessCall() { Add("AccountShoppingCartSuccess"); }
+        public void AccountShoppingCartResponseTime(long ticks) { Add("AccountShoppingCartTicks", ticks); }
+
+        public void AccountShoppingCartRemoveItemCall() { Add("AccountShoppingCartRemoveItem"); }
+        public void AccountShoppingCartRemoveItemSuccessCall() { Add("AccountShoppingCartRemoveItemSuccess"); }
+        public void AccountShoppingCartRemoveItemResponseTime(long ticks) { Add("AccountShoppingCartRemoveItemTicks", ticks); }
+
+        public void ProjectGetUserProjectStorePricingCall() { Add("ProjectGetUserProjectStorePricing"); }
+        public void ProjectGetUserProjectStorePricingSuccessCall() { Add("ProjectGetUserProjectStorePricingSuccess"); }
+        public void ProjectGetUserProjectStorePricingResponseTime(long ticks) { Add("ProjectGetUserProjectStorePricingTicks", ticks); }
     }
 }

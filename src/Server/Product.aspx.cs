@@ -8,12 +8,9 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 
 using LandaLin.Core.Logger;
-using LandaLin.WS;
-using LandaLin.Core.Serializer;
 using LandaLin.Core.Objects;
 using LandaLin.Core.DataAccessServices;
 using LandaLin.Core;
-using LandaLin.AppServer;
 using Core.Helpers;
 
 

@@ -429,6 +429,31 @@ namespace LandaLin.Core.DataAccessServices
             return Execute("GetUserProjects", new SqlParameter("@accountID", token.token.accountID));
         }
 
+        /// <summary>
+        /// The reply with the store price of the account's project: its style's base price and its pages beyond those the
+        /// base price covers, &lt;StorePricing projectID="" productType="" style="" sku="" pageCount="" basePrice=""
+        /// extraPages="" pricePerExtraPage="" price=""/&gt;; PROJECT_INVALID_ID when the account has no such project,
+        /// BadProductType when its product and style are not sold.
+        /// </summary>
+        public string GetUserProjectStorePricing(string accountID, long projectID)
+        {
+            DataTable rows = Execute("GetUserProjectStorePricing", new SqlParameter("@accountID", accountID), new SqlParameter("@projectID", projectID));
+            if (rows.Rows.Count == 0 || rows.Rows[0]["basePrice"] == DBNull.Value)
+            {
+                return ReturnCodesHelper.BuildResultXML(rows.Rows.Count == 0 ? ReturnCodes.PROJECT_INVALID_ID : ReturnCodes.BadProductType);
+            }
+            DataRow row = rows.Rows[0];
+            int extraPages = Math.Max(0, (int)row["pageCount"] - (int)row["includedPages"]);
+            decimal price = (decimal)row["basePrice"] + extraPages * (decimal)row["pricePerExtraPage"];
+            Func<decimal, string> money = amount => amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+            return ReturnCodesHelper.BuildResultXML(ReturnCodes.Success, new System.Xml.Linq.XElement("StorePricing",
+                new System.Xml.Linq.XAttribute("projectID", projectID), new System.Xml.Linq.XAttribute("productType", row["productTypeID"]),
+                new System.Xml.Linq.XAttribute("style", row["productSubTypeID"]), new System.Xml.Linq.XAttribute("sku", row["sku"] as string ?? ""),
+                new System.Xml.Linq.XAttribute("pageCount", row["pageCount"]), new System.Xml.Linq.XAttribute("basePrice", money((decimal)row["basePrice"])),
+                new System.Xml.Linq.XAttribute("extraPages", extraPages), new System.Xml.Linq.XAttribute("pricePerExtraPage", money((decimal)row["pricePerExtraPage"])),
+                new System.Xml.Linq.XAttribute("price", money(price))).ToString());
+        }
+
         internal DataRow GetUserProjectRow(long projectID)
         {
             DataTable rows = Execute("GetUserProjectByID", new SqlParameter("@projectID", projectID));

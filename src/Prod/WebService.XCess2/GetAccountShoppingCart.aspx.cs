@@ -5,7 +5,6 @@ using System.Collections;
 using System.Diagnostics;
 using LandaLin.Core;
 using LandaLin.Core.Logger;
-using LandaLin.Core.Securities;
 using LandaLin.Core.Helpers;
 using LandaLin.Core.Objects;
 
@@ -113,8 +112,8 @@ public partial class GetAccountShoppingCart : System.Web.UI.Page
 
             this._installationID = new Guid(this.Request.Params["installationID"]);
 
-            CheckResult ret = TokenHelper.CheckToken(this.Request.Params["token"], this._installationID, out accountTokenUnEncrypted, out this.resultXML, false);
-            if (ret != CheckResult.Valid)
+            ReturnCodes ret = TokenHelper.CheckToken(this.Request.Params["token"], this._installationID, ref accountTokenUnEncrypted, ref this.resultXML, false);
+            if (ret != ReturnCodes.Success)
                 return false;
 
             _tmp = this.Request.Params["from"];

@@ -6,7 +6,6 @@ using LandaLin.Core.Logger;
 using LandaLin.Core.Helpers;
 using LandaLin.Core.Objects;
 using LandaLin.Core.DataAccessServices;
-using LandaLin.Core.Framework.DALC;
 using LandaLin.Core.Utility;
 
 public partial class GetUserProjectStorePricing : System.Web.UI.Page
@@ -86,8 +85,8 @@ public partial class GetUserProjectStorePricing : System.Web.UI.Page
                 _projectID = long.Parse(this.Request.Params["projectID"]);
             }
 
-            CheckResult ret = TokenHelper.CheckToken(this.Request.Params["token"], Guid.Empty, out accountTokenUnEncrypted, out this.resultXML, false);
-            if (ret != CheckResult.Valid)
+            ReturnCodes ret = TokenHelper.CheckToken(this.Request.Params["token"], Guid.Empty, ref accountTokenUnEncrypted, ref this.resultXML, false);
+            if (ret != ReturnCodes.Success)
                 return false;
 
             return true;
