@@ -42,16 +42,17 @@ INSERT INTO S3Buckets (id, name, prefix, organization, flags, imageTypes, access
 -- The product sub types (styles) of books (client type 101) and cards (102), with their pages' aspect ratio.
 INSERT INTO Products (productTypePK, resourceKey, sortOrder) VALUES (101, 'ProductBook', 1), (102, 'ProductCard', 2);
 
-INSERT INTO ProductSubTypes (productTypePK, clientTypeID, name, ratio, sku, basePrice, includedPages, maxPages, pricePerExtraPage) VALUES
-    (1, 101, 'Square book 8x8', 1.0000, 'BK88', 29.99, 20, 100, 0.99),
-    (2, 101, 'Landscape book 11x8.5', 1.2941, 'BK118', 39.99, 20, 100, 1.49),
-    (1, 102, 'Folded card 5x7', 0.7143, 'CD57', 2.99, 2, 2, 0);
+INSERT INTO ProductSubTypes (productTypePK, clientTypeID, name, ratio, sku, basePrice, includedPages, maxPages, pricePerExtraPage, layflatPrice) VALUES
+    (1, 101, 'Square book 8x8', 1.0000, 'BK88', 29.99, 20, 100, 0.99, 10.00),
+    (2, 101, 'Landscape book 11x8.5', 1.2941, 'BK118', 39.99, 20, 100, 1.49, 12.00),
+    (1, 102, 'Folded card 5x7', 0.7143, 'CD57', 2.99, 2, 2, 0, NULL);
 
 -- Shipping: everywhere by mail, faster in the United States, and a courier to California.
-INSERT INTO ShippingMethods (id, resourceKey, country, state, basePrice, pricePerItem, minDays, maxDays) VALUES
-    (1, 'ShippingStandard', '*', '*', 4.99, 0.05, 7, 14),
-    (2, 'ShippingExpress', 'US', '*', 12.99, 0.10, 2, 3),
-    (3, 'ShippingCourier', 'US', 'CA', 19.99, 0, 1, 1);
+INSERT INTO ShippingMethods (id, resourceKey, productTypePK, country, state, basePrice, pricePerItem, minDays, maxDays) VALUES
+    (1, 'ShippingStandard', NULL, '*', '*', 4.99, 0.05, 7, 14),
+    (2, 'ShippingExpress', NULL, 'US', '*', 12.99, 0.10, 2, 3),
+    (3, 'ShippingCourier', NULL, 'US', 'CA', 19.99, 0, 1, 1),
+    (4, 'ShippingBookPriority', 101, 'US', '*', 8.99, 1.00, 3, 5);
 
 INSERT INTO Resources (resourceKey, language, resourceValue) VALUES
     ('ProductBook', 'en', 'Photo book'),
@@ -60,7 +61,28 @@ INSERT INTO Resources (resourceKey, language, resourceValue) VALUES
     ('ShippingStandard', 'en', 'Standard mail'),
     ('ShippingStandard', 'fr', 'Courrier standard'),
     ('ShippingExpress', 'en', 'Express'),
-    ('ShippingCourier', 'en', 'Same-day courier');
+    ('ShippingCourier', 'en', 'Same-day courier'),
+    ('ShippingBookPriority', 'en', 'Book priority');
+
+-- Countries (the United States and Canada validate their states), gift cards and coupons.
+INSERT INTO Countries (iso, name, validatesStates, surchargeRate) VALUES
+    ('US', 'United States', 1, 0),
+    ('CA', 'Canada', 1, 0.05),
+    ('GB', 'United Kingdom', 0, 0.10);
+
+INSERT INTO States (countryISO, code, name, taxRate) VALUES
+    ('US', 'CA', 'California', 0.0725),
+    ('US', 'NY', 'New York', 0.04),
+    ('US', 'WA', 'Washington', 0.065),
+    ('CA', 'ON', 'Ontario', 0.13),
+    ('CA', 'QC', 'Quebec', 0.14975);
+
+INSERT INTO GiftCards (code, balance) VALUES ('GIFT-0001', 25.00), ('GIFT-0002', 100.00);
+
+INSERT INTO Coupons (code, discountPercent, discountAmount, productTypePK, productSubTypePK, expires) VALUES
+    ('BOOK20', 20, 0, 101, NULL, NULL),
+    ('FIVEOFF', 0, 5.00, NULL, NULL, NULL),
+    ('OLD10', 10, 0, NULL, NULL, '2020-01-01');
 
 -- Layout categories and a page layout with two wells and a caption.
 INSERT INTO LayoutCategories (id, parentID, clientTypeID, resourceKey) VALUES
@@ -123,3 +145,6 @@ INSERT INTO Resources (resourceKey, language, resourceValue) VALUES
     ('ThemeCategoryWeddings', 'en', 'Weddings');
 
 INSERT INTO ThemeThemeCategories (themeId, categoryId, sortOrder) VALUES (1, 2, 1), (1, 3, 1);
+
+-- Payments are processed, through the gateway stand-in (stubs/Services).
+INSERT INTO ServerState (id, processPayments, processPaypalPayments, merchantLogin, merchantPassword) VALUES (1, 1, 1, 'vellevan', 'local-merchant-password');

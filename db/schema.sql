@@ -60,6 +60,7 @@ CREATE TABLE Accounts (
     doesLikeCanvas BOOL NOT NULL DEFAULT 0,
     doesLikePanel BOOL NOT NULL DEFAULT 0,
     specialOps INT NOT NULL DEFAULT 0,
+    picabucks DECIMAL(10, 2) NOT NULL DEFAULT 0,
     created DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
 
@@ -260,19 +261,85 @@ CREATE TABLE ProductSubTypes (
     includedPages INT NOT NULL DEFAULT 0,
     maxPages INT NOT NULL DEFAULT 0,
     pricePerExtraPage DECIMAL(10, 2) NOT NULL DEFAULT 0,
+    layflatPrice DECIMAL(10, 2) NULL,
     PRIMARY KEY (productTypePK, clientTypeID)
 );
 
--- Shipping methods to a country and state ('*' for any): a base price and a price an item.
+-- Shipping methods of a product (any with null) to a country and state ('*' for any): a base price and a price an item.
 CREATE TABLE ShippingMethods (
     id INT NOT NULL PRIMARY KEY,
     resourceKey VARCHAR(50) NOT NULL,
+    productTypePK INT NULL,
     country CHAR(2) NOT NULL DEFAULT '*',
     state VARCHAR(10) NOT NULL DEFAULT '*',
     basePrice DECIMAL(10, 2) NOT NULL,
     pricePerItem DECIMAL(10, 2) NOT NULL,
     minDays INT NOT NULL,
     maxDays INT NOT NULL
+);
+
+-- Countries and their states; a country whose states are not validated takes any state text. Orders shipped to a
+-- country pay its surcharge (a fraction of the items' price) and its state's tax rate.
+CREATE TABLE Countries (
+    iso CHAR(2) NOT NULL PRIMARY KEY,
+    name VARCHAR(100) NOT NULL,
+    validatesStates BOOL NOT NULL DEFAULT 0,
+    surchargeRate DECIMAL(6, 4) NOT NULL DEFAULT 0
+);
+
+CREATE TABLE States (
+    countryISO CHAR(2) NOT NULL,
+    code VARCHAR(10) NOT NULL,
+    name VARCHAR(100) NOT NULL,
+    taxRate DECIMAL(6, 4) NOT NULL DEFAULT 0,
+    PRIMARY KEY (countryISO, code)
+);
+
+-- An account's addresses, each a shipping and/or billing address.
+CREATE TABLE AccountAddresses (
+    id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    accountID CHAR(32) NOT NULL,
+    title VARCHAR(20) NULL,
+    firstName VARCHAR(100) NULL,
+    lastName VARCHAR(100) NULL,
+    address VARCHAR(255) NULL,
+    address2 VARCHAR(255) NULL,
+    city VARCHAR(100) NULL,
+    state VARCHAR(50) NULL,
+    zipCode VARCHAR(20) NULL,
+    countryISOCode CHAR(2) NULL,
+    phone VARCHAR(30) NULL,
+    billing BOOL NOT NULL DEFAULT 0,
+    shipping BOOL NOT NULL DEFAULT 0,
+    isDefaultShipping BOOL NOT NULL DEFAULT 0,
+    isDefaultBilling BOOL NOT NULL DEFAULT 0,
+    isPOBox BOOL NOT NULL DEFAULT 0
+);
+
+-- An account's stored cards: the number encrypted (LandaLin.Payment_CreditCard), the label masked.
+CREATE TABLE AccountPayments (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    accountID CHAR(32) NOT NULL,
+    creditCardNumber VARCHAR(255) NOT NULL,
+    creditCardLabel VARCHAR(30) NOT NULL,
+    expiresMonth SMALLINT NOT NULL,
+    expiresYear SMALLINT NOT NULL,
+    isDefault BOOL NOT NULL DEFAULT 0
+);
+
+CREATE TABLE GiftCards (
+    code VARCHAR(30) NOT NULL PRIMARY KEY,
+    balance DECIMAL(10, 2) NOT NULL
+);
+
+-- A coupon takes a percentage or an amount off, for a product and style (any with null), until it expires.
+CREATE TABLE Coupons (
+    code VARCHAR(30) NOT NULL PRIMARY KEY,
+    discountPercent DECIMAL(5, 2) NOT NULL DEFAULT 0,
+    discountAmount DECIMAL(10, 2) NOT NULL DEFAULT 0,
+    productTypePK INT NULL,
+    productSubTypePK INT NULL,
+    expires DATE NULL
 );
 
 -- The projects an account has put into its shopping cart (by type of cart).
@@ -497,6 +564,124 @@ CREATE TABLE ThemeBackgrounds (
     sortOrder INT NOT NULL DEFAULT 0,
     PRIMARY KEY (themeID, backgroundID),
     FOREIGN KEY (themeID) REFERENCES Themes (id)
+);
+
+-- Orders, payment and render jobs --------------------------------------------------------------------------
+
+-- The server's payment switches and the gateway's merchant login (one row).
+CREATE TABLE ServerState (
+    id INT NOT NULL PRIMARY KEY,
+    processPayments BOOL NOT NULL,
+    processPaypalPayments BOOL NOT NULL,
+    merchantLogin VARCHAR(100) NOT NULL,
+    merchantPassword VARCHAR(100) NOT NULL
+);
+
+-- An order (the card only masked) and its result from the payment gateway: 0 approved, 10 PayPal pending, else refused.
+CREATE TABLE Orders (
+    orderNumber VARCHAR(20) NOT NULL PRIMARY KEY,
+    seq INT NOT NULL AUTO_INCREMENT UNIQUE,
+    accountID CHAR(32) NOT NULL,
+    emailAddress VARCHAR(255) NULL,
+    billToFirstName VARCHAR(100) NULL,
+    billToLastName VARCHAR(100) NULL,
+    billToAddress1 VARCHAR(255) NULL,
+    billToAddress2 VARCHAR(255) NULL,
+    billToCity VARCHAR(100) NULL,
+    billToState VARCHAR(50) NULL,
+    billToZip VARCHAR(20) NULL,
+    billToCountry CHAR(2) NULL,
+    billToPhone VARCHAR(30) NULL,
+    ccMaskedNumber VARCHAR(30) NULL,
+    ccExpMonth INT NOT NULL DEFAULT 0,
+    ccExpYear INT NOT NULL DEFAULT 0,
+    paymentGateway VARCHAR(100) NULL,
+    paymentResult VARCHAR(255) NULL,
+    verisignResultCode INT NOT NULL DEFAULT 0,
+    payPalToken VARCHAR(64) NULL,
+    couponCode VARCHAR(30) NULL,
+    subTotal DECIMAL(10, 2) NOT NULL,
+    shippingTotal DECIMAL(10, 2) NOT NULL,
+    taxesTotal DECIMAL(10, 2) NOT NULL,
+    internationalSurchargeTotal DECIMAL(10, 2) NOT NULL,
+    couponDiscount DECIMAL(10, 2) NOT NULL,
+    giftCardAmount DECIMAL(10, 2) NOT NULL,
+    picabucksAmount DECIMAL(10, 2) NOT NULL,
+    orderTotal DECIMAL(10, 2) NOT NULL,
+    brandID INT NULL,
+    doNotDeliver BOOL NOT NULL DEFAULT 0,
+    doNotDispatch BOOL NOT NULL DEFAULT 0,
+    created DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+CREATE TABLE OrderItems (
+    orderNumber VARCHAR(20) NOT NULL,
+    line INT NOT NULL,
+    shipToFirstName VARCHAR(100) NULL,
+    shipToLastName VARCHAR(100) NULL,
+    shipToAddress1 VARCHAR(255) NULL,
+    shipToAddress2 VARCHAR(255) NULL,
+    shipToCity VARCHAR(100) NULL,
+    shipToState VARCHAR(50) NULL,
+    shipToZip VARCHAR(20) NULL,
+    shipToCountry CHAR(2) NULL,
+    shipToPhone VARCHAR(30) NULL,
+    shippingMethod VARCHAR(20) NULL,
+    projectPK VARCHAR(40) NULL,
+    projectAccountID CHAR(32) NULL,
+    userProjectSharedPK BIGINT NOT NULL DEFAULT 0,
+    projectTitle VARCHAR(255) NULL,
+    productPK VARCHAR(10) NULL,
+    productStylePK VARCHAR(10) NULL,
+    sku VARCHAR(40) NULL,
+    description VARCHAR(255) NULL,
+    printedPageCount INT NOT NULL DEFAULT 0,
+    quantity INT NOT NULL,
+    layflat BOOL NOT NULL DEFAULT 0,
+    pageID VARCHAR(40) NULL,
+    basePrice DECIMAL(10, 2) NOT NULL,
+    itemShipping DECIMAL(10, 2) NOT NULL,
+    itemTax DECIMAL(10, 2) NOT NULL,
+    itemSurcharge DECIMAL(10, 2) NOT NULL,
+    PRIMARY KEY (orderNumber, line),
+    FOREIGN KEY (orderNumber) REFERENCES Orders (orderNumber)
+);
+
+CREATE TABLE OrderGiftCards (
+    orderNumber VARCHAR(20) NOT NULL,
+    code VARCHAR(30) NOT NULL,
+    amount DECIMAL(10, 2) NOT NULL,
+    PRIMARY KEY (orderNumber, code)
+);
+
+-- The render jobs of the ordered items: Q queued, X waiting for payment, R rendering (claimed by a server), then the
+-- lab's statuses.
+CREATE TABLE RendererJobs (
+    pk INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    orderNumber VARCHAR(20) NOT NULL,
+    orderLine INT NOT NULL,
+    status CHAR(1) NOT NULL,
+    server VARCHAR(100) NULL,
+    message VARCHAR(500) NULL,
+    managerOverride VARCHAR(10) NULL,
+    created DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    updated DATETIME NULL,
+    UNIQUE (orderNumber, orderLine)
+);
+
+-- The outgoing mail queue, which another process sends.
+CREATE TABLE UserEmails (
+    id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    accountID CHAR(32) NULL,
+    fromAddress VARCHAR(255) NULL,
+    toAddresses VARCHAR(1000) NOT NULL,
+    bccAddresses VARCHAR(1000) NULL,
+    subject VARCHAR(255) NULL,
+    bodyText MEDIUMTEXT NOT NULL,
+    htmlBody BOOL NOT NULL,
+    emailType VARCHAR(20) NULL,
+    created DATETIME NOT NULL,
+    sent DATETIME NULL
 );
 
 DELIMITER //
@@ -785,7 +970,7 @@ END //
 
 CREATE PROCEDURE GetUserProjectShared(IN sharePK BIGINT)
 BEGIN
-    SELECT s.id, s.accountID, s.clientID, s.ratio FROM UserProjectShared s WHERE s.id = sharePK;
+    SELECT s.id, s.accountID, s.clientID, s.ratio, s.xml FROM UserProjectShared s WHERE s.id = sharePK;
 END //
 
 -- The account's shares between the dates (either may be null), the latest first.
@@ -1222,7 +1407,7 @@ END //
 CREATE PROCEDURE GetProducts(IN `language` VARCHAR(10))
 BEGIN
     SELECT p.productTypePK, COALESCE(loc.resourceValue, en.resourceValue, p.resourceKey) AS productName,
-        s.productTypePK AS style, s.name, s.ratio, s.sku, s.basePrice, s.includedPages, s.maxPages, s.pricePerExtraPage
+        s.productTypePK AS style, s.name, s.ratio, s.sku, s.basePrice, s.includedPages, s.maxPages, s.pricePerExtraPage, s.layflatPrice
     FROM Products p
     JOIN ProductSubTypes s ON s.clientTypeID = p.productTypePK
     LEFT JOIN Resources en ON en.resourceKey = p.resourceKey AND en.language = 'en'
@@ -1231,14 +1416,15 @@ BEGIN
     ORDER BY p.sortOrder, p.productTypePK, s.productTypePK;
 END //
 
--- The shipping methods to the country and state, named in the language.
-CREATE PROCEDURE GetShippingMethods(IN country CHAR(2), IN state VARCHAR(10), IN `language` VARCHAR(10))
+-- The shipping methods of a product (any with null) to the country and state, named in the language.
+CREATE PROCEDURE GetShippingMethods(IN productType INT, IN country CHAR(2), IN state VARCHAR(10), IN `language` VARCHAR(10))
 BEGIN
     SELECT m.id, COALESCE(loc.resourceValue, en.resourceValue, m.resourceKey) AS name, m.basePrice, m.pricePerItem, m.minDays, m.maxDays
     FROM ShippingMethods m
     LEFT JOIN Resources en ON en.resourceKey = m.resourceKey AND en.language = 'en'
     LEFT JOIN Resources loc ON loc.resourceKey = m.resourceKey AND loc.language = `language`
     WHERE (m.country = '*' OR m.country = country) AND (m.state = '*' OR m.state = state)
+        AND (m.productTypePK IS NULL OR m.productTypePK = productType)
     ORDER BY m.basePrice, m.id;
 END //
 
@@ -1268,6 +1454,250 @@ BEGIN
     SELECT p.id, p.productTypeID, p.productSubTypeID, p.pageCount, s.sku, s.basePrice, s.includedPages, s.maxPages, s.pricePerExtraPage
     FROM UserProjects p LEFT JOIN ProductSubTypes s ON s.clientTypeID = p.productTypeID AND s.productTypePK = p.productSubTypeID
     WHERE p.id = projectID AND p.accountID = accountID;
+END //
+
+-- Addresses, payment cards, gift cards and coupons ---------------------------------------------------------
+
+CREATE PROCEDURE GetCountries()
+BEGIN
+    SELECT c.iso, c.name, c.validatesStates FROM Countries c ORDER BY c.name;
+END //
+
+-- The states of a country, or nothing when the country does not validate them.
+CREATE PROCEDURE GetStates(IN country CHAR(2))
+BEGIN
+    SELECT st.code, st.name FROM States st JOIN Countries c ON c.iso = st.countryISO
+    WHERE st.countryISO = country AND c.validatesStates ORDER BY st.name;
+END //
+
+-- Saves the account's address (a new one with a null id); a default address takes the place of the account's
+-- previous default of its kind. Gives the address's id, none for an unknown one.
+CREATE PROCEDURE SaveAccountAddress(IN id BIGINT, IN accountID CHAR(32), IN title VARCHAR(20), IN firstName VARCHAR(100), IN lastName VARCHAR(100),
+    IN address VARCHAR(255), IN address2 VARCHAR(255), IN city VARCHAR(100), IN state VARCHAR(50), IN zipCode VARCHAR(20), IN countryISOCode CHAR(2),
+    IN phone VARCHAR(30), IN billing BOOL, IN shipping BOOL, IN isDefaultShipping BOOL, IN isDefaultBilling BOOL, IN isPOBox BOOL)
+BEGIN
+    IF id IS NULL THEN
+        INSERT INTO AccountAddresses (accountID, title, firstName, lastName, address, address2, city, state, zipCode, countryISOCode, phone,
+            billing, shipping, isDefaultShipping, isDefaultBilling, isPOBox)
+        VALUES (accountID, title, firstName, lastName, address, address2, city, state, zipCode, countryISOCode, phone,
+            billing, shipping, isDefaultShipping, isDefaultBilling, isPOBox);
+        SET id = LAST_INSERT_ID();
+    ELSE
+        UPDATE AccountAddresses a SET a.title = title, a.firstName = firstName, a.lastName = lastName, a.address = address, a.address2 = address2,
+            a.city = city, a.state = state, a.zipCode = zipCode, a.countryISOCode = countryISOCode, a.phone = phone, a.billing = billing,
+            a.shipping = shipping, a.isDefaultShipping = isDefaultShipping, a.isDefaultBilling = isDefaultBilling, a.isPOBox = isPOBox
+        WHERE a.id = id AND a.accountID = accountID;
+    END IF;
+    IF isDefaultShipping THEN
+        UPDATE AccountAddresses a SET a.isDefaultShipping = 0 WHERE a.accountID = accountID AND a.id <> id;
+    END IF;
+    IF isDefaultBilling THEN
+        UPDATE AccountAddresses a SET a.isDefaultBilling = 0 WHERE a.accountID = accountID AND a.id <> id;
+    END IF;
+    SELECT a.id FROM AccountAddresses a WHERE a.id = id AND a.accountID = accountID;
+END //
+
+CREATE PROCEDURE GetAccountAddresses(IN accountID CHAR(32))
+BEGIN
+    SELECT * FROM AccountAddresses a WHERE a.accountID = accountID ORDER BY a.id;
+END //
+
+-- Takes the shipping (mode 0) or billing (1) role off the account's address, which goes when it has neither;
+-- gives the number of addresses found.
+CREATE PROCEDURE RemoveAccountAddress(IN accountID CHAR(32), IN id BIGINT, IN mode INT)
+BEGIN
+    DECLARE found INT;
+    SELECT COUNT(*) INTO found FROM AccountAddresses a WHERE a.id = id AND a.accountID = accountID;
+    UPDATE AccountAddresses a SET a.shipping = IF(mode = 0, 0, a.shipping), a.isDefaultShipping = IF(mode = 0, 0, a.isDefaultShipping),
+        a.billing = IF(mode = 1, 0, a.billing), a.isDefaultBilling = IF(mode = 1, 0, a.isDefaultBilling)
+    WHERE a.id = id AND a.accountID = accountID;
+    DELETE FROM AccountAddresses WHERE AccountAddresses.id = id AND AccountAddresses.accountID = accountID
+        AND NOT AccountAddresses.shipping AND NOT AccountAddresses.billing;
+    SELECT found;
+END //
+
+-- Saves the account's card (a new one with a null id; an update with no number keeps the number); a default card
+-- takes the place of the previous one. Gives the card's id, none for an unknown one.
+CREATE PROCEDURE SaveAccountPayment(IN id INT, IN accountID CHAR(32), IN creditCardNumber VARCHAR(255), IN creditCardLabel VARCHAR(30),
+    IN expiresMonth SMALLINT, IN expiresYear SMALLINT, IN isDefault BOOL)
+BEGIN
+    IF id IS NULL THEN
+        INSERT INTO AccountPayments (accountID, creditCardNumber, creditCardLabel, expiresMonth, expiresYear, isDefault)
+            VALUES (accountID, creditCardNumber, creditCardLabel, expiresMonth, expiresYear, isDefault);
+        SET id = LAST_INSERT_ID();
+    ELSE
+        UPDATE AccountPayments p SET p.creditCardNumber = COALESCE(creditCardNumber, p.creditCardNumber),
+            p.creditCardLabel = COALESCE(creditCardLabel, p.creditCardLabel), p.expiresMonth = expiresMonth, p.expiresYear = expiresYear,
+            p.isDefault = isDefault
+        WHERE p.id = id AND p.accountID = accountID;
+    END IF;
+    IF isDefault THEN
+        UPDATE AccountPayments p SET p.isDefault = 0 WHERE p.accountID = accountID AND p.id <> id;
+    END IF;
+    SELECT p.id FROM AccountPayments p WHERE p.id = id AND p.accountID = accountID;
+END //
+
+CREATE PROCEDURE GetAccountPayments(IN accountID CHAR(32))
+BEGIN
+    SELECT * FROM AccountPayments p WHERE p.accountID = accountID ORDER BY p.id;
+END //
+
+CREATE PROCEDURE RemoveAccountPayment(IN accountID CHAR(32), IN id INT)
+BEGIN
+    DELETE FROM AccountPayments WHERE AccountPayments.id = id AND AccountPayments.accountID = accountID;
+    SELECT ROW_COUNT() AS removed;
+END //
+
+CREATE PROCEDURE GetGiftCard(IN code VARCHAR(30))
+BEGIN
+    SELECT g.code, g.balance FROM GiftCards g WHERE g.code = code;
+END //
+
+-- The coupon, when it is current and for the product and style.
+CREATE PROCEDURE GetCoupon(IN code VARCHAR(30), IN productType INT, IN productSubType INT)
+BEGIN
+    SELECT c.code, c.discountPercent, c.discountAmount FROM Coupons c
+    WHERE c.code = code AND (c.expires IS NULL OR c.expires >= CURRENT_DATE)
+        AND (c.productTypePK IS NULL OR c.productTypePK = productType) AND (c.productSubTypePK IS NULL OR c.productSubTypePK = productSubType);
+END //
+
+-- Orders, payment and render jobs ----------------------------------------------------------------------------
+
+CREATE PROCEDURE GetServerState()
+BEGIN
+    SELECT * FROM ServerState WHERE id = 1;
+END //
+
+-- A style of a product with its prices, and the product's English name.
+CREATE PROCEDURE GetProductStyle(IN productType INT, IN style INT)
+BEGIN
+    SELECT s.name, s.sku, s.basePrice, s.includedPages, s.maxPages, s.pricePerExtraPage, s.layflatPrice,
+        COALESCE(r.resourceValue, p.resourceKey) AS productName
+    FROM ProductSubTypes s JOIN Products p ON p.productTypePK = s.clientTypeID
+    LEFT JOIN Resources r ON r.resourceKey = p.resourceKey AND r.language = 'en'
+    WHERE s.clientTypeID = productType AND s.productTypePK = style AND s.basePrice IS NOT NULL;
+END //
+
+-- The tax rate of a state and the surcharge rate of its country (none for an unknown country).
+CREATE PROCEDURE GetDestination(IN country CHAR(2), IN state VARCHAR(50))
+BEGIN
+    SELECT c.surchargeRate, COALESCE((SELECT st.taxRate FROM States st WHERE st.countryISO = country AND st.code = state), 0) AS taxRate
+    FROM Countries c WHERE c.iso = country;
+END //
+
+-- A new order; gives its number (V and its sequence).
+CREATE PROCEDURE CreateOrder(IN accountID CHAR(32), IN emailAddress VARCHAR(255), IN billToFirstName VARCHAR(100), IN billToLastName VARCHAR(100),
+    IN billToAddress1 VARCHAR(255), IN billToAddress2 VARCHAR(255), IN billToCity VARCHAR(100), IN billToState VARCHAR(50), IN billToZip VARCHAR(20),
+    IN billToCountry CHAR(2), IN billToPhone VARCHAR(30), IN ccMaskedNumber VARCHAR(30), IN ccExpMonth INT, IN ccExpYear INT, IN paymentGateway VARCHAR(100),
+    IN couponCode VARCHAR(30), IN subTotal DECIMAL(10, 2), IN shippingTotal DECIMAL(10, 2), IN taxesTotal DECIMAL(10, 2),
+    IN internationalSurchargeTotal DECIMAL(10, 2), IN couponDiscount DECIMAL(10, 2), IN giftCardAmount DECIMAL(10, 2), IN picabucksAmount DECIMAL(10, 2),
+    IN orderTotal DECIMAL(10, 2), IN brandID INT, IN doNotDeliver BOOL, IN doNotDispatch BOOL)
+BEGIN
+    DECLARE number VARCHAR(40) DEFAULT CONCAT('T', REPLACE(UUID(), '-', ''));
+    INSERT INTO Orders (orderNumber, accountID, emailAddress, billToFirstName, billToLastName, billToAddress1, billToAddress2, billToCity, billToState,
+        billToZip, billToCountry, billToPhone, ccMaskedNumber, ccExpMonth, ccExpYear, paymentGateway, couponCode, subTotal, shippingTotal, taxesTotal,
+        internationalSurchargeTotal, couponDiscount, giftCardAmount, picabucksAmount, orderTotal, brandID, doNotDeliver, doNotDispatch)
+    VALUES (LEFT(number, 20), accountID, emailAddress, billToFirstName, billToLastName, billToAddress1, billToAddress2, billToCity, billToState,
+        billToZip, billToCountry, billToPhone, ccMaskedNumber, ccExpMonth, ccExpYear, paymentGateway, couponCode, subTotal, shippingTotal, taxesTotal,
+        internationalSurchargeTotal, couponDiscount, giftCardAmount, picabucksAmount, orderTotal, brandID, doNotDeliver, doNotDispatch);
+    SET number = CONCAT('V', LPAD(LAST_INSERT_ID(), 8, '0'));
+    UPDATE Orders o SET o.orderNumber = number WHERE o.seq = LAST_INSERT_ID();
+    SELECT number AS orderNumber;
+END //
+
+CREATE PROCEDURE AddOrderItem(IN orderNumber VARCHAR(20), IN line INT, IN shipToFirstName VARCHAR(100), IN shipToLastName VARCHAR(100),
+    IN shipToAddress1 VARCHAR(255), IN shipToAddress2 VARCHAR(255), IN shipToCity VARCHAR(100), IN shipToState VARCHAR(50), IN shipToZip VARCHAR(20),
+    IN shipToCountry CHAR(2), IN shipToPhone VARCHAR(30), IN shippingMethod VARCHAR(20), IN projectPK VARCHAR(40), IN projectAccountID CHAR(32),
+    IN userProjectSharedPK BIGINT, IN projectTitle VARCHAR(255), IN productPK VARCHAR(10), IN productStylePK VARCHAR(10), IN sku VARCHAR(40),
+    IN description VARCHAR(255), IN printedPageCount INT, IN quantity INT, IN layflat BOOL, IN pageID VARCHAR(40), IN basePrice DECIMAL(10, 2),
+    IN itemShipping DECIMAL(10, 2), IN itemTax DECIMAL(10, 2), IN itemSurcharge DECIMAL(10, 2))
+BEGIN
+    INSERT INTO OrderItems (orderNumber, line, shipToFirstName, shipToLastName, shipToAddress1, shipToAddress2, shipToCity, shipToState, shipToZip,
+        shipToCountry, shipToPhone, shippingMethod, projectPK, projectAccountID, userProjectSharedPK, projectTitle, productPK, productStylePK, sku,
+        description, printedPageCount, quantity, layflat, pageID, basePrice, itemShipping, itemTax, itemSurcharge)
+    VALUES (orderNumber, line, shipToFirstName, shipToLastName, shipToAddress1, shipToAddress2, shipToCity, shipToState, shipToZip,
+        shipToCountry, shipToPhone, shippingMethod, projectPK, projectAccountID, userProjectSharedPK, projectTitle, productPK, productStylePK, sku,
+        description, printedPageCount, quantity, layflat, pageID, basePrice, itemShipping, itemTax, itemSurcharge);
+END //
+
+CREATE PROCEDURE AddOrderGiftCard(IN orderNumber VARCHAR(20), IN code VARCHAR(30), IN amount DECIMAL(10, 2))
+BEGIN
+    INSERT INTO OrderGiftCards (orderNumber, code, amount) VALUES (orderNumber, code, amount);
+END //
+
+-- Records the gateway's answer; an approved payment (0) spends the order's gift cards. Gives the orders found.
+CREATE PROCEDURE UpdateOrderPayment(IN orderNumber VARCHAR(20), IN verisignResultCode INT, IN paymentResult VARCHAR(255), IN payPalToken VARCHAR(64))
+BEGIN
+    UPDATE Orders o SET o.verisignResultCode = verisignResultCode, o.paymentResult = paymentResult, o.payPalToken = COALESCE(payPalToken, o.payPalToken)
+    WHERE o.orderNumber = orderNumber;
+    SET @found = ROW_COUNT();
+    IF verisignResultCode = 0 THEN
+        UPDATE GiftCards g JOIN OrderGiftCards og ON og.code = g.code AND og.orderNumber = orderNumber SET g.balance = g.balance - og.amount;
+    END IF;
+    SELECT @found AS found;
+END //
+
+CREATE PROCEDURE GetOrder(IN orderNumber VARCHAR(20))
+BEGIN
+    SELECT * FROM Orders o WHERE o.orderNumber = orderNumber;
+    SELECT * FROM OrderItems i WHERE i.orderNumber = orderNumber ORDER BY i.line;
+END //
+
+CREATE PROCEDURE GetAccountPicabucks(IN accountID CHAR(32))
+BEGIN
+    SELECT a.picabucks FROM Accounts a WHERE a.id = accountID;
+END //
+
+-- Queues a render job of each item of the order, with the status (Q, or X for a payment still to come).
+CREATE PROCEDURE QueueOrderRendererJob(IN orderNumber VARCHAR(20), IN status CHAR(1))
+BEGIN
+    INSERT IGNORE INTO RendererJobs (orderNumber, orderLine, status) SELECT i.orderNumber, i.line, status FROM OrderItems i WHERE i.orderNumber = orderNumber;
+END //
+
+-- The render job with its item and order.
+CREATE PROCEDURE GetRendererJob(IN pk INT)
+BEGIN
+    SELECT j.pk, j.orderNumber, j.orderLine, j.status, j.server, i.projectPK, i.projectAccountID, i.userProjectSharedPK, i.sku, i.quantity,
+        i.printedPageCount, i.description
+    FROM RendererJobs j JOIN OrderItems i ON i.orderNumber = j.orderNumber AND i.line = j.orderLine WHERE j.pk = pk;
+END //
+
+-- Claims the render job (with pk -1 the oldest queued one of a project in the XML version, any with 0) for the server;
+-- gives its pk, none when there is none.
+CREATE PROCEDURE ClaimRendererJob(IN server VARCHAR(100), IN projectXMLVersion INT, IN pk INT)
+BEGIN
+    DECLARE claimed INT DEFAULT NULL;
+    SELECT j.pk INTO claimed FROM RendererJobs j
+    JOIN OrderItems i ON i.orderNumber = j.orderNumber AND i.line = j.orderLine
+    LEFT JOIN UserProjects p ON p.accountID = i.projectAccountID AND p.clientID = REPLACE(i.projectPK, '-', '')
+    WHERE (pk > 0 AND j.pk = pk) OR (pk <= 0 AND j.status = 'Q' AND (projectXMLVersion = 0 OR p.projectXMLVersion = projectXMLVersion))
+    ORDER BY j.pk LIMIT 1;
+    IF claimed IS NOT NULL THEN
+        UPDATE RendererJobs j SET j.status = 'R', j.server = server, j.updated = CURRENT_TIMESTAMP WHERE j.pk = claimed;
+        SELECT claimed AS pk;
+    END IF;
+END //
+
+-- The render jobs of an account's project (by its client id), or of an order's line.
+CREATE PROCEDURE FindRendererJob(IN userID CHAR(32), IN clientID VARCHAR(40), IN orderNumber VARCHAR(20), IN orderLine INT)
+BEGIN
+    SELECT j.pk FROM RendererJobs j JOIN OrderItems i ON i.orderNumber = j.orderNumber AND i.line = j.orderLine
+    WHERE (orderNumber IS NULL OR (j.orderNumber = orderNumber AND j.orderLine = orderLine))
+        AND (clientID IS NULL OR (REPLACE(i.projectPK, '-', '') = REPLACE(clientID, '-', '') AND i.projectAccountID = userID))
+    ORDER BY j.pk DESC LIMIT 1;
+END //
+
+CREATE PROCEDURE UpdateRendererJobStatus(IN pk INT, IN status CHAR(1), IN message VARCHAR(500), IN managerOverride VARCHAR(10))
+BEGIN
+    UPDATE RendererJobs j SET j.status = status, j.message = message, j.managerOverride = managerOverride, j.updated = CURRENT_TIMESTAMP WHERE j.pk = pk;
+    SELECT ROW_COUNT() AS updated;
+END //
+
+CREATE PROCEDURE QueueUserEmail(IN accountID CHAR(32), IN fromAddress VARCHAR(255), IN toAddresses VARCHAR(1000), IN bccAddresses VARCHAR(1000),
+    IN subject VARCHAR(255), IN bodyText MEDIUMTEXT, IN htmlBody BOOL, IN emailType VARCHAR(20), IN created DATETIME)
+BEGIN
+    INSERT INTO UserEmails (accountID, fromAddress, toAddresses, bccAddresses, subject, bodyText, htmlBody, emailType, created)
+        VALUES (accountID, fromAddress, toAddresses, bccAddresses, subject, bodyText, htmlBody, emailType, created);
 END //
 
 DELIMITER ;

@@ -19,4 +19,5 @@ public class AccountTokenToken
     public string lastName { get; set; }
     public DateTime creationTimestamp { get; set; }
     public string ipAddress { get; set; }
+    public string password { get; set; }
 }

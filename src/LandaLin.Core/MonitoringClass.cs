@@ -128,5 +128,25 @@ namespace LandaLin.Core
         public void ProjectGetUserProjectStorePricingCall() { Add("ProjectGetUserProjectStorePricing"); }
         public void ProjectGetUserProjectStorePricingSuccessCall() { Add("ProjectGetUserProjectStorePricingSuccess"); }
         public void ProjectGetUserProjectStorePricingResponseTime(long ticks) { Add("ProjectGetUserProjectStorePricingTicks", ticks); }
+
+        public void AddressPageCall() { Add("AddressPage"); }
+        public void AddressPageSuccessCall() { Add("AddressPageSuccess"); }
+        public void AddressPageResponseTime(long ticks) { Add("AddressPageTicks", ticks); }
+
+        public void AccountPaymentOptionCall() { Add("AccountPaymentOption"); }
+        public void AccountPaymentOptionSuccessCall() { Add("AccountPaymentOptionSuccess"); }
+        public void AccountPaymentOptionResponseTime(long ticks) { Add("AccountPaymentOptionTicks", ticks); }
+
+        public void GiftCardPageCall() { Add("GiftCardPage"); }
+        public void GiftCardPageSuccessCall() { Add("GiftCardPageSuccess"); }
+        public void GiftCardPageResponseTime(long ticks) { Add("GiftCardPageTicks", ticks); }
+
+        public void OrderPageCall() { Add("OrderPage"); }
+        public void OrderPageSuccessCall() { Add("OrderPageSuccess"); }
+        public void OrderPageResponseTime(long ticks) { Add("OrderPageTicks", ticks); }
+
+        public void OrderPrintsPageCall() { Add("OrderPrintsPage"); }
+        public void OrderPrintsPageSuccessCall() { Add("OrderPrintsPageSuccess"); }
+        public void OrderPrintsPageResponseTime(long ticks) { Add("OrderPrintsPageTicks", ticks); }
     }
 }

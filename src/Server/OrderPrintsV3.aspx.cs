@@ -126,9 +126,9 @@ namespace Server.Web
 				ReturnCodes ret = ReturnCodes.UNSUCCESSFUL;
                 LandaLin.Core.Schemas.UserProject.Project project = null;
                 if (_version < 0)
-                    project = dal.GetUserProjectXML(this.accountTokenUnEncrypted, this._projectID.ToString("N"), out ret);
+                    project = dal.GetUserProjectXML(this.accountTokenUnEncrypted, this._projectID.ToString("N"), ref ret);
                 else
-                    project = dal.GetUserProjectSharedXML(this._version, this._projectID.ToString("N"), out ret);
+                    project = dal.GetUserProjectSharedXML(this._version, this._projectID.ToString("N"), ref ret);
 
                 if (ret != ReturnCodes.SUCCESS)
                 {

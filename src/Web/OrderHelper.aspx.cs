@@ -747,7 +747,7 @@ namespace Server.Web
 				
 				if(iReturn == ReturnCodes.Success)
 				{
-					LandaLin.Core.Objects.UserProjectShared ups = userProjectDAL.GetUserProjectShared(shareVersion, ref iReturn);
+					LandaLin.Core.Objects.UserProjectShared ups = userProjectDAL.GetUserProjectShared(shareVersion, out iReturn);
 					if(iReturn == ReturnCodes.Success)
 						projectAccountID = ups.UserID.ToString("N");
 				}

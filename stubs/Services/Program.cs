@@ -10,6 +10,14 @@
 //   POST /PrivateServices/AddToTheme.aspx?theme=&backgroundIDs=   the backgrounds server: groups the backgrounds (ids, "N"
 //                                  GUIDs) under the theme, one line each in {data}/backgrounds/{theme}.txt, and answers
 //                                  <ServiceResult><Result>0</Result></ServiceResult>, or -1 for no theme or a bad id.
+//   the payment gateway, a billing service: it declines (unpaid) every card and PayPal payment that a test has not
+//   approved first; its answers are name=value pairs (RESULT 0 approved, 12 declined, PNREF, RESPMSG, TOKEN):
+//   POST /payment/approve (card= or token=)        approves the card, or the PayPal payment of the token
+//   POST /payment/charge (merchant, order, amount, card, expMonth, expYear)   charges the card
+//   POST /payment/paypal/start (merchant, order, amount)   starts a PayPal payment, pending until confirmed: TOKEN
+//   GET  /payment/paypal/checkout?token=           the buyer's PayPal page
+//   POST /payment/paypal/confirm (token, amount)  completes the PayPal payment when the buyer approved it
+//   every charge is kept, one line each, in {data}/payments/charges.txt
 //   GET|POST /recaptcha/api/siteverify?secret=&response=   reCAPTCHA: {"success":true} for the site's secret (Pilot
 //                                  recaptchaSecretKey) and a response, {"success":false,"error-codes":[...]} otherwise.
 using System.Text.Json;
@@ -87,6 +95,50 @@ app.MapPost("/PrivateServices/AddToTheme.aspx", (string theme, string background
         }
     }
     return Results.Text("<ServiceResult><Result>" + (valid ? 0 : -1) + "</Result></ServiceResult>", "text/xml");
+});
+
+var approved = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>();
+var payPalPayments = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
+IResult Answer(string fields) => Results.Text(fields, "text/plain");
+IResult Charge(string what, string order, string amount)
+{
+    string reference = "P" + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant();
+    lock (sync)
+    {
+        Directory.CreateDirectory(Path.Combine(data, "payments"));
+        File.AppendAllLines(Path.Combine(data, "payments", "charges.txt"), new[] { string.Join('\t', reference, order, amount, what) });
+    }
+    return Answer("RESULT=0&PNREF=" + reference + "&RESPMSG=Approved");
+}
+
+app.MapPost("/payment/approve", (HttpRequest request) =>
+{
+    string key = request.Form["card"].FirstOrDefault() ?? "token:" + request.Form["token"];
+    approved[key] = true;
+    return Answer("RESULT=0&RESPMSG=Approved");
+});
+app.MapPost("/payment/charge", (HttpRequest request) =>
+{
+    var form = request.Form;
+    return approved.ContainsKey(form["card"].ToString())
+        ? Charge("card " + form["card"].ToString()[^4..], form["order"], form["amount"])
+        : Answer("RESULT=12&RESPMSG=Declined");
+});
+app.MapPost("/payment/paypal/start", (HttpRequest request) =>
+{
+    string token = "EC-" + Guid.NewGuid().ToString("N").Substring(0, 17).ToUpperInvariant();
+    payPalPayments[token] = request.Form["order"] + "\t" + request.Form["amount"];
+    return Answer("RESULT=0&TOKEN=" + token + "&RESPMSG=Pending");
+});
+app.MapGet("/payment/paypal/checkout", (string token) => payPalPayments.TryGetValue(token ?? "", out string payment)
+    ? Results.Content("<html><body><h2>PayPal</h2><p>Pay $" + payment.Split('\t')[1] + " for order " + payment.Split('\t')[0] + ".</p></body></html>", "text/html")
+    : Results.NotFound());
+app.MapPost("/payment/paypal/confirm", (HttpRequest request) =>
+{
+    string token = request.Form["token"];
+    return payPalPayments.TryGetValue(token ?? "", out string payment) && approved.ContainsKey("token:" + token)
+        ? Charge("PayPal " + token, payment.Split('\t')[0], request.Form["amount"])
+        : Answer("RESULT=12&RESPMSG=Not approved by the buyer");
 });
 
 app.MapMethods("/recaptcha/api/siteverify", new[] { "GET", "POST" }, (HttpRequest request) =>

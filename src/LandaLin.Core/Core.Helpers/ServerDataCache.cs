@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using LandaLin.Core.DataAccessServices;
+using LandaLin.Core.Utility;
 
 namespace Core.Helpers
 {
@@ -21,9 +22,20 @@ namespace Core.Helpers
             get { return instance; }
         }
 
+        /// <summary>
+        /// The cached values, with the settings the pages read from it (ErrorPageURL, uploadImagePrefix) from the Pilot file.
+        /// </summary>
         public Hashtable AppValues
         {
-            get { return appValues; }
+            get
+            {
+                if (!appValues.ContainsKey("ErrorPageURL"))
+                {
+                    appValues["uploadImagePrefix"] = Pilot.Access["uploadImagePrefix"];
+                    appValues["ErrorPageURL"] = Pilot.Access["ErrorPageURL"];
+                }
+                return appValues;
+            }
         }
 
         private string cornersXML;

@@ -58,6 +58,23 @@ namespace LandaLin.Core.DataAccessServices
         /// <summary>
         /// A new token of the account for the server's own installation.
         /// </summary>
+        /// <summary>
+        /// The account's store credit.
+        /// </summary>
+        public double GetAccountPicabucksBalance(string accountID)
+        {
+            DataTable rows = Execute("GetAccountPicabucks", new SqlParameter("@accountID", accountID));
+            return rows.Rows.Count > 0 ? (double)(decimal)rows.Rows[0]["picabucks"] : 0;
+        }
+
+        /// <summary>
+        /// The reply listing the account's stored cards, masked.
+        /// </summary>
+        public void AccountGetPaymentOptions(string accountID, ref string resultXML)
+        {
+            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Success, new AccountPayment().GetPaymentOptionsXML(accountID));
+        }
+
         public string GetEncryptedToken(Account account)
         {
             return GetEncryptedToken(NewToken(account, new Guid(Pilot.Access["vellevanInstallationID"]), null));

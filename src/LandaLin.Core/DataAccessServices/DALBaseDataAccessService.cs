@@ -32,6 +32,15 @@ namespace LandaLin.Core.DataAccessServices
         /// </summary>
         protected DataTable Execute(string procedure, params SqlParameter[] parameters)
         {
+            DataSet ds = ExecuteSet(procedure, parameters);
+            return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
+        }
+
+        /// <summary>
+        /// Runs a stored procedure on its own connection and gives all its results.
+        /// </summary>
+        protected DataSet ExecuteSet(string procedure, params SqlParameter[] parameters)
+        {
             var ds = new DataSet();
             try
             {
@@ -47,7 +56,7 @@ namespace LandaLin.Core.DataAccessServices
             {
                 DBDConn();
             }
-            return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
+            return ds;
         }
 
         /// <summary>

@@ -18,19 +18,7 @@ namespace LandaLin.Core.DataAccessServices
         /// </summary>
         private string NavXML(string language, string id, bool includeBackgrounds, bool allThemes, bool flat)
         {
-            var data = new DataSet();
-            try
-            {
-                DBConn();
-                comm.CommandText = "GetThemeNav";
-                comm.Parameters.Add(new SqlParameter("@language", language));
-                comm.Parameters.Add(new SqlParameter("@allThemes", allThemes));
-                new SqlDataAdapter(comm).Fill(data);
-            }
-            finally
-            {
-                DBDConn();
-            }
+            DataSet data = ExecuteSet("GetThemeNav", new SqlParameter("@language", language), new SqlParameter("@allThemes", allThemes));
             DataRow[] categories = data.Tables[0].Rows.Cast<DataRow>().ToArray();
             ILookup<long, DataRow> themes = data.Tables[1].Rows.Cast<DataRow>().ToLookup(row => Convert.ToInt64(row["categoryId"]));
             XElement backgrounds = includeBackgrounds ? XElement.Parse(new DALThemeBackgrounds().GetAvailableThemesBackgroundsXML(language, null)) : null;

@@ -115,6 +115,17 @@ namespace LandaLin.Core.DataAccessServices
             return row == null ? new UserImage(imageClientID) : new UserImage(row);
         }
 
+        /// <summary>
+        /// The image of a shared project's owner (a page or image of the shared copy); rc BadUserImageID when there is none.
+        /// </summary>
+        public UserImage GetUserProjectSharedImage(long shareVersion, Guid imageClientID, ref ReturnCodes rc)
+        {
+            UserProjectShared share = new DALUserProject().GetUserProjectShared(shareVersion, out rc);
+            DataRow row = share == null ? null : GetUserImageRow("GetUserImage", new SqlParameter("@accountID", share.UserID.ToString("N")), imageClientID.ToString("N"));
+            rc = row == null ? ReturnCodes.BadUserImageID : ReturnCodes.Ok;
+            return row == null ? new UserImage(imageClientID) : new UserImage(row);
+        }
+
         internal DataRow GetUserImageRow(string procedure, SqlParameter owner, string clientID)
         {
             DataTable rows = Execute(procedure, owner, new SqlParameter("@clientID", N(clientID)));

@@ -120,6 +120,53 @@ namespace LandaLin.Core.DataAccessServices
         }
 
         /// <summary>
+        /// The number of pages a project prints (those of its document).
+        /// </summary>
+        public static int GetTotalProjectPageCount(Project project, string accountID)
+        {
+            return PageCount(project);
+        }
+
+        public static int GetProjectPageCount(Project project)
+        {
+            return PageCount(project);
+        }
+
+        /// <summary>
+        /// The project's pages with the URLs of their images (the owner's uploads, under the uploadImagePrefix of the
+        /// cache), &lt;pages&gt;&lt;page id="" url=""/&gt;...&lt;/pages&gt;, and the first page's URL as the thumbnail.
+        /// </summary>
+        public static string GetProjectPages(Project project, string accountID, ref string thumbnailURL)
+        {
+            string prefix = (string)global::Core.Helpers.ServerDataCache.Instance.AppValues["uploadImagePrefix"];
+            var image = new DALUserImage();
+            var pages = (PageCount(project) == 0 ? new ProjectPagesPage[0] : project.pages.page).Select(page =>
+            {
+                System.Data.DataRow row = Guid.TryParse(page.id, out Guid id) ? image.GetUserImageRow("GetUserImage", new SqlParameter("@accountID", accountID), id.ToString("N")) : null;
+                return new { page.id, url = row == null ? "" : prefix + row["filePath"] };
+            }).ToList();
+            thumbnailURL = pages.Count == 0 ? "" : pages[0].url;
+            return new System.Xml.Linq.XElement("pages", pages.Select(p => new System.Xml.Linq.XElement("page", new System.Xml.Linq.XAttribute("id", p.id),
+                new System.Xml.Linq.XAttribute("url", p.url)))).ToString(System.Xml.Linq.SaveOptions.DisableFormatting);
+        }
+
+        /// <summary>
+        /// The page whose image shows the project (its first); empty when it has none.
+        /// </summary>
+        public static string GetProjectThumbnailPageID(Project project)
+        {
+            return PageCount(project) > 0 ? project.pages.page[0].id : string.Empty;
+        }
+
+        /// <summary>
+        /// 1 when the project's document has text for the spine (&lt;spineText&gt;), 0 otherwise.
+        /// </summary>
+        public static int GetSpineTextFlag(Project project)
+        {
+            return (project.Any ?? new XmlElement[0]).Any(e => e.LocalName == "spineText" && e.InnerText.Trim().Length > 0) ? 1 : 0;
+        }
+
+        /// <summary>
         /// The token's account's own project document; rc PROJECT_INVALID_ID when it has no such project.
         /// </summary>
         public Project GetUserProjectXML(AccountToken token, string projectClientIdN, ref ReturnCodes rc)

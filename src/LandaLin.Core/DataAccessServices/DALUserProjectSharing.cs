@@ -111,6 +111,22 @@ namespace LandaLin.Core.DataAccessServices
         }
 
         /// <summary>
+        /// The shared copy (the document as it was shared) of the version of the project; rc PROJECT_INVALID_ID when the
+        /// version is not of the project.
+        /// </summary>
+        public Project GetUserProjectSharedXML(long shareVersion, string projectClientId, ref ReturnCodes rc)
+        {
+            DataTable rows = Execute("GetUserProjectShared", new SqlParameter("@sharePK", shareVersion));
+            if (rows.Rows.Count == 0 || (string)rows.Rows[0]["clientID"] != N(projectClientId))
+            {
+                rc = ReturnCodes.PROJECT_INVALID_ID;
+                return null;
+            }
+            rc = ReturnCodes.Success;
+            return XMLValidator.FromXML<Project>((string)rows.Rows[0]["xml"], false);
+        }
+
+        /// <summary>
         /// The share of the id; rc PROJECT_INVALID_ID when there is none.
         /// </summary>
         public UserProjectShared GetUserProjectShared(long sharePK, out ReturnCodes rc)

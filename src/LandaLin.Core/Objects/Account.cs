@@ -20,6 +20,7 @@ namespace LandaLin.Core.Objects
         public string FirstName { get; private set; }
         public string LastName { get; private set; }
         public string EmailAddress { get; private set; }
+        public int? brandID { get; private set; }
 
         public Account() { }
 
@@ -36,6 +37,7 @@ namespace LandaLin.Core.Objects
             FirstName = row["firstName"] as string;
             LastName = row["lastName"] as string;
             SpecialOps = (int)row["specialOps"];
+            brandID = row["brandID"] as int?;
         }
 
         /// <summary>
@@ -50,6 +52,14 @@ namespace LandaLin.Core.Objects
             }
             Load(row);
             return true;
+        }
+
+        /// <summary>
+        /// The Pilot key of a setting for the brand: {key}_{brand} where the Pilot file has it, the key otherwise.
+        /// </summary>
+        public string GetPilotKey(string key, int? brand)
+        {
+            return brand.HasValue && LandaLin.Core.Utility.Pilot.Access[key + "_" + brand.Value] != null ? key + "_" + brand.Value : key;
         }
 
         /// <summary>

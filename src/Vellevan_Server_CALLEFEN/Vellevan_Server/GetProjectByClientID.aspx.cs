@@ -26,7 +26,7 @@ namespace Server
 			// Put user code to initialize the page here
 			string fakePath = Request["clientID"];
 			string userID = Request["userID"];
-			string result = "<ServiceResult><Result>" + LandaLin.Core.ReturnCodes.GENERAL_UNKNOWN_FAIL.ToString() + "</Result></ServiceResult>";
+			string result = "<ServiceResult><Result>" + ((int)LandaLin.Core.ReturnCodes.GENERAL_UNKNOWN_FAIL).ToString() + "</Result></ServiceResult>";
 			
 			if(fakePath != null && userID != null)
 			{
@@ -50,7 +50,7 @@ namespace Server
 			}
 			else
 			{
-				result = "<ServiceResult><Result>" + LandaLin.Core.ReturnCodes.GENERAL_UNKNOWN_FAIL.ToString() + "</Result><Message>Bad or missing inputs</Message></ServiceResult>";
+				result = "<ServiceResult><Result>" + ((int)LandaLin.Core.ReturnCodes.GENERAL_UNKNOWN_FAIL).ToString() + "</Result><Message>Bad or missing inputs</Message></ServiceResult>";
 			}
 			
 			Response.Clear();

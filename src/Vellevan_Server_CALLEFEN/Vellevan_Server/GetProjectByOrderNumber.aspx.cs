@@ -25,7 +25,7 @@ namespace Server
 		{
 			String orderNumber = Request["orderNumber"];
 			int orderLine = (null != Request["orderLine"]) ? Int32.Parse(Request["orderLine"]) : 0;
-			String result = "<ServiceResult><Result>" + LandaLin.Core.ReturnCodes.GENERAL_UNKNOWN_FAIL.ToString() + "</Result></ServiceResult>";
+			String result = "<ServiceResult><Result>" + ((int)LandaLin.Core.ReturnCodes.GENERAL_UNKNOWN_FAIL).ToString() + "</Result></ServiceResult>";
 			if(orderNumber != null)
 			{
 				DALRendererJob projectRender = new DALRendererJob();
@@ -48,7 +48,7 @@ namespace Server
 			}
 			else
 			{
-				result = "<ServiceResult><Result>" + LandaLin.Core.ReturnCodes.GENERAL_UNKNOWN_FAIL.ToString() + "</Result><Message>Bad or missing inputs</Message></ServiceResult>";
+				result = "<ServiceResult><Result>" + ((int)LandaLin.Core.ReturnCodes.GENERAL_UNKNOWN_FAIL).ToString() + "</Result><Message>Bad or missing inputs</Message></ServiceResult>";
 			}
 			
 			Response.Clear();

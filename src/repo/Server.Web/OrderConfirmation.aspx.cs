@@ -7,17 +7,13 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Text;
-using ThreeSharp;
 using System.ServiceProcess;
 using Affirma.ThreeSharp;
-using Affirma.ThreeSharp.Helpers;
 using Affirma.ThreeSharp.Wrapper; 
 using System.Data.SqlClient;
 using System.Web.Services; 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Encryption;
-using Core.Common.Utilities;
 
 
 namespace Server.Web

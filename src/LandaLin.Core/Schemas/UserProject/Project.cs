@@ -17,6 +17,11 @@ namespace LandaLin.Core.Schemas.UserProject
         public int style;
 
         /// <summary>
+        /// The cover the project is made with (for books), when it says.
+        /// </summary>
+        public string cover;
+
+        /// <summary>
         /// The version of the project document's format; 3 when the document does not say.
         /// </summary>
         [DefaultValue(3)]

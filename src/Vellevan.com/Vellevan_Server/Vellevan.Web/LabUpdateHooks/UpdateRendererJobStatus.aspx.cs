@@ -21,7 +21,7 @@ public class UpdateRendererJobStatus : System.Web.UI.Page
         string status = Request["status"];
         string msg = Request["message"];
         string managerOverride = Request["rendererManagerOverride"] != null ? Request["rendererManagerOverride"] : "0";
-        string resultXml = "<ServiceResult><Result>" + ReturnCodes.UnknownError.ToString() + "</Result></ServiceResult>";
+        string resultXml = "<ServiceResult><Result>" + ((int)ReturnCodes.UnknownError).ToString() + "</Result></ServiceResult>";
 
         if (jobID != null && status != null && status.Length > 0)
         {
@@ -43,7 +43,7 @@ public class UpdateRendererJobStatus : System.Web.UI.Page
                     res = dalJob.UpdateRenderJobStatus(id, jobStatus, msg, managerOverride, false);
                 }
 
-                resultXml = "<ServiceResult><Result>" + ((res > 0) ? ReturnCodes.Success : ReturnCodes.UnknownError).ToString() + "</Result></ServiceResult>";
+                resultXml = "<ServiceResult><Result>" + ((int)((res > 0) ? ReturnCodes.Success : ReturnCodes.UnknownError)).ToString() + "</Result></ServiceResult>";
             }
             catch (Exception ex2)
             {
@@ -52,7 +52,7 @@ public class UpdateRendererJobStatus : System.Web.UI.Page
         }
         else
         {
-            resultXml = "<ServiceResult><Result>" + ReturnCodes.UnknownError.ToString() + "</Result><Message>Bad or missing inputs</Message></ServiceResult>"; ;
+            resultXml = "<ServiceResult><Result>" + ((int)ReturnCodes.UnknownError).ToString() + "</Result><Message>Bad or missing inputs</Message></ServiceResult>"; ;
         }
 
         Response.Clear();

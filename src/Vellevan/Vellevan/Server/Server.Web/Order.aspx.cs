@@ -11,8 +11,6 @@ namespace Server.Web
 	using LandaLin.Core.Utility;
 	using LandaLin.Core.DataAccessServices;
 	using LandaLin.Core.Logger;
-	using LandaLin.Core.ClientSideRendering;
-	using LandaLin.Core.Assemblers;
 	using LandaLin.Core.Objects;
 	using System.Runtime.InteropServices;
 	using LandaLin.Core.Schemas.UserProject;
