@@ -7,7 +7,8 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"
 export BACKEND_ROOT="$root"
 var="$root/var"
-mkdir -p "$var/run" "$var/log" "$var/cache" "$var/nginx"
+mkdir -p "$var/run" "$var/log" "$var/cache" "$var/nginx" "$var/mail"
+echo "<appSettings><add key=\"globalCacheDirectory\" value=\"$var/cache/\" /></appSettings>" > "$var/appSettings.config"
 
 dotnet build Backend.csproj -nologo -v q
 dotnet build stubs/Services/Services.csproj -nologo -v q -o "$var/services/bin"

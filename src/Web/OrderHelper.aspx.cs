@@ -963,6 +963,8 @@ namespace Server.Web
 			MailMessage message = new MailMessage(Pilot.Access["BugSubmitEmail"], 
 				Pilot.Access["AccountingEmail"], "Notification: Possible Duplicate Charge", sb.ToString());
 			SmtpClient smtpClient = new SmtpClient(Pilot.Access["SMTPMachineName"]);
+			smtpClient.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+			smtpClient.PickupDirectoryLocation = Pilot.Access["mailPickupDirectory"];
 			smtpClient.Send(message);		
 		}
 
