@@ -56,9 +56,6 @@ namespace LandaLin.Core.DataAccessServices
         }
 
         /// <summary>
-        /// A new token of the account for the server's own installation.
-        /// </summary>
-        /// <summary>
         /// The account's store credit.
         /// </summary>
         public double GetAccountPicabucksBalance(string accountID)
@@ -75,6 +72,9 @@ namespace LandaLin.Core.DataAccessServices
             resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Success, new AccountPayment().GetPaymentOptionsXML(accountID));
         }
 
+        /// <summary>
+        /// A new token of the account for the server's own installation.
+        /// </summary>
         public string GetEncryptedToken(Account account)
         {
             return GetEncryptedToken(NewToken(account, new Guid(Pilot.Access["vellevanInstallationID"]), null));

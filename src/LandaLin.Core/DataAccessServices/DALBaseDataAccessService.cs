@@ -60,6 +60,22 @@ namespace LandaLin.Core.DataAccessServices
         }
 
         /// <summary>
+        /// A parameter of the value, NULL for null.
+        /// </summary>
+        protected static SqlParameter P(string name, object value)
+        {
+            return new SqlParameter(name, value ?? System.DBNull.Value);
+        }
+
+        /// <summary>
+        /// A parameter of the amount of money, rounded to cents.
+        /// </summary>
+        protected static SqlParameter M(string name, double amount)
+        {
+            return new SqlParameter(name, System.Math.Round((decimal)amount, 2));
+        }
+
+        /// <summary>
         /// A serialised document with no XML declaration or namespace declarations.
         /// </summary>
         protected static string ToXml(XmlSerializer serializer, object value)

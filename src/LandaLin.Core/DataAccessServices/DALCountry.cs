@@ -58,7 +58,7 @@ namespace LandaLin.Core.DataAccessServices
         /// </summary>
         public void GetGiftCard(string code, ref string resultXML)
         {
-            DataTable rows = Execute("GetGiftCard", new SqlParameter("@code", (object)code ?? DBNull.Value));
+            DataTable rows = Execute("GetGiftCard", P("@code", code));
             resultXML = rows.Rows.Count == 0 ? ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnErrorNoData)
                 : ReturnCodesHelper.BuildResultXML(ReturnCodes.Success, new XElement("GiftCard", new XAttribute("code", rows.Rows[0]["code"]),
                     new XAttribute("balance", ((decimal)rows.Rows[0]["balance"]).ToString("0.00", CultureInfo.InvariantCulture))).ToString());
@@ -85,7 +85,7 @@ namespace LandaLin.Core.DataAccessServices
 
         internal DataRow GetCoupon(string couponCode, int productType, int productSubType)
         {
-            DataTable rows = Execute("GetCoupon", new SqlParameter("@code", (object)couponCode?.ToUpperInvariant() ?? DBNull.Value),
+            DataTable rows = Execute("GetCoupon", P("@code", couponCode?.ToUpperInvariant()),
                 new SqlParameter("@productType", productType), new SqlParameter("@productSubType", productSubType));
             return rows.Rows.Count > 0 ? rows.Rows[0] : null;
         }

@@ -117,9 +117,9 @@ namespace LandaLin.Core.DataAccessServices
             layout.SetAttributeValue("id", id);
             DataTable rows = Execute("SaveMDSLayout", new SqlParameter("@id", id), new SqlParameter("@isNew", isNew), new SqlParameter("@type", type),
                 new SqlParameter("@clientTypeId", clientTypeId), new SqlParameter("@layoutXml", layout.ToString(SaveOptions.DisableFormatting)),
-                new SqlParameter("@authorId", (object)authorId ?? DBNull.Value),
+                P("@authorId", authorId),
                 new SqlParameter("@category", category < 0 ? (object)DBNull.Value : category), new SqlParameter("@subcategory", subcategory < 0 ? (object)DBNull.Value : subcategory),
-                new SqlParameter("@newSubcategory", (object)newSubcategory ?? DBNull.Value), new SqlParameter("@name", (object)name ?? DBNull.Value),
+                P("@newSubcategory", newSubcategory), P("@name", name),
                 new SqlParameter("@makeCategoryDefault", makeCategoryDefault != 0));
             return Convert.ToInt32(rows.Rows[0]["found"]) > 0;
         }

@@ -57,9 +57,9 @@ namespace LandaLin.Core.DataAccessServices
             Execute("AddMDSResource", new SqlParameter("@id", clientIdN), new SqlParameter("@productType", productType), new SqlParameter("@assetType", assetType),
                 new SqlParameter("@ownerID", ownerID), new SqlParameter("@name", name), new SqlParameter("@thumbnail", url + "thumbnail.jpg"),
                 new SqlParameter("@lowres", url + "lowres.jpg"), new SqlParameter("@highres", url + "highres." + FilesHelper.GetFileExtension(type)),
-                new SqlParameter("@fileHash", new HashHelper().ConvertMD5ToString(md5)), new SqlParameter("@categories", (object)categories ?? DBNull.Value),
-                new SqlParameter("@tags", (object)tags ?? DBNull.Value), new SqlParameter("@designerName", (object)designerName ?? DBNull.Value),
-                new SqlParameter("@editorName", (object)editorName ?? DBNull.Value));
+                new SqlParameter("@fileHash", new HashHelper().ConvertMD5ToString(md5)), P("@categories", categories),
+                P("@tags", tags), P("@designerName", designerName),
+                P("@editorName", editorName));
             rc = ReturnCodes.No_Error;
         }
 

@@ -108,7 +108,7 @@ namespace LandaLin.Core.DataAccessServices
 
         internal DataRow[] GetShippingMethods(int? productType, string country, string state, string language)
         {
-            return Execute("GetShippingMethods", new SqlParameter("@productType", (object)productType ?? DBNull.Value), new SqlParameter("@country", country),
+            return Execute("GetShippingMethods", P("@productType", productType), new SqlParameter("@country", country),
                 new SqlParameter("@state", state), new SqlParameter("@language", language)).Rows.Cast<DataRow>().ToArray();
         }
     }

@@ -63,9 +63,9 @@ namespace LandaLin.Core.DataAccessServices
             }
             DataTable rows = Execute("SaveTheme", new SqlParameter("@id", isNew ? (object)DBNull.Value : (int)theme.Attribute("id")), new SqlParameter("@name", name),
                 new SqlParameter("@clientTypeID", productTypeId), new SqlParameter("@productSubTypeID", productSubTypeId),
-                new SqlParameter("@designerName", (object)designerName ?? DBNull.Value), new SqlParameter("@editorName", (object)editorName ?? DBNull.Value),
-                new SqlParameter("@tags", (object)tags ?? DBNull.Value), new SqlParameter("@lowresThumbnail", (object)lowresThumbnail ?? DBNull.Value),
-                new SqlParameter("@highresThumbnail", (object)highresThumbnail ?? DBNull.Value));
+                P("@designerName", designerName), P("@editorName", editorName),
+                P("@tags", tags), P("@lowresThumbnail", lowresThumbnail),
+                P("@highresThumbnail", highresThumbnail));
             if (rows.Rows.Count == 0)
             {
                 throw new ArgumentException("There is no theme " + (string)theme.Attribute("id") + ".", "xml");

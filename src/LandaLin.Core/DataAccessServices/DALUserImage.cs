@@ -80,15 +80,15 @@ namespace LandaLin.Core.DataAccessServices
                 new SqlParameter("@accountID", N(ownerID)),
                 new SqlParameter("@clientID", N(clientID)),
                 new SqlParameter("@imageType", imageType),
-                new SqlParameter("@userImageID", (object)userImagePKToUpdate ?? DBNull.Value),
+                P("@userImageID", userImagePKToUpdate),
                 new SqlParameter("@filePath", filePath),
                 new SqlParameter("@bucketID", bucketID),
                 new SqlParameter("@fileHash", md5Hex),
                 new SqlParameter("@quality", quality),
                 new SqlParameter("@fileSize", fileSize),
                 new SqlParameter("@installationID", installationID.ToString("N")),
-                new SqlParameter("@thirdPartyUploadEmail", (object)thirdPartyUploadEmail ?? DBNull.Value),
-                new SqlParameter("@thirdPartyUploadProjectID", (object)thirdPartyUploadProjectPK ?? DBNull.Value),
+                P("@thirdPartyUploadEmail", thirdPartyUploadEmail),
+                P("@thirdPartyUploadProjectID", thirdPartyUploadProjectPK),
                 new SqlParameter("@exif", string.IsNullOrEmpty(imageExifJson) ? (object)DBNull.Value : imageExifJson));
             userImagePK = Convert.ToInt64(rows.Rows[0]["id"]);
             rc = ReturnCodes.OK;

@@ -233,7 +233,7 @@ namespace LandaLin.Core.DataAccessServices
                 new SqlParameter("@clientID", N(project.id)),
                 new SqlParameter("@installationID", installationID),
                 new SqlParameter("@parentProjectID", project.parentProjectID > 0 ? (object)project.parentProjectID : DBNull.Value),
-                new SqlParameter("@name", (object)project.name ?? DBNull.Value),
+                P("@name", project.name),
                 new SqlParameter("@productTypeID", project.type),
                 new SqlParameter("@productSubTypeID", project.style),
                 new SqlParameter("@projectXMLVersion", project.version),
@@ -358,7 +358,7 @@ namespace LandaLin.Core.DataAccessServices
         private PublishedUserProject FindPublishedVersion(string ownerAccountID, string clientIdN, long projectID, string versionIdN, out string xml)
         {
             DataTable rows = Execute("GetPublishedUserProject", new SqlParameter("@accountID", ownerAccountID), new SqlParameter("@clientID", N(clientIdN)),
-                new SqlParameter("@projectID", projectID), new SqlParameter("@versionID", (object)versionIdN ?? DBNull.Value));
+                new SqlParameter("@projectID", projectID), P("@versionID", versionIdN));
             xml = null;
             if (rows.Rows.Count == 0)
             {

@@ -195,7 +195,7 @@ namespace LandaLin.Core.DataAccessServices
                 return;
             }
             DataTable rows = Execute("AddCollaborationRequest", new SqlParameter("@accountID", accountID), new SqlParameter("@projectID", projectID),
-                new SqlParameter("@email", email.Trim()), new SqlParameter("@role", (object)(string)request.Descendants().FirstOrDefault(e => e.Name.LocalName == "role") ?? DBNull.Value),
+                new SqlParameter("@email", email.Trim()), P("@role", (string)request.Descendants().FirstOrDefault(e => e.Name.LocalName == "role")),
                 new SqlParameter("@xml", requestXml));
             if (rows.Rows.Count == 0)
             {
@@ -267,7 +267,7 @@ namespace LandaLin.Core.DataAccessServices
             {
                 DataTable rows = Execute("UpdateProjectTeamMember", new SqlParameter("@accountID", accountID), new SqlParameter("@projectID", projectID),
                     new SqlParameter("@memberID", N((string)member.Elements().First(e => e.Name.LocalName == "accountID"))),
-                    new SqlParameter("@role", (object)(string)member.Elements().FirstOrDefault(e => e.Name.LocalName == "role") ?? DBNull.Value),
+                    P("@role", (string)member.Elements().FirstOrDefault(e => e.Name.LocalName == "role")),
                     new SqlParameter("@remove", remove));
                 if (Convert.ToInt32(rows.Rows[0]["found"]) == 0)
                 {

@@ -66,11 +66,11 @@ namespace LandaLin.Core.Objects
         {
             IsPOBox = Regex.IsMatch((Address ?? "") + " " + (Address2 ?? ""), @"\bP\.?\s*O\.?\s*Box\b", RegexOptions.IgnoreCase);
             DataTable rows = Execute("SaveAccountAddress", new SqlParameter("@id", create ? (object)DBNull.Value : ID), new SqlParameter("@accountID", accountID),
-                new SqlParameter("@title", (object)Title ?? DBNull.Value), new SqlParameter("@firstName", (object)FirstName ?? DBNull.Value),
-                new SqlParameter("@lastName", (object)LastName ?? DBNull.Value), new SqlParameter("@address", (object)Address ?? DBNull.Value),
-                new SqlParameter("@address2", (object)Address2 ?? DBNull.Value), new SqlParameter("@city", (object)City ?? DBNull.Value),
-                new SqlParameter("@state", (object)State ?? DBNull.Value), new SqlParameter("@zipCode", (object)ZipCode ?? DBNull.Value),
-                new SqlParameter("@countryISOCode", (object)CountryISOCode ?? DBNull.Value), new SqlParameter("@phone", (object)Phone ?? DBNull.Value),
+                P("@title", Title), P("@firstName", FirstName),
+                P("@lastName", LastName), P("@address", Address),
+                P("@address2", Address2), P("@city", City),
+                P("@state", State), P("@zipCode", ZipCode),
+                P("@countryISOCode", CountryISOCode), P("@phone", Phone),
                 new SqlParameter("@billing", Billing), new SqlParameter("@shipping", Shipping), new SqlParameter("@isDefaultShipping", IsDefaultShipping),
                 new SqlParameter("@isDefaultBilling", IsDefaultBilling), new SqlParameter("@isPOBox", IsPOBox));
             if (rows.Rows.Count == 0)
@@ -145,7 +145,7 @@ namespace LandaLin.Core.Objects
                 return false;
             }
             DataTable rows = Execute("SaveAccountPayment", new SqlParameter("@id", create ? (object)DBNull.Value : ID), new SqlParameter("@accountID", AccountID.ToString("N")),
-                new SqlParameter("@creditCardNumber", (object)CreditCardNumber ?? DBNull.Value), new SqlParameter("@creditCardLabel", (object)CreditCardLabel ?? DBNull.Value),
+                P("@creditCardNumber", CreditCardNumber), P("@creditCardLabel", CreditCardLabel),
                 new SqlParameter("@expiresMonth", ExpiresMonth), new SqlParameter("@expiresYear", ExpiresYear), new SqlParameter("@isDefault", IsDefault));
             if (rows.Rows.Count == 0)
             {

@@ -21,8 +21,8 @@ namespace LandaLin.Core.Objects
         public ArrayList GetShoppingCart(string accountID, DateTime? from, DateTime? to, byte? shoppingCartTypeID)
         {
             var items = new ArrayList();
-            foreach (DataRow row in Execute("GetShoppingCart", new SqlParameter("@accountID", accountID), new SqlParameter("@fromDate", (object)from ?? DBNull.Value),
-                new SqlParameter("@toDate", (object)to ?? DBNull.Value), new SqlParameter("@shoppingCartTypeID", (object)shoppingCartTypeID ?? DBNull.Value)).Rows)
+            foreach (DataRow row in Execute("GetShoppingCart", new SqlParameter("@accountID", accountID), P("@fromDate", from),
+                P("@toDate", to), P("@shoppingCartTypeID", shoppingCartTypeID)).Rows)
             {
                 items.Add(new ShoppingCartItem { PK = (long)row["pk"], UserProjectClientID = (string)row["userProjectClientID"], Quantity = (int)row["quantity"] });
             }
@@ -35,7 +35,7 @@ namespace LandaLin.Core.Objects
         public bool RemoveShoppingCartItemByPK(string accountID, long pk, bool allProjectItems, byte? shoppingCartTypeID)
         {
             DataTable rows = Execute("RemoveShoppingCartItem", new SqlParameter("@accountID", accountID), new SqlParameter("@pk", pk),
-                new SqlParameter("@allProjectItems", allProjectItems), new SqlParameter("@shoppingCartTypeID", (object)shoppingCartTypeID ?? DBNull.Value));
+                new SqlParameter("@allProjectItems", allProjectItems), P("@shoppingCartTypeID", shoppingCartTypeID));
             return Convert.ToInt32(rows.Rows[0]["removed"]) > 0;
         }
     }

@@ -152,26 +152,16 @@ namespace LandaLin.Core.Objects
                 P("@paymentGateway", PaymentGateway), P("@couponCode", string.IsNullOrEmpty(CouponCode) ? null : CouponCode), M("@subTotal", GetSubTotal()),
                 M("@shippingTotal", ShippingTotal), M("@taxesTotal", TaxesTotal), M("@internationalSurchargeTotal", InternationalSurchargeTotal),
                 M("@couponDiscount", CouponDiscount), M("@giftCardAmount", GiftCardAmount), M("@picabucksAmount", PicabucksAmount), M("@orderTotal", OrderTotal),
-                new SqlParameter("@brandID", (object)BrandID ?? DBNull.Value), new SqlParameter("@doNotDeliver", DoNotDeliver), new SqlParameter("@doNotDispatch", DoNotDispatch));
+                P("@brandID", BrandID), new SqlParameter("@doNotDeliver", DoNotDeliver), new SqlParameter("@doNotDispatch", DoNotDispatch));
             OrderNumber = (string)rows.Rows[0]["orderNumber"];
             for (int line = 0; line < items.Count; line++)
             {
-                items[line].Save(this, OrderNumber, line);
+                items[line].Save(OrderNumber, line);
             }
             foreach (DictionaryEntry card in giftCardsApplied)
             {
                 Execute("AddOrderGiftCard", new SqlParameter("@orderNumber", OrderNumber), new SqlParameter("@code", card.Key), M("@amount", (double)card.Value));
             }
-        }
-
-        internal static SqlParameter P(string name, object value)
-        {
-            return new SqlParameter(name, value ?? DBNull.Value);
-        }
-
-        internal static SqlParameter M(string name, double amount)
-        {
-            return new SqlParameter(name, Math.Round((decimal)amount, 2));
         }
 
         /// <summary>
@@ -321,10 +311,6 @@ namespace LandaLin.Core.Objects
     /// </summary>
     public class VellevanOrderItem : DALBaseDataAccessService
     {
-        private string productName;
-        private string styleName;
-        private string sku;
-
         public VellevanOrderItem() { }
 
         internal VellevanOrderItem(DataRow row)
@@ -409,14 +395,11 @@ namespace LandaLin.Core.Objects
                 return;
             }
             DataRow style = rows.Rows[0];
-            productName = (string)style["productName"];
-            styleName = (string)style["name"];
-            sku = (string)style["sku"];
             int extraPages = Math.Max(0, PrintedPageCount - (int)style["includedPages"]);
             bool layflat = LayflatPaper && style["layflatPrice"] != DBNull.Value;
             BasePrice = (double)((decimal)style["basePrice"] + extraPages * (decimal)style["pricePerExtraPage"] + (layflat ? (decimal)style["layflatPrice"] : 0));
-            VellevanSKU = sku + "-" + PrintedPageCount + (layflat ? "-LF" : "");
-            ProductDescription = productName + ", " + styleName + ", " + PrintedPageCount + " pages" + (layflat ? ", lay-flat paper" : "");
+            VellevanSKU = (string)style["sku"] + "-" + PrintedPageCount + (layflat ? "-LF" : "");
+            ProductDescription = style["productName"] + ", " + style["name"] + ", " + PrintedPageCount + " pages" + (layflat ? ", lay-flat paper" : "");
             MaxPages = (int)style["maxPages"];
         }
 
@@ -437,8 +420,8 @@ namespace LandaLin.Core.Objects
             }
             DataRow method = new DALShipping().GetShippingMethods(int.Parse(ProductPK), ShipToCountry, ShipToState, "en")
                 .FirstOrDefault(m => m["id"].ToString() == ShippingMethod);
-            DataTable destination = Execute("GetDestination", new SqlParameter("@country", (object)ShipToCountry ?? DBNull.Value),
-                new SqlParameter("@state", (object)ShipToState ?? DBNull.Value));
+            DataTable destination = Execute("GetDestination", P("@country", ShipToCountry),
+                P("@state", ShipToState));
             if (method == null || destination.Rows.Count == 0)
             {
                 return "Shipping method " + ShippingMethod + " does not go to " + ShipToCountry + " " + ShipToState + ".";
@@ -458,18 +441,18 @@ namespace LandaLin.Core.Objects
             return copy;
         }
 
-        internal void Save(VellevanOrder order, string orderNumber, int line)
+        internal void Save(string orderNumber, int line)
         {
             Execute("AddOrderItem", new SqlParameter("@orderNumber", orderNumber), new SqlParameter("@line", line),
-                VellevanOrder.P("@shipToFirstName", ShipToFirstName), VellevanOrder.P("@shipToLastName", ShipToLastName), VellevanOrder.P("@shipToAddress1", ShipToAddress1),
-                VellevanOrder.P("@shipToAddress2", ShipToAddress2), VellevanOrder.P("@shipToCity", ShipToCity), VellevanOrder.P("@shipToState", ShipToState),
-                VellevanOrder.P("@shipToZip", ShipToZip), VellevanOrder.P("@shipToCountry", ShipToCountry), VellevanOrder.P("@shipToPhone", ShipToPhone),
-                VellevanOrder.P("@shippingMethod", ShippingMethod), VellevanOrder.P("@projectPK", ProjectPK), VellevanOrder.P("@projectAccountID", ProjectAccountID),
-                new SqlParameter("@userProjectSharedPK", UserProjectSharedPK), VellevanOrder.P("@projectTitle", ProjectTitle), VellevanOrder.P("@productPK", ProductPK),
-                VellevanOrder.P("@productStylePK", ProductStylePK), VellevanOrder.P("@sku", VellevanSKU), VellevanOrder.P("@description", ProductDescription),
+                P("@shipToFirstName", ShipToFirstName), P("@shipToLastName", ShipToLastName), P("@shipToAddress1", ShipToAddress1),
+                P("@shipToAddress2", ShipToAddress2), P("@shipToCity", ShipToCity), P("@shipToState", ShipToState),
+                P("@shipToZip", ShipToZip), P("@shipToCountry", ShipToCountry), P("@shipToPhone", ShipToPhone),
+                P("@shippingMethod", ShippingMethod), P("@projectPK", ProjectPK), P("@projectAccountID", ProjectAccountID),
+                new SqlParameter("@userProjectSharedPK", UserProjectSharedPK), P("@projectTitle", ProjectTitle), P("@productPK", ProductPK),
+                P("@productStylePK", ProductStylePK), P("@sku", VellevanSKU), P("@description", ProductDescription),
                 new SqlParameter("@printedPageCount", PrintedPageCount), new SqlParameter("@quantity", (int)OrderQuantity), new SqlParameter("@layflat", LayflatPaper),
-                VellevanOrder.P("@pageID", PageID), VellevanOrder.M("@basePrice", BasePrice), VellevanOrder.M("@itemShipping", ItemShipping),
-                VellevanOrder.M("@itemTax", ItemTax), VellevanOrder.M("@itemSurcharge", ItemInternationalSurcharge));
+                P("@pageID", PageID), M("@basePrice", BasePrice), M("@itemShipping", ItemShipping),
+                M("@itemTax", ItemTax), M("@itemSurcharge", ItemInternationalSurcharge));
         }
     }
 
@@ -493,9 +476,9 @@ namespace LandaLin.Core.Objects
         /// </summary>
         public void QueueEmail(object connection, object transaction)
         {
-            Execute("QueueUserEmail", new SqlParameter("@accountID", accountID.ToString("N")), VellevanOrder.P("@fromAddress", fromAddress),
-                new SqlParameter("@toAddresses", toAddresses), VellevanOrder.P("@bccAddresses", bccAddresses), VellevanOrder.P("@subject", subject),
-                new SqlParameter("@bodyText", bodyText), new SqlParameter("@htmlBody", htmlBody), VellevanOrder.P("@emailType", emailType),
+            Execute("QueueUserEmail", new SqlParameter("@accountID", accountID.ToString("N")), P("@fromAddress", fromAddress),
+                new SqlParameter("@toAddresses", toAddresses), P("@bccAddresses", bccAddresses), P("@subject", subject),
+                new SqlParameter("@bodyText", bodyText), new SqlParameter("@htmlBody", htmlBody), P("@emailType", emailType),
                 new SqlParameter("@created", creationTimestamp));
         }
     }
