@@ -36,7 +36,7 @@ namespace Backend.Tests
             var account = TestAccount.Register();
             var project = Guid.NewGuid();
             long projectID = TestProject.Upload(account, project);
-            string document = TestProject.Xml(project);
+            string document = TestProject.Xml(project).Replace("</name>", "</name><cover>Linen</cover>");
 
             Assert.Equal(-1403, Site.Result(Post(Web + "UserProjectShare.aspx", account, "shareProjectXML", document, ("clientID", project.ToString()), ("response", ""))));
             XElement shared = Post(Web + "UserProjectShare.aspx", account, "shareProjectXML", document, ("clientID", project.ToString()), ("response", "ok"));
@@ -44,7 +44,7 @@ namespace Backend.Tests
             string version = (string)shared.Element("UserProjectSharedPK");
 
             XElement share = Site.GetXml("Server/Mobile/GetShareXML.aspx", ("clientID", project.ToString()), ("version", version)).Element("SharedProject");
-            Assert.Equal(("2", "1.5"), ((string)share.Attribute("numPages"), (string)share.Attribute("ratio")));
+            Assert.Equal(("2", "1.5", "Linen"), ((string)share.Attribute("numPages"), (string)share.Attribute("ratio"), (string)share.Attribute("cover")));
             Assert.All(share.Element("pages").Elements("page"), page => Assert.Contains("/s3/vellevan-webview/previews/" + project.ToString("N") + "/" + version + "/"
                 + (string)page.Attribute("filename") + "?AWSAccessKeyId=", (string)page.Attribute("url")));
 

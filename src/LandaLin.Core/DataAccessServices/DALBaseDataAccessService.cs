@@ -60,17 +60,17 @@ namespace LandaLin.Core.DataAccessServices
         }
 
         /// <summary>
-        /// A parameter of the value, NULL for null.
+        /// The GUID in its "N" form (32 digits, no dashes).
         /// </summary>
-        protected static SqlParameter P(string name, object value)
+        protected static string ToGuidN(string guid)
         {
-            return new SqlParameter(name, value ?? System.DBNull.Value);
+            return new System.Guid(guid).ToString("N");
         }
 
         /// <summary>
         /// A parameter of the amount of money, rounded to cents.
         /// </summary>
-        protected static SqlParameter M(string name, double amount)
+        protected static SqlParameter MoneyParameter(string name, double amount)
         {
             return new SqlParameter(name, System.Math.Round((decimal)amount, 2));
         }

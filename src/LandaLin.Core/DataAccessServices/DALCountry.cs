@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
+using LandaLin.Core.Helpers;
 
 namespace LandaLin.Core.DataAccessServices
 {
@@ -58,7 +59,7 @@ namespace LandaLin.Core.DataAccessServices
         /// </summary>
         public void GetGiftCard(string code, ref string resultXML)
         {
-            DataTable rows = Execute("GetGiftCard", P("@code", code));
+            DataTable rows = Execute("GetGiftCard", DBHelper.NewParameter("@code", code, true));
             resultXML = rows.Rows.Count == 0 ? ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnErrorNoData)
                 : ReturnCodesHelper.BuildResultXML(ReturnCodes.Success, new XElement("GiftCard", new XAttribute("code", rows.Rows[0]["code"]),
                     new XAttribute("balance", ((decimal)rows.Rows[0]["balance"]).ToString("0.00", CultureInfo.InvariantCulture))).ToString());
@@ -85,7 +86,7 @@ namespace LandaLin.Core.DataAccessServices
 
         internal DataRow GetCoupon(string couponCode, int productType, int productSubType)
         {
-            DataTable rows = Execute("GetCoupon", P("@code", couponCode?.ToUpperInvariant()),
+            DataTable rows = Execute("GetCoupon", DBHelper.NewParameter("@code", couponCode?.ToUpperInvariant(), true),
                 new SqlParameter("@productType", productType), new SqlParameter("@productSubType", productSubType));
             return rows.Rows.Count > 0 ? rows.Rows[0] : null;
         }

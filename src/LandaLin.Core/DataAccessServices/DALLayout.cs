@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using System.Xml.Serialization;
+using LandaLin.Core.Helpers;
 using LandaLin.Core.Schemas.Layouts;
 
 namespace LandaLin.Core.DataAccessServices
@@ -117,9 +118,9 @@ namespace LandaLin.Core.DataAccessServices
             layout.SetAttributeValue("id", id);
             DataTable rows = Execute("SaveMDSLayout", new SqlParameter("@id", id), new SqlParameter("@isNew", isNew), new SqlParameter("@type", type),
                 new SqlParameter("@clientTypeId", clientTypeId), new SqlParameter("@layoutXml", layout.ToString(SaveOptions.DisableFormatting)),
-                P("@authorId", authorId),
+                DBHelper.NewParameter("@authorId", authorId, true),
                 new SqlParameter("@category", category < 0 ? (object)DBNull.Value : category), new SqlParameter("@subcategory", subcategory < 0 ? (object)DBNull.Value : subcategory),
-                P("@newSubcategory", newSubcategory), P("@name", name),
+                DBHelper.NewParameter("@newSubcategory", newSubcategory, true), DBHelper.NewParameter("@name", name, true),
                 new SqlParameter("@makeCategoryDefault", makeCategoryDefault != 0));
             return Convert.ToInt32(rows.Rows[0]["found"]) > 0;
         }

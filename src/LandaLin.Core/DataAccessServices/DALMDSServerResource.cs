@@ -57,9 +57,9 @@ namespace LandaLin.Core.DataAccessServices
             Execute("AddMDSResource", new SqlParameter("@id", clientIdN), new SqlParameter("@productType", productType), new SqlParameter("@assetType", assetType),
                 new SqlParameter("@ownerID", ownerID), new SqlParameter("@name", name), new SqlParameter("@thumbnail", url + "thumbnail.jpg"),
                 new SqlParameter("@lowres", url + "lowres.jpg"), new SqlParameter("@highres", url + "highres." + FilesHelper.GetFileExtension(type)),
-                new SqlParameter("@fileHash", new HashHelper().ConvertMD5ToString(md5)), P("@categories", categories),
-                P("@tags", tags), P("@designerName", designerName),
-                P("@editorName", editorName));
+                new SqlParameter("@fileHash", new HashHelper().ConvertMD5ToString(md5)), DBHelper.NewParameter("@categories", categories, true),
+                DBHelper.NewParameter("@tags", tags, true), DBHelper.NewParameter("@designerName", designerName, true),
+                DBHelper.NewParameter("@editorName", editorName, true));
             rc = ReturnCodes.No_Error;
         }
 

@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
+using LandaLin.Core.Helpers;
 
 namespace LandaLin.Core.DataAccessServices
 {
@@ -108,7 +109,7 @@ namespace LandaLin.Core.DataAccessServices
 
         internal DataRow[] GetShippingMethods(int? productType, string country, string state, string language)
         {
-            return Execute("GetShippingMethods", P("@productType", productType), new SqlParameter("@country", country),
+            return Execute("GetShippingMethods", DBHelper.NewParameter("@productType", productType, true), new SqlParameter("@country", country),
                 new SqlParameter("@state", state), new SqlParameter("@language", language)).Rows.Cast<DataRow>().ToArray();
         }
     }

@@ -46,8 +46,8 @@ namespace LandaLin.Core.DataAccessServices
 
         private RendererJob Find(string userID, string clientID, string orderNumber, int orderLine, bool includeProject)
         {
-            DataTable rows = Execute("FindRendererJob", P("@userID", userID), P("@clientID", clientID),
-                P("@orderNumber", orderNumber), new SqlParameter("@orderLine", orderLine));
+            DataTable rows = Execute("FindRendererJob", DBHelper.NewParameter("@userID", userID, true), DBHelper.NewParameter("@clientID", clientID, true),
+                DBHelper.NewParameter("@orderNumber", orderNumber, true), new SqlParameter("@orderLine", orderLine));
             return rows.Rows.Count > 0 ? Load(Convert.ToInt32(rows.Rows[0]["pk"]), includeProject) : null;
         }
 
@@ -95,7 +95,7 @@ namespace LandaLin.Core.DataAccessServices
         public int UpdateRenderJobStatus(int jobID, char status, string message, string managerOverride, bool b)
         {
             return Convert.ToInt32(Execute("UpdateRendererJobStatus", new SqlParameter("@pk", jobID), new SqlParameter("@status", status.ToString()),
-                P("@message", message), P("@managerOverride", managerOverride))
+                DBHelper.NewParameter("@message", message, true), DBHelper.NewParameter("@managerOverride", managerOverride, true))
                 .Rows[0]["updated"]);
         }
     }

@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Xml.Linq;
 using Affirma.ThreeSharp.Wrapper;
+using LandaLin.Core.Helpers;
 using LandaLin.Core.Utility;
 
 namespace LandaLin.Core.DataAccessServices
@@ -63,9 +64,9 @@ namespace LandaLin.Core.DataAccessServices
             }
             DataTable rows = Execute("SaveTheme", new SqlParameter("@id", isNew ? (object)DBNull.Value : (int)theme.Attribute("id")), new SqlParameter("@name", name),
                 new SqlParameter("@clientTypeID", productTypeId), new SqlParameter("@productSubTypeID", productSubTypeId),
-                P("@designerName", designerName), P("@editorName", editorName),
-                P("@tags", tags), P("@lowresThumbnail", lowresThumbnail),
-                P("@highresThumbnail", highresThumbnail));
+                DBHelper.NewParameter("@designerName", designerName, true), DBHelper.NewParameter("@editorName", editorName, true),
+                DBHelper.NewParameter("@tags", tags, true), DBHelper.NewParameter("@lowresThumbnail", lowresThumbnail, true),
+                DBHelper.NewParameter("@highresThumbnail", highresThumbnail, true));
             if (rows.Rows.Count == 0)
             {
                 throw new ArgumentException("There is no theme " + (string)theme.Attribute("id") + ".", "xml");

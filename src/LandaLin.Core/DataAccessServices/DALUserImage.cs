@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using Affirma.ThreeSharp.Wrapper;
 using Core.Helpers;
+using LandaLin.Core.Helpers;
 using LandaLin.Core.Objects;
 
 namespace LandaLin.Core.DataAccessServices
@@ -23,11 +24,6 @@ namespace LandaLin.Core.DataAccessServices
     /// </summary>
     public class DALUserImage : DALBaseDataAccessService
     {
-        private static string N(string guid)
-        {
-            return new Guid(guid).ToString("N");
-        }
-
         internal static Dictionary<byte, S3BucketInfo> ReadS3Buckets()
         {
             return new DALUserImage().Execute("GetS3Buckets").Rows.Cast<DataRow>().Select(row => new S3BucketInfo
@@ -62,7 +58,7 @@ namespace LandaLin.Core.DataAccessServices
         {
             var rendition = (UserImage.UserImageTypes)(imageType ?? 0);
             S3BucketInfo bucket = GetS3Bucket((int)rendition);
-            string key = FilesHelper.GetS3Path(bucket.prefix, UserImage.GetImagePrefix(rendition) + clientID.ToString("N"), type, clientID, N(ownerID));
+            string key = FilesHelper.GetS3Path(bucket.prefix, UserImage.GetImagePrefix(rendition) + clientID.ToString("N"), type, clientID, ToGuidN(ownerID));
             new ThreeSharpWrapper(bucket.accessKeyID, bucket.accessSecretKey).AddFileObject(bucket.name, key, localPath, isPublic, null, 1);
             return new UploadedObject { s3Path = key, bucketID = bucket.id };
         }
@@ -77,18 +73,18 @@ namespace LandaLin.Core.DataAccessServices
             long? thirdPartyUploadProjectPK = null, long? userImagePKToUpdate = null, string imageExifJson = null)
         {
             DataTable rows = Execute("RegisterUserImage",
-                new SqlParameter("@accountID", N(ownerID)),
-                new SqlParameter("@clientID", N(clientID)),
+                new SqlParameter("@accountID", ToGuidN(ownerID)),
+                new SqlParameter("@clientID", ToGuidN(clientID)),
                 new SqlParameter("@imageType", imageType),
-                P("@userImageID", userImagePKToUpdate),
+                DBHelper.NewParameter("@userImageID", userImagePKToUpdate, true),
                 new SqlParameter("@filePath", filePath),
                 new SqlParameter("@bucketID", bucketID),
                 new SqlParameter("@fileHash", md5Hex),
                 new SqlParameter("@quality", quality),
                 new SqlParameter("@fileSize", fileSize),
                 new SqlParameter("@installationID", installationID.ToString("N")),
-                P("@thirdPartyUploadEmail", thirdPartyUploadEmail),
-                P("@thirdPartyUploadProjectID", thirdPartyUploadProjectPK),
+                DBHelper.NewParameter("@thirdPartyUploadEmail", thirdPartyUploadEmail, true),
+                DBHelper.NewParameter("@thirdPartyUploadProjectID", thirdPartyUploadProjectPK, true),
                 new SqlParameter("@exif", string.IsNullOrEmpty(imageExifJson) ? (object)DBNull.Value : imageExifJson));
             userImagePK = Convert.ToInt64(rows.Rows[0]["id"]);
             rc = ReturnCodes.OK;
@@ -100,7 +96,7 @@ namespace LandaLin.Core.DataAccessServices
         /// </summary>
         public void UpdateUserImageCache(Guid ownerID, string clientID, out ReturnCodes rc)
         {
-            DataTable rows = Execute("TouchUserImage", new SqlParameter("@accountID", ownerID.ToString("N")), new SqlParameter("@clientID", N(clientID)));
+            DataTable rows = Execute("TouchUserImage", new SqlParameter("@accountID", ownerID.ToString("N")), new SqlParameter("@clientID", ToGuidN(clientID)));
             rc = Convert.ToInt32(rows.Rows[0]["found"]) > 0 ? ReturnCodes.OK : ReturnCodes.BadUserImageID;
         }
 
@@ -128,7 +124,7 @@ namespace LandaLin.Core.DataAccessServices
 
         internal DataRow GetUserImageRow(string procedure, SqlParameter owner, string clientID)
         {
-            DataTable rows = Execute(procedure, owner, new SqlParameter("@clientID", N(clientID)));
+            DataTable rows = Execute(procedure, owner, new SqlParameter("@clientID", ToGuidN(clientID)));
             return rows.Rows.Count > 0 ? rows.Rows[0] : null;
         }
     }

@@ -26,14 +26,9 @@ namespace LandaLin.Core.DataAccessServices
     {
         private static readonly XmlSerializer projectSerializer = new XmlSerializer(typeof(Project));
 
-        private static string N(string guid)
-        {
-            return new Guid(guid).ToString("N");
-        }
-
         private static string CachePath(string ownerAccountID, string projectClientID)
         {
-            return Path.Combine(Pilot.Access["globalCacheDirectory"], "projects", ownerAccountID, N(projectClientID) + ".xml");
+            return Path.Combine(Pilot.Access["globalCacheDirectory"], "projects", ownerAccountID, ToGuidN(projectClientID) + ".xml");
         }
 
         private static string ToXml(Project project)
@@ -189,7 +184,7 @@ namespace LandaLin.Core.DataAccessServices
             }
             Project document = XMLValidator.FromXML<Project>((string)project.Rows[0]["xml"], false);
             var images = (document.images == null || document.images.image == null ? new ProjectImagesImage[0] : document.images.image)
-                .Where(image => !image.isServerResource).Select(image => new TotalImage { clientID = N(image.id) }).ToList();
+                .Where(image => !image.isServerResource).Select(image => new TotalImage { clientID = ToGuidN(image.id) }).ToList();
             DataTable uploaded = Execute("GetUploadedUserImages", new SqlParameter("@accountID", accountID),
                 new SqlParameter("@clientIDs", string.Join(",", images.Select(image => image.clientID))));
             foreach (DataRow row in uploaded.Rows)
@@ -230,10 +225,10 @@ namespace LandaLin.Core.DataAccessServices
         {
             DataTable rows = Execute("CommitUserProject",
                 new SqlParameter("@accountID", ownerAccountID),
-                new SqlParameter("@clientID", N(project.id)),
+                new SqlParameter("@clientID", ToGuidN(project.id)),
                 new SqlParameter("@installationID", installationID),
                 new SqlParameter("@parentProjectID", project.parentProjectID > 0 ? (object)project.parentProjectID : DBNull.Value),
-                P("@name", project.name),
+                DBHelper.NewParameter("@name", project.name, true),
                 new SqlParameter("@productTypeID", project.type),
                 new SqlParameter("@productSubTypeID", project.style),
                 new SqlParameter("@projectXMLVersion", project.version),
@@ -263,7 +258,7 @@ namespace LandaLin.Core.DataAccessServices
             }
             else
             {
-                DataTable rows = Execute("GetUserProject", new SqlParameter("@accountID", ownerAccountID), new SqlParameter("@clientID", N(clientID)));
+                DataTable rows = Execute("GetUserProject", new SqlParameter("@accountID", ownerAccountID), new SqlParameter("@clientID", ToGuidN(clientID)));
                 if (rows.Rows.Count == 0)
                 {
                     rc = ReturnCodes.PROJECT_INVALID_ID;
@@ -290,8 +285,8 @@ namespace LandaLin.Core.DataAccessServices
                 .Where(image => !image.isServerResource).ToList();
             var uploaded = new System.Collections.Generic.HashSet<string>();
             foreach (string clientIDs in useTableMethod
-                ? new[] { string.Join(",", images.Select(image => N(image.id))) }
-                : images.Select(image => N(image.id)).ToArray())
+                ? new[] { string.Join(",", images.Select(image => ToGuidN(image.id))) }
+                : images.Select(image => ToGuidN(image.id)).ToArray())
             {
                 foreach (DataRow row in Execute("GetUploadedUserImages", new SqlParameter("@accountID", ownerAccountID), new SqlParameter("@clientIDs", clientIDs)).Rows)
                 {
@@ -299,7 +294,7 @@ namespace LandaLin.Core.DataAccessServices
                 }
             }
             var xml = new StringBuilder("<missingContent>");
-            foreach (ProjectImagesImage image in images.Where(image => !uploaded.Contains(N(image.id))))
+            foreach (ProjectImagesImage image in images.Where(image => !uploaded.Contains(ToGuidN(image.id))))
             {
                 xml.Append("<image><id>").Append(SecurityElement.Escape(image.id)).Append("</id></image>");
             }
@@ -315,7 +310,7 @@ namespace LandaLin.Core.DataAccessServices
         public void PublishUserProject(string accountID, string clientIdN, string installationIdN, string versionIdN, ref ReturnCodes rc,
             bool option1, bool option2, bool option3)
         {
-            DataTable rows = Execute("PublishUserProject", new SqlParameter("@accountID", accountID), new SqlParameter("@clientID", N(clientIdN)),
+            DataTable rows = Execute("PublishUserProject", new SqlParameter("@accountID", accountID), new SqlParameter("@clientID", ToGuidN(clientIdN)),
                 new SqlParameter("@installationID", installationIdN), new SqlParameter("@versionID", versionIdN));
             rc = FoundOrInvalid(rows);
         }
@@ -357,8 +352,8 @@ namespace LandaLin.Core.DataAccessServices
         /// </summary>
         private PublishedUserProject FindPublishedVersion(string ownerAccountID, string clientIdN, long projectID, string versionIdN, out string xml)
         {
-            DataTable rows = Execute("GetPublishedUserProject", new SqlParameter("@accountID", ownerAccountID), new SqlParameter("@clientID", N(clientIdN)),
-                new SqlParameter("@projectID", projectID), P("@versionID", versionIdN));
+            DataTable rows = Execute("GetPublishedUserProject", new SqlParameter("@accountID", ownerAccountID), new SqlParameter("@clientID", ToGuidN(clientIdN)),
+                new SqlParameter("@projectID", projectID), DBHelper.NewParameter("@versionID", versionIdN, true));
             xml = null;
             if (rows.Rows.Count == 0)
             {
@@ -375,7 +370,7 @@ namespace LandaLin.Core.DataAccessServices
         /// </summary>
         public PublishedUserProject RecoverCrashedProject(string accountID, string projectXml)
         {
-            string clientID = N(XMLValidator.FromXML<Project>(projectXml, false).id);
+            string clientID = ToGuidN(XMLValidator.FromXML<Project>(projectXml, false).id);
             DataTable rows = Execute("GetUserProject", new SqlParameter("@accountID", accountID), new SqlParameter("@clientID", clientID));
             if (rows.Rows.Count == 0)
             {
@@ -393,7 +388,7 @@ namespace LandaLin.Core.DataAccessServices
         /// </summary>
         public void UnPublishUserProject(string accountID, string clientIdN, string installationIdN, ref ReturnCodes rc)
         {
-            DataTable rows = Execute("UnPublishUserProject", new SqlParameter("@accountID", accountID), new SqlParameter("@clientID", N(clientIdN)));
+            DataTable rows = Execute("UnPublishUserProject", new SqlParameter("@accountID", accountID), new SqlParameter("@clientID", ToGuidN(clientIdN)));
             rc = FoundOrInvalid(rows);
         }
 

@@ -51,7 +51,7 @@ namespace LandaLin.Core.DataAccessServices
         {
             Project project = XMLValidator.FromXML<Project>(projectXml, false);
             XmlElement ratio = (project.Any ?? new XmlElement[0]).FirstOrDefault(e => e.LocalName == "ratio");
-            DataTable rows = Execute("ShareUserProject", new SqlParameter("@accountID", accountID), new SqlParameter("@clientID", N(clientIdN)),
+            DataTable rows = Execute("ShareUserProject", new SqlParameter("@accountID", accountID), new SqlParameter("@clientID", ToGuidN(clientIdN)),
                 new SqlParameter("@ratio", ratio == null ? (object)DBNull.Value : XmlConvert.ToDouble(ratio.InnerText)), new SqlParameter("@xml", projectXml));
             if (rows.Rows.Count == 0)
             {
@@ -67,10 +67,11 @@ namespace LandaLin.Core.DataAccessServices
                 title = project.name,
                 style = project.style.ToString(),
                 subtype = project.type.ToString(),
+                cover = project.cover,
                 items = new UserProjectCollateralItems { filename = pages },
             };
             new ThreeSharpWrapper(Pilot.Access["awsAccessKeyId"], Pilot.Access["awsSecretAccessKey"])
-                .AddStringObject(Pilot.Access["webviewBucket"], GetProjectPreviewPath(N(clientIdN), sharePK, true) + "/collateral.xml", ToXml(collateralSerializer, collateral), false);
+                .AddStringObject(Pilot.Access["webviewBucket"], GetProjectPreviewPath(ToGuidN(clientIdN), sharePK, true) + "/collateral.xml", ToXml(collateralSerializer, collateral), false);
             rc = ReturnCodes.Success;
         }
 
@@ -117,7 +118,7 @@ namespace LandaLin.Core.DataAccessServices
         public Project GetUserProjectSharedXML(long shareVersion, string projectClientId, ref ReturnCodes rc)
         {
             DataTable rows = Execute("GetUserProjectShared", new SqlParameter("@sharePK", shareVersion));
-            if (rows.Rows.Count == 0 || (string)rows.Rows[0]["clientID"] != N(projectClientId))
+            if (rows.Rows.Count == 0 || (string)rows.Rows[0]["clientID"] != ToGuidN(projectClientId))
             {
                 rc = ReturnCodes.PROJECT_INVALID_ID;
                 return null;
@@ -174,7 +175,7 @@ namespace LandaLin.Core.DataAccessServices
             ProofType proofType, ref ReturnCodes rc)
         {
             DataTable rows = Execute("RequestUserProjectProof", new SqlParameter("@projectID", serverProjectID), new SqlParameter("@accountID", accountID),
-                new SqlParameter("@clientID", N(clientIdN)), new SqlParameter("@proofType", (int)proofType),
+                new SqlParameter("@clientID", ToGuidN(clientIdN)), new SqlParameter("@proofType", (int)proofType),
                 new SqlParameter("@pagesToRender", pagesToRender), new SqlParameter("@xml", projectXml));
             rc = FoundOrInvalid(rows);
         }
@@ -195,7 +196,7 @@ namespace LandaLin.Core.DataAccessServices
                 return;
             }
             DataTable rows = Execute("AddCollaborationRequest", new SqlParameter("@accountID", accountID), new SqlParameter("@projectID", projectID),
-                new SqlParameter("@email", email.Trim()), P("@role", (string)request.Descendants().FirstOrDefault(e => e.Name.LocalName == "role")),
+                new SqlParameter("@email", email.Trim()), DBHelper.NewParameter("@role", (string)request.Descendants().FirstOrDefault(e => e.Name.LocalName == "role"), true),
                 new SqlParameter("@xml", requestXml));
             if (rows.Rows.Count == 0)
             {
@@ -266,8 +267,8 @@ namespace LandaLin.Core.DataAccessServices
             foreach (XElement member in XDocument.Parse(teamXml.TrimStart('\uFEFF')).Descendants().Where(e => e.Name.LocalName == "member"))
             {
                 DataTable rows = Execute("UpdateProjectTeamMember", new SqlParameter("@accountID", accountID), new SqlParameter("@projectID", projectID),
-                    new SqlParameter("@memberID", N((string)member.Elements().First(e => e.Name.LocalName == "accountID"))),
-                    P("@role", (string)member.Elements().FirstOrDefault(e => e.Name.LocalName == "role")),
+                    new SqlParameter("@memberID", ToGuidN((string)member.Elements().First(e => e.Name.LocalName == "accountID"))),
+                    DBHelper.NewParameter("@role", (string)member.Elements().FirstOrDefault(e => e.Name.LocalName == "role"), true),
                     new SqlParameter("@remove", remove));
                 if (Convert.ToInt32(rows.Rows[0]["found"]) == 0)
                 {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using LandaLin.Core.DataAccessServices;
+using LandaLin.Core.Helpers;
 
 namespace LandaLin.Core.Objects
 {
@@ -66,11 +67,11 @@ namespace LandaLin.Core.Objects
         {
             IsPOBox = Regex.IsMatch((Address ?? "") + " " + (Address2 ?? ""), @"\bP\.?\s*O\.?\s*Box\b", RegexOptions.IgnoreCase);
             DataTable rows = Execute("SaveAccountAddress", new SqlParameter("@id", create ? (object)DBNull.Value : ID), new SqlParameter("@accountID", accountID),
-                P("@title", Title), P("@firstName", FirstName),
-                P("@lastName", LastName), P("@address", Address),
-                P("@address2", Address2), P("@city", City),
-                P("@state", State), P("@zipCode", ZipCode),
-                P("@countryISOCode", CountryISOCode), P("@phone", Phone),
+                DBHelper.NewParameter("@title", Title, true), DBHelper.NewParameter("@firstName", FirstName, true),
+                DBHelper.NewParameter("@lastName", LastName, true), DBHelper.NewParameter("@address", Address, true),
+                DBHelper.NewParameter("@address2", Address2, true), DBHelper.NewParameter("@city", City, true),
+                DBHelper.NewParameter("@state", State, true), DBHelper.NewParameter("@zipCode", ZipCode, true),
+                DBHelper.NewParameter("@countryISOCode", CountryISOCode, true), DBHelper.NewParameter("@phone", Phone, true),
                 new SqlParameter("@billing", Billing), new SqlParameter("@shipping", Shipping), new SqlParameter("@isDefaultShipping", IsDefaultShipping),
                 new SqlParameter("@isDefaultBilling", IsDefaultBilling), new SqlParameter("@isPOBox", IsPOBox));
             if (rows.Rows.Count == 0)
@@ -145,7 +146,7 @@ namespace LandaLin.Core.Objects
                 return false;
             }
             DataTable rows = Execute("SaveAccountPayment", new SqlParameter("@id", create ? (object)DBNull.Value : ID), new SqlParameter("@accountID", AccountID.ToString("N")),
-                P("@creditCardNumber", CreditCardNumber), P("@creditCardLabel", CreditCardLabel),
+                DBHelper.NewParameter("@creditCardNumber", CreditCardNumber, true), DBHelper.NewParameter("@creditCardLabel", CreditCardLabel, true),
                 new SqlParameter("@expiresMonth", ExpiresMonth), new SqlParameter("@expiresYear", ExpiresYear), new SqlParameter("@isDefault", IsDefault));
             if (rows.Rows.Count == 0)
             {

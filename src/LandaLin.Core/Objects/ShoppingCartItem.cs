@@ -3,6 +3,7 @@ using System.Collections;
 using System.Data;
 using System.Data.SqlClient;
 using LandaLin.Core.DataAccessServices;
+using LandaLin.Core.Helpers;
 
 namespace LandaLin.Core.Objects
 {
@@ -21,8 +22,8 @@ namespace LandaLin.Core.Objects
         public ArrayList GetShoppingCart(string accountID, DateTime? from, DateTime? to, byte? shoppingCartTypeID)
         {
             var items = new ArrayList();
-            foreach (DataRow row in Execute("GetShoppingCart", new SqlParameter("@accountID", accountID), P("@fromDate", from),
-                P("@toDate", to), P("@shoppingCartTypeID", shoppingCartTypeID)).Rows)
+            foreach (DataRow row in Execute("GetShoppingCart", new SqlParameter("@accountID", accountID), DBHelper.NewParameter("@fromDate", from, true),
+                DBHelper.NewParameter("@toDate", to, true), DBHelper.NewParameter("@shoppingCartTypeID", shoppingCartTypeID, true)).Rows)
             {
                 items.Add(new ShoppingCartItem { PK = (long)row["pk"], UserProjectClientID = (string)row["userProjectClientID"], Quantity = (int)row["quantity"] });
             }
@@ -35,7 +36,7 @@ namespace LandaLin.Core.Objects
         public bool RemoveShoppingCartItemByPK(string accountID, long pk, bool allProjectItems, byte? shoppingCartTypeID)
         {
             DataTable rows = Execute("RemoveShoppingCartItem", new SqlParameter("@accountID", accountID), new SqlParameter("@pk", pk),
-                new SqlParameter("@allProjectItems", allProjectItems), P("@shoppingCartTypeID", shoppingCartTypeID));
+                new SqlParameter("@allProjectItems", allProjectItems), DBHelper.NewParameter("@shoppingCartTypeID", shoppingCartTypeID, true));
             return Convert.ToInt32(rows.Rows[0]["removed"]) > 0;
         }
     }

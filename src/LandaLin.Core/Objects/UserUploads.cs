@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using LandaLin.Core.DataAccessServices;
+using LandaLin.Core.Helpers;
 
 namespace LandaLin.Core.Objects
 {
@@ -21,7 +22,7 @@ namespace LandaLin.Core.Objects
         public UserUpload GetUserUploads(string ownerID, string filename, string extension, long projectID)
         {
             DataTable rows = Execute("GetUserUpload", new SqlParameter("@accountID", new Guid(ownerID).ToString("N")),
-                P("@filename", filename), new SqlParameter("@extension", extension),
+                DBHelper.NewParameter("@filename", filename, true), new SqlParameter("@extension", extension),
                 new SqlParameter("@projectID", projectID));
             return rows.Rows.Count > 0 ? new UserUpload { Pk = (int)rows.Rows[0]["pk"] } : null;
         }
@@ -32,7 +33,7 @@ namespace LandaLin.Core.Objects
         public int InsertUserUpload(string ownerID, string url, string filename, string extension, string status, int progress, string message, long projectID)
         {
             DataTable rows = Execute("InsertUserUpload", new SqlParameter("@accountID", new Guid(ownerID).ToString("N")),
-                new SqlParameter("@url", url), P("@filename", filename),
+                new SqlParameter("@url", url), DBHelper.NewParameter("@filename", filename, true),
                 new SqlParameter("@extension", extension), new SqlParameter("@status", status), new SqlParameter("@progress", progress),
                 new SqlParameter("@message", message), new SqlParameter("@projectID", projectID));
             return Convert.ToInt32(rows.Rows[0]["pk"]);

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using LandaLin.Core.DataAccessServices;
+using LandaLin.Core.Helpers;
 using LandaLin.Core.Utility;
 
 namespace LandaLin.Core.Objects
@@ -145,14 +146,14 @@ namespace LandaLin.Core.Objects
             var account = new Account();
             account.GetAccountByID(AccountID.ToString("N"));
             BrandID = account.brandID;
-            DataTable rows = Execute("CreateOrder", new SqlParameter("@accountID", AccountID.ToString("N")), P("@emailAddress", EmailAddress),
-                P("@billToFirstName", BillToFirstName), P("@billToLastName", BillToLastName), P("@billToAddress1", BillToAddress1), P("@billToAddress2", BillToAddress2),
-                P("@billToCity", BillToCity), P("@billToState", BillToState), P("@billToZip", BillToZip), P("@billToCountry", BillToCountry), P("@billToPhone", BillToPhone),
-                P("@ccMaskedNumber", CCMaskedNumber), new SqlParameter("@ccExpMonth", CCExpMonth), new SqlParameter("@ccExpYear", CCExpYear),
-                P("@paymentGateway", PaymentGateway), P("@couponCode", string.IsNullOrEmpty(CouponCode) ? null : CouponCode), M("@subTotal", GetSubTotal()),
-                M("@shippingTotal", ShippingTotal), M("@taxesTotal", TaxesTotal), M("@internationalSurchargeTotal", InternationalSurchargeTotal),
-                M("@couponDiscount", CouponDiscount), M("@giftCardAmount", GiftCardAmount), M("@picabucksAmount", PicabucksAmount), M("@orderTotal", OrderTotal),
-                P("@brandID", BrandID), new SqlParameter("@doNotDeliver", DoNotDeliver), new SqlParameter("@doNotDispatch", DoNotDispatch));
+            DataTable rows = Execute("CreateOrder", new SqlParameter("@accountID", AccountID.ToString("N")), DBHelper.NewParameter("@emailAddress", EmailAddress, true),
+                DBHelper.NewParameter("@billToFirstName", BillToFirstName, true), DBHelper.NewParameter("@billToLastName", BillToLastName, true), DBHelper.NewParameter("@billToAddress1", BillToAddress1, true), DBHelper.NewParameter("@billToAddress2", BillToAddress2, true),
+                DBHelper.NewParameter("@billToCity", BillToCity, true), DBHelper.NewParameter("@billToState", BillToState, true), DBHelper.NewParameter("@billToZip", BillToZip, true), DBHelper.NewParameter("@billToCountry", BillToCountry, true), DBHelper.NewParameter("@billToPhone", BillToPhone, true),
+                DBHelper.NewParameter("@ccMaskedNumber", CCMaskedNumber, true), new SqlParameter("@ccExpMonth", CCExpMonth), new SqlParameter("@ccExpYear", CCExpYear),
+                DBHelper.NewParameter("@paymentGateway", PaymentGateway, true), DBHelper.NewParameter("@couponCode", string.IsNullOrEmpty(CouponCode) ? null : CouponCode, true), MoneyParameter("@subTotal", GetSubTotal()),
+                MoneyParameter("@shippingTotal", ShippingTotal), MoneyParameter("@taxesTotal", TaxesTotal), MoneyParameter("@internationalSurchargeTotal", InternationalSurchargeTotal),
+                MoneyParameter("@couponDiscount", CouponDiscount), MoneyParameter("@giftCardAmount", GiftCardAmount), MoneyParameter("@picabucksAmount", PicabucksAmount), MoneyParameter("@orderTotal", OrderTotal),
+                DBHelper.NewParameter("@brandID", BrandID, true), new SqlParameter("@doNotDeliver", DoNotDeliver), new SqlParameter("@doNotDispatch", DoNotDispatch));
             OrderNumber = (string)rows.Rows[0]["orderNumber"];
             for (int line = 0; line < items.Count; line++)
             {
@@ -160,7 +161,7 @@ namespace LandaLin.Core.Objects
             }
             foreach (DictionaryEntry card in giftCardsApplied)
             {
-                Execute("AddOrderGiftCard", new SqlParameter("@orderNumber", OrderNumber), new SqlParameter("@code", card.Key), M("@amount", (double)card.Value));
+                Execute("AddOrderGiftCard", new SqlParameter("@orderNumber", OrderNumber), new SqlParameter("@code", card.Key), MoneyParameter("@amount", (double)card.Value));
             }
         }
 
@@ -224,7 +225,7 @@ namespace LandaLin.Core.Objects
         private bool RecordPayment()
         {
             DataTable rows = Execute("UpdateOrderPayment", new SqlParameter("@orderNumber", OrderNumber), new SqlParameter("@verisignResultCode", VerisignResultCode),
-                P("@paymentResult", PaymentResult), P("@payPalToken", payPalToken));
+                DBHelper.NewParameter("@paymentResult", PaymentResult, true), DBHelper.NewParameter("@payPalToken", payPalToken, true));
             return Convert.ToInt32(rows.Rows[0]["found"]) > 0;
         }
 
@@ -420,8 +421,8 @@ namespace LandaLin.Core.Objects
             }
             DataRow method = new DALShipping().GetShippingMethods(int.Parse(ProductPK), ShipToCountry, ShipToState, "en")
                 .FirstOrDefault(m => m["id"].ToString() == ShippingMethod);
-            DataTable destination = Execute("GetDestination", P("@country", ShipToCountry),
-                P("@state", ShipToState));
+            DataTable destination = Execute("GetDestination", DBHelper.NewParameter("@country", ShipToCountry, true),
+                DBHelper.NewParameter("@state", ShipToState, true));
             if (method == null || destination.Rows.Count == 0)
             {
                 return "Shipping method " + ShippingMethod + " does not go to " + ShipToCountry + " " + ShipToState + ".";
@@ -444,15 +445,15 @@ namespace LandaLin.Core.Objects
         internal void Save(string orderNumber, int line)
         {
             Execute("AddOrderItem", new SqlParameter("@orderNumber", orderNumber), new SqlParameter("@line", line),
-                P("@shipToFirstName", ShipToFirstName), P("@shipToLastName", ShipToLastName), P("@shipToAddress1", ShipToAddress1),
-                P("@shipToAddress2", ShipToAddress2), P("@shipToCity", ShipToCity), P("@shipToState", ShipToState),
-                P("@shipToZip", ShipToZip), P("@shipToCountry", ShipToCountry), P("@shipToPhone", ShipToPhone),
-                P("@shippingMethod", ShippingMethod), P("@projectPK", ProjectPK), P("@projectAccountID", ProjectAccountID),
-                new SqlParameter("@userProjectSharedPK", UserProjectSharedPK), P("@projectTitle", ProjectTitle), P("@productPK", ProductPK),
-                P("@productStylePK", ProductStylePK), P("@sku", VellevanSKU), P("@description", ProductDescription),
+                DBHelper.NewParameter("@shipToFirstName", ShipToFirstName, true), DBHelper.NewParameter("@shipToLastName", ShipToLastName, true), DBHelper.NewParameter("@shipToAddress1", ShipToAddress1, true),
+                DBHelper.NewParameter("@shipToAddress2", ShipToAddress2, true), DBHelper.NewParameter("@shipToCity", ShipToCity, true), DBHelper.NewParameter("@shipToState", ShipToState, true),
+                DBHelper.NewParameter("@shipToZip", ShipToZip, true), DBHelper.NewParameter("@shipToCountry", ShipToCountry, true), DBHelper.NewParameter("@shipToPhone", ShipToPhone, true),
+                DBHelper.NewParameter("@shippingMethod", ShippingMethod, true), DBHelper.NewParameter("@projectPK", ProjectPK, true), DBHelper.NewParameter("@projectAccountID", ProjectAccountID, true),
+                new SqlParameter("@userProjectSharedPK", UserProjectSharedPK), DBHelper.NewParameter("@projectTitle", ProjectTitle, true), DBHelper.NewParameter("@productPK", ProductPK, true),
+                DBHelper.NewParameter("@productStylePK", ProductStylePK, true), DBHelper.NewParameter("@sku", VellevanSKU, true), DBHelper.NewParameter("@description", ProductDescription, true),
                 new SqlParameter("@printedPageCount", PrintedPageCount), new SqlParameter("@quantity", (int)OrderQuantity), new SqlParameter("@layflat", LayflatPaper),
-                P("@pageID", PageID), M("@basePrice", BasePrice), M("@itemShipping", ItemShipping),
-                M("@itemTax", ItemTax), M("@itemSurcharge", ItemInternationalSurcharge));
+                DBHelper.NewParameter("@pageID", PageID, true), MoneyParameter("@basePrice", BasePrice), MoneyParameter("@itemShipping", ItemShipping),
+                MoneyParameter("@itemTax", ItemTax), MoneyParameter("@itemSurcharge", ItemInternationalSurcharge));
         }
     }
 
@@ -476,9 +477,9 @@ namespace LandaLin.Core.Objects
         /// </summary>
         public void QueueEmail(object connection, object transaction)
         {
-            Execute("QueueUserEmail", new SqlParameter("@accountID", accountID.ToString("N")), P("@fromAddress", fromAddress),
-                new SqlParameter("@toAddresses", toAddresses), P("@bccAddresses", bccAddresses), P("@subject", subject),
-                new SqlParameter("@bodyText", bodyText), new SqlParameter("@htmlBody", htmlBody), P("@emailType", emailType),
+            Execute("QueueUserEmail", new SqlParameter("@accountID", accountID.ToString("N")), DBHelper.NewParameter("@fromAddress", fromAddress, true),
+                new SqlParameter("@toAddresses", toAddresses), DBHelper.NewParameter("@bccAddresses", bccAddresses, true), DBHelper.NewParameter("@subject", subject, true),
+                new SqlParameter("@bodyText", bodyText), new SqlParameter("@htmlBody", htmlBody), DBHelper.NewParameter("@emailType", emailType, true),
                 new SqlParameter("@created", creationTimestamp));
         }
     }
