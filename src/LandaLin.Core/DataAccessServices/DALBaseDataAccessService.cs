@@ -68,6 +68,14 @@ namespace LandaLin.Core.DataAccessServices
         }
 
         /// <summary>
+        /// The number the text gives, NULL for none.
+        /// </summary>
+        protected static object IntOrNull(string value)
+        {
+            return string.IsNullOrEmpty(value) ? (object)System.DBNull.Value : int.Parse(value);
+        }
+
+        /// <summary>
         /// A parameter of the amount of money, rounded to cents.
         /// </summary>
         protected static SqlParameter MoneyParameter(string name, double amount)

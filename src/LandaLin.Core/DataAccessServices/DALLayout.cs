@@ -18,11 +18,6 @@ namespace LandaLin.Core.DataAccessServices
     {
         private static readonly XmlSerializer layoutsSerializer = new XmlSerializer(typeof(LayoutsTypeLayout[]), new XmlRootAttribute("Layouts"));
 
-        private static object IntOrNull(string value)
-        {
-            return string.IsNullOrEmpty(value) ? (object)DBNull.Value : int.Parse(value);
-        }
-
         private LayoutsTypeLayout[] Layouts(object clientTypeID, object layoutCategoryPK, bool includeDetails)
         {
             return Execute("GetLayouts", new SqlParameter("@clientTypeID", clientTypeID), new SqlParameter("@layoutCategoryPK", layoutCategoryPK))

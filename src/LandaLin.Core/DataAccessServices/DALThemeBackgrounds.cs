@@ -18,7 +18,7 @@ namespace LandaLin.Core.DataAccessServices
         /// </summary>
         public string GetAvailableThemesBackgroundsXML(string language, string themeID)
         {
-            DataTable rows = Execute("GetThemeBackgrounds", new SqlParameter("@themeID", string.IsNullOrEmpty(themeID) ? (object)DBNull.Value : int.Parse(themeID)));
+            DataTable rows = Execute("GetThemeBackgrounds", new SqlParameter("@themeID", IntOrNull(themeID)));
             return new XElement("ThemeBackgrounds", rows.Rows.Cast<DataRow>().GroupBy(row => row["themeID"]).Select(theme =>
                 new XElement("Theme", new XAttribute("id", theme.Key), theme.Select(row => new XElement("Background",
                     new XAttribute("id", row["id"]), new XAttribute("name", row["name"]), new XAttribute("thumbnail", row["thumbnail"]),

@@ -22,7 +22,7 @@ namespace LandaLin.Core.DataAccessServices
         /// </summary>
         public string GetAvailableThemesXML(string language, string themeID, string isoCode)
         {
-            return new XElement("Themes", Execute("GetThemes", new SqlParameter("@themeID", string.IsNullOrEmpty(themeID) ? (object)DBNull.Value : int.Parse(themeID)))
+            return new XElement("Themes", Execute("GetThemes", new SqlParameter("@themeID", IntOrNull(themeID)))
                 .Rows.Cast<DataRow>().Select(row =>
                 {
                     XElement theme = row["xml"] is string xml ? XElement.Parse(xml) : new XElement("Theme");
