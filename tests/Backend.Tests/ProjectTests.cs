@@ -193,12 +193,14 @@ namespace Backend.Tests
             var id = Guid.NewGuid();
             long projectID = Upload(account, ProjectXml(id, "Prod"));
 
-            XElement project = Site.GetXml("Prod/WebService.XCess2/GetUserProject.aspx", ("projectID", id.ToString()), ("userID", account.AccountID));
+            XElement project = Site.GetXml("Prod/WebService.XCess2/GetUserProject.aspx", ("projectID", id.ToString()), ("userID", account.AccountID), ("token", account.Token));
             Assert.Equal(projectID, (long)project.Element("ID"));
             Assert.Equal(2, (int)project.Element("ProductSubTypePK"));
 
-            XElement refused = Site.GetXml("Prod/WebService.XCess2/GetUserProject.aspx", ("projectID", id.ToString()), ("userID", Guid.NewGuid().ToString()));
+            XElement refused = Site.GetXml("Prod/WebService.XCess2/GetUserProject.aspx", ("projectID", id.ToString()), ("userID", Guid.NewGuid().ToString()), ("token", account.Token));
             Assert.Equal(-1, Site.Result(refused));
+            Assert.Equal(-1, Site.Result(Site.GetXml("Prod/WebService.XCess2/GetUserProject.aspx", ("projectID", id.ToString()), ("userID", account.AccountID))));
+            Assert.Equal(-1, Site.Result(Site.GetXml("Prod/WebService.XCess2/GetUserProject.aspx", ("projectID", id.ToString()), ("userID", account.AccountID), ("token", TestAccount.Register().Token))));
         }
 
         [Fact]

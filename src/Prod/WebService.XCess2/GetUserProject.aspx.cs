@@ -20,11 +20,16 @@ public partial class GetUserProject : System.Web.UI.Page
         string projectID = Request["projectID"];
         string userID = Request["userID"];
         string serviceResult = @"<ServiceResult><Result>" + ((int)ReturnCodes.E_GENERIC_FAILURE).ToString() + "</Result></ServiceResult>";
+        AccountToken accountTokenUnEncrypted = null;
+        Guid projectGuid, userGuid;
 
-        if (projectID != null && userID != null)
+        // the project of the account whose token comes with the request
+        if (Guid.TryParse(projectID, out projectGuid) && Guid.TryParse(userID, out userGuid)
+            && TokenHelper.CheckToken(Request["token"], Guid.Empty, ref accountTokenUnEncrypted, ref serviceResult) == ReturnCodes.Success
+            && userGuid.ToString("N") == accountTokenUnEncrypted.token.accountID)
         {
             DALUserProject userProjectDAO = new DALUserProject();
-            UserProject outUserProject = userProjectDAO.GetUserProject(new Guid(projectID), new Guid(userID));
+            UserProject outUserProject = userProjectDAO.GetUserProject(projectGuid, userGuid);
 
             if (outUserProject == null)
             {
