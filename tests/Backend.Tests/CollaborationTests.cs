@@ -55,6 +55,9 @@ namespace Backend.Tests
             Assert.Equal(0, Site.Result(Post(Web + "UserProjectShare.aspx", account, "shareProjectXML", document, ("clientID", project.ToString()),
                 ("proofType", "1"), ("serverProjectID", projectID.ToString()), ("pagesToRender", "1,2"))));
             Assert.Equal("1,2", Site.Scalar("SELECT pagesToRender FROM ProofRequests WHERE projectID = @p", ("@p", projectID)));
+
+            // the captcha response reaches siteverify as the client sent it
+            Assert.Equal(0, Site.Result(Post(Web + "UserProjectShare.aspx", account, "shareProjectXML", document, ("clientID", project.ToString()), ("response", "&ok"))));
         }
 
         [Fact]

@@ -138,7 +138,7 @@ public class UserProjectShare : System.Web.UI.Page
             {
                 using (WebClient wc = new WebClient())
                 {
-                    var checkUrl = string.Format("{0}?secret={1}&response={2}", Pilot.Access["recaptchaVerifyURL"], Pilot.Access["recaptchaSecretKey"], Request.Params["response"]);
+                    var checkUrl = string.Format("{0}?secret={1}&response={2}", Pilot.Access["recaptchaVerifyURL"], Pilot.Access["recaptchaSecretKey"], HttpUtility.UrlEncode(Request.Params["response"]));
                     var json = wc.DownloadString(checkUrl);
                     var captchaResult = JsonConvert.DeserializeObject<CaptchaResponse>(json.ToString());
                     if (!captchaResult.Success)
