@@ -178,6 +178,8 @@ namespace Backend.Tests
             Assert.Equal("{\"Result\":\"0\"}", json);
             Assert.Equal(-1, Site.Result(Call(Projects + "GetProjectPublished.aspx", account, ("clientID", id.ToString()))));
             Assert.Equal(-2026, Site.Result(Call(Projects + "UserProjectUnpublish.aspx", TestAccount.Register(), ("clientID", id.ToString()))));
+            var other = TestAccount.Register();
+            Assert.Equal("{\"Result\":\"-2026\"}", Site.Get(Projects + "UserProjectUnpublish.aspx?" + Site.Query(("installationID", other.InstallationID.ToString()), ("token", other.Token), ("clientID", id.ToString()), ("responseFormat", "json"))));
 
             XElement recovered = PostProject(Projects + "RecoverCrashedUserProject.aspx", account, "<Project><id>" + id + "</id></Project>");
             Assert.Equal(0, Site.Result(recovered));

@@ -60,7 +60,12 @@ namespace LandaLin.Core.Web
                             (int)LogEvent.METHOD_EXIT,
                             0);
 
-                        resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OPERATION_FAILED);
+                        // a refused token keeps the check's own result
+                        if (resultJSON == string.Empty)
+                        {
+                            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OPERATION_FAILED);
+                            resultJSON = ReturnCodesHelper.BuildResultJSON(ReturnCodes.OPERATION_FAILED);
+                        }
                     }
                     catch { }
                     return;
@@ -74,6 +79,7 @@ namespace LandaLin.Core.Web
                 if (!dal.PurgeCachedProject(accountTokenUnEncrypted.token.accountID, projectID))
                 {
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.CACHE_CLEANUP_FAILED);
+                    resultJSON = ReturnCodesHelper.BuildResultJSON(ReturnCodes.CACHE_CLEANUP_FAILED);
                     return;
                 }
 
@@ -82,6 +88,7 @@ namespace LandaLin.Core.Web
                 if (retVal != ReturnCodes.OPERATION_SUCCESSFUL)
                 {
                     resultXML = ReturnCodesHelper.BuildResultXML(retVal);
+                    resultJSON = ReturnCodesHelper.BuildResultJSON(retVal);
                     return;
                 }
 
@@ -136,8 +143,12 @@ namespace LandaLin.Core.Web
                 if (item == null || item == string.Empty) return false;
                 _installationID = (new Guid(Request.Params["installationID"])).ToString("N");
 
-                if (TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(_installationID), ref accountTokenUnEncrypted, ref resultXML) !=  ReturnCodes.OPERATION_SUCCESSFUL)
+                ReturnCodes tokenResult = TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(_installationID), ref accountTokenUnEncrypted, ref resultXML);
+                if (tokenResult !=  ReturnCodes.OPERATION_SUCCESSFUL)
+                {
+                    resultJSON = ReturnCodesHelper.BuildResultJSON(tokenResult);
                     return false;
+                }
 
                 item = Request.Params["clientID"];
                 if (item == null || item == string.Empty) return false;
