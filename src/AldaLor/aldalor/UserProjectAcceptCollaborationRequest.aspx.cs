@@ -59,7 +59,8 @@ public class UserProjectAcceptCollaborationRequest : System.Web.UI.Page
                         EventLogEntryType.Warning, LogEvent.VellevanServerErrorPostFormat, LandaLin.Core.Constant.VellevanServerEventCategory);
 
                     //send a message back to the software
-                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnErrorGeneric);
+                    if (resultXML == String.Empty)
+                        resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnErrorGeneric);
                 }
                 catch
                 {
@@ -131,6 +132,7 @@ public class UserProjectAcceptCollaborationRequest : System.Web.UI.Page
             //get token
             if ((TokenHelper.CheckToken(Request.Params["token"], _installationID, ref accountTokenUnEncrypted, ref resultXML, true)) != ReturnCodes.ReturnOk)
                 return false;
+            resultXML = String.Empty; // the token check's result stands only when it refuses
 
             //invitationID
             TempValue = Request.Params["invitationID"];

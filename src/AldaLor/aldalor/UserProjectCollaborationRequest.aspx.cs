@@ -62,7 +62,8 @@ public class UserProjectCollaborationRequest : System.Web.UI.Page
                         EventLogEntryType.Warning, LogEvent.VellevanServerErrorPostFormat, LandaLin.Core.Constant.VellevanServerEventCategory);
 
                     //send a message back to the software
-                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnErrorGeneric);
+                    if (resultXML == String.Empty)
+                        resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnErrorGeneric);
                 }
                 catch
                 {
@@ -155,6 +156,7 @@ public class UserProjectCollaborationRequest : System.Web.UI.Page
             String tempTokenString = Request.Params["token"] ?? Request["tokenData"];
             if ((TokenHelper.CheckToken(tempTokenString, _installationID, ref accountTokenUnEncrypted, ref resultXML, true)) != ReturnCodes.ReturnOk)
                 return false;
+            resultXML = String.Empty; // the token check's result stands only when it refuses
 
             //projectID
             TempValue = Request.Params["projectID"];

@@ -59,7 +59,8 @@ public class UserProjectCollaborationTeam : System.Web.UI.Page
                         EventLogEntryType.Warning, LogEvent.VellevanServerErrorPostFormat, LandaLin.Core.Constant.VellevanServerEventCategory);
 
                     //send a message back to the software
-                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnErrorGeneric);
+                    if (resultXML == String.Empty)
+                        resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ReturnErrorGeneric);
                 }
                 catch
                 {
@@ -119,6 +120,7 @@ public class UserProjectCollaborationTeam : System.Web.UI.Page
             //get token
             if ((TokenHelper.CheckToken(Request.Params["token"], new Guid(_installationID), ref accountTokenUnEncrypted, ref resultXML, false)) != ReturnCodes.ReturnOk)
                 return false;
+            resultXML = String.Empty; // the token check's result stands only when it refuses
 
             //projectID
             TempValue = Request.Params["projectID"];

@@ -58,7 +58,8 @@ namespace Server
 					try
 					{
 						Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, 0x1001, 0);
-						resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.GENERAL_UNKNOWN_FAIL);
+						if (resultXML == string.Empty)
+							resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.GENERAL_UNKNOWN_FAIL);
 					}
 					catch (System.Exception ex)
 					{
@@ -128,6 +129,7 @@ namespace Server
 				{
 					return false;
 				}
+				resultXML = string.Empty; // the token check's result stands only when it refuses
 
 				temp = Request.Params["clientID"];
 				if(temp==null || temp==string.Empty)

@@ -52,7 +52,8 @@ namespace Server
 				{
 					try
 					{
-						resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.GENERAL_UNKNOWN_FAIL);
+						if (resultXML == string.Empty)
+							resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.GENERAL_UNKNOWN_FAIL);
 					}
 					catch (System.Exception ex)
 					{
@@ -115,6 +116,7 @@ namespace Server
 				{
 					return false;
 				}
+				resultXML = string.Empty; // the token check's result stands only when it refuses
 
 				temp = Request.Params["projectVersion"];
 				if(temp==null || temp==string.Empty)

@@ -49,7 +49,8 @@ public class UserProjectShare : System.Web.UI.Page
                 try
                 {
                     LandaLin.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "UserProjectShare.Page_Load: invalid post format: <" + Request.RawUrl + ">", System.Diagnostics.EventLogEntryType.Warning);
-                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.HandbackToCSApp);
+                    if (resultXML == string.Empty)
+                        resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.HandbackToCSApp);
                 }
                 catch
                 {
@@ -118,6 +119,7 @@ public class UserProjectShare : System.Web.UI.Page
             //For anonymous sending
             if (TokenHelper.CheckToken(Request.Params["token"] ?? Request["tokenData"], new Guid(Pilot.Access["vellevanInstallationID"]), ref accountTokenUnEncrypted, ref resultXML, true) != ReturnCodes.Success)
                 return false;
+            resultXML = string.Empty; // the token check's result stands only when it refuses
 
             string strVal = Request.Params["clientID"];
             if (strVal == null || strVal == string.Empty)

@@ -59,7 +59,8 @@ namespace LandaLin.Core.Web
                             (int)LogEvent.METHOD_EXIT,
                             0);
 
-                        resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OPERATION_FAILED);
+                        if (resultXML == string.Empty)
+                            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OPERATION_FAILED);
                     }
                     catch { }
                     return;
@@ -116,6 +117,7 @@ namespace LandaLin.Core.Web
                                                                     ref accountTokenUnEncrypted, 
                                                                     ref resultXML, true) !=  ReturnCodes.OPERATION_SUCCESSFUL)                
                     return false;
+                resultXML = string.Empty; // the token check's result stands only when it refuses
 
                 long.TryParse(Request.Params["projectPK"], out this.projectID);                
                 return true;

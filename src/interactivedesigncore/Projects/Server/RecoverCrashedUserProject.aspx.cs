@@ -59,6 +59,9 @@ namespace LandaLin.Core.Web
                             System.Diagnostics.EventLogEntryType.Warning,
                             (int)LogEvent.METHOD_EXIT,
                             0);
+
+                        if (resultXML == string.Empty)
+                            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OPERATION_FAILED);
                     }
                     catch { }
                     return;

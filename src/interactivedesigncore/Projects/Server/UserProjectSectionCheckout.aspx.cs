@@ -58,7 +58,8 @@ namespace LandaLin.Core.Web
                             (int)LogEvent.METHOD_EXIT,
                             0);
 
-                        resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OPERATION_FAILED);
+                        if (resultXML == string.Empty)
+                            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OPERATION_FAILED);
                     }
                     catch { }
                     return;
@@ -125,6 +126,7 @@ namespace LandaLin.Core.Web
 
                 if (TokenHelper.CheckToken(Request.Params["token"], new Guid(_installationID), ref accountTokenUnEncrypted, ref resultXML) !=  ReturnCodes.OPERATION_SUCCESSFUL)
                     return false;
+                resultXML = string.Empty; // the token check's result stands only when it refuses
 
                 item = Request.Params["projectID"];
                 if (item == null || item == string.Empty) return false;
