@@ -49,8 +49,8 @@ public partial class Layout : System.Web.UI.Page
 
                 cLayoutsXML = dal.GetAvailableLayoutsXML(language !=  null ? language : "en", layoutType, layoutID, true);
 
-                ServerDataCache.Instance.AppValues[this.GetLayoutTimestampKey(layoutType, layoutID, language)] = DateTime.Now;
                 ServerDataCache.Instance.AppValues[this.GetLayoutKey(layoutType, layoutID, language)]          = cLayoutsXML;
+                ServerDataCache.Instance.AppValues[this.GetLayoutTimestampKey(layoutType, layoutID, language)] = DateTime.Now;
             }
             else
             {            

@@ -47,8 +47,8 @@ public partial class LayoutCategories : System.Web.UI.Page
 
                 cLayoutCategoriesXML = dal.GetAvailableLayoutCategoriesXML(language != null ? language : "en", -1, true);
 
-                ServerDataCache.Instance.AppValues[this.GetLayoutCategoryTimestampKey(parentLayoutCategoryID, language)] = DateTime.Now;
                 ServerDataCache.Instance.AppValues[this.GetLayoutCategoryKey(parentLayoutCategoryID, language)]          = cLayoutCategoriesXML;
+                ServerDataCache.Instance.AppValues[this.GetLayoutCategoryTimestampKey(parentLayoutCategoryID, language)] = DateTime.Now;
             }
             else
             {            

@@ -32,6 +32,8 @@ namespace System.Data.SqlClient
         public override void Open() { Inner.Open(); }
         public override void Close() { Inner.Close(); }
 
+        public new SqlTransaction BeginTransaction() { return (SqlTransaction)BeginDbTransaction(IsolationLevel.Unspecified); }
+
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
         {
             return new SqlTransaction(this, Inner.BeginTransaction(isolationLevel));

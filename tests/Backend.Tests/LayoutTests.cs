@@ -73,6 +73,31 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void SubmitLayout_RefusesAPostWithoutClientTypeOrBookCategoriesAndKeepsNothingOfAFailedOne()
+        {
+            var admin = TestAccount.Staff(1);
+            XElement Submit(params (string, string)[] fields) => Post("Prod/WebService.XCess2/SubmitLayout.aspx", "page", Bytes("<page><pageType>P</pageType></page>"),
+                fields.Append(("token", admin.Token)).ToArray());
+            Assert.Equal(-1403, Site.Result(Submit(("layoutCategories", "2"))));
+            Assert.Equal(-1403, Site.Result(Submit(("clientTypeID", "101"))));
+            Assert.Equal(-1, Site.Result(Submit(("clientTypeID", "101"), ("layoutCategories", "999"))));
+            Assert.Equal(0L, Site.Scalar("SELECT COUNT(*) FROM Layouts WHERE author = @id", ("@id", admin.AccountID)));
+        }
+
+        [Fact]
+        public void MdsLayout_ReportsAnUpdateOfNoLayoutAndPublishesNothingWithoutAVersion()
+        {
+            string token = TestAccount.Staff(2 | 8).Token;
+            string id = (string)Post(Services + "MDSAddTypeLayout.aspx", "layout", Bytes("<TypeLayout/>"), ("token", token), ("type", "8"), ("clientTypeId", "101"),
+                ("authorId", "dee"), ("name", "Plain")).Element("Message");
+            Assert.Equal(-1, Site.Result(Site.GetXml(Layouts + "UpdateTypeLayoutStatus.aspx", ("token", token), ("id", id), ("type", "8"), ("clientTypeId", "101"), ("status", "P"))));
+            Assert.Equal("W", Site.Scalar("SELECT status FROM MDSLayouts WHERE id = @id", ("@id", id)));
+            Assert.Equal(-1, Site.Result(Post(Layouts + "MDSUpdateTypeLayout.aspx", "layout", Bytes("<TypeLayout/>"), ("token", token),
+                ("id", Guid.NewGuid().ToString("N")), ("type", "8"), ("clientTypeId", "101"), ("authorId", "dee"))));
+            Assert.Empty(Site.GetXml("Plugins/WebDLLs/MDSTypeLayouts.aspx").Elements());
+        }
+
+        [Fact]
         public void MdsLayout_IsAddedUpdatedReviewedAndPublishedToTheStore()
         {
             string token = TestAccount.Staff(2 | 8).Token;

@@ -10,7 +10,7 @@ using LandaLin.Core.DataAccessServices;
 
 /// <summary>
 /// Gets MDS SubLayout.
-/// .../MDSTypeLayout.aspx?typeID=1&all=1
+/// .../MDSTypeLayouts.aspx?type=1&all=1
 /// </summary>
 
 public partial class MDSTypeLayouts : System.Web.UI.Page
@@ -35,9 +35,12 @@ public partial class MDSTypeLayouts : System.Web.UI.Page
                 all = "false";
             }
 
+            int typeID;
+            if (!int.TryParse(type, out typeID)) typeID = -1; // no type: no layouts
+
             DALLayout dalLayout = new DALLayout();
 
-            result = dalLayout.GetMDSTypeLayoutsXML(int.Parse(type), Boolean.Parse(all));
+            result = dalLayout.GetMDSTypeLayoutsXML(typeID, Boolean.Parse(all));
 
             Response.Clear();
             Response.ContentType = "text/xml";

@@ -57,7 +57,7 @@ namespace LandaLin.Core
                     try { Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "MDSUploadServerResource: invalid post format", EventLogEntryType.Warning, 4097, (short)0); }
                     catch { }
 
-                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Error_General);
+                    if (string.IsNullOrEmpty(resultXML)) resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Error_General);
                     return;
                 }
 

@@ -21,6 +21,7 @@ public partial class SubmitLayout : System.Web.UI.Page
     protected AccountToken accountToken = null;
     protected SqlConnection conn = null;
     protected SqlCommand comm = null;
+    protected SqlTransaction trans = null;
     protected string resultXML = null;
 
     protected void Page_Load(object sender, EventArgs e)
@@ -30,16 +31,16 @@ public partial class SubmitLayout : System.Web.UI.Page
 
         int clientTypeID = -1;
 
-        int.TryParse(Request["clientTypeID"], out clientTypeID);
-
-        StreamReader inputStream = new StreamReader(Request.Files[0].InputStream);
-        string postData = inputStream.ReadToEnd();
-
-        DALLayout daLayout = new DALLayout();
+        if (!int.TryParse(Request["clientTypeID"], out clientTypeID)) clientTypeID = -1;
 
         try
         {
-            if (string.IsNullOrEmpty(tokenStr) || (clientTypeID == -1) || string.IsNullOrEmpty(postData))
+            StreamReader inputStream = new StreamReader(Request.Files[0].InputStream);
+            string postData = inputStream.ReadToEnd();
+
+            DALLayout daLayout = new DALLayout();
+
+            if (string.IsNullOrEmpty(tokenStr) || (clientTypeID == -1) || string.IsNullOrEmpty(postData) || (clientTypeID == 101 && string.IsNullOrEmpty(layoutCategories)))
             {
                 resultXML = ReturnCodesHelper.BuildResultXML((ReturnCodes)(-1403));
                 throw new Exception("Bad post format.");
@@ -275,6 +276,7 @@ public partial class SubmitLayout : System.Web.UI.Page
                 }
             }
 
+            trans.Commit();
             resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OK, "<LayoutPK>" + newlyCreatedLayoutPK + "</LayoutPK>");
         }
         catch (Exception ex)
@@ -288,6 +290,7 @@ public partial class SubmitLayout : System.Web.UI.Page
         }
         finally
         {
+            if (conn != null) conn.Close(); // a transaction not committed is rolled back
             Response.Clear();
             Response.ContentType = "text/xml";
             Response.Write(resultXML);
@@ -300,12 +303,17 @@ public partial class SubmitLayout : System.Web.UI.Page
     {
         try
         {
-            conn = new SqlConnection(Pilot.Lookup("", "LandaLin"));
-            conn.Open();
+            if (conn == null)
+            {
+                conn = new SqlConnection(Pilot.Lookup("", "LandaLin"));
+                conn.Open();
+                trans = conn.BeginTransaction();
+            }
 
             comm = new SqlCommand();
             comm.CommandTimeout = 60;
             comm.Connection = conn;
+            comm.Transaction = trans;
             comm.CommandType = CommandType.StoredProcedure;
         }
         catch (Exception ex)
@@ -318,11 +326,6 @@ public partial class SubmitLayout : System.Web.UI.Page
 
     protected void DBDConn()
     {
-        if (conn != null)
-        {
-            conn.Close();
-            comm = null;
-            conn = null;
-        }
+        comm = null;
     }
 }

@@ -22,7 +22,7 @@ namespace Server.Services
 
                 if (!String.IsNullOrEmpty(langStr))
                 {
-                    if (objLayout.ConvertMDSLayouts("en"))
+                    if (objLayout.ConvertMDSLayouts(langStr))
                     {
                         result = "<Result>Success</Result>";
 

@@ -119,7 +119,7 @@ namespace Server.Services.Layouts
                 }
                 catch (Exception ex)
                 {
-
+                    throw;
                 }
 
 

@@ -36,27 +36,27 @@ namespace Server.Services.Layouts
                 string clientTypeId = Request["clientTypeId"];
                 string layoutXmlString = "";
                 string layoutAuthor = Request["authorId"];
-                int layoutCategory = string.IsNullOrEmpty(Request["category"]) ? -1 : System.Convert.ToInt32(Request["category"]);
-                int layoutSubcategory = string.IsNullOrEmpty(Request["subcategory"]) ? -1 : System.Convert.ToInt32(Request["subcategory"]);
-                string layoutNewSubCategory = string.IsNullOrEmpty(Request["newSubcategory"]) ? null : Request["newSubcategory"];
-                string layoutName = Request["name"];
-                int layoutMakeCategoryDefault = string.IsNullOrEmpty(Request["makecategorydefault"]) ? 0 : System.Convert.ToInt32(Request["makecategorydefault"]);
-
-                HttpPostedFile layoutPostedFile = Request.Files["layout"];
-
-                if (layoutPostedFile != null)
-                {
-                    byte[] bytes = new byte[layoutPostedFile.ContentLength];
-                    layoutPostedFile.InputStream.Read(bytes, 0, bytes.Length);
-                    System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-
-                    string headerValue = Request.Headers["Content-Encoding"];
-
-                    layoutXmlString = (Request.Headers["Content-Encoding"] == "gzip") ? encoding.GetString(Core.Helpers.CompressHelper.GZipDecompress(bytes)) : encoding.GetString(bytes);
-                }
-
                 try
                 {
+                    int layoutCategory = string.IsNullOrEmpty(Request["category"]) ? -1 : System.Convert.ToInt32(Request["category"]);
+                    int layoutSubcategory = string.IsNullOrEmpty(Request["subcategory"]) ? -1 : System.Convert.ToInt32(Request["subcategory"]);
+                    string layoutNewSubCategory = string.IsNullOrEmpty(Request["newSubcategory"]) ? null : Request["newSubcategory"];
+                    string layoutName = Request["name"];
+                    int layoutMakeCategoryDefault = string.IsNullOrEmpty(Request["makecategorydefault"]) ? 0 : System.Convert.ToInt32(Request["makecategorydefault"]);
+
+                    HttpPostedFile layoutPostedFile = Request.Files["layout"];
+
+                    if (layoutPostedFile != null)
+                    {
+                        byte[] bytes = new byte[layoutPostedFile.ContentLength];
+                        layoutPostedFile.InputStream.Read(bytes, 0, bytes.Length);
+                        System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
+
+                        string headerValue = Request.Headers["Content-Encoding"];
+
+                        layoutXmlString = (Request.Headers["Content-Encoding"] == "gzip") ? encoding.GetString(Core.Helpers.CompressHelper.GZipDecompress(bytes)) : encoding.GetString(bytes);
+                    }
+
                     #region Parameter Validation
 
                     if (string.IsNullOrEmpty(accountToken))
@@ -86,6 +86,8 @@ namespace Server.Services.Layouts
                     DALLayout layoutService = new DALLayout();
 
                     bool success = layoutService.UpdateMDSTypeLayout(layoutId, layoutTypeId, clientTypeId, layoutXmlString, layoutAuthor, layoutCategory, layoutSubcategory, layoutNewSubCategory, layoutName, layoutMakeCategoryDefault);
+                    if (!success)
+                        throw new ArgumentException("There is no such layout.", "id");
 
                     result.Add(new XElement("Result", "0"));
                 }

@@ -50,6 +50,8 @@ namespace Server.Services.Layouts
                         throw new ArgumentException("A required argument is missing.", "clientTypeId");
                     if (string.IsNullOrEmpty(layoutStatus))
                         throw new ArgumentException("A required argument is missing.", "status");
+                    if (layoutStatus == "P" && string.IsNullOrEmpty(version))
+                        throw new ArgumentException("A required argument is missing.", "version");
 
                     token = Account.GetDecryptedToken(accountToken);
                     if ((token == null) || (token.token.accountID == null))
@@ -68,8 +70,6 @@ namespace Server.Services.Layouts
 
                     if (wasUpdatedSuccessfully && layoutStatus == "P")
                     {
-                        if (string.IsNullOrEmpty(version)) throw new ArgumentException("A required argument is missing.", "version");
-                        
                         LayoutHelper.Publish(Request, "UpdateTypeLayoutStatus", layoutTypeId, version);
                     }
 
