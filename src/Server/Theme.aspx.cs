@@ -32,10 +32,10 @@ public partial class Theme : System.Web.UI.Page
             string themeID      = Request["ID"];
             string language        = Request["lang"];
             string accountOID      = (string)Session["AccountOID"];
-            string isoCode = (Request["ThemeID"] == null) || (Request["ThemeID"] != string.Empty) ? Request["ThemeID"] : "*";
+            string isoCode = string.IsNullOrEmpty(Request["ThemeID"]) ? "*" : Request["ThemeID"];
             int    refreshTime     = int.Parse(System.Configuration.ConfigurationManager.AppSettings["refreshTime"]);
 
-            DateTime dtCachedTimestamp = (ServerDataCache.Instance.AppValues[this.GetThemeTimestampKey(themeID, language)] != null) ? (DateTime)ServerDataCache.Instance.AppValues[this.GetThemeTimestampKey(themeID, language)] : DateTime.MinValue;
+            DateTime dtCachedTimestamp = (ServerDataCache.Instance.AppValues[this.GetThemeTimestampKey(themeID + isoCode, language)] != null) ? (DateTime)ServerDataCache.Instance.AppValues[this.GetThemeTimestampKey(themeID + isoCode, language)] : DateTime.MinValue;
             TimeSpan ts;
 
             ts = System.DateTime.Now.Subtract(dtCachedTimestamp);

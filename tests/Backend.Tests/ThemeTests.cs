@@ -48,11 +48,30 @@ namespace Backend.Tests
             Assert.Equal(0, Site.Result(XElement.Parse(Site.Post(Themes + "SortThemes.aspx", sort))));
             Assert.Equal(new[] { id, "1" }, Site.GetXml(Themes + "GetThemeNav.aspx?id=2").Descendants("Theme").Select(t => (string)t.Attribute("id")));
 
-            Assert.Equal(0, Site.Result(Site.GetXml(Themes + "PublishThemes.aspx?id=2&version=1")));
+            Assert.Equal(0, Site.Result(Site.GetXml(Themes + "PublishThemes.aspx", ("id", "2"), ("version", "1"), ("token", token))));
             using (var zip = new GZipStream(File.OpenRead(Path.Combine(Site.Root, "var", "s3", "vellevan-mds", "metadata", "ThemeNav2V1.xml")), CompressionMode.Decompress))
             {
                 Assert.Contains("name=\"Spring 2\"", new StreamReader(zip).ReadToEnd());
             }
+        }
+
+        [Fact]
+        public void Theme_IsFoundByItsSubTypeAndItsIdWithOrWithoutThemeID()
+        {
+            string id = (string)Post(Themes + "AddTheme.aspx", "xml", "<Theme name=\"Fall\"/>", ("token", TestAccount.Staff(4).Token), ("productTypeId", "101"),
+                ("productSubTypeId", "2")).Descendants("id").Single();
+            Assert.DoesNotContain(Site.GetXml(Themes + "GetThemesByStatus.aspx?clientTypeId=101&subTypeId=3&status=W").Elements(), t => (string)t.Attribute("id") == id);
+            Assert.Contains(Site.GetXml(Themes + "GetThemesByStatus.aspx?clientTypeId=101&subTypeId=2&status=W").Elements(), t => (string)t.Attribute("id") == id);
+            Assert.Equal("Classic", (string)Site.GetXml("Server/Theme.aspx?ID=1").Element("Theme").Attribute("name"));
+            Assert.Equal("Classic", (string)Site.GetXml("Server/Theme.aspx?ID=1&ThemeID=").Element("Theme").Attribute("name"));
+        }
+
+        [Fact]
+        public void Theme_RefusesAnAnonymousPublishAndAStatusForNoTheme()
+        {
+            Assert.Equal(-1005, Site.Result(Site.GetXml(Themes + "PublishThemes.aspx?id=2&version=9")));
+            Assert.False(File.Exists(Path.Combine(Site.Root, "var", "s3", "vellevan-mds", "metadata", "ThemeNav2V9.xml")));
+            Assert.Equal(-1, Site.Result(Site.GetXml(Themes + "UpdateThemeStatus.aspx?id=999999&status=P")));
         }
 
         [Fact]

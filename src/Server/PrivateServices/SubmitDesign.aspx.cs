@@ -258,7 +258,7 @@ public partial class SubmitDesign : System.Web.UI.Page
     {
         string requestMessage;
         //Log the request
-        if (Request.Files[0] == null)
+        if (Request.Files.Count == 0)
         {
             requestMessage = "\nNo uploaded files found!";
         }
@@ -277,7 +277,7 @@ public partial class SubmitDesign : System.Web.UI.Page
         theme.LayoutCategory = FrameworkHelper.TryParse<int>(Request["layoutCategory"]);
         emailAddress = Request["emailAddress"];
 
-        if (Request.Files[0] == null)
+        if (Request.Files.Count == 0)
         {
             throw new Exception("Missing project file.");
         }

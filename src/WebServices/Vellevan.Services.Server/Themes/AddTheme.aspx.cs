@@ -45,21 +45,21 @@ namespace Server.Services.Themes
                 string highResThumbnail = Request["highresThumbnail"];
                 string xmlString = "";
 
-                HttpPostedFile layoutPostedFile = Request.Files["xml"];
-
-                if (layoutPostedFile != null)
-                {
-                    byte[] bytes = new byte[layoutPostedFile.ContentLength];
-                    layoutPostedFile.InputStream.Read(bytes, 0, bytes.Length);
-                    System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-
-                    string headerValue = Request.Headers["Content-Encoding"];
-
-                    xmlString = (Request.Headers["Content-Encoding"] == "gzip") ? encoding.GetString(Core.Helpers.CompressHelper.GZipDecompress(bytes)) : encoding.GetString(bytes);
-                }
-
                 try
                 {
+                    HttpPostedFile layoutPostedFile = Request.Files["xml"];
+
+                    if (layoutPostedFile != null)
+                    {
+                        byte[] bytes = new byte[layoutPostedFile.ContentLength];
+                        layoutPostedFile.InputStream.Read(bytes, 0, bytes.Length);
+                        System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
+
+                        string headerValue = Request.Headers["Content-Encoding"];
+
+                        xmlString = (Request.Headers["Content-Encoding"] == "gzip") ? encoding.GetString(Core.Helpers.CompressHelper.GZipDecompress(bytes)) : encoding.GetString(bytes);
+                    }
+
                     #region Parameter Validation
 
                     if (string.IsNullOrEmpty(accountToken))

@@ -26,7 +26,7 @@ namespace Server.Services.Themes
                 #region Parameter Validation
 
                 
-                if (int.TryParse(Request["clientTypeId"], out clientTypeId) == false && int.TryParse(Request["subTypeId"], out subTypeId) == false)
+                if (int.TryParse(Request["clientTypeId"], out clientTypeId) == false & int.TryParse(Request["subTypeId"], out subTypeId) == false)
                     throw new ArgumentException("A required argument is missing.", "subTypeId");
 
                 if (string.IsNullOrEmpty(status))

@@ -40,6 +40,13 @@ namespace Server.Services.Themes
 
                     if (string.IsNullOrEmpty(language)) language = "en";
 
+                    AccountToken token = Account.GetDecryptedToken(Request["token"]);
+                    if ((token == null) || (token.token.accountID == null))
+                        throw new System.IO.InvalidDataException("The submitted account token is invalid.");
+
+                    if (!((SpecialOpsFlags)token.token.specialOps).HasFlag(SpecialOpsFlags.ThemeManagement))
+                        throw new UnauthorizedAccessException("The client account does not have access to this service.");
+
                     #endregion
 
                     string bucketName = Pilot.Access["MDSBucket"];
@@ -100,7 +107,12 @@ namespace Server.Services.Themes
                 }
                 catch (Exception eEx)
                 {
-                    result.Add(new XElement("Result", -1));
+                    if (eEx.GetType() == typeof(System.IO.InvalidDataException))
+                        result.Add(new XElement("Result", -1005));
+                    else if (eEx.GetType() == typeof(UnauthorizedAccessException))
+                        result.Add(new XElement("Result", -1401));
+                    else
+                        result.Add(new XElement("Result", -1));
                     result.Add(new XElement("Message", eEx.Message));
                 }
 

@@ -37,6 +37,8 @@ namespace Server.Services.Themes
                     #endregion
                     LandaLin.Core.DataAccessServices.DALThemes themeService = new LandaLin.Core.DataAccessServices.DALThemes();
                     bool wasUpdatedSuccessfully = themeService.UpdateThemeStatus(themeId, themeStatus);
+                    if (!wasUpdatedSuccessfully)
+                        throw new ArgumentException("There is no such theme.", "id");
 
                     result.Add(new XElement("Result", "0"));
                 }
