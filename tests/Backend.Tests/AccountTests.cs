@@ -82,6 +82,18 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void LoginAccount_JsonpRefusesAWrongPasswordWithoutCookiesAndEncodesTheCallback()
+        {
+            var account = TestAccount.Register();
+
+            var response = Site.Http.GetAsync(StartPage + "LoginAccount.aspx?" + Site.Query(("installationID", account.InstallationID.ToString()),
+                ("email", account.Email), ("password", "wrong"), ("cookies", "true"), ("callback", "on\"done"))).Result;
+
+            Assert.Equal("on\\\"done({\"Result\":\"-1005\"});", response.Content.ReadAsStringAsync().Result);
+            Assert.False(response.Headers.TryGetValues("Set-Cookie", out var cookies) && string.Join(";", cookies).Contains("accountID="));
+        }
+
+        [Fact]
         public void CheckAccountToken_RefusesATamperedToken()
         {
             var account = TestAccount.Register();

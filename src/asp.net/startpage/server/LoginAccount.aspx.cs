@@ -1,4 +1,5 @@
 using System;
+using System.Web;
 using System.Web.Security;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
@@ -22,21 +23,22 @@ public class LoginAccount : System.Web.UI.Page
             bool isJsonRequest = Request["cookies"] == "true" ? true : false;
             bool persist = Request["persist"] == "on" || Request["persist"] == "true" ? true : false;
             int? brandID = null;
-            
-            if (!string.IsNullOrEmpty(Request["brandID"]))
-            {
-                brandID = int.Parse(Request["brandID"]);
-            }
 
             string resultXML = "";
             LandaLin.Core.Objects.Account account = null;
             string accountID = null;
+            bool result = false;
 
             try
             {
+                if (!string.IsNullOrEmpty(Request["brandID"]))
+                {
+                    brandID = int.Parse(Request["brandID"]);
+                }
+
                 Guid getInstallationID = new Guid(installationID);
                 LandaLin.Core.DataAccessServices.DALAccount dalAccount = new LandaLin.Core.DataAccessServices.DALAccount();
-                bool result = dalAccount.AccountLogin(email, password, getInstallationID, ipAddress, token, clientChallenge, brandID,
+                result = dalAccount.AccountLogin(email, password, getInstallationID, ipAddress, token, clientChallenge, brandID,
                     out resultXML, out account, out accountID, persist);
             }
             catch (Exception ex)
@@ -49,9 +51,12 @@ public class LoginAccount : System.Web.UI.Page
 
             if (isJsonRequest)
             {
-                LandaLin.Core.Helpers.AppCookieManager.SetAppCookies(accountID, account.FirstName, account.LastName, account.EmailAddress, persist);
+                if (result)
+                {
+                    LandaLin.Core.Helpers.AppCookieManager.SetAppCookies(accountID, account.FirstName, account.LastName, account.EmailAddress, persist);
+                }
 
-                Response.Write(Request["callback"]);
+                Response.Write(HttpUtility.JavaScriptStringEncode(Request["callback"]));
                 Response.Write("(");
                 XElement xml = XElement.Parse(resultXML);
                 string resultJson = JsonConvert.SerializeXNode(xml, Newtonsoft.Json.Formatting.None, true);
