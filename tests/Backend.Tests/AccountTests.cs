@@ -208,6 +208,19 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void AccountPages_AnswerAGenericErrorForAMalformedInstallationID()
+        {
+            var account = TestAccount.Register();
+
+            Assert.Equal(-1, Site.Result(Site.GetXml(LandaLin + "UpdateAccount.aspx", ("installationID", "bad"),
+                ("token", account.Token), ("firstName", "Renamed"), ("lastName", "Person"))));
+            Assert.Equal(-1, Site.Result(Site.GetXml(LandaLin + "CreateAccount.aspx", ("installationID", "bad"),
+                ("email", "bad-" + account.Email), ("password", "pw"), ("firstName", "Ann"), ("lastName", "Lee"))));
+            Assert.Equal("{\"Result\":\"-1\"}", Site.Get(LandaLin + "ChangeAccountPassword.aspx?" + Site.Query(("installationID", "bad"),
+                ("email", account.Email), ("oldpassword", account.Password), ("newpassword", "changed"), ("responseFormat", "json"))));
+        }
+
+        [Fact]
         public void EmailSignup_PutsTheAddressOnTheMailingList()
         {
             var account = TestAccount.Register();

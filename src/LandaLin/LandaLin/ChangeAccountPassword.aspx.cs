@@ -31,20 +31,22 @@ namespace LandaLin.Core {
                 string remoteIp = Request.UserHostAddress;
 
                 int? brandId = null;
-                if (Request["brandID"] != null && Request["brandID"] != "0")
-                {
-                    brandId = int.Parse(Request["brandID"]);
-                }
 
                 string resultXML = "";
                 try
                 {
+                    if (Request["brandID"] != null && Request["brandID"] != "0")
+                    {
+                        brandId = int.Parse(Request["brandID"]);
+                    }
+
                     Guid installationGuid = new Guid(installationID);
                     DataAccessServices.DALAccount dalAccount = new DataAccessServices.DALAccount();
                     bool serverResult = dalAccount.AccountChangePassword(email, oldPassword, newPassword, installationGuid, remoteIp, challenge, ref resultXML, brandId);
                 }
                 catch (Exception ex)
                 {
+                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.GENERIC_ERROR);
                     LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)LandaLin.Core.EventId.EvdalinServerGeneralError);
                 }
 

@@ -30,10 +30,6 @@ using System.Web.UI.WebControls.WebParts;
                 string lastName = Request["lastName"];
                 
                 int? brandId = null;
-                if (!String.IsNullOrEmpty(Request["brandID"]))
-                {
-                    brandId = int.Parse(Request["brandID"]);
-                }
                 
                 string zipCode = (Request["zipcode"] != null && Request["zipcode"] != string.Empty) ? Request["zipcode"] : null; //zipcode is an optional parameter;
                 
@@ -81,12 +77,18 @@ using System.Web.UI.WebControls.WebParts;
                 bool serverResult = false;
                 try 
                 {
+                    if (!String.IsNullOrEmpty(Request["brandID"]))
+                    {
+                        brandId = int.Parse(Request["brandID"]);
+                    }
+
                     Guid installationGuid = new Guid(installationID);
                     DataAccessServices.DALAccount dalAccount = new DataAccessServices.DALAccount();
                     serverResult = dalAccount.RegisterNewAccount(email, password, installationGuid, siteId, emailSignup, tempToken, firstName, lastName, zipCode, productID, roleId, createSource, brandId, ref resultXML);
                 }
                 catch (Exception ex)
                 {
+                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.GENERIC_ERROR);
                     LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)LandaLin.Core.EventId.EvdalinServerGeneralError);
                 }
 

@@ -48,6 +48,7 @@ namespace LandaLin.Core {
                 }
                 catch (Exception ex)
                 {
+                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.GENERIC_ERROR);
                     LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)LandaLin.Core.EventId.EvdalinServerGeneralError);
                 }
 
