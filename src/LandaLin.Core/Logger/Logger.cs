@@ -26,7 +26,7 @@ namespace LandaLin.Core.Logger
             lock (fileLock)
             {
                 string path = Pilot.Access["logFile"];
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
                 File.AppendAllText(path, line + Environment.NewLine);
             }
         }

@@ -47,7 +47,7 @@ namespace LandaLin.Core {
                     }
                 }
                 catch (Exception ex) {
-                    result = "<ServiceResult><Result>" + ((int)ReturnCodes.GENERIC_ERROR).ToString() + "</Result><error>Bad Token (" + ex.Message + ") </error></ServiceResult>";
+                    result = "<ServiceResult><Result>" + ((int)ReturnCodes.GENERIC_ERROR).ToString() + "</Result><error>Bad Token (" + System.Security.SecurityElement.Escape(ex.Message) + ") </error></ServiceResult>";
                 }
                 finally {
                     Response.Clear();

@@ -63,8 +63,9 @@ namespace LandaLin.Core
                 }
                 xmlData = xmlResult.XmlString;
             }
-            catch
+            catch (Exception ex)
             {
+                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)LandaLin.Core.EventId.EvdalinServerGeneralError);
             }
             finally
             {

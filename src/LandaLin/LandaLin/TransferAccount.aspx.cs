@@ -55,6 +55,7 @@ namespace LandaLin.Core {
                 var sb = new StringBuilder();
 
                 if (!response.Success) {
+                    sb.AppendFormat("TransferAccount of account {0} refused: {1}", request.AccountID, response.ResponseCode);
                     Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", sb.ToString(), System.Diagnostics.EventLogEntryType.Error, (int)LandaLin.Core.EventId.EvdalinServerGeneralError);
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.GENERIC_ERROR);
                 }
