@@ -67,7 +67,7 @@ namespace Server.Web
 					LandaLin.Core.DataAccessServices.DALAccount dalAccount = new DALAccount();
 					double balance = dalAccount.GetAccountPicabucksBalance(this.accountTokenUnEncrypted.token.accountID);
 					this.picabucksBalance.Text = "var picabucksBalance = " + balance.ToString("0.00") + ";";
-					this.defaultCover.Text = "var defaultCover = \"" + project.cover + "\";";
+					this.defaultCover.Text = "var defaultCover = \"" + HttpUtility.JavaScriptStringEncode(project.cover) + "\";";
 					this.projectStyle.Text = "var projectStyle = \"" + project.style + "\";";
 					this.FillDefaultProductOptions(project);
 					this.FillRecipients();
@@ -91,7 +91,7 @@ namespace Server.Web
 		private void FillRecipients()
 		{
 			AccountAddress objAccountAddress = new AccountAddress();
-			this.recipients.Text = "var recipientsXML = \"" + (objAccountAddress.GetAllShippingAddressesXML(this.accountTokenUnEncrypted.token.accountID)).Replace("\"","\\\"") + "\";";
+			this.recipients.Text = "var recipientsXML = \"" + HttpUtility.JavaScriptStringEncode(objAccountAddress.GetAllShippingAddressesXML(this.accountTokenUnEncrypted.token.accountID)) + "\";";
 		}
 
 		private void FillDefaultProductOptions(Project project)
@@ -109,13 +109,13 @@ namespace Server.Web
             
             if (projectOptionsXML == string.Empty) throw new Exception(string.Concat("Order options for project <", project.id, "> are empty"));
 
-			this.orderOptions.Text = "var orderOptionsXML = \"" + projectOptionsXML.Replace("\"","\\\"") + "\";";
+			this.orderOptions.Text = "var orderOptionsXML = \"" + HttpUtility.JavaScriptStringEncode(projectOptionsXML) + "\";";
 
 			this.projectPages.Text = "var projectPages = " + LandaLin.Core.DataAccessServices.DALUserProject.GetProjectPageCount(project).ToString() + ";";
 			
 			string thumbnailURL = string.Empty;
-			this.projectPagesXML.Text = "var projectPagesXML = '" + LandaLin.Core.DataAccessServices.DALUserProject.GetProjectPages(project,this.accountTokenUnEncrypted.token.accountID,ref thumbnailURL) + "';";
-			this.thumbnailURL.Text = "var thumbnailURL = \"" + thumbnailURL + "\";";
+			this.projectPagesXML.Text = "var projectPagesXML = '" + HttpUtility.JavaScriptStringEncode(LandaLin.Core.DataAccessServices.DALUserProject.GetProjectPages(project,this.accountTokenUnEncrypted.token.accountID,ref thumbnailURL)) + "';";
+			this.thumbnailURL.Text = "var thumbnailURL = \"" + HttpUtility.JavaScriptStringEncode(thumbnailURL) + "\";";
 		}
 
 		private LandaLin.Core.Schemas.UserProject.Project LoadProject()

@@ -441,10 +441,9 @@ namespace Server.Web
 								if(!accountAddress.RemoveAccountAddressByID(accountToken.token.accountID, Int64.Parse(Request.Params["labelID"]), Int32.Parse(Request.Params["mode"])))
 								{
 									resultXML = LandaLin.Core.ReturnCodesHelper.BuildResultXML(ReturnCodes.GeneralError, "<ErrorDescription>Error Deleting Record</ErrorDescription>");
-									return;
 								}
-								
-								resultXML = LandaLin.Core.ReturnCodesHelper.BuildResultXML(ReturnCodes.Success);
+								else
+									resultXML = LandaLin.Core.ReturnCodesHelper.BuildResultXML(ReturnCodes.Success);
 							}
 						}
 						catch (System.Exception err)
@@ -876,7 +875,7 @@ namespace Server.Web
 				}
 
 						sbSubItems.Append("<TR>");
-						sbSubItems.Append("<TD align=\"left\" valign=\"top\" style=\"width: 55%;\"><font face=\"Arial\" size=\"2\" color=\"#000000\">" + item.ProjectTitleDisplay + " (" + item.ProductDescription + ")</font></TD>");
+						sbSubItems.Append("<TD align=\"left\" valign=\"top\" style=\"width: 55%;\"><font face=\"Arial\" size=\"2\" color=\"#000000\">" + HttpUtility.HtmlEncode(item.ProjectTitleDisplay) + " (" + item.ProductDescription + ")</font></TD>");
 						sbSubItems.Append("<TD align=\"center\" valign=\"top\" style=\"width: 15%;\"><FONT face=\"arial\" color=\"#000000\" size=\"2\">" + item.OrderQuantity.ToString()  + "</FONT></TD>");
 						sbSubItems.Append("<TD align=\"right\" valign=\"top\" style=\"width: 15%;\"><FONT face=\"arial\" color=\"#000000\" size=\"2\">$" + Math.Round(item.GetItemPrice(), 2).ToString("F2")  + "</FONT></TD>");
 						sbSubItems.Append("<TD align=\"right\" valign=\"top\" style=\"height: 15%\"><FONT face=\"arial\" color=\"#000000\" size=\"2\">$" + Math.Round(item.ItemTotal, 2).ToString("F2")  + "</FONT></TD>");
@@ -1037,7 +1036,7 @@ namespace Server.Web
 				sb.Append("<itemTax>" + Math.Round(item.ItemTax + item.ItemInternationalSurcharge, 2).ToString() + "</itemTax>");
 				sb.Append("<itemTotal>" + Math.Round(item.ItemTotal, 2).ToString() + "</itemTotal>");
 				sb.Append("<itemDescription>" + XMLEncode.EncodeNonAllowedXMLChars(item.ProductDescription) + "</itemDescription>");
-				sb.Append("<itemTitle>" + item.ProjectTitle + "</itemTitle>");
+				sb.Append("<itemTitle>" + XMLEncode.EncodeNonAllowedXMLChars(item.ProjectTitle) + "</itemTitle>");
 				sb.Append("</Item>");
 			}
 

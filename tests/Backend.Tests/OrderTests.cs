@@ -40,20 +40,24 @@ namespace Backend.Tests
         }
 
         /// <summary>
-        /// An account with an address and a card, and a 25-page book whose first page has its image.
+        /// An account with an address (with the further fields) and a card, and a 25-page book whose first page has its image
+        /// unless told otherwise.
         /// </summary>
-        private static (TestAccount account, Guid project, string card) Customer()
+        private static (TestAccount account, Guid project, string card) Customer(bool image = true, params (string name, string value)[] address)
         {
             var account = TestAccount.Register();
             string card = "4" + new Random().Next(100000000, 999999999) + "012345";
-            SaveAddress(account, "0", "Fresno", ("card", card), ("expiresMonth", "12"), ("expiresYear", "2030"), ("defaultPayment", "true"), ("newPaymentOption", "true"));
+            SaveAddress(account, "0", "Fresno", new[] { ("card", card), ("expiresMonth", "12"), ("expiresYear", "2030"), ("defaultPayment", "true"), ("newPaymentOption", "true") }.Concat(address).ToArray());
             var project = Guid.NewGuid();
             long projectID = TestProject.Upload(account, project);
             Site.Scalar("UPDATE UserProjects SET productTypeID = 101, productSubTypeID = 1, xml = REPLACE(xml, '<type>0</type><style>0</style>', '<type>101</type><style>1</style>') WHERE id = @id",
                 ("@id", projectID));
             string xml = (string)Site.Scalar("SELECT xml FROM UserProjects WHERE id = @id", ("@id", projectID));
             Guid firstPage = Guid.Parse(System.Text.RegularExpressions.Regex.Match(xml, "<page><id>([^<]+)</id>").Groups[1].Value);
-            ImageTests.UploadImage(account, ImageTests.Data("image.png"), firstPage);
+            if (image)
+            {
+                ImageTests.UploadImage(account, ImageTests.Data("image.png"), firstPage);
+            }
             return (account, project, card);
         }
 
@@ -74,11 +78,16 @@ namespace Backend.Tests
 
             Assert.Equal(0, Site.Result(SaveAddress(account, label, "Modesto")));
             Assert.Contains("value=\"Modesto\"", Html(Web + "Address.aspx", account, ("id", label), ("mode", "0")));
+            string posted = Site.SubmitForm(Web + "Address.aspx?" + Site.Query(("token", account.Token), ("installationID", account.InstallationID.ToString()),
+                ("id", label), ("mode", "0")), ("Ecom_ShipTo_Postal_City", "Visalia"));
+            Assert.Contains("value=\"Visalia\"", posted);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(posted, "value=\"US\""));
             Assert.Equal(-1, Site.Result(SaveAddress(TestAccount.Register(), label, "Stolen")));
 
             Assert.Equal(0, Site.Result(Call("14", account, ("labelID", label), ("mode", "0"))));
             Assert.Equal(0, Site.Result(Call("14", account, ("labelID", label), ("mode", "1"))));
             Assert.Empty(Call("9", account).Descendants("Address"));
+            Assert.Equal(-1, Site.Result(Call("14", account, ("labelID", label), ("mode", "0"))));
             Assert.Equal(0L, Site.Scalar("SELECT COUNT(*) FROM AccountAddresses WHERE accountID = @a", ("@a", account.AccountID)));
         }
 
@@ -118,6 +127,7 @@ namespace Backend.Tests
         public void Order_IsDeclinedUntilApprovedThenReceiptedQueuedAndRendered()
         {
             var (account, project, card) = Customer();
+            Site.Scalar("UPDATE UserProjects SET xml = REPLACE(xml, '<name>Pictures</name>', '<name>Tom &amp; Jerry</name>') WHERE accountID = @a", ("@a", account.AccountID));
             Assert.Contains("var projectPages = 2;", Html(Web + "Order.aspx", account, ("projectID", project.ToString())));
             Assert.Contains("BK88", Html("Server/OrderPrintsV3.aspx", account, ("projectID", project.ToString())));
 
@@ -127,7 +137,10 @@ namespace Backend.Tests
             string number = (string)order.Element("orderNumber");
             Assert.Equal(("59.98", "10.99", "4.35", "70.32"), ((string)order.Element("orderSubTotal"), (string)order.Element("orderShipping"),
                 (string)order.Element("orderTax"), (string)order.Element("orderTotal")));
-            Assert.Contains(number, Site.Get("repo/Server.Web/OrderConfirmation.aspx?orderNumber=" + number));
+            Assert.Equal("Tom & Jerry", (string)order.Descendants("itemTitle").Single());
+            string receipt = Site.Get("repo/Server.Web/OrderConfirmation.aspx?orderNumber=" + number);
+            Assert.Contains(number, receipt);
+            Assert.Contains("Tom &amp; Jerry (", receipt);
             Assert.Equal(1L, Site.Scalar("SELECT COUNT(*) FROM UserEmails WHERE toAddresses = @e AND bodyText LIKE CONCAT('%', @n, '%')", ("@e", account.Email), ("@n", number)));
 
             const string Callefen = "Vellevan_Server_CALLEFEN/Vellevan_Server/";
@@ -139,6 +152,20 @@ namespace Backend.Tests
             const string Lab = "Vellevan.com/Vellevan_Server/Vellevan.Web/LabUpdateHooks/UpdateRendererJobStatus.aspx";
             Assert.Equal(0, Site.Result(Site.GetXml(Lab, ("jobID", (string)job.Element("jobID")), ("status", "S"), ("message", "shipped"))));
             Assert.Equal("S", Site.Scalar("SELECT status FROM RendererJobs WHERE orderNumber = @n", ("@n", number)));
+        }
+
+        [Fact]
+        public void OrderForms_KeepAddressesAndPagesWholeInTheirScriptAndShowABookWithoutImages()
+        {
+            var (account, project, _) = Customer(false, ("address2", @"Unit 5\"));
+            Site.Scalar("UPDATE UserProjects SET xml = REPLACE(xml, '</id></page></pages>', ' of Ann''s</id></page></pages>') WHERE accountID = @a", ("@a", account.AccountID));
+            Assert.Contains("var thumbnailURL = \"\";", Html(Web + "Order.aspx", account, ("projectID", project.ToString())));
+
+            string page = Html("Server/OrderPrintsV3.aspx", account, ("projectID", project.ToString()));
+            XElement Script(string name, string quote) => XElement.Parse(System.Text.RegularExpressions.Regex.Unescape(System.Text.RegularExpressions.Regex.Match(page,
+                "var " + name + " = " + quote + @"((?:[^" + quote + @"\\]|\\.)*)" + quote + ";").Groups[1].Value));
+            Assert.Equal(@"Unit 5\", (string)Script("recipientsXML", "\"").Descendants("Address").Single().Attribute("address2"));
+            Assert.EndsWith(" of Ann's", (string)Script("projectPagesXML", "'").Elements("page").Last().Attribute("id"));
         }
 
         [Fact]

@@ -31,7 +31,7 @@ namespace Server.Web
 			{
 				pOrder = new LandaLin.Core.Objects.VellevanOrder(null,null) ;
 				pOrder.GetOrder(_trackingNumber) ;
-                if (pOrder == null) return;
+                if (pOrder.OrderNumber == null) return;
 
                 Label_TrackingNumber.Text = pOrder.OrderNumber;
 			    
@@ -63,19 +63,19 @@ namespace Server.Web
                         }
                         oBFContent.Append("<TR>");
                         oBFContent.Append("<TD align=\"left\" valign=\"top\" style=\"width: 30%\" class=\"orderLabelRowSmall\">");
-                        oBFContent.Append(item.ShipToFirstName + " " + item.ShipToLastName);
-                        oBFContent.Append("<p style=\"MARGIN-TOP: 1px; MARGIN-BOTTOM: 0px\">" + item.ShipToAddress1 + " " + item.ShipToAddress2 + "</p>");
-                        oBFContent.Append("<p style=\"MARGIN-TOP: 1px; MARGIN-BOTTOM: 0px\">" + item.ShipToCity + " " + item.ShipToState + " " + item.ShipToZip + "</p>");
-                        oBFContent.Append("<p style=\"MARGIN-TOP: 1px; MARGIN-BOTTOM: 3px\">" + item.ShipToCountry + "</p>");
-                        oBFContent.Append("<p style=\"MARGIN-TOP: 1px; MARGIN-BOTTOM: 3px\">" + item.ShippingMethod + "</p>");
+                        oBFContent.Append(HttpUtility.HtmlEncode(item.ShipToFirstName + " " + item.ShipToLastName));
+                        oBFContent.Append("<p style=\"MARGIN-TOP: 1px; MARGIN-BOTTOM: 0px\">" + HttpUtility.HtmlEncode(item.ShipToAddress1 + " " + item.ShipToAddress2) + "</p>");
+                        oBFContent.Append("<p style=\"MARGIN-TOP: 1px; MARGIN-BOTTOM: 0px\">" + HttpUtility.HtmlEncode(item.ShipToCity + " " + item.ShipToState + " " + item.ShipToZip) + "</p>");
+                        oBFContent.Append("<p style=\"MARGIN-TOP: 1px; MARGIN-BOTTOM: 3px\">" + HttpUtility.HtmlEncode(item.ShipToCountry) + "</p>");
+                        oBFContent.Append("<p style=\"MARGIN-TOP: 1px; MARGIN-BOTTOM: 3px\">" + HttpUtility.HtmlEncode(item.ShippingMethod) + "</p>");
                         oBFContent.Append("</TD>");
                         oBFContent.Append("<TD width=\"70%\" valign=\"top\" colspan=\"4\"><TABLE width=\"100%\">");
                         prevBillToName = currBillToName;
                     }
 
                     oRRContent.Append("<TR>");
-                    oRRContent.Append("<TD align=\"left\" valign=\"top\" style=\"width: 55%;\" class=\"orderLabelRowSmall\">" + item.ProjectTitleDisplay +
-                                              " (" + item.ProductDescription + ")</TD>");
+                    oRRContent.Append("<TD align=\"left\" valign=\"top\" style=\"width: 55%;\" class=\"orderLabelRowSmall\">" + HttpUtility.HtmlEncode(item.ProjectTitleDisplay) +
+                                              " (" + HttpUtility.HtmlEncode(item.ProductDescription) + ")</TD>");
 
                     oRRContent.Append("<TD align=\"center\" valign=\"top\" style=\"width: 15%;\" class=\"orderLabelRowSmall\">" + item.OrderQuantity.ToString() + "</TD>");
                     oRRContent.Append("<TD align=\"right\" valign=\"top\" style=\"width: 15%;\" class=\"orderLabelRowSmall\">$" + Math.Round(item.GetItemPrice(), 2).ToString() + "</TD>");
@@ -150,15 +150,15 @@ namespace Server.Web
                 billPhone = " ";
 
 
-			string html = billName + "<br>";
+			string html = HttpUtility.HtmlEncode(billName) + "<br>";
 		    
-            html = html + billAddress1 + "<br>";
+            html = html + HttpUtility.HtmlEncode(billAddress1) + "<br>";
             if (billAddress2 != null && billAddress2.Length > 0)
-                html = html + billAddress2 + "<br>";
+                html = html + HttpUtility.HtmlEncode(billAddress2) + "<br>";
 
-            html = html + billCityState + "&nbsp;&nbsp;" + billZip + "<br>";
-            html = html + billCountry + "<br>";
-            html = html + billPhone;
+            html = html + HttpUtility.HtmlEncode(billCityState) + "&nbsp;&nbsp;" + HttpUtility.HtmlEncode(billZip) + "<br>";
+            html = html + HttpUtility.HtmlEncode(billCountry) + "<br>";
+            html = html + HttpUtility.HtmlEncode(billPhone);
 
             textWriter.Write(html); 
 		}

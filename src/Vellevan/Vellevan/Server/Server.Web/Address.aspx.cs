@@ -84,8 +84,9 @@ namespace Server.Web {
 				this.Error += new EventHandler(this.AlbumPrintOrderForm_Error);
 				this.ErrorPage = (string)Core.Helpers.ServerDataCache.Instance.AppValues["ErrorPageURL"];
 
-				// Load address
-				setFields();
+				// Load address (a postback keeps the lists and the typed values)
+				if(!IsPostBack)
+					setFields();
 
 				//re-set focus on first name after postback
 				Ecom_ShipTo_Postal_Name_First.Focus();
@@ -97,6 +98,7 @@ namespace Server.Web {
 			}
 			catch(Exception ex){
 				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new StackFrame().GetMethod().Name, ex);
+				throw;
 			}
 		}
 

@@ -117,6 +117,8 @@ namespace Server.Web
 
 		private string GetThumbnailURL(Project project) {
 			UserImage page = LoadFirstPage(project);
+			if(page == null)
+				return string.Empty;
 			return Core.Helpers.ServerDataCache.Instance.AppValues["uploadImagePrefix"] + page.FilePath;
 
 		}
