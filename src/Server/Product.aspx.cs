@@ -50,8 +50,8 @@ public partial class Product : System.Web.UI.Page
 
                             cProductsXML = dalProduct.GetAvailableProductsXML(language ?? "en");
 
-                            ServerDataCache.Instance.AppValues[this.GetProductTimestampKey(productID, language)] = DateTime.Now;
                             ServerDataCache.Instance.AppValues[this.GetProductKey(productID, language)]          = cProductsXML;
+                            ServerDataCache.Instance.AppValues[this.GetProductTimestampKey(productID, language)] = DateTime.Now;
                         }
                         else
                         {            

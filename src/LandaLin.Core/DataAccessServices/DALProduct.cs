@@ -101,7 +101,8 @@ namespace LandaLin.Core.DataAccessServices
 
         private string OptionsXML(int? productType, int items, string country, string state, string language)
         {
-            return new XElement("ShippingOptions", GetShippingMethods(productType, country, state, language).Select(row => new XElement("Option",
+            return new XElement("ShippingOptions", GetShippingMethods(productType, country, state, language)
+                .OrderBy(row => Convert.ToDecimal(row["basePrice"]) + items * Convert.ToDecimal(row["pricePerItem"])).Select(row => new XElement("Option",
                 new XAttribute("id", row["id"]), new XAttribute("name", row["name"]),
                 new XAttribute("price", (Convert.ToDecimal(row["basePrice"]) + items * Convert.ToDecimal(row["pricePerItem"])).ToString("0.00", CultureInfo.InvariantCulture)),
                 new XAttribute("minDays", row["minDays"]), new XAttribute("maxDays", row["maxDays"])))).ToString(SaveOptions.DisableFormatting);

@@ -290,7 +290,8 @@ namespace LandaLin.Core.Objects
         /// </summary>
         public VellevanOrderItem[] AggregateOrderItemsByRecipientSKU()
         {
-            return items.GroupBy(i => new { i.ShipToFirstName, i.ShipToLastName, i.ShipToAddress1, i.ShipToAddress2, i.VellevanSKU })
+            return items.GroupBy(i => new { i.ShipToFirstName, i.ShipToLastName, i.ShipToAddress1, i.ShipToAddress2, i.ShipToCity, i.ShipToState, i.ShipToZip,
+                    i.ShipToCountry, i.VellevanSKU })
                 .Select(g => g.First().WithQuantity((ushort)g.Sum(i => i.OrderQuantity)))
                 .OrderBy(i => i.ShipToFirstName + " " + i.ShipToLastName + i.ShipToAddress1 + i.ShipToAddress2).ToArray();
         }

@@ -53,7 +53,8 @@ public partial class GetAccountShoppingCart : System.Web.UI.Page
             ShoppingCartItem currentShoppingCart = new ShoppingCartItem();
             byte? shoppingCartTypeID = FrameworkHelper.TryParse<byte>(Request.Params["shoppingCartTypeID"]);
 
-            System.Collections.ArrayList shoppingCartFromDB = currentShoppingCart.GetShoppingCart(accountTokenUnEncrypted.token.accountID, null, null, shoppingCartTypeID);
+            System.Collections.ArrayList shoppingCartFromDB = currentShoppingCart.GetShoppingCart(accountTokenUnEncrypted.token.accountID,
+                fromDate == DateTime.MinValue ? (DateTime?)null : fromDate, toDate == DateTime.MaxValue ? (DateTime?)null : toDate, shoppingCartTypeID);
 
             // Format the XML data.
             StringBuilder sb = new StringBuilder();

@@ -53,6 +53,7 @@ namespace Server
 			}
 			catch (Exception ex)
 			{
+				LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, ex);
 				rendererJob = null;
 			}
 

@@ -28,10 +28,10 @@ namespace Server
 			string userID = Request["userID"];
 			string result = "<ServiceResult><Result>" + ((int)LandaLin.Core.ReturnCodes.GENERAL_UNKNOWN_FAIL).ToString() + "</Result></ServiceResult>";
 			
-			if(fakePath != null && userID != null)
+			if(Guid.TryParse(fakePath, out Guid clientID) && Guid.TryParse(userID, out Guid user))
 			{
 				DALRendererJob projectRender = new DALRendererJob();
-				RendererJob rendererJob = projectRender.GetJobXMLByClientID(new Guid(userID), new Guid(fakePath), true);
+				RendererJob rendererJob = projectRender.GetJobXMLByClientID(user, clientID, true);
 				XmlSerializer ser = new XmlSerializer(typeof(RendererJob));
 				MemoryStream stream = new MemoryStream();
 				

@@ -40,8 +40,8 @@ public class WWWProduct : System.Web.UI.Page
                 DALProduct d = new DALProduct();
                 xmlResult = d.GetAvailableWWWProductsXML(lang ?? "en");
 
-                ServerDataCache.Instance.AppValues[GetProductTimestampKey(lang)] = DateTime.Now;
                 ServerDataCache.Instance.AppValues[GetProductKey(lang)] = xmlResult;
+                ServerDataCache.Instance.AppValues[GetProductTimestampKey(lang)] = DateTime.Now;
             }
             else
             {

@@ -50,9 +50,9 @@ namespace Server.Web {
 		public static string GetCreditCardIssuer(string cc) {
 			if ((cc.Substring(0,1) == "4" && cc.Length == 16) || cc.Length == 13)  //VISA
 				return "0";
-			else if (cc.Length == 16 && cc.Substring(0,2) == "51" || cc.Substring(0, 2) == "52" || cc.Substring(0, 2) == "53" || cc.Substring(0, 2) == "54" || cc.Substring(0, 2) == "55")  //MC
+			else if (cc.Length == 16 && (cc.Substring(0,2) == "51" || cc.Substring(0, 2) == "52" || cc.Substring(0, 2) == "53" || cc.Substring(0, 2) == "54" || cc.Substring(0, 2) == "55"))  //MC
 				return "1";
-			else if (cc.Length == 15 && cc.Substring(0,2) == "34" || cc.Substring(0, 2) == "37") //AMEX
+			else if (cc.Length == 15 && (cc.Substring(0,2) == "34" || cc.Substring(0, 2) == "37")) //AMEX
 				return "3";
 			else if (cc.Length == 16 && cc.Substring(0, 4) == "6011")  //DISC
 				return "2";
