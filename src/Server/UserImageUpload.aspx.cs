@@ -125,8 +125,7 @@ public class UserImageUpload : System.Web.UI.Page
                 else
                 {
 
-                    // The ownerID might not be a valid user, so validate that the projectID belongs to ownerID. This is
-                    // duplicated a little later in the code when the ownerID is not passed in and we should use the owner of the projectID
+                    // The token's account must own the projectID or be on its team; the image then goes to the project's owner
                     DALUserProject dalUserProject = new DALUserProject();
                     _ownerID = _ownerID ?? accountTokenUnEncrypted.token.accountID;
                     if (_projectID > 0)
@@ -953,52 +952,8 @@ public class UserImageUpload : System.Web.UI.Page
             accountTokenUnEncrypted = Account.GetDecryptedToken(_token);
             if (accountTokenUnEncrypted == null)
             {
-                if (_sendChangesets)
-                {
-                    if (!string.IsNullOrEmpty(_portraitID))
-                    {
-                        DALAccount dalAccount = new DALAccount();
-                        Account accountTemp = new Account();
-                        UserProject userProjectTemp = new UserProject();
-
-                        userProjectTemp.GetUserProjectByID(_projectID);
-                        accountTemp.GetAccountByID(userProjectTemp.UserID.ToString().Replace("-", ""));
-                        _token = dalAccount.GetEncryptedToken(accountTemp);
-                        accountTokenUnEncrypted = Account.GetDecryptedToken(_token);
-
-                        if (accountTokenUnEncrypted == null)
-                        {
-                            this.SetResult(LandaLin.Core.ReturnCodes.Error_AccountInvalidToken);
-                            return false;
-                        }
-                    }
-                    else
-                    {
-                        this.SetResult(LandaLin.Core.ReturnCodes.Error_AccountInvalidToken);
-                        return false;
-                    }
-                }
-
-                if (!string.IsNullOrEmpty(Request["tempAccountID"]))
-                {
-                    _ownerID = Request["tempAccountID"];
-                }
-                else
-                {
-                    // This is our alt login code for apps here we use the projectID to identify the user that owns this project since that's
-                    // not passed in on an actual login
-                    if (_clientID != Guid.Empty && _projectID > 0)
-                    {
-                        UserProject userProject = new UserProject();
-                        userProject.GetUserProjectByID(_projectID);
-                        _ownerID = userProject.UserID.ToString("N");
-                    }
-                    else
-                    {
-                        this.SetResult(LandaLin.Core.ReturnCodes.Error_AccountInvalidToken);
-                        return false;
-                    }
-                }
+                this.SetResult(LandaLin.Core.ReturnCodes.Error_AccountInvalidToken);
+                return false;
             }
 
             if (FilesHelper.GetFileExtension(_fileType) == string.Empty)

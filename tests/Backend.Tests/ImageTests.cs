@@ -82,6 +82,30 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void Uploads_RefuseATemporaryAccountOrProjectInPlaceOfAToken()
+        {
+            var owner = TestAccount.Register();
+            var other = TestAccount.Register();
+            long projectID = TestProject.Upload(owner, Guid.NewGuid());
+            var anonymous = new TestAccount { Token = "" };
+            var project = ("projectID", projectID.ToString());
+            const string Thumbnail = "Vellevan_Server_CALLEFEN/Vellevan_Server/UserProjectThumbnailUpload.aspx";
+            const string PageThumbnail = "Plugins/WebDLLs/UploadImageThumbnail.aspx";
+
+            foreach (var caller in new[] { anonymous, other })
+            {
+                Assert.Equal(-1, Site.Result(XElement.Parse(Post(Thumbnail, caller, Data("photo.jpg"), ("clientID", Guid.NewGuid().ToString()), ("tempAccountID", other.AccountID), project))));
+                Assert.Equal(-1, Site.Result(XElement.Parse(Post(PageThumbnail, caller, Data("image.png"), ("clientID", Guid.NewGuid().ToString()), ("tempAccountID", other.AccountID), project))));
+            }
+            Assert.Equal(DBNull.Value, Site.Scalar("SELECT thumbnailURL FROM UserProjects WHERE id = @id", ("@id", projectID)));
+
+            Assert.Equal(-1005, Site.Result(UploadImage(anonymous, Data("image.png"), Guid.NewGuid(), ("tempAccountID", owner.AccountID))));
+            Assert.Equal(-1005, Site.Result(UploadImage(anonymous, Data("image.png"), Guid.NewGuid(), project)));
+            Assert.Equal("{\"Result\":\"-1005\"}", Post(Upload, anonymous, Data("image.png"), ("clientID", Guid.NewGuid().ToString()), ("fileType", "1"), ("sendChangesets", "1"),
+                project, ("portraitID", "p1"), ("csDateTaken", "2026-01-01"), ("csDateLastModified", "2026-01-02"), ("csFilename", "red.png")));
+        }
+
+        [Fact]
         public void UserImageUpload_StoresAPngAndAPdfAsAnSrgbJpegAndQueuesARawPdf()
         {
             var account = TestAccount.Register();
@@ -153,7 +177,10 @@ namespace Backend.Tests
             UploadImage(account, Data("image.png"), uploaded);
             string key = "images/" + account.AccountID + "/" + uploaded.ToString("N") + "/" + uploaded.ToString("N") + ".png";
 
-            XElement list = Site.GetXml("Prod/WebService.XCess2/GetUserImages.aspx", ("projectID", project.ToString()), ("userID", account.AccountID));
+            XElement Images(string token) => Site.GetXml("Prod/WebService.XCess2/GetUserImages.aspx", ("projectID", project.ToString()), ("userID", account.AccountID), ("token", token));
+            Assert.Equal(-1005, Site.Result(Images("")));
+            Assert.Equal(-1, Site.Result(Images(TestAccount.Register().Token)));
+            XElement list = Images(account.Token);
             Assert.Equal(new[] { "true", "false" }, list.Elements("TotalImage").Select(i => (string)i.Element("uploaded")));
             Assert.Equal(key, (string)list.Element("TotalImage").Element("filePath"));
 

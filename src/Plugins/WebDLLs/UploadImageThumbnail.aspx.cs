@@ -72,7 +72,7 @@ namespace LandaLin.Core
                 //************************************************
                 // check user + project relations
                 //************************************************
-                if (_projectID > 0 && String.IsNullOrEmpty(Request["tempAccountID"]))
+                if (_projectID > 0)
                 {
                     string tempOwnerID = string.Empty;
 
@@ -229,6 +229,7 @@ namespace LandaLin.Core
 				_clientID = (new Guid(Request.Params["clientID"])).ToString();
 
 				//Fix up the hash so its always upper.
+				_fileHash = Request.Params["fileHash"];
 				if (_fileHash != null)
 					_fileHash = _fileHash.ToUpper();
 
@@ -236,15 +237,8 @@ namespace LandaLin.Core
 				accountTokenUnEncrypted = Account.GetDecryptedToken(Request.Params["token"] ?? Request["tokenData"]);
 				if (accountTokenUnEncrypted == null)
 				{
-					if (!String.IsNullOrEmpty(Request["tempAccountID"]))
-					{
-						_ownerID = Request["tempAccountID"];
-					}
-					else
-					{
-						resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Error_AccessTokenInvalid);
-						return false;
-					}
+					resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Error_AccessTokenInvalid);
+					return false;
 				}
 
 				//Validate the file format

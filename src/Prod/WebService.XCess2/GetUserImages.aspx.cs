@@ -21,11 +21,17 @@ public partial class GetUserImages : System.Web.UI.Page
         string projectID = Request["projectID"];
         string userID = Request["userID"];
         string serviceResult = @"<ServiceResult><Result>" + ((int)ReturnCodes.E_GENERIC_FAILURE).ToString() + "</Result></ServiceResult>";
+        AccountToken accountToken = null;
+        Guid projectGuid, userGuid;
 
-        if(projectID != null && userID != null)
+        if (TokenHelper.CheckToken(Request["token"], Guid.Empty, ref accountToken, ref serviceResult) != ReturnCodes.Success)
+        {
+            // serviceResult holds the refusal
+        }
+        else if(Guid.TryParse(projectID, out projectGuid) && Guid.TryParse(userID, out userGuid) && userGuid.ToString("N") == accountToken.token.accountID)
         {
             DALUserProject userProjectDAO = new DALUserProject();
-            List<TotalImage> totalImages = userProjectDAO.GetUserProjectImages(new Guid(projectID), new Guid(userID));
+            List<TotalImage> totalImages = userProjectDAO.GetUserProjectImages(projectGuid, userGuid);
 
             if(totalImages == null)
             {

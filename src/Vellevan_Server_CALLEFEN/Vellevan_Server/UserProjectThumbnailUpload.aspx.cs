@@ -66,12 +66,12 @@ namespace Server
 				DALUserProject project = new DALUserProject();
 				
 				// This is used in case the user is on the new project page. In that case, we do not have a project,
-				// so we use an empty account.
+				// so we use the token's account.
 				_ownerID = _ownerID == string.Empty? null : _ownerID;
 				_ownerID = _ownerID ?? accountTokenUnEncrypted.token.accountID;
 
 
-				if(_projectID>0 && string.IsNullOrEmpty(Request["tempAccountID"]))
+				if(_projectID>0)
 				{
 					string strGUID = string.Empty;
 					if(! project.GetUserProjectOwner( _projectID, accountTokenUnEncrypted.token.accountID, ref _ownerID, ref strGUID ) )
@@ -95,7 +95,8 @@ namespace Server
 					byte[] md5Hash = hashHelper.GetMD5HashFromFile(uploadFilename);
 
 					string tempHash  = hashHelper.ConvertMD5ToString(md5Hash).ToUpper();
-					_fileHash  = tempHash;
+					if(string.IsNullOrEmpty(_fileHash))
+						_fileHash  = tempHash;
 
 					if(bool.Parse(Pilot.Access["useS3"]))
 					{
@@ -256,16 +257,11 @@ namespace Server
 				accountTokenUnEncrypted = LandaLin.Core.Objects.Account.GetDecryptedToken(tokenData);
 				if(accountTokenUnEncrypted == null)
 				{
-					if(!string.IsNullOrEmpty(Request["tempAccountID"]))
-					{
-						_ownerID = Request["tempAccountID"];
-					}
-					else
-					{
-						resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ACCOUNT_INVALID_TOKEN);
-						return false;
-					}
+					resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.ACCOUNT_INVALID_TOKEN);
+					return false;
 				}
+
+				_fileHash = (Request.Params["fileHash"] ?? string.Empty).ToUpper();
 
 				if(! String.IsNullOrEmpty(Request["filetype"]))
 				{
