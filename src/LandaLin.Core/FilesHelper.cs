@@ -59,6 +59,7 @@ namespace LandaLin.Core
                 case FileTypes.Raw: return "raw";
                 case FileTypes.LogFile: return "log";
                 case FileTypes.UploadFile: return "upload";
+                case FileTypes.Thumb150: return "jpg";
                 default: return string.Empty;
             }
         }

@@ -524,7 +524,6 @@ public class UserImageUpload : System.Web.UI.Page
                                 {
                                     if (bool.Parse(Pilot.Access["useS3"]) && qaTest != "1")
                                     {
-                                        _isPublic = true;
                                         s3Image = DALUserImage.UploadImageToS3(uploadPath, bytesFile, _fileType,
                                             _ownerID, _clientID, _isPublic, isYBUpload, null, MAX_IMAGE_PIXELS);
                                     }
@@ -769,7 +768,7 @@ public class UserImageUpload : System.Web.UI.Page
                             {
                                 sb.Append("\"");
                                 trimmedStr = Regex.Replace(v.ToString(), @"\r\n?|\n", "");
-                                sb.Append(trimmedStr);
+                                sb.Append(HttpUtility.JavaScriptStringEncode(trimmedStr));
                                 sb.Append("\"");
                             }
                             sb.Append(",");
@@ -790,7 +789,7 @@ public class UserImageUpload : System.Web.UI.Page
                             {
                                 sb.Append("\"");
                                 trimmedStr = Regex.Replace(v.ToString(), @"\r\n?|\n", "");
-                                sb.Append(trimmedStr);
+                                sb.Append(HttpUtility.JavaScriptStringEncode(trimmedStr));
                                 sb.Append("\"");
                             }
                             sb.Append(",");

@@ -40,6 +40,8 @@ public partial class ViewImages : System.Web.UI.Page
             DALUserProject dalProject = new DALUserProject();
             ReturnCodes returnCodes = ReturnCodes.kGenericError;
             Project theProject = dalProject.GetUserProjectXML(accountTokenUnEncrypted, _clientID, ref returnCodes);
+            if (returnCodes != ReturnCodes.kSuccess)
+                return;
 
             int numImages = DALUserProject.GetProjectImagesCount(theProject.images, false) + theProject.pages.page.Length;
             ImageButton[] thumbs = new ImageButton[numImages];
@@ -137,7 +139,7 @@ public partial class ViewImages : System.Web.UI.Page
 
             if (!this.Page.IsPostBack)
             {
-                if (thumbs.Length != 0)
+                if (j != 0)
                 {
                     this.imgMain.ImageUrl = thumbs[0].ImageUrl;
                 }

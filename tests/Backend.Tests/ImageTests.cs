@@ -82,6 +82,19 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void UserImageUpload_EscapesExifTextAndStoresA150PixelThumbnailAsJpeg()
+        {
+            var account = TestAccount.Register();
+            Guid quoted = Guid.NewGuid(), thumb = Guid.NewGuid();
+
+            XElement reply = UploadImage(account, Data("quote.jpg"), quoted);
+            Assert.Equal("Ann \"Lee\" \\ home", System.Text.Json.JsonDocument.Parse((string)reply.Element("exif")).RootElement.GetProperty("ImageDescription").GetString());
+
+            Assert.Equal(0, Site.Result(XElement.Parse(Post(Upload, account, Data("photo.jpg"), ("clientID", thumb.ToString()), ("fileType", "7")))));
+            Assert.True(File.Exists(StoredFile(account, thumb, thumb.ToString("N") + ".jpg")));
+        }
+
+        [Fact]
         public void Uploads_RefuseATemporaryAccountOrProjectInPlaceOfAToken()
         {
             var owner = TestAccount.Register();
@@ -192,6 +205,8 @@ namespace Backend.Tests
                 ("clientID", project.ToString()), ("token", account.Token)));
             Assert.Contains("src=\"Images/" + key + "\"", page);
             Assert.Equal(Data("image.png"), Site.Http.GetByteArrayAsync("Server/Images/" + key).Result);
+            Assert.DoesNotContain("src=\"Images/", Site.Get("Server/ViewImages.aspx?" + Site.Query(("installationID", account.InstallationID.ToString()),
+                ("clientID", Guid.NewGuid().ToString()), ("token", account.Token))));
         }
 
         [Fact]
@@ -201,13 +216,15 @@ namespace Backend.Tests
             var clientID = Guid.NewGuid();
             long projectID = TestProject.Upload(account, Guid.NewGuid());
             UploadImage(account, Data("photo.jpg"), clientID);
-            File.WriteAllBytes(StoredFile(account, clientID, "p_" + clientID.ToString("N") + ".jpg"), Data("photo.jpg"));
+            File.WriteAllBytes(StoredFile(account, clientID, "p_" + clientID.ToString("N") + ".jpg"), Data("image.png"));
+            string Fix(Guid image) => Site.Get("asp.net/startpage/server/FixMissingImage.aspx?" + Site.Query(("tokenData", account.Token),
+                ("clientID", image.ToString()), ("projectPK", projectID.ToString()), ("sectionID", "s9")));
 
-            string reply = Site.Get("asp.net/startpage/server/FixMissingImage.aspx?" + Site.Query(("tokenData", account.Token),
-                ("clientID", clientID.ToString()), ("projectPK", projectID.ToString()), ("sectionID", "s9")));
-
-            Assert.Equal("{\"Result\":0,\"projectID\":" + projectID + ",\"received\":2,\"version\":2}", reply);
+            Assert.Equal("{\"Result\":0,\"projectID\":" + projectID + ",\"received\":2,\"version\":2}", Fix(clientID));
             Assert.Equal(4, Files(clientID));
+            Assert.Equal(Data("image.png").Length, Convert.ToInt32(Site.Scalar("SELECT f.fileSize FROM UserImageFiles f JOIN UserImages i ON i.id = f.userImageID "
+                + "WHERE i.clientID = @c AND f.imageType = 4", ("@c", clientID.ToString("N")))));
+            Assert.Equal("{\"Result\":\"-2001\"}", Fix(Guid.NewGuid()));
         }
 
         [Fact]
@@ -229,7 +246,7 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void AccountLogging_StoresTheClientLogAndRefusesABadToken()
+        public void AccountLogging_StoresTheClientLogAndRefusesABadTokenAndAFailedStore()
         {
             var account = TestAccount.Register();
             string log = "client log " + Guid.NewGuid();
@@ -239,6 +256,10 @@ namespace Backend.Tests
 
             var badToken = new TestAccount { InstallationID = account.InstallationID, Token = "not a token" };
             Assert.Equal(-1005, Site.Result(XElement.Parse(Post("asp.net/startpage/handlers/AccountLogging.aspx", badToken, Encoding.UTF8.GetBytes(log)))));
+
+            var blocked = TestAccount.Register();
+            File.WriteAllText(Path.Combine(Store, "vellevan-dev-logs", "uploads", blocked.AccountID), "a file where the account's folder goes");
+            Assert.Equal(-1, Site.Result(XElement.Parse(Post("asp.net/startpage/handlers/AccountLogging.aspx", blocked, Encoding.UTF8.GetBytes(log)))));
         }
     }
 }

@@ -138,6 +138,7 @@ public class CheckUserImage : System.Web.UI.Page
 			try
 			{
 				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exp, 4097, (short)0);
+				resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Error_MissingOrInvalidParameters);
 			}
 			catch
 			{

@@ -56,8 +56,14 @@ public class AccountLogging : System.Web.UI.Page
             //build return result xml
             resultXML = LandaLin.Core.ReturnCodesHelper.BuildResultXML(returnCode);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            try
+            {
+                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, ex, 4097, 0);
+                resultXML = LandaLin.Core.ReturnCodesHelper.BuildResultXML(LandaLin.Core.ReturnCodes.GenericSystemError);
+            }
+            catch { }
         }
         finally
         {
@@ -117,7 +123,7 @@ public class AccountLogging : System.Web.UI.Page
                 }
                 catch (Affirma.ThreeSharp.ThreeSharpException threeSharpException)
                 {
-                    if (attemptsCount++ < 5)
+                    if (++attemptsCount < 5)
                     {
                         System.Threading.Thread.Sleep(100);
                     }

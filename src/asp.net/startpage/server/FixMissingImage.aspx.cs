@@ -52,7 +52,8 @@ public class FixMissingImage : System.Web.UI.Page
 
             LandaLin.Core.ReturnCodes retCode = await Fix();
 
-            Response.Write(LandaLin.Core.ReturnCodesHelper.BuildResultJSON(retCode));
+            if (string.IsNullOrEmpty(resultJson))
+                resultJson = LandaLin.Core.ReturnCodesHelper.BuildResultJSON(retCode);
         }
         catch (Exception ex)
         {
@@ -80,7 +81,7 @@ public class FixMissingImage : System.Web.UI.Page
         UserImage.UserImageTypes imageType = 0;
         LandaLin.Core.FileTypes imageFileType = 0;
 
-        LandaLin.Core.ReturnCodes retCode = 0;
+        LandaLin.Core.ReturnCodes retCode = LandaLin.Core.ReturnCodes.BadUserImageID;
 
         var s3Bucket = DALUserImage.GetS3Bucket((int)imageType);
         var imagePath = LandaLin.Core.FilesHelper.GetS3Path(s3Bucket.prefix, LandaLin.Core.Objects.UserImage.GetImagePrefix(imageType) + clientID.ToString("N"), imageFileType, clientID, accountID);
@@ -116,8 +117,8 @@ public class FixMissingImage : System.Web.UI.Page
             }
 
             tempFilename = System.IO.Path.GetTempFileName().Replace(".tmp", "." + LandaLin.Core.FilesHelper.GetFileExtension(imageFileType));
-            imagePath = LandaLin.Core.FilesHelper.GetS3Path(s3Bucket.prefix, LandaLin.Core.Objects.UserImage.GetImagePrefix(UserImage.UserImageTypes.Print) + clientID.ToString("N"), imageFileType, clientID, accountID);
             s3Bucket = DALUserImage.GetS3Bucket((int)UserImage.UserImageTypes.Print);
+            imagePath = LandaLin.Core.FilesHelper.GetS3Path(s3Bucket.prefix, LandaLin.Core.Objects.UserImage.GetImagePrefix(UserImage.UserImageTypes.Print) + clientID.ToString("N"), imageFileType, clientID, accountID);
             s3Ref = new S3Helper(s3Bucket.name, false, s3AccessKeyId: s3Bucket.accessKeyID, s3AccessKeyValue: s3Bucket.accessSecretKey);
             s3Ref.GetFileFromS3(imagePath, tempFilename);
 
@@ -132,6 +133,7 @@ public class FixMissingImage : System.Web.UI.Page
             finally { if (thumbImg != null) thumbImg.Dispose(); }
             thumbImg = null;
 
+            fileInfo = new FileInfo(tempFilename);
             length = fileInfo.Length;
             imgFilename = fileInfo.Name;
 
