@@ -93,7 +93,7 @@ namespace LandaLin.Core.DataAccessServices
         /// <summary>
         /// The design thumbnail of the id: &lt;Thumbnail id="" name="" thumbnail="" lowres="" highres=""/&gt;; null when there is none.
         /// </summary>
-        public XElement GetMDSThmbnail(string clientIdN)
+        public XElement GetMDSThumbnail(string clientIdN)
         {
             return Execute("GetMDSResources", new SqlParameter("@id", clientIdN), new SqlParameter("@assetType", AssetTypes.Thumbnail), new SqlParameter("@productType", -1))
                 .Rows.Cast<DataRow>().Take(1).Select(row => new XElement("Thumbnail", new XAttribute("id", row["id"]), new XAttribute("name", row["name"]),

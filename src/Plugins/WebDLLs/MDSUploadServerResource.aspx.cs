@@ -127,7 +127,7 @@ namespace LandaLin.Core
                         }
                         if(returnCode == ReturnCodes.No_Error)
                         {
-                            result = apiDAL.GetMDSThmbnail(_clientID);
+                            result = apiDAL.GetMDSThumbnail(_clientID);
                         }
                         
                         if (result != null)
