@@ -24,12 +24,12 @@ namespace LandaLin.Core
         }
 
         /// <summary>
-        /// The same check, with its code as a number and its reply envelope in sKey.
+        /// The same check, with its code as a number and its reply envelope in resultXML.
         /// </summary>
-        public static int CheckToken(string token, Guid installationID, ref AccountToken account, out string sKey)
+        public static int CheckToken(string token, Guid installationID, ref AccountToken account, out string resultXML)
         {
-            sKey = null;
-            return (int)CheckToken(token, installationID, ref account, ref sKey);
+            resultXML = null;
+            return (int)CheckToken(token, installationID, ref account, ref resultXML);
         }
     }
 }
