@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Mail;
 using System.Security;
 using System.Text;
 using System.Xml;
+using System.Xml.Linq;
 using System.Xml.Serialization;
 using LandaLin.Core.Helpers;
 using LandaLin.Core.Objects;
@@ -137,12 +139,12 @@ namespace LandaLin.Core.DataAccessServices
             var image = new DALUserImage();
             var pages = (PageCount(project) == 0 ? new ProjectPagesPage[0] : project.pages.page).Select(page =>
             {
-                System.Data.DataRow row = Guid.TryParse(page.id, out Guid id) ? image.GetUserImageRow("GetUserImage", new SqlParameter("@accountID", accountID), id.ToString("N")) : null;
+                DataRow row = Guid.TryParse(page.id, out Guid id) ? image.GetUserImageRow("GetUserImage", new SqlParameter("@accountID", accountID), id.ToString("N")) : null;
                 return new { page.id, url = row == null ? "" : prefix + row["filePath"] };
             }).ToList();
             thumbnailURL = pages.Count == 0 ? "" : pages[0].url;
-            return new System.Xml.Linq.XElement("pages", pages.Select(p => new System.Xml.Linq.XElement("page", new System.Xml.Linq.XAttribute("id", p.id),
-                new System.Xml.Linq.XAttribute("url", p.url)))).ToString(System.Xml.Linq.SaveOptions.DisableFormatting);
+            return new XElement("pages", pages.Select(p => new XElement("page", new XAttribute("id", p.id),
+                new XAttribute("url", p.url)))).ToString(SaveOptions.DisableFormatting);
         }
 
         /// <summary>
@@ -283,7 +285,7 @@ namespace LandaLin.Core.DataAccessServices
         {
             var images = (project.images == null || project.images.image == null ? new ProjectImagesImage[0] : project.images.image)
                 .Where(image => !image.isServerResource).ToList();
-            var uploaded = new System.Collections.Generic.HashSet<string>();
+            var uploaded = new HashSet<string>();
             foreach (string clientIDs in useTableMethod
                 ? new[] { string.Join(",", images.Select(image => ToGuidN(image.id))) }
                 : images.Select(image => ToGuidN(image.id)).ToArray())
@@ -487,13 +489,13 @@ namespace LandaLin.Core.DataAccessServices
             DataRow row = rows.Rows[0];
             int extraPages = Math.Max(0, (int)row["pageCount"] - (int)row["includedPages"]);
             decimal price = (decimal)row["basePrice"] + extraPages * (decimal)row["pricePerExtraPage"];
-            Func<decimal, string> money = amount => amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
-            return ReturnCodesHelper.BuildResultXML(ReturnCodes.Success, new System.Xml.Linq.XElement("StorePricing",
-                new System.Xml.Linq.XAttribute("projectID", projectID), new System.Xml.Linq.XAttribute("productType", row["productTypeID"]),
-                new System.Xml.Linq.XAttribute("style", row["productSubTypeID"]), new System.Xml.Linq.XAttribute("sku", row["sku"] as string ?? ""),
-                new System.Xml.Linq.XAttribute("pageCount", row["pageCount"]), new System.Xml.Linq.XAttribute("basePrice", money((decimal)row["basePrice"])),
-                new System.Xml.Linq.XAttribute("extraPages", extraPages), new System.Xml.Linq.XAttribute("pricePerExtraPage", money((decimal)row["pricePerExtraPage"])),
-                new System.Xml.Linq.XAttribute("price", money(price))).ToString());
+            Func<decimal, string> money = amount => amount.ToString("0.00", CultureInfo.InvariantCulture);
+            return ReturnCodesHelper.BuildResultXML(ReturnCodes.Success, new XElement("StorePricing",
+                new XAttribute("projectID", projectID), new XAttribute("productType", row["productTypeID"]),
+                new XAttribute("style", row["productSubTypeID"]), new XAttribute("sku", row["sku"] as string ?? ""),
+                new XAttribute("pageCount", row["pageCount"]), new XAttribute("basePrice", money((decimal)row["basePrice"])),
+                new XAttribute("extraPages", extraPages), new XAttribute("pricePerExtraPage", money((decimal)row["pricePerExtraPage"])),
+                new XAttribute("price", money(price))).ToString());
         }
 
         internal DataRow GetUserProjectRow(long projectID)
