@@ -75,8 +75,8 @@ public partial class Holiday :
                     comm.Parameters.AddWithValue("@language", language);
                 }
 
-                SqlDataAdapter myCommand = new SqlDataAdapter(comm);
-                myCommand.Fill(ds);
+                SqlDataAdapter adapter = new SqlDataAdapter(comm);
+                adapter.Fill(ds);
             }
             finally
             {
