@@ -65,16 +65,16 @@ public partial class Layout : System.Web.UI.Page
         }
     }
 
-    private string GetLayoutTimestampKey(string id0, string id1, string lang)
+    private string GetLayoutTimestampKey(string layoutType, string layoutID, string lang)
     {
-        return GetLayoutKey(id0, id1, lang) + "_timestamp";
+        return GetLayoutKey(layoutType, layoutID, lang) + "_timestamp";
     }
 
-    private string GetLayoutKey(string id0, string id1, string lang)
+    private string GetLayoutKey(string layoutType, string layoutID, string lang)
     {
         string key="layouts";
-        if (id0 != string.Empty) key += "_" + id0;
-        if(id1 != string.Empty) key += "_" + id1;
+        if (layoutType != string.Empty) key += "_" + layoutType;
+        if(layoutID != string.Empty) key += "_" + layoutID;
 
         return key + "_" + lang;
     }
