@@ -40,25 +40,25 @@ public partial class Theme : System.Web.UI.Page
 
             ts = System.DateTime.Now.Subtract(dtCachedTimestamp);
 
-            string cThemeNavXML;
+            string cThemesXML;
             if (ts.TotalMinutes > refreshTime)
             {
                 DALThemes dalThemes = new DALThemes();
 
-                cThemeNavXML = dalThemes.GetAvailableThemesXML(language ?? "en", themeID, isoCode);
+                cThemesXML = dalThemes.GetAvailableThemesXML(language ?? "en", themeID, isoCode);
 
                 ServerDataCache.Instance.AppValues[this.GetThemeTimestampKey(themeID + isoCode, language)] = DateTime.Now;
-                ServerDataCache.Instance.AppValues[this.GetThemeKey(themeID + isoCode, language)] = cThemeNavXML;
+                ServerDataCache.Instance.AppValues[this.GetThemeKey(themeID + isoCode, language)] = cThemesXML;
             }
             else
             {
-                cThemeNavXML = (string)ServerDataCache.Instance.AppValues[this.GetThemeKey(themeID + isoCode, language)];
+                cThemesXML = (string)ServerDataCache.Instance.AppValues[this.GetThemeKey(themeID + isoCode, language)];
             }
 
             Response.Clear();
             Response.ContentType = "text/xml";
             Response.Cache.SetLastModified(DateTime.Now);
-            Response.Write(cThemeNavXML);
+            Response.Write(cThemesXML);
             Response.End();
         }
         
