@@ -35,7 +35,7 @@ public partial class ViewImages : System.Web.UI.Page
         }
         else 
         {
-            string cacheDir = (string)Pilot.Access["globalCacheDirectory"];
+            string cacheDir = Pilot.Access["globalCacheDirectory"];
 
             DALUserProject dalProject = new DALUserProject();
             ReturnCodes returnCodes = ReturnCodes.kGenericError;
@@ -183,7 +183,7 @@ public partial class ViewImages : System.Web.UI.Page
                 Session["installationID"] = _installationID;
             }
             else
-                _installationID = _installationID = (Guid)Session["installationID"];
+                _installationID = (Guid)Session["installationID"];
             
             _clientID        = Request.Params["clientID"];
 
