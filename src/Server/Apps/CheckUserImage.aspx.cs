@@ -26,15 +26,15 @@ public class CheckUserImage : System.Web.UI.Page
 
 	protected void Page_Load(object sender, EventArgs e)
 	{
-		long startms = 0;
-		long endms = 0;
+		long startTime = 0;
+		long endTime = 0;
 
 		Response.ContentType = "text/xml";
 
 		try
 		{
 			// Start monitoring
-			QueryPerformanceCounter(ref startms);
+			QueryPerformanceCounter(ref startTime);
 
 			MonitoringClass monitoringClass = new MonitoringClass();
 			monitoringClass.ImageUploadCheckCall();
@@ -44,7 +44,7 @@ public class CheckUserImage : System.Web.UI.Page
 			{
 				try
 				{
-					Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "CheckUserImage: invalid post format", EventLogEntryType.Warning, 4097, (short)0);
+					Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "CheckUserImage: invalid post format", EventLogEntryType.Warning, 4097, 0);
 				}
 				catch
 				{
@@ -59,9 +59,9 @@ public class CheckUserImage : System.Web.UI.Page
 			monitoringClass.ImageUploadCheckSuccessCall();
 
 			// End monitoring
-			QueryPerformanceCounter(ref endms);
+			QueryPerformanceCounter(ref endTime);
 
-			monitoringClass.ImageUploadCheckResponseTime(endms - startms);
+			monitoringClass.ImageUploadCheckResponseTime(endTime - startTime);
 
 			resultXML = ReturnCodesHelper.BuildResultXML(returnCode);
 		}
@@ -69,7 +69,7 @@ public class CheckUserImage : System.Web.UI.Page
 		{
 			try
 			{
-				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exp, 4097, (short)0);
+				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exp, 4097, 0);
 				resultXML = ReturnCodesHelper.BuildResultXML((ReturnCodes)(ErrorCodes.SP_RETURNVALUE_NOT_INITIALIZED));
 			}
 			catch
@@ -97,7 +97,6 @@ public class CheckUserImage : System.Web.UI.Page
 		if (returnCode != ReturnCodes.Success)
 			throw new Exception("Error while updating UserImage. Error code: " + returnCode.ToString());
 
-		Guid clientID = userImage.ClientID;
 		if (userImage.Quality < _quality || (_fileHash != string.Empty && _fileHash != userImage.FileHash))
 			returnCode = ReturnCodes.UserImageNotUploaded;
 		else
@@ -137,7 +136,7 @@ public class CheckUserImage : System.Web.UI.Page
 		{
 			try
 			{
-				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exp, 4097, (short)0);
+				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exp, 4097, 0);
 				resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Error_MissingOrInvalidParameters);
 			}
 			catch
