@@ -137,9 +137,8 @@ namespace Server.Mobile
                 XElement pages = new XElement("pages");
 
                 // Loop through images and generate signed URL or public URL
-                foreach (var page in projectCollateral.items.filename)
+                foreach (var filename in projectCollateral.items.filename)
                 {
-                    var filename = page;
                     var pageURL = $"https://s3.amazonaws.com/{Pilot.Access["webviewBucket"]}/{basePath}{filename}";
 
                     if (!projectCollateral.ratioSpecified)
