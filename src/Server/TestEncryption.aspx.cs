@@ -40,11 +40,10 @@ public partial class TestEncryption : System.Web.UI.Page
 
     protected void processForm()
     {
-        string scrambledText = VellevanEncryptionModule.processField(ModuleNameValue.Text, 
+        this.scrambledText.Text = VellevanEncryptionModule.processField(ModuleNameValue.Text, 
                                                                     ModuleSetValue.Text, 
                                                                     Text2Process.Text,
                                                                     (Encrypt.Checked) ? VellevanEncryptionModule.Operations.kEncrypt : VellevanEncryptionModule.Operations.kDecrypt);
-        this.scrambledText.Text = scrambledText;
     }
 
     protected void ModuleNameValue_TextChanged(object sender, EventArgs e)
