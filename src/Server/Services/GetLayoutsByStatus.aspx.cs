@@ -41,17 +41,17 @@ namespace Server.Services.Layouts
                 foreach (var layout in dc.MDSLayouts.Where(m => m.clientTypeId == clientTypeId && m.status == status))
                 {
                     ProductSubType productSubType = dc.ProductSubTypes.FirstOrDefault(m => m.productTypePK == layout.type && m.clientTypeID == layout.clientTypeId);
-                    XElement l = layout.layoutXml;
+                    XElement layoutElement = layout.layoutXml;
                     
-                    l.Add(new XAttribute("type", layout.type));
-                    l.Add(new XAttribute("status", layout.status));
-                    l.Add(new XAttribute("clientTypeId", layout.clientTypeId));
+                    layoutElement.Add(new XAttribute("type", layout.type));
+                    layoutElement.Add(new XAttribute("status", layout.status));
+                    layoutElement.Add(new XAttribute("clientTypeId", layout.clientTypeId));
                     if (productSubType != null)
                     {
-                        l.Add(new XAttribute("ratio", productSubType.ratio));
+                        layoutElement.Add(new XAttribute("ratio", productSubType.ratio));
                     }
 
-                    layouts.Add(l);
+                    layouts.Add(layoutElement);
                 }
 
                 Response.Clear();
