@@ -98,9 +98,9 @@ namespace Server.Services.Layouts
                 try
                 {
                     var json = getFormattedLayoutJSON("http://" + bucketName + "/" + s3Layout);
-                    MemoryStream compressedFile2 = new MemoryStream();
+                    MemoryStream compressedJson = new MemoryStream();
 
-                    using (GZipStream compressionStream = new GZipStream(compressedFile2, CompressionMode.Compress, true)
+                    using (GZipStream compressionStream = new GZipStream(compressedJson, CompressionMode.Compress, true)
                     )
                     {
                         byte[] bytes = Encoding.UTF8.GetBytes(json);
@@ -108,13 +108,13 @@ namespace Server.Services.Layouts
                         compressionStream.Flush();
                     }
 
-                    compressedFile2.Position = 0;
+                    compressedJson.Position = 0;
 
 
                     headers.Add("content-encoding", "gzip");
                     headers.Add("content-type", "application/json");
                     headers.Add("Cache-Control", "public,max-age=600,s-maxage=600");
-                    s3.CopyStreamToS3(compressedFile2, s3LayoutJson, 3, 30, true, headers);
+                    s3.CopyStreamToS3(compressedJson, s3LayoutJson, 3, 30, true, headers);
 
                 }
                 catch (Exception ex)
