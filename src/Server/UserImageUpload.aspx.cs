@@ -190,7 +190,7 @@ public class UserImageUpload : System.Web.UI.Page
                             throw e;
                         }                        
                     }
-                    //PDF Raw processing. Definitly better to create some interface/abstract for these types of flows.
+                    //PDF Raw processing. Definitely better to create some interface/abstract for these types of flows.
                     else if (_fileType == FileTypes.RawPdf)
                     {
                         try
@@ -478,7 +478,7 @@ public class UserImageUpload : System.Web.UI.Page
                                         format = data.RawFormat;
                                         Size originalSize = new Size(originalWidth, originalHeight);
 
-                                        largeSize = ImageUtil.LimitDimensions(originalSize, 7200);
+                                        largeSize = ImageUtil.LimitDimensions(originalSize, MAX_IMAGE_DIMENSIONS);
                                         using (var img = ImageUtil.ResizeImage(data, largeSize, true, true))
                                         {
                                             uploadPath = uploadPath.Replace(
@@ -533,18 +533,18 @@ public class UserImageUpload : System.Web.UI.Page
                                     return;
                                 }
 
-                                FileInfo uploadInfo = new FileInfo(downloadPath);
-                                downloadFileSize = (int)uploadInfo.Length;
+                                FileInfo downloadInfo = new FileInfo(downloadPath);
+                                downloadFileSize = (int)downloadInfo.Length;
 
                                 FileInfo largeImgInfo = new FileInfo(largePath);
                                 largeFileSize = (int)largeImgInfo.Length;
 
-                                FileInfo uploadInfo2 = new FileInfo(thumbnailPath);
-                                thumbnailFileSize = (int)uploadInfo2.Length;
+                                FileInfo thumbnailInfo = new FileInfo(thumbnailPath);
+                                thumbnailFileSize = (int)thumbnailInfo.Length;
                                 format = null;
-                                uploadInfo = null;
+                                downloadInfo = null;
                                 largeImgInfo = null;
-                                uploadInfo2 = null;
+                                thumbnailInfo = null;
                             }
                             preS3 = GetTickCount();
                             byte[] largeFileHash = null;
@@ -659,8 +659,7 @@ public class UserImageUpload : System.Web.UI.Page
                             }
 
                             //Vellevan 2 Changeset
-                            string returnCS = await ProjectCache.SendChangesets(_projectID, changesets.ToArray(), _token);
-                            this.resultJSON = returnCS;
+                            this.resultJSON = await ProjectCache.SendChangesets(_projectID, changesets.ToArray(), _token);
                         }
                         else
                         {
