@@ -53,8 +53,8 @@ public partial class SubmitDesign : System.Web.UI.Page
             {
                 if(!background.IsServerAsset)
                 {
-                    string UserImageUrl = GetServerUrlByClientID(background.GuidString);
-                    background.GuidString = DALVellevanImage.RegisterNewImage(bgType, background.ImageName, UserImageUrl, true);
+                    string userImageUrl = GetServerUrlByClientID(background.GuidString);
+                    background.GuidString = DALVellevanImage.RegisterNewImage(bgType, background.ImageName, userImageUrl, true);
                 }
 
                 XmlDocument imageInfo = DALVellevanImage.GetImageInfo(background.GuidString);
@@ -407,7 +407,7 @@ public partial class SubmitDesign : System.Web.UI.Page
             string bestPreviewName = bestImgName.Remove(bestImgName.LastIndexOf('.'));
             string bestRectangleURL = GetServerUrlByClientID(bestRectImageNode[@"id"].InnerText);
 
-            //I can pass in the either serverURL or the clientID and bext scale will work.
+            //I can pass in the either serverURL or the clientID and best scale will work.
             string bestImageVellevanGUID = DALVellevanImage.RegisterNewImage(bestRectImgType, bestPreviewName, bestRectangleURL, true);
             XmlDocument bestScaleInfo = DALVellevanImage.GetImageInfo(bestImageVellevanGUID);
             string urlToImageBestScaleExt = bestScaleInfo.SelectSingleNode(@"/BackgroundsNavigation/backgrounds/navElement/background/highres").InnerText;
