@@ -27,9 +27,9 @@ namespace Server.Tools
 
             if (from != null && message != null && logsPostedFile != null)
             {
-                String FileName = "Bug_Log_" + DateTime.Now.ToString("yyyy-MM-dd_HH.mm.ss.ffff") + ".txt";
+                String fileName = "Bug_Log_" + DateTime.Now.ToString("yyyy-MM-dd_HH.mm.ss.ffff") + ".txt";
 
-                logsPostedFile.SaveAs(Pilot.Access["globalCacheDirectory"] + "" + FileName);
+                logsPostedFile.SaveAs(Pilot.Access["globalCacheDirectory"] + "" + fileName);
 
                 string subject = "[LandaLin] Bug report from " + irl + "<" + from + ">";
 
