@@ -13,7 +13,7 @@ using LandaLin.Core;
 using Logger = LandaLin.Core.Logger.Logger;
 using ReturnCodesHelper = LandaLin.Core.ReturnCodesHelper;
 using FilesHelper = LandaLin.Core.FilesHelper;
-using DALUserProjec = LandaLin.Core.DataAccessServices.DALUserProject;
+using DALUserProject = LandaLin.Core.DataAccessServices.DALUserProject;
 
 /// <summary>
 /// Summary description for UserProjectCollaborationTeamDelete.
@@ -92,7 +92,7 @@ public class UserProjectCollaborationTeamDelete : System.Web.UI.Page
             ReturnCodes nStatus = ReturnCodes.ReturnErrorGeneric;
 
             //new servers
-            DALUserProjec objDALUserProject = new DALUserProjec();
+            DALUserProject objDALUserProject = new DALUserProject();
             objDALUserProject.UserProjectCollaborationTeamDelete(accountTokenUnEncrypted.token.accountID, projectID, _installationID, collaborationRequestXML, out nStatus);
 
             if (nStatus != ReturnCodes.ReturnOk)

@@ -10,7 +10,7 @@ using LandaLin.Core;
 using Logger = LandaLin.Core.Logger.Logger;
 using ReturnCodesHelper = LandaLin.Core.ReturnCodesHelper;
 using FilesHelper = LandaLin.Core.FilesHelper;
-using DALUserProjec = LandaLin.Core.DataAccessServices.DALUserProject;
+using DALUserProject = LandaLin.Core.DataAccessServices.DALUserProject;
 
 /// <summary>
 /// Summary description for UserProjectSectionCheckin.
@@ -70,7 +70,7 @@ public class UserProjectSectionCheckin : System.Web.UI.Page
             ReturnCodes nStatus = ReturnCodes.ReturnErrorGeneric;
 
             //new servers
-            DALUserProjec objDALUserProject = new DALUserProjec();
+            DALUserProject objDALUserProject = new DALUserProject();
             objDALUserProject.UserProjectSectionCheckin(accountTokenUnEncrypted.token.accountID, projectID, _installationID, sectionID, out nStatus, bOverrideOwner);
 
             if (nStatus != ReturnCodes.ReturnOk)

@@ -10,7 +10,7 @@ using LandaLin.Core;
 using Logger = LandaLin.Core.Logger.Logger;
 using ReturnCodesHelper = LandaLin.Core.ReturnCodesHelper;
 using FilesHelper = LandaLin.Core.FilesHelper;
-using DALUserProjec = LandaLin.Core.DataAccessServices.DALUserProject;
+using DALUserProject = LandaLin.Core.DataAccessServices.DALUserProject;
 
 /// <summary>
 /// Summary description for UserProjectSectionCheckoutList.
@@ -68,7 +68,7 @@ public class UserProjectSectionCheckoutList : System.Web.UI.Page
             }
 
             //new servers
-            DALUserProjec objDALUserProject = new DALUserProjec();
+            DALUserProject objDALUserProject = new DALUserProject();
             resultXML = objDALUserProject.UserProjectSectionCheckoutList(accountTokenUnEncrypted.token.accountID, projectID, _installationID);
 
             metrics.ProjectSectionCheckoutListSuccessCall();
