@@ -35,8 +35,8 @@ public class UserProjectCheck : System.Web.UI.Page
 
         try
         {
-            MonitoringClass monitier = new MonitoringClass();
-            monitier.ProjectCheckCall();
+            MonitoringClass monitor = new MonitoringClass();
+            monitor.ProjectCheckCall();
             if (!IsValidPostFormat())
             {
                 try
@@ -87,8 +87,8 @@ public class UserProjectCheck : System.Web.UI.Page
             else
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Success, listOfMissingContentXml);
 
-            monitier.ProjectCheckSuccessCall();
-            monitier.ProjectCheckResponseTime(monitier.ElapsedTicks());
+            monitor.ProjectCheckSuccessCall();
+            monitor.ProjectCheckResponseTime(monitor.ElapsedTicks());
         }
         catch (Exception ex)
         {

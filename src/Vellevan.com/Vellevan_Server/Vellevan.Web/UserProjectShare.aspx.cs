@@ -42,8 +42,8 @@ public class UserProjectShare : System.Web.UI.Page
         try
         {
             QueryPerformanceCounter(ref start);
-            MonitoringClass monitier = new MonitoringClass();
-            monitier.ProjectShareCall();
+            MonitoringClass monitor = new MonitoringClass();
+            monitor.ProjectShareCall();
             if (!IsValidPostFormat())
             {
                 try
@@ -85,10 +85,10 @@ public class UserProjectShare : System.Web.UI.Page
                 resultXML = ReturnCodesHelper.BuildResultXML(rc);
                 return;
             }
-            monitier.ProjectShareSuccessCall();
+            monitor.ProjectShareSuccessCall();
             
             QueryPerformanceCounter(ref stop);
-            monitier.ProjectShareResponseTime(stop - start);
+            monitor.ProjectShareResponseTime(stop - start);
 
             resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Success, "<UserProjectSharedPK>" + userProjectSharedID + "</UserProjectSharedPK>");
         }

@@ -36,8 +36,8 @@ public class UserProjectShareHistory : System.Web.UI.Page
         try
         {
             QueryPerformanceCounter(ref start);
-            MonitoringClass monitier = new MonitoringClass();
-            monitier.ProjectShareHistoryCall();
+            MonitoringClass monitor = new MonitoringClass();
+            monitor.ProjectShareHistoryCall();
             if (!IsValidPostFormat())
             {
                 try
@@ -67,10 +67,10 @@ public class UserProjectShareHistory : System.Web.UI.Page
                 return;
             }
 
-            monitier.ProjectShareHistorySuccessCall();
+            monitor.ProjectShareHistorySuccessCall();
 
             QueryPerformanceCounter(ref stop);
-            monitier.ProjectShareHistoryResponseTime(stop - start);
+            monitor.ProjectShareHistoryResponseTime(stop - start);
 
             resultXML = ReturnCodesHelper.BuildResultXML(rc, xmlToReturn);
         }
