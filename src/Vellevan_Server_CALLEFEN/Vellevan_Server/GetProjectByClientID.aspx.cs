@@ -24,11 +24,11 @@ namespace Server
 		protected void Page_Load(object sender, System.EventArgs e)
 		{
 			// Put user code to initialize the page here
-			string fakePath = Request["clientID"];
+			string clientIDString = Request["clientID"];
 			string userID = Request["userID"];
 			string result = "<ServiceResult><Result>" + ((int)LandaLin.Core.ReturnCodes.GENERAL_UNKNOWN_FAIL).ToString() + "</Result></ServiceResult>";
 			
-			if(Guid.TryParse(fakePath, out Guid clientID) && Guid.TryParse(userID, out Guid user))
+			if(Guid.TryParse(clientIDString, out Guid clientID) && Guid.TryParse(userID, out Guid user))
 			{
 				DALRendererJob projectRender = new DALRendererJob();
 				RendererJob rendererJob = projectRender.GetJobXMLByClientID(user, clientID, true);
