@@ -33,7 +33,7 @@ namespace LandaLin.Core.Web
     
         private string _installationID = string.Empty;
         private AccountToken accountTokenUnEncrypted = null;    
-        private string projectID;
+        private string clientID;
         private string resultXML = string.Empty;
         private string resultJSON = string.Empty;
 
@@ -76,14 +76,14 @@ namespace LandaLin.Core.Web
                 DALUserProject dal = new DALUserProject();
 
                 // purge the cache before unpublish
-                if (!dal.PurgeCachedProject(accountTokenUnEncrypted.token.accountID, projectID))
+                if (!dal.PurgeCachedProject(accountTokenUnEncrypted.token.accountID, clientID))
                 {
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.CACHE_CLEANUP_FAILED);
                     resultJSON = ReturnCodesHelper.BuildResultJSON(ReturnCodes.CACHE_CLEANUP_FAILED);
                     return;
                 }
 
-                dal.UnPublishUserProject(accountTokenUnEncrypted.token.accountID, projectID, _installationID, ref retVal);
+                dal.UnPublishUserProject(accountTokenUnEncrypted.token.accountID, clientID, _installationID, ref retVal);
 
                 if (retVal != ReturnCodes.OPERATION_SUCCESSFUL)
                 {
@@ -152,7 +152,7 @@ namespace LandaLin.Core.Web
 
                 item = Request.Params["clientID"];
                 if (item == null || item == string.Empty) return false;
-                projectID = (new Guid(item)).ToString("N");
+                clientID = (new Guid(item)).ToString("N");
             
                 return true;
             }
