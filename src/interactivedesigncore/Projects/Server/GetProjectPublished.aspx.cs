@@ -92,19 +92,19 @@ namespace LandaLin.Core.Web
                 if (uProject != null)
                 {                    
                     XmlSerializer serializer = new XmlSerializer(typeof(PublishedUserProject));                
-                    MemoryStream memmStream = new MemoryStream();
+                    MemoryStream memoryStream = new MemoryStream();
 
                     XmlWriterSettings settings = new XmlWriterSettings();
                     settings.OmitXmlDeclaration = true;
                     settings.Encoding = System.Text.Encoding.UTF8;
-                    XmlWriter xw = XmlWriter.Create(memmStream, settings);
+                    XmlWriter xw = XmlWriter.Create(memoryStream, settings);
 
                     XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
 				    ns.Add("", "");
                     serializer.Serialize(xw, uProject, ns);
                     xw.Close();
-                    memmStream.Close();
-                    byte[] buffer = memmStream.GetBuffer();
+                    memoryStream.Close();
+                    byte[] buffer = memoryStream.GetBuffer();
                     int offset = Array.IndexOf(buffer, (byte)'<');
                     if (offset < 0) offset = 0;
                     int len = Array.IndexOf(buffer, (byte)0) - offset;

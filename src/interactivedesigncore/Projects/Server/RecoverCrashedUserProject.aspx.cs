@@ -117,13 +117,13 @@ namespace LandaLin.Core.Web
             if (publishedProject != null)
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(PublishedUserProject));                
-                MemoryStream memmStream = new MemoryStream();
-                XmlTextWriter xw = new XmlTextWriter(memmStream, System.Text.Encoding.UTF8);
+                MemoryStream memoryStream = new MemoryStream();
+                XmlTextWriter xw = new XmlTextWriter(memoryStream, System.Text.Encoding.UTF8);
                 xw.Namespaces = true;                
                 serializer.Serialize(xw, publishedProject);
                 xw.Close();
-                memmStream.Close();
-                string pubProj = System.Text.Encoding.UTF8.GetString(memmStream.GetBuffer());
+                memoryStream.Close();
+                string pubProj = System.Text.Encoding.UTF8.GetString(memoryStream.GetBuffer());
                 pubProj = pubProj.Substring(pubProj.IndexOf(Convert.ToChar(60)));
                 recoveredProject = ReturnCodesHelper.BuildResultXML(ReturnCodes.OPERATION_SUCCESSFUL, pubProj.Substring(0, pubProj.LastIndexOf(Convert.ToChar(62)) + 1));
             }
