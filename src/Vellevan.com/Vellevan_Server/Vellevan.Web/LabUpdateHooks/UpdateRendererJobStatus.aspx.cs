@@ -45,9 +45,9 @@ public class UpdateRendererJobStatus : System.Web.UI.Page
 
                 resultXml = "<ServiceResult><Result>" + ((int)((res > 0) ? ReturnCodes.Success : ReturnCodes.UnknownError)).ToString() + "</Result></ServiceResult>";
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex2);
+                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex);
             }
         }
         else
