@@ -57,7 +57,7 @@ namespace Server
 				{
 					try
 					{
-						Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, 0x1001, 0);
+						Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">", EventLogEntryType.Warning, LogEvent.VellevanServerErrorPostFormat, 0);
 						if (resultXML == string.Empty)
 							resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.GENERAL_UNKNOWN_FAIL);
 					}
@@ -93,7 +93,7 @@ namespace Server
 			{
 				try
 				{
-					Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 0x1001, 0);
+					Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, LogEvent.VellevanServerError, 0);
 					resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.GENERAL_UNKNOWN_FAIL);
 				}
 				catch
@@ -155,7 +155,7 @@ namespace Server
 			{
 				try
 				{
-					Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 0x1001, 0);
+					Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, LogEvent.VellevanServerError, 0);
 				}
 				catch
 				{

@@ -81,7 +81,7 @@ namespace Server
 			{
 				try
 				{
-					Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 0x1001, 0);
+					Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, LogEvent.VellevanServerError, 0);
 					resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.GENERAL_UNKNOWN_FAIL);
 				}
 				catch
@@ -135,7 +135,7 @@ namespace Server
 			{
 				try
 				{
-					Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 0x1001, 0);
+					Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, LogEvent.VellevanServerError, 0);
 				}
 				catch
 				{

@@ -162,7 +162,7 @@ namespace Server
 					}
 					else
 					{
-						Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "UserProjectThumbnailUpload: Hash file mismatch. Calculated: <" + tempHash + "> Received: <" + _fileHash + ">",EventLogEntryType.Warning, 0x1001, 0);
+						Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "UserProjectThumbnailUpload: Hash file mismatch. Calculated: <" + tempHash + "> Received: <" + _fileHash + ">",EventLogEntryType.Warning, LogEvent.VellevanServerError, 0);
 						resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.CLIENT_CACHE_FILE_INVALID_HASH);
 					}						
 				}	
@@ -175,7 +175,7 @@ namespace Server
 			{
 				try
 				{
-					Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 0x1001, 0);
+					Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, LogEvent.VellevanServerError, 0);
 					resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.GENERAL_UNKNOWN_FAIL);
 				}
 				catch
@@ -279,7 +279,7 @@ namespace Server
 			{
 				try
 				{
-					Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 0x1001, 0);
+					Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, LogEvent.VellevanServerError, 0);
 				}
 				catch
 				{
