@@ -41,9 +41,9 @@ namespace Server
 				stream.Close();
 				String xmlResult = System.Text.Encoding.UTF8.GetString(stream.GetBuffer());
 				
-				int nStartPos = xmlResult.IndexOf(Convert.ToChar(0x3C));
+				int nStartPos = xmlResult.IndexOf('<');
 				xmlResult = xmlResult.Substring(nStartPos);
-				xmlResult = xmlResult.Substring(0, xmlResult.LastIndexOf(Convert.ToChar(0x3E))+1);
+				xmlResult = xmlResult.Substring(0, xmlResult.LastIndexOf('>')+1);
 				result = xmlResult;
 			}
 			else

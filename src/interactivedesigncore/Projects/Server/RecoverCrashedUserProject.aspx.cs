@@ -124,8 +124,8 @@ namespace LandaLin.Core.Web
                 xw.Close();
                 memoryStream.Close();
                 string pubProj = System.Text.Encoding.UTF8.GetString(memoryStream.GetBuffer());
-                pubProj = pubProj.Substring(pubProj.IndexOf(Convert.ToChar(60)));
-                recoveredProject = ReturnCodesHelper.BuildResultXML(ReturnCodes.OPERATION_SUCCESSFUL, pubProj.Substring(0, pubProj.LastIndexOf(Convert.ToChar(62)) + 1));
+                pubProj = pubProj.Substring(pubProj.IndexOf('<'));
+                recoveredProject = ReturnCodesHelper.BuildResultXML(ReturnCodes.OPERATION_SUCCESSFUL, pubProj.Substring(0, pubProj.LastIndexOf('>') + 1));
             }
             else
             {
