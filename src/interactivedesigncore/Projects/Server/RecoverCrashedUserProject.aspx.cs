@@ -72,7 +72,6 @@ namespace LandaLin.Core.Web
                 byte[] data = new byte[projectXMLPostedFile.ContentLength];
                 projectXMLPostedFile.InputStream.Read(data, 0, data.Length);
                 UTF8Encoding utf8Encoding = new UTF8Encoding();
-                string contentEncoding = Request.Headers["Content-Encoding"];
 
                 string projectXML = Request.Headers["Content-Encoding"] == "gzip"
                                         ? global::Core.Helpers.CompressHelper.GZipDecompressToString(data)
