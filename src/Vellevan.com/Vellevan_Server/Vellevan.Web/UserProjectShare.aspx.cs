@@ -142,7 +142,7 @@ public class UserProjectShare : System.Web.UI.Page
                 {
                     var checkUrl = string.Format("{0}?secret={1}&response={2}", Pilot.Access["recaptchaVerifyURL"], Pilot.Access["recaptchaSecretKey"], HttpUtility.UrlEncode(Request.Params["response"]));
                     var json = wc.DownloadString(checkUrl);
-                    var captchaResult = JsonConvert.DeserializeObject<CaptchaResponse>(json.ToString());
+                    var captchaResult = JsonConvert.DeserializeObject<CaptchaResponse>(json);
                     if (!captchaResult.Success)
                         return false;
                 }                
