@@ -89,11 +89,10 @@ namespace Server
 			int nStartPos = xmlResult.IndexOf('<');
 			xmlResult = xmlResult.Substring(nStartPos);
 			xmlResult = xmlResult.Substring(0, xmlResult.LastIndexOf('>')+1);
-			String result = xmlResult;
 			
 			Response.Clear();
 			Response.ContentType = "text/xml";
-			Response.Write(result);
+			Response.Write(xmlResult);
 			Response.End();
 		}
 	}
