@@ -115,7 +115,7 @@ public class UserProjectCollaborationTeam : System.Web.UI.Page
                 return false;
             }
             //else
-            _installationID = new Guid(Request.Params["installationID"]).ToString("N"); ;
+            _installationID = new Guid(Request.Params["installationID"]).ToString("N");
 
             //get token
             if ((TokenHelper.CheckToken(Request.Params["token"], new Guid(_installationID), ref accountTokenUnEncrypted, ref resultXML, false)) != ReturnCodes.ReturnOk)

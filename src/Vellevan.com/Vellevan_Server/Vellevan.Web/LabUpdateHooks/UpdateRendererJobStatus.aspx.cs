@@ -52,7 +52,7 @@ public class UpdateRendererJobStatus : System.Web.UI.Page
         }
         else
         {
-            resultXml = "<ServiceResult><Result>" + ((int)ReturnCodes.UnknownError).ToString() + "</Result><Message>Bad or missing inputs</Message></ServiceResult>"; ;
+            resultXml = "<ServiceResult><Result>" + ((int)ReturnCodes.UnknownError).ToString() + "</Result><Message>Bad or missing inputs</Message></ServiceResult>";
         }
 
         Response.Clear();
