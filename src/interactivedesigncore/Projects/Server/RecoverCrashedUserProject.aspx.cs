@@ -57,7 +57,7 @@ namespace LandaLin.Core.Web
                             "Vellevan Server, Version 0.1.0",
                             "RecoverUserProject.Page_Load: invalid post format: <" + Request.RawUrl + ">",
                             System.Diagnostics.EventLogEntryType.Warning,
-                            (int)LogEvent.METHOD_EXIT,
+                            LogEvent.METHOD_EXIT,
                             0);
 
                         if (resultXML == string.Empty)
@@ -90,7 +90,7 @@ namespace LandaLin.Core.Web
                     Logger.SystemEventLog.WriteException(
                         "Vellevan Server, Version 0.1.0",
                         ex,
-                        (int)LogEvent.METHOD_EXIT,
+                        LogEvent.METHOD_EXIT,
                         0);
 
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OPERATION_FAILED);
@@ -148,7 +148,7 @@ namespace LandaLin.Core.Web
                         "Vellevan Server, Version 0.1.0",
                         Request.Url.PathAndQuery,
                         ex,
-                        (int)LogEvent.METHOD_EXIT,
+                        LogEvent.METHOD_EXIT,
                         0);
                 }
                 catch { }

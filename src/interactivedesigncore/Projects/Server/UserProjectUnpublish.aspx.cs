@@ -57,7 +57,7 @@ namespace LandaLin.Core.Web
                             "Vellevan Server, Version 0.1.0",
                             "FileUpload.Page_Load: invalid post format: <" + Request.RawUrl + ">",
                             System.Diagnostics.EventLogEntryType.Warning,
-                            (int)LogEvent.METHOD_EXIT,
+                            LogEvent.METHOD_EXIT,
                             0);
 
                         // a refused token keeps the check's own result
@@ -105,7 +105,7 @@ namespace LandaLin.Core.Web
                     Logger.SystemEventLog.WriteException(
                         "Vellevan Server, Version 0.1.0",
                         ex,
-                        (int)LogEvent.METHOD_EXIT,
+                        LogEvent.METHOD_EXIT,
                         0);
 
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OPERATION_FAILED);
@@ -162,7 +162,7 @@ namespace LandaLin.Core.Web
                     Logger.SystemEventLog.WriteException(
                         "Vellevan Server, Version 0.1.0",
                         ex,
-                        (int)LogEvent.METHOD_EXIT,
+                        LogEvent.METHOD_EXIT,
                         0);                    
                 }
                 catch { }

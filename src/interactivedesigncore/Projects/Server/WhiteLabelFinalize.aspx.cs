@@ -56,7 +56,7 @@ namespace LandaLin.Core.Web
                             "Vellevan Server, Version 0.1.0",
                             "WhiteLabelFinalize.Page_Load: invalid post format: <" + Request.RawUrl + ">",
                             System.Diagnostics.EventLogEntryType.Warning,
-                            (int)LogEvent.METHOD_EXIT,
+                            LogEvent.METHOD_EXIT,
                             0);
 
                         resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OPERATION_FAILED);
@@ -88,7 +88,7 @@ namespace LandaLin.Core.Web
                     Logger.SystemEventLog.WriteException(
                         "Vellevan Server, Version 0.1.0",
                         ex,
-                        (int)LogEvent.METHOD_EXIT,
+                        LogEvent.METHOD_EXIT,
                         0);
 
                     resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.OPERATION_FAILED);
@@ -126,7 +126,7 @@ namespace LandaLin.Core.Web
                     Logger.SystemEventLog.WriteException(
                         "Vellevan Server, Version 0.1.0",
                         ex,
-                        (int)LogEvent.METHOD_EXIT,
+                        LogEvent.METHOD_EXIT,
                         0);                    
                 }
                 catch { }
