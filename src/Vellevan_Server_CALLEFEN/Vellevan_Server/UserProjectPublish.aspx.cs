@@ -111,7 +111,7 @@ namespace Server
 		#endregion
 
 		
-		#region PrivateFuncitons
+		#region PrivateFunctions
 		private bool IsValidPostFormat()
 		{
 			try
