@@ -48,8 +48,8 @@ public class UserProjectUpload : System.Web.UI.Page
         try
         {
             QueryPerformanceCounter(ref start);
-            MonitoringClass monitier = new MonitoringClass();
-            monitier.ProjectUploadCall();
+            MonitoringClass monitor = new MonitoringClass();
+            monitor.ProjectUploadCall();
             if (!IsValidPostFormat())
             {
                 try
@@ -85,10 +85,10 @@ public class UserProjectUpload : System.Web.UI.Page
             string versionID = string.Empty;
             UpdateDatabase(xmlContent, ref projectID, ref versionID, ref returnCode);
             
-            monitier.ProjectUploadSuccessCall();
+            monitor.ProjectUploadSuccessCall();
 
             QueryPerformanceCounter(ref stop);
-            monitier.ProjectUploadResponseTime(stop - start);
+            monitor.ProjectUploadResponseTime(stop - start);
             StringBuilder content = new StringBuilder();
             content.Append("<projectID>");
             content.Append(projectID);
