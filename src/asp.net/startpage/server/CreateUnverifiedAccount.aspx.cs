@@ -22,9 +22,9 @@ public class CreateUnverifiedAccount : System.Web.UI.Page
 
             try
             {
-                Guid getInstallationID = new Guid(installationID);
+                Guid installationGuid = new Guid(installationID);
                 LandaLin.Core.DataAccessServices.DALAccount dalAccount = new LandaLin.Core.DataAccessServices.DALAccount();
-                bool result = dalAccount.RegisterUnverifiedAccount(getInstallationID, ipAddress, siteID, out resultXML, isTest);
+                bool result = dalAccount.RegisterUnverifiedAccount(installationGuid, ipAddress, siteID, out resultXML, isTest);
             }
             catch (Exception ex)
             {

@@ -36,9 +36,9 @@ public class LoginAccount : System.Web.UI.Page
                     brandID = int.Parse(Request["brandID"]);
                 }
 
-                Guid getInstallationID = new Guid(installationID);
+                Guid installationGuid = new Guid(installationID);
                 LandaLin.Core.DataAccessServices.DALAccount dalAccount = new LandaLin.Core.DataAccessServices.DALAccount();
-                result = dalAccount.AccountLogin(email, password, getInstallationID, ipAddress, token, clientChallenge, brandID,
+                result = dalAccount.AccountLogin(email, password, installationGuid, ipAddress, token, clientChallenge, brandID,
                     out resultXML, out account, out accountID, persist);
             }
             catch (Exception ex)
