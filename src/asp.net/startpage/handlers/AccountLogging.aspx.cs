@@ -41,7 +41,6 @@ public class AccountLogging : System.Web.UI.Page
             file.InputStream.Read(bufferBytes, 0, bufferBytes.Length);
 
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-            string acceptEncodingHeader = Request.Headers["Content-Encoding"];
             logContent = Request.Headers["Content-Encoding"] == "gzip"
                 ?
                     Core.Helpers.CompressHelper.GZipDecompressToString(bufferBytes, Core.Helpers.CompressHelper.TextEncoding.UTF16LittleEndian)

@@ -51,8 +51,6 @@ public class SaveSettingsXML : System.Web.UI.Page
             file.InputStream.Read(bufferBytes, 0, bufferBytes.Length);
 
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-            
-            string acceptEncodingHeader = Request.Headers["Content-Encoding"];
 
             string xmlSettingString = 
                 Request.Headers["Content-Encoding"] == "gzip"
