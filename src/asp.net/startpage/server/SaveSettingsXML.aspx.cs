@@ -63,7 +63,7 @@ public class SaveSettingsXML : System.Web.UI.Page
             {
                 LandaLin.Core.HashHelper hashHelper = new LandaLin.Core.HashHelper();
                 string computedHash = hashHelper.ComputeHashFromString(xmlSettingString);
-                if (fileHash != hashHelper.ComputeHashFromString(xmlSettingString))
+                if (fileHash != computedHash)
                 {
                     returnXmlString = LandaLin.Core.ReturnCodesHelper.BuildResultXML(LandaLin.Core.ReturnCodes.HashMismatch);
                     return;
