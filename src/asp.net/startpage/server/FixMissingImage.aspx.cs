@@ -194,19 +194,19 @@ public class FixMissingImage : System.Web.UI.Page
                              select x;
                 if (images.Count() > 0)
                 {
-                    var imagePK2 = images.ToList()[0].pk;
+                    var storedImagePK = images.ToList()[0].pk;
                     var accountImage = from x in database.AccountImages
                                        where x.accountID == accountID
-                                       && x.imagePK == imagePK2
+                                       && x.imagePK == storedImagePK
                                        select x;
                     if (!accountImage.Any())
                     {
-                        var mark = new LandaLin.Core.DBContext.AccountImage();
-                        mark.accountID = accountID.Replace("-", "");
-                        mark.imagePK = imagePK2;
-                        database.AccountImages.InsertOnSubmit(mark);
+                        var newAccountImage = new LandaLin.Core.DBContext.AccountImage();
+                        newAccountImage.accountID = accountID.Replace("-", "");
+                        newAccountImage.imagePK = storedImagePK;
+                        database.AccountImages.InsertOnSubmit(newAccountImage);
                         database.SubmitChanges();
-                        mark = null;
+                        newAccountImage = null;
                     }
                 }
             }
