@@ -221,8 +221,7 @@ public class FixMissingImage : System.Web.UI.Page
             func = LandaLin.Core.Utility.ProjectCache.GetChangesetAddImageRef(Request.Params["clientID"], _sectionID, null);
             jsonObjects.Add(func);
 
-            var response = await LandaLin.Core.Utility.ProjectCache.SendChangesets(_projectPK, jsonObjects.ToArray(), "");
-            resultJson = response;
+            resultJson = await LandaLin.Core.Utility.ProjectCache.SendChangesets(_projectPK, jsonObjects.ToArray(), "");
 
             dalUserImage = null;
             fileInfo = null;
