@@ -194,9 +194,9 @@ namespace LandaLin.Core
 			_fileSize = file.ContentLength;
 
 			//Calculate the hash of the file to make sure it was transferd properly.
-			var MD5Hash = new HashHelper();
-			_fileHashMD5 = MD5Hash.GetMD5HashFromFile(uploadFilename);
-			string calculatedFileHash = MD5Hash.ConvertMD5ToString(_fileHashMD5).ToUpper();
+			var hashHelper = new HashHelper();
+			_fileHashMD5 = hashHelper.GetMD5HashFromFile(uploadFilename);
+			string calculatedFileHash = hashHelper.ConvertMD5ToString(_fileHashMD5).ToUpper();
 
 			if (String.IsNullOrEmpty(_fileHash))
 			{
