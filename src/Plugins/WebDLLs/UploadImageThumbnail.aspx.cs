@@ -23,7 +23,7 @@ namespace LandaLin.Core
 	/// </summary>
 	public partial class UploadImageThumbnail : Page
 	{
-		private string param;
+		private string _postedClientID;
 		private long _projectID = -1;
 		private string _clientID = String.Empty;
 		private FileTypes _fileType = FileTypes.JPEG;
@@ -162,7 +162,7 @@ namespace LandaLin.Core
 		{
 			var changesets = new List<object>();
 
-			var cs = ProjectCache.GetChangesetUpdatePageThumb(this.param, imageURL);
+			var cs = ProjectCache.GetChangesetUpdatePageThumb(this._postedClientID, imageURL);
 			changesets.Add(cs);
 
 			string response = await ProjectCache.SendChangesets(this._projectID, changesets.ToArray(), "");
@@ -217,9 +217,9 @@ namespace LandaLin.Core
 			try
 			{
 				//Check for client id
-				param = String.Empty;
-				param = Request.Params["clientID"];
-				if ((param == null) || param == String.Empty)
+				_postedClientID = String.Empty;
+				_postedClientID = Request.Params["clientID"];
+				if ((_postedClientID == null) || _postedClientID == String.Empty)
 				{
 					resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Error_Invalid_ClientID);
 					return false;
