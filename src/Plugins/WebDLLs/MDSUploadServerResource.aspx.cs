@@ -110,8 +110,7 @@ namespace LandaLin.Core
                                     new XAttribute("lowres", bkg.lowres),
                                     new XAttribute("highres", bkg.highres));
 
-                            string resultXMLStr = result.ToString();
-                            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.No_Error, resultXMLStr);
+                            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.No_Error, result.ToString());
                         }
                         else
                         {

@@ -110,8 +110,7 @@ namespace LandaLin.Core
 						new XAttribute("id", _clientID),
 						new XAttribute("url", thumbnailURL));
 
-					string images = image.ToString();
-					resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.No_Error, images);
+					resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.No_Error, image.ToString());
 
 					await this.SendChangesets(thumbnailURL);
 					return;
@@ -165,9 +164,7 @@ namespace LandaLin.Core
 			var cs = ProjectCache.GetChangesetUpdatePageThumb(this._postedClientID, imageURL);
 			changesets.Add(cs);
 
-			string response = await ProjectCache.SendChangesets(this._projectID, changesets.ToArray(), "");
-
-			return response;
+			return await ProjectCache.SendChangesets(this._projectID, changesets.ToArray(), "");
 		}
 
 		private ReturnCodes GetFileNameFromPost(ref string uploadFilename)
