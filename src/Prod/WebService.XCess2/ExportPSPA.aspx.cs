@@ -54,8 +54,8 @@ public partial class ExportPSPA : System.Web.UI.Page
             }
        
             ReturnCodes status = ReturnCodes.E_GENERIC_FAILURE;
-            DALUserProject dAL = new DALUserProject();
-            dAL.ExportPSPA(projectPK, accountTokenUnEncrypted.token.accountID, strMails, out status);
+            DALUserProject dalUserProject = new DALUserProject();
+            dalUserProject.ExportPSPA(projectPK, accountTokenUnEncrypted.token.accountID, strMails, out status);
 
             if(status != ReturnCodes.OK)
             {

@@ -16,17 +16,17 @@ public partial class GetLayoutCategories : System.Web.UI.Page
         string resultXML = null;
         string clientTypeID = Request.QueryString["clientTypeID"];
 
-        DALLayout daLayout = new DALLayout();
+        DALLayout dalLayout = new DALLayout();
 
         try
         {
             if (string.IsNullOrEmpty(clientTypeID))
             {
-                resultXML = daLayout.GetAvailableLayoutCategoriesXML("en", -1, true);
+                resultXML = dalLayout.GetAvailableLayoutCategoriesXML("en", -1, true);
             }
             else
             {
-                resultXML = daLayout.GetAvailableLayoutCategoriesXML("en", int.Parse(clientTypeID), true);
+                resultXML = dalLayout.GetAvailableLayoutCategoriesXML("en", int.Parse(clientTypeID), true);
             }
         }
         catch (Exception ex)

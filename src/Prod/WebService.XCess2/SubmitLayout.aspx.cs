@@ -38,7 +38,7 @@ public partial class SubmitLayout : System.Web.UI.Page
             StreamReader inputStream = new StreamReader(Request.Files[0].InputStream);
             string postData = inputStream.ReadToEnd();
 
-            DALLayout daLayout = new DALLayout();
+            DALLayout dalLayout = new DALLayout();
 
             if (string.IsNullOrEmpty(tokenStr) || (clientTypeID == -1) || string.IsNullOrEmpty(postData) || (clientTypeID == 101 && string.IsNullOrEmpty(layoutCategories)))
             {
