@@ -42,7 +42,7 @@ public partial class SubmitLayout : System.Web.UI.Page
 
             if (string.IsNullOrEmpty(tokenStr) || (clientTypeID == -1) || string.IsNullOrEmpty(postData) || (clientTypeID == 101 && string.IsNullOrEmpty(layoutCategories)))
             {
-                resultXML = ReturnCodesHelper.BuildResultXML((ReturnCodes)(-1403));
+                resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.E_CP_BAD_POST);
                 throw new Exception("Bad post format.");
             }
 
@@ -60,14 +60,14 @@ public partial class SubmitLayout : System.Web.UI.Page
 
             if (accountToken.token.accountID == null)
             {
-                resultXML = ReturnCodesHelper.BuildResultXML((ReturnCodes)(-1005));
+                resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.BadAccountToken);
                 throw new Exception("Bad account token.");
             }
 
             SpecialOpsFlags specialOps = (SpecialOpsFlags)(accountToken.token.specialOps);
             if (specialOps.HasFlag(SpecialOpsFlags.Admin) == false)
             {
-                resultXML = ReturnCodesHelper.BuildResultXML((ReturnCodes)(-1401));
+                resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.AccountLacksRequiredPermission);
                 throw new Exception("Account lacks required permission.");
             }
 
