@@ -54,7 +54,7 @@ namespace LandaLin.Core
                 //Check the post have all the fields we need.
                 if (!IsValidPostFormat())
                 {
-                    try { Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "MDSUploadServerResource: invalid post format", EventLogEntryType.Warning, 4097, (short)0); }
+                    try { Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "MDSUploadServerResource: invalid post format", EventLogEntryType.Warning, (int)EventId.EvdalinServerGeneralError, 0); }
                     catch { }
 
                     if (string.IsNullOrEmpty(resultXML)) resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Error_General);
@@ -162,8 +162,8 @@ namespace LandaLin.Core
                     Logger.Logger.SystemEventLog.WriteException(
                         "Vellevan Server, Version 0.1.0",
                         ex,
-                        4097,
-                        (short)0);
+                        (int)EventId.EvdalinServerGeneralError,
+                        0);
                     resultXML = ReturnCodesHelper.BuildResultXML(_returnCode == ReturnCodes.System_CantReachDatabase_RetryLater ? _returnCode : ReturnCodes.Error_General);
                 }
                 catch { }
@@ -227,7 +227,7 @@ namespace LandaLin.Core
             else if (_fileHash != calculatedFileHash)
             {
                 var err = "MDSUploadServerResource: Hash file mismatch. Calculated: <" + calculatedFileHash + "> Received: <" + _fileHash + ">";
-                Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", err, EventLogEntryType.Warning, 4097, (short)0);
+                Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", err, EventLogEntryType.Warning, (int)EventId.EvdalinServerGeneralError, 0);
                 return ReturnCodes.Error_Invalid_MD5Hash;
             }
 
@@ -329,8 +329,8 @@ namespace LandaLin.Core
                     Logger.Logger.SystemEventLog.WriteException(
                         "Vellevan Server, Version 0.1.0",
                         ex,
-                        4097,
-                        (short)0);
+                        (int)EventId.EvdalinServerGeneralError,
+                        0);
                 }
                 catch { }
                 return false;

@@ -129,8 +129,8 @@ namespace LandaLin.Core
                     Logger.Logger.SystemEventLog.WriteException(
                         "Vellevan Server, Version 0.1.0",
                         ex,
-                        4097,
-                        (short)0);
+                        (int)EventId.EvdalinServerGeneralError,
+                        0);
                     resultXML = ReturnCodesHelper.BuildResultXML(_returnCode == ReturnCodes.System_CantReachDatabase_RetryLater ? _returnCode : ReturnCodes.Error_General);
                 }
                 catch { }
@@ -202,7 +202,7 @@ namespace LandaLin.Core
 			else if (_fileHash != calculatedFileHash)
 			{
 				var err = "UploadImageThumbnail: Hash file mismatch. Calculated: <" + calculatedFileHash + "> Received: <" + _fileHash + ">";
-				Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", err, EventLogEntryType.Warning, 4097, (short)0);
+				Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", err, EventLogEntryType.Warning, (int)EventId.EvdalinServerGeneralError, 0);
 				return ReturnCodes.Error_Invalid_MD5Hash;
 			}
 
@@ -261,8 +261,8 @@ namespace LandaLin.Core
 					Logger.Logger.SystemEventLog.WriteException(
 						"Vellevan Server, Version 0.1.0",
 						ex,
-						4097,
-						(short)0);
+						(int)EventId.EvdalinServerGeneralError,
+						0);
 				}
 				catch { }
 				return false;

@@ -34,7 +34,7 @@ public partial class ExportPSPA : System.Web.UI.Page
                 try
                 {
                     Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0",
-                        "ExportProjectAds.Page_Load: invalid post format: <" + this.Request.RawUrl + ">", EventLogEntryType.Warning, 0x1001);
+                        "ExportProjectAds.Page_Load: invalid post format: <" + this.Request.RawUrl + ">", EventLogEntryType.Warning, (int)EventId.EvdalinServerGeneralError);
                     this.resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.E_CP_BAD_POST);
                 }
                 catch { }
@@ -70,7 +70,7 @@ public partial class ExportPSPA : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 0x1001);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)EventId.EvdalinServerGeneralError);
                 this.resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.E_GENERIC_FAILURE);
             }
             catch { }
@@ -108,7 +108,7 @@ public partial class ExportPSPA : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 0x1001);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)EventId.EvdalinServerGeneralError);
             }
             catch { }
 

@@ -42,7 +42,7 @@ public partial class GetAccountShoppingCart : System.Web.UI.Page
                 {
                     Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0",
                         "FileUpload.Page_Load: invalid post format: <" + this.Request.RawUrl + ">",
-                        EventLogEntryType.Warning, 0x1001);
+                        EventLogEntryType.Warning, (int)EventId.EvdalinServerGeneralError);
                     this.resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.E_GENERIC_FAILURE);
                 }
                 catch { }
@@ -88,7 +88,7 @@ public partial class GetAccountShoppingCart : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 0x1001);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)EventId.EvdalinServerGeneralError);
                 this.resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.E_GENERIC_FAILURE);
             }
             catch { }
@@ -135,7 +135,7 @@ public partial class GetAccountShoppingCart : System.Web.UI.Page
         {
             try
             {
-                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 0x1001);
+                Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)EventId.EvdalinServerGeneralError);
             }
             catch { }
 

@@ -59,7 +59,7 @@ public class AccountLogging : System.Web.UI.Page
         {
             try
             {
-                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, ex, 4097, 0);
+                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, ex, (int)LandaLin.Core.EventId.EvdalinServerGeneralError, 0);
                 resultXML = LandaLin.Core.ReturnCodesHelper.BuildResultXML(LandaLin.Core.ReturnCodes.GenericSystemError);
             }
             catch { }
@@ -97,7 +97,7 @@ public class AccountLogging : System.Web.UI.Page
         else
         {
             LandaLin.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Error while uploading loggile for account <" + accountTokenUnEncrypted.token.accountID + "> error code: " + returnCode.ToString(),
-                        System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                        System.Diagnostics.EventLogEntryType.Warning, (int)LandaLin.Core.EventId.EvdalinServerGeneralError, 0);
         }
     }
 
@@ -184,7 +184,7 @@ public class AccountLogging : System.Web.UI.Page
         {
             try
             {
-                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, e, 4097, 0);
+                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, e, (int)LandaLin.Core.EventId.EvdalinServerGeneralError, 0);
             }
             catch { }
 

@@ -28,7 +28,7 @@ public class CreateUnverifiedAccount : System.Web.UI.Page
             }
             catch (Exception ex)
             {
-                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", "Request[\"installationID\"] = " + (installationID != null ? installationID : "null"), ex, 4097, 0);
+                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", "Request[\"installationID\"] = " + (installationID != null ? installationID : "null"), ex, (int)LandaLin.Core.EventId.EvdalinServerGeneralError, 0);
             }
             
             Response.Clear();

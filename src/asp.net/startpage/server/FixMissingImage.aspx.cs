@@ -42,7 +42,7 @@ public class FixMissingImage : System.Web.UI.Page
             {
                 try
                 {
-                    LandaLin.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "CheckUserImage: invalid post format", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                    LandaLin.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "CheckUserImage: invalid post format", System.Diagnostics.EventLogEntryType.Warning, (int)LandaLin.Core.EventId.EvdalinServerGeneralError, 0);
                 }
                 catch { }
                 resultJson = LandaLin.Core.ReturnCodesHelper.BuildResultJSON(LandaLin.Core.ReturnCodes.GenericSystemError);
@@ -59,7 +59,7 @@ public class FixMissingImage : System.Web.UI.Page
         {
             try
             {
-                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 4097, 0);
+                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)LandaLin.Core.EventId.EvdalinServerGeneralError, 0);
                 resultJson = LandaLin.Core.ReturnCodesHelper.BuildResultJSON(LandaLin.Core.ReturnCodes.GenericSystemError);
             }
             catch { }
@@ -256,7 +256,7 @@ public class FixMissingImage : System.Web.UI.Page
         {
             try
             {
-                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", e, 4097, 0);
+                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", e, (int)LandaLin.Core.EventId.EvdalinServerGeneralError, 0);
             }
             catch { }
 
