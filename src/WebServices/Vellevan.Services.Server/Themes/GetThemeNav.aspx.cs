@@ -20,8 +20,8 @@ namespace Server.Services.Themes
                 string id = Request["id"];
                 string lang = Request["lang"];
                 bool hasNoCollections = false;
-                string excludeNonPublished = Request["all"];
-                bool allThemes = (!string.IsNullOrEmpty(excludeNonPublished) && excludeNonPublished == "1") ? true : false;
+                string includeNonPublished = Request["all"];
+                bool allThemes = (!string.IsNullOrEmpty(includeNonPublished) && includeNonPublished == "1") ? true : false;
 
                 string result = null;
 
