@@ -47,12 +47,12 @@ namespace Server.Services.Themes
 
                 try
                 {
-                    HttpPostedFile layoutPostedFile = Request.Files["xml"];
+                    HttpPostedFile themePostedFile = Request.Files["xml"];
 
-                    if (layoutPostedFile != null)
+                    if (themePostedFile != null)
                     {
-                        byte[] bytes = new byte[layoutPostedFile.ContentLength];
-                        layoutPostedFile.InputStream.Read(bytes, 0, bytes.Length);
+                        byte[] bytes = new byte[themePostedFile.ContentLength];
+                        themePostedFile.InputStream.Read(bytes, 0, bytes.Length);
                         System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
 
                         string headerValue = Request.Headers["Content-Encoding"];

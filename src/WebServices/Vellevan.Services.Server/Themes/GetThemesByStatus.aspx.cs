@@ -36,12 +36,12 @@ namespace Server.Services.Themes
 
 
                 LandaLin.Core.DataAccessServices.DALThemes themeService = new LandaLin.Core.DataAccessServices.DALThemes();
-                XElement layouts = themeService.GetThemesByStatus(subTypeId, status, clientTypeId);
+                XElement themes = themeService.GetThemesByStatus(subTypeId, status, clientTypeId);
 
 
                 Response.Clear();
                 Response.ContentType = "text/xml";
-                Response.Write(layouts.ToString());
+                Response.Write(themes.ToString());
                 Response.End();
 
             }

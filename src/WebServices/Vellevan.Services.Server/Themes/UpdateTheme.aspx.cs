@@ -39,11 +39,11 @@ namespace Server.Services.Themes {
                 string highResThumbnail = Request["highresThumbnail"];
                 string xmlString = "";
 
-                HttpPostedFile layoutPostedFile = Request.Files["xml"];
+                HttpPostedFile themePostedFile = Request.Files["xml"];
 
-                if (layoutPostedFile != null) {
-                    byte[] bytes = new byte[layoutPostedFile.ContentLength];
-                    layoutPostedFile.InputStream.Read(bytes, 0, bytes.Length);
+                if (themePostedFile != null) {
+                    byte[] bytes = new byte[themePostedFile.ContentLength];
+                    themePostedFile.InputStream.Read(bytes, 0, bytes.Length);
                     System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
 
                     string headerValue = Request.Headers["Content-Encoding"];
