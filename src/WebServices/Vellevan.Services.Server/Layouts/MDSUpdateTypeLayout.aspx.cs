@@ -52,8 +52,6 @@ namespace Server.Services.Layouts
                         layoutPostedFile.InputStream.Read(bytes, 0, bytes.Length);
                         System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
 
-                        string headerValue = Request.Headers["Content-Encoding"];
-
                         layoutXmlString = (Request.Headers["Content-Encoding"] == "gzip") ? encoding.GetString(Core.Helpers.CompressHelper.GZipDecompress(bytes)) : encoding.GetString(bytes);
                     }
 

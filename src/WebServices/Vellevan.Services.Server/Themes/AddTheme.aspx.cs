@@ -55,8 +55,6 @@ namespace Server.Services.Themes
                         themePostedFile.InputStream.Read(bytes, 0, bytes.Length);
                         System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
 
-                        string headerValue = Request.Headers["Content-Encoding"];
-
                         xmlString = (Request.Headers["Content-Encoding"] == "gzip") ? encoding.GetString(Core.Helpers.CompressHelper.GZipDecompress(bytes)) : encoding.GetString(bytes);
                     }
 
