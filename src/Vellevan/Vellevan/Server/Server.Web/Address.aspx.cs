@@ -81,7 +81,7 @@ namespace Server.Web {
 					Server.Transfer("ErrorPage.aspx?msg=Invalid parameters.");
 				}
 
-				this.Error += new EventHandler(this.AlbumPrintOrderForm_Error);
+				this.Error += new EventHandler(this.Address_Error);
 				this.ErrorPage = (string)Core.Helpers.ServerDataCache.Instance.AppValues["ErrorPageURL"];
 
 				// Load address (a postback keeps the lists and the typed values)
@@ -105,7 +105,7 @@ namespace Server.Web {
 		///<summary>
 		///This routine is fired when any unhandled exceptions occur on this page
 		///</summary>
-		private void AlbumPrintOrderForm_Error(object sender, System.EventArgs e)
+		private void Address_Error(object sender, System.EventArgs e)
 		{
 			//get the last error that occurred
 			Exception lastError = Server.GetLastError();
