@@ -1117,23 +1117,23 @@ namespace Server.Web
 
 		private void SetShipping(string accountID, string label, VellevanOrderItem pitem)
 		{
-			AccountAddress aaddress = new AccountAddress();
-			if(!aaddress.GetAddressByID(accountID, int.Parse(label), AccountAddress.AddressType.Shipping))
+			AccountAddress address = new AccountAddress();
+			if(!address.GetAddressByID(accountID, int.Parse(label), AccountAddress.AddressType.Shipping))
 			{
 				Logger.SystemEventLog.WriteMessage(new StackFrame().GetMethod().Name, "Couldn't read shipping label <" + label + "> for account <" + accountID + ">", 
 					EventLogEntryType.Warning, 4097);
 				throw new ArgumentException("Invalid shippingID");
 			}
 
-			pitem.ShipToAddress1 = aaddress.Address;
-			pitem.ShipToAddress2 = aaddress.Address2;
-			pitem.ShipToCity = aaddress.City;
-			pitem.ShipToState = aaddress.State;
-			pitem.ShipToZip = aaddress.ZipCode;
-			pitem.ShipToCountry = aaddress.CountryISOCode;
-			pitem.ShipToFirstName = aaddress.FirstName;
-			pitem.ShipToLastName = aaddress.LastName;
-			pitem.ShipToPhone = aaddress.Phone;
+			pitem.ShipToAddress1 = address.Address;
+			pitem.ShipToAddress2 = address.Address2;
+			pitem.ShipToCity = address.City;
+			pitem.ShipToState = address.State;
+			pitem.ShipToZip = address.ZipCode;
+			pitem.ShipToCountry = address.CountryISOCode;
+			pitem.ShipToFirstName = address.FirstName;
+			pitem.ShipToLastName = address.LastName;
+			pitem.ShipToPhone = address.Phone;
 		}
 
 
