@@ -41,9 +41,9 @@ namespace LandaLin.Core {
                         ms.Close();
                         string tokenStr = System.Text.Encoding.UTF8.GetString(ms.GetBuffer());
                         //Indexof 60 is the ASCII Code for <
-                        tokenStr = tokenStr.Substring(tokenStr.IndexOf(Convert.ToChar(60)));
+                        tokenStr = tokenStr.Substring(tokenStr.IndexOf('<'));
                         //Indexof 62 is the ASCII Code for >
-                        result = tokenStr.Substring(0, tokenStr.LastIndexOf(Convert.ToChar(62)) + 1);
+                        result = tokenStr.Substring(0, tokenStr.LastIndexOf('>') + 1);
                     }
                 }
                 catch (Exception ex) {

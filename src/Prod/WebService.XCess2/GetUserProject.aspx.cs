@@ -47,8 +47,8 @@ public partial class GetUserProject : System.Web.UI.Page
                 memStream.Close();
 
                 string strOutputXML = System.Text.Encoding.UTF8.GetString(memStream.GetBuffer());
-                strOutputXML = strOutputXML.Substring(strOutputXML.IndexOf(System.Convert.ToChar(60)));
-                serviceResult = strOutputXML.Substring(0, (strOutputXML.LastIndexOf(System.Convert.ToChar(62)) + 1));
+                strOutputXML = strOutputXML.Substring(strOutputXML.IndexOf('<'));
+                serviceResult = strOutputXML.Substring(0, (strOutputXML.LastIndexOf('>') + 1));
             }
         }
         else
