@@ -56,7 +56,7 @@ namespace Server.Web
 					}
 					if(!this.IsValidPostFormat())
 					{
-						LandaLin.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: invalid post format", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+						LandaLin.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: invalid post format", System.Diagnostics.EventLogEntryType.Warning, LogEvent.VellevanServerErrorPostFormat, 0);
 						this.Server.Transfer("ErrorPage.aspx?msg=Invalid parameters.");
 					}
 					Project project = this.LoadProject();
@@ -81,7 +81,7 @@ namespace Server.Web
 			{
 				try
 				{
-					LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, ex, 4097, 0);
+					LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, ex, LogEvent.VellevanServerError, 0);
 					resultXML = LandaLin.Core.ReturnCodesHelper.BuildResultXML(ReturnCodes.UNSUCCESSFUL);
 				}
 				catch(Exception) {}
@@ -133,14 +133,14 @@ namespace Server.Web
                 if (ret != ReturnCodes.SUCCESS)
                 {
                     LandaLin.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Order: load project <" +
-                        this._projectID.ToString("N") + "> returned " + ret.ToString(), System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+                        this._projectID.ToString("N") + "> returned " + ret.ToString(), System.Diagnostics.EventLogEntryType.Warning, LogEvent.VellevanServerError, 0);
                     return null;
                 }
                 return project;
 			}
 			catch (Exception ex)
 			{
-                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", "OrderPrints.Page_Load: " + ex.Message, ex, 4097, 0);
+                LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", "OrderPrints.Page_Load: " + ex.Message, ex, LogEvent.VellevanServerError, 0);
                 return null;
 			}
 		}
@@ -170,7 +170,7 @@ namespace Server.Web
             {
 				try
 				{
-					LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, ex, 4097, 0);
+					LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, ex, LogEvent.VellevanServerError, 0);
 				}
 				catch(Exception) {}
 				return false;

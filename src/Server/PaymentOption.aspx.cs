@@ -33,7 +33,7 @@ namespace Server.Web
 				monitor.AccountPaymentOptionCall();
 				if(!this.IsValidPostFormat())
 				{
-					LandaLin.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Address: invalid post format", System.Diagnostics.EventLogEntryType.Warning, 4097, 0);
+					LandaLin.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "Address: invalid post format", System.Diagnostics.EventLogEntryType.Warning, LogEvent.VellevanServerErrorPostFormat, 0);
 					this.Server.Transfer("ErrorPage.aspx?msg=Invalid parameters.");
 				}
 				this.ErrorPage = (string)Core.Helpers.ServerDataCache.Instance.AppValues["ErrorPageURL"];
@@ -44,7 +44,7 @@ namespace Server.Web
 			}
 			catch(Exception ex)
 			{
-				LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, ex, 4097, 0);
+				LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, ex, LogEvent.VellevanServerError, 0);
 			}
         }
 
@@ -90,7 +90,7 @@ namespace Server.Web
 			}
 			catch(Exception ex)
 			{
-				LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, ex, 4097, 0);
+				LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, ex, LogEvent.VellevanServerError, 0);
 				throw;
 			}
         }
@@ -123,7 +123,7 @@ namespace Server.Web
             {
 				try
 				{
-					LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, ex, 4097, 0);
+					LandaLin.Core.Logger.Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", new System.Diagnostics.StackFrame().GetMethod().Name, ex, LogEvent.VellevanServerError, 0);
 				}
 				catch(Exception) {}
 				return false;

@@ -44,7 +44,7 @@ public class CheckUserImage : System.Web.UI.Page
 			{
 				try
 				{
-					Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "CheckUserImage: invalid post format", EventLogEntryType.Warning, 4097, 0);
+					Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", "CheckUserImage: invalid post format", EventLogEntryType.Warning, LogEvent.VellevanServerErrorPostFormat, 0);
 				}
 				catch
 				{
@@ -69,7 +69,7 @@ public class CheckUserImage : System.Web.UI.Page
 		{
 			try
 			{
-				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exp, 4097, 0);
+				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exp, LogEvent.VellevanServerError, 0);
 				resultXML = ReturnCodesHelper.BuildResultXML((ReturnCodes)(ErrorCodes.SP_RETURNVALUE_NOT_INITIALIZED));
 			}
 			catch
@@ -136,7 +136,7 @@ public class CheckUserImage : System.Web.UI.Page
 		{
 			try
 			{
-				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exp, 4097, 0);
+				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", exp, LogEvent.VellevanServerError, 0);
 				resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.Error_MissingOrInvalidParameters);
 			}
 			catch

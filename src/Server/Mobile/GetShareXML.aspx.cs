@@ -66,7 +66,7 @@ namespace Server.Mobile
                 {
                     try
                     {
-                        Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", string.Format("GetShareXML.Page_Load: invalid post format: <{0}>", Request.RawUrl), System.Diagnostics.EventLogEntryType.Warning, 4097);
+                        Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", string.Format("GetShareXML.Page_Load: invalid post format: <{0}>", Request.RawUrl), System.Diagnostics.EventLogEntryType.Warning, LogEvent.VellevanServerErrorPostFormat);
                     }
                     catch
                     {
@@ -161,7 +161,7 @@ namespace Server.Mobile
             {
                 try
                 {
-                    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 4097);
+                    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, LogEvent.VellevanServerError);
                 }
                 catch
                 {
@@ -206,7 +206,7 @@ namespace Server.Mobile
             {
                 try
                 {
-                    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, 4097);
+                    Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, LogEvent.VellevanServerError);
                 }
                 catch
                 {

@@ -110,7 +110,7 @@ namespace Server.Services.Themes
                 }
                 catch (Exception eEx)
                 {
-                    LandaLin.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", eEx.Message + "Inner exception: " + (eEx.InnerException != null ? eEx.InnerException.Message : string.Empty), EventLogEntryType.Warning, 4097, 0);
+                    LandaLin.Core.Logger.Logger.SystemEventLog.WriteMessage("Vellevan Server, Version 0.1.0", eEx.Message + "Inner exception: " + (eEx.InnerException != null ? eEx.InnerException.Message : string.Empty), EventLogEntryType.Warning, LandaLin.Core.LogEvent.VellevanServerError, 0);
 
                     if (eEx.GetType() == typeof(InvalidDataException))
                         result.Add(new XElement("Result", "-1005"));
